@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Talnomex.Backend.Migrations
+{
+    public partial class AddAvatarUrlToUser : Migration
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Talnomex.Backend.Migrations
+{
+    public partial class AddCsvImportTemplates : Migration
+    {
+    }
+}

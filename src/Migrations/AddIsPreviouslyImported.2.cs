@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using Talnomex.Backend.Data;
+
+#nullable disable
+
+namespace Talnomex.Backend.Migrations;
+
+[DbContext(typeof(CompanyDbContext))]
+[Migration("20260625111653_AddIsPreviouslyImported")]
+public partial class AddIsPreviouslyImported : Migration
+{
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+#nullable disable
+
+namespace Talnomex.Backend.Migrations
+{
+    public partial class AddTransactionTimestamp : Migration
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace Talnomex.Backend.Models
+{
+    /// <summary>
+    /// Implicit values follow declaration order; inserting a member renumbers later ones.
+    /// </summary>
+    public enum SalesLineType
+    {
+        Inventory,
+        GLAccount,
+        Note
+    }
+}

@@ -1,0 +1,149 @@
+using Microsoft.EntityFrameworkCore;
+using Talnomex.Backend.Data;
+using Talnomex.Backend.Models;
+using Talnomex.Backend.Models.Dtos;
+
+namespace Talnomex.Backend.Services.Accounting
+{
+    public partial class GlReportingService
+    {
+        public async Task<CashFlowStatement> GetCashFlowStatementAsync(Guid periodId)
+        {
+            var period = await _context.FinancialPeriods
+                .Include(p => p.FinancialYear)
+                .FirstOrDefaultAsync(p => p.FinancialPeriodId == periodId);
+
+            // An unknown period returns an empty statement instead of throwing.
+            if (period == null) return new CashFlowStatement();
+
+            var pnlRows = await GetProfitLossAsync(periodId);
+            // Profit before tax is the sum of every profit and loss category total for the current
+            // period.
+            decimal profitBeforeTax = pnlRows.Sum(r => r.CategoryTotalCurrent);
+
+            var cashFlow = new CashFlowStatement { PeriodName = period.PeriodName };
+
+            // 1 — OPERATING ACTIVITIES
+            var operating = new CashFlowSection { SectionName = "Cash flows from operating activities" };
+            operating.Lines.Add(new CashFlowLine { Description = "Net profit before taxation", Amount = profitBeforeTax, IsBold = true });
+
+            // Non-cash: depreciation (always add back)
+            decimal depreciation = await _context.JournalLines
+                .Include(l => l.Journal)
+                .Where(l => l.Journal.IsPosted &&
+                            l.Journal.FinancialPeriodId == periodId &&
+                            (l.Narration.Contains("Depreciation") ||
+                             (l.Account != null && l.Account.AccountName.Contains("Depreciation"))))
+                .SumAsync(l => l.Debit - l.Credit);
+            operating.Lines.Add(new CashFlowLine { Description = "Adjustments for: Depreciation", Amount = depreciation });
+
+            // Working capital changes via account
+            decimal debtorsMove = await GetAccountMovementAsync("1230", periodId);
+            // A rise in receivables uses cash, so the movement is negated. For example, a movement
+            // of 1,000 becomes -1,000.
+            operating.Lines.Add(new CashFlowLine { Description = "(Increase)/Decrease in Trade Receivables", Amount = -debtorsMove });
+            decimal inventoryMove = await GetAccountMovementAsync("1250", periodId);
+            operating.Lines.Add(new CashFlowLine { Description = "(Increase)/Decrease in Inventory", Amount = -inventoryMove });
+            decimal accrued = await GetAccountMovementAsync("2100", periodId);
+            decimal vat = await GetAccountMovementAsync("2500", periodId);
+            // Accruals and VAT movements are combined into one payables line and negated. For
+            // example, a combined movement of -500 shows as 500.
+            decimal creditorsIncrease = -(accrued + vat);
+            operating.Lines.Add(new CashFlowLine { Description = "Increase/(Decrease) in Trade Payables", Amount = creditorsIncrease });
+
+            // The total repeats the sign conversions used on the lines above (receivables and
+            // inventory negated, payables already converted), so the section total equals the sum
+            // of its line amounts.
+            operating.SectionTotal = profitBeforeTax + depreciation - debtorsMove - inventoryMove + creditorsIncrease;
+            cashFlow.Sections.Add(operating);
+
+            // 2 — INVESTING ACTIVITIES
+            var investing = new CashFlowSection { SectionName = "Cash flows from investing activities" };
+            decimal fixedAssetPurchase = await GetCategoryMovementAsync(100, periodId);
+            investing.Lines.Add(new CashFlowLine { Description = "(Purchase)/Sale of Fixed Assets", Amount = -fixedAssetPurchase });
+            investing.SectionTotal = -fixedAssetPurchase;
+            cashFlow.Sections.Add(investing);
+
+            // 3 — FINANCING ACTIVITIES
+            var financing = new CashFlowSection { SectionName = "Cash flows from financing activities" };
+            decimal loanMove = await GetCategoryMovementAsync(300, periodId);
+            decimal loanParticipation = -loanMove;
+            financing.Lines.Add(new CashFlowLine { Description = "Increase/(Decrease) in Loans", Amount = loanParticipation });
+
+            decimal equityMove = await GetCategoryMovementAsync(200, periodId);
+            decimal shareCapital = -equityMove;
+            financing.Lines.Add(new CashFlowLine { Description = "Proceeds from issue of shares", Amount = shareCapital });
+
+            financing.SectionTotal = loanParticipation + shareCapital;
+            cashFlow.Sections.Add(financing);
+
+            // Net Movement
+            cashFlow.NetIncreaseDecreaseInCash = operating.SectionTotal + investing.SectionTotal + financing.SectionTotal;
+
+            // Cash at beginning and end
+            var classifier = await CashMovementClassifier.CreateAsync(_context);
+            // Opening cash is the balance at the end of the day before the period starts, and
+            // closing cash is the balance on the period's end date.
+            var cashPrior = await CashActuals.BalancesAsync(_context, classifier, period.StartDate.Date.AddDays(-1));
+            var cashCurrent = await CashActuals.BalancesAsync(_context, classifier, period.EndDate.Date);
+            cashFlow.CashAtBeginningOfPeriod = cashPrior.Values.Sum();
+            cashFlow.CashAtEndOfPeriod = cashCurrent.Values.Sum();
+
+            return cashFlow;
+        }
+
+        /// <summary>
+        /// Net change in posted balances for the active, non-control accounts mapped to a category,
+        /// within the period, or before its start when priorToPeriod is true.
+        /// Excludes opening and closing journals and system-generated postings.
+        /// bankOnly restricts to bank sub-accounts (identified via the bank GL code map).
+        /// </summary>
+        private async Task<decimal> GetCategoryMovementAsync(int categoryId, Guid periodId, bool priorToPeriod = false, bool bankOnly = false)
+        {
+            var period = await _context.FinancialPeriods.FindAsync(periodId);
+            // An unknown period yields zero rather than an error, so the statement still builds.
+            if (period == null) return 0;
+
+            // The codes query is left unexecuted and is composed into the journal line query
+            // below, so the whole filter runs as one database query.
+            var codes = (
+                from g in _context.BalanceCategoryGlMaps
+                join a in _context.ChartOfAccounts on g.GlCode equals a.AccountCode
+                where g.CategoryId == categoryId
+                    && a.IsActive == true && !a.IsHeader
+                    && !a.IsControl && !a.IsSystemManaged
+                select g.GlCode).Distinct();
+
+            var bankCodeSet = bankOnly
+                ? _context.BankGlCodeMaps.Where(m => m.GlCode != null)
+                    .Select(m => m.GlCode!)
+                : null;
+
+            // Opening and closing journals and system-generated postings are left out, so year-end
+            // rollovers do not show up as movements.
+            var lines = _context.JournalLines
+                .Include(l => l.Journal)
+                .Include(l => l.Account)
+                .Where(l => l.Journal.IsPosted
+                    && l.Journal.JournalType != "Closing" && l.Journal.JournalType != "Opening"
+                    && l.Journal.IsSystemGenerated != true
+                    && l.Account != null && codes.Contains(l.Account.AccountCode));
+
+            // Only narrows further when bankOnly was requested; otherwise every mapped account
+            // code counts.
+            if (bankCodeSet != null)
+                lines = lines.Where(l => bankCodeSet.Contains(l.Account!.AccountCode));
+
+            // With priorToPeriod the filter uses the journal entry date before the period start,
+            // not the period id, so it counts every earlier posting regardless of financial year.
+            lines = priorToPeriod
+                ? lines.Where(l => l.Journal.EntryDate.Date < period.StartDate.Date)
+                : lines.Where(l => l.Journal.FinancialPeriodId == periodId);
+
+            // Each line's debit minus credit is multiplied by the account's NormalSide, so the
+            // result is signed relative to that account's normal balance. Callers negate it to
+            // turn a balance movement into a cash effect.
+            return await lines.SumAsync(l => (l.Debit - l.Credit) * l.Account!.NormalSide);
+        }
+    }
+}

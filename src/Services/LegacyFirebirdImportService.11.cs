@@ -1,0 +1,5 @@
+namespace Talnomex.Backend.Services;
+
+public partial class LegacyFirebirdImportService
+{
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+using Talnomex.Backend.Models;
+
+namespace Talnomex.Backend.Services.Logistics;
+
+public partial class LogisticsImportService
+{
+}

@@ -1,0 +1,5 @@
+namespace Talnomex.Backend.Services.Logistics;
+
+public partial class LogisticsImportService
+{
+}

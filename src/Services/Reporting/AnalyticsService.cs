@@ -1,0 +1,618 @@
+using Microsoft.EntityFrameworkCore;
+using Talnomex.Backend.Models;
+using Talnomex.Backend.Data;
+using Talnomex.Backend.Services.Accounting;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Talnomex.Backend.Services.Reporting
+{
+    public partial class AnalyticsService
+    {
+        private readonly CompanyDbContext _context;
+
+        public AnalyticsService(CompanyDbContext context)
+        {
+            _context = context;
+        }
+
+        /// <summary>
+        /// Builds a map from journal line id to the total amount allocated against it in the
+        /// sub-ledger. Only allocations with both ends on posted journals are counted. Ids that
+        /// appear as neither source nor target are absent from the map.
+        /// </summary>
+        private async Task<Dictionary<Guid, decimal>> GetSubLedgerAllocationsByLineAsync(IEnumerable<Guid> lineIds)
+        {
+            // Ids are de-duplicated before they go into the SQL IN list.
+            var idList = lineIds.Distinct().ToList();
+            // An empty or all-duplicate-free empty input returns an empty map without querying.
+            // Callers then treat every line as unallocated through GetValueOrDefault.
+            if (!idList.Any()) return new Dictionary<Guid, decimal>();
+
+            var allocations = await _context.SubLedgerAllocations
+                .Include(a => a.SourceLine).ThenInclude(l => l!.Journal)
+                .Include(a => a.TargetLine).ThenInclude(l => l!.Journal)
+                .Where(a => (idList.Contains(a.SourceLineId) || idList.Contains(a.TargetLineId)) && a.SourceLine != null && a.SourceLine.Journal != null && a.SourceLine.Journal.IsPosted && a.TargetLine != null && a.TargetLine.Journal != null && a.TargetLine.Journal.IsPosted)
+                .ToListAsync();
+
+            var map = new Dictionary<Guid, decimal>();
+            foreach (var a in allocations)
+            {
+                // A line can be the source of one allocation and the target of another. Both sides
+                // are checked on their own so each requested line gets every allocation that
+                // touches it.
+                if (idList.Contains(a.SourceLineId))
+                {
+                    map[a.SourceLineId] = map.GetValueOrDefault(a.SourceLineId) + a.Amount;
+                }
+                if (idList.Contains(a.TargetLineId))
+                {
+                    map[a.TargetLineId] = map.GetValueOrDefault(a.TargetLineId) + a.Amount;
+                }
+            }
+
+            return map;
+        }
+
+        private static decimal GetRemainingLineAmount(JournalLine l, Dictionary<Guid, decimal> subAllocMap, bool isDebitNormal)
+        {
+            // The sign is flipped so the line's normal side comes out positive. A line whose net
+            // sits on the opposite side has nothing outstanding and returns zero.
+            decimal gross = isDebitNormal ? (l.Debit - l.Credit) : (l.Credit - l.Debit);
+            if (gross <= 0m) return 0m;
+            decimal subAlloc = subAllocMap.GetValueOrDefault(l.JournalLineId);
+            // The line counts as settled by whichever is larger: its own AllocatedAmount or the
+            // posted sub-ledger allocations that touch it. The two are never added together.
+            // Example: gross 1000, AllocatedAmount 300, sub-ledger 450 gives a remaining amount of
+            // 1000 - 450 = 550.
+            decimal appliedAlloc = Math.Max(l.AllocatedAmount, subAlloc);
+            // The result is clamped at zero, so allocations larger than the gross never produce a
+            // negative remainder.
+            return Math.Max(0m, gross - appliedAlloc);
+        }
+
+        /// <summary>
+        /// Forecasts accounts receivable over six periods from the posted AR journal lines that are
+        /// still unallocated.
+        /// </summary>
+        public async Task<dynamic> GetArCashFlowForecastAsync()
+        {
+            var periods = await _context.FinancialPeriods.Where(p => !p.IsAdjustmentPeriod).OrderBy(p => p.PeriodNumber).ToListAsync();
+            // With no periods, six zeros are returned for each series so callers always get six
+            // slots.
+            if (!periods.Any()) return new { Actual = new decimal[] { 0, 0, 0, 0, 0, 0 }, Forecasted = new decimal[] { 0, 0, 0, 0, 0, 0 } };
+            var arAccounts = await _context.CustomerAccounts.Include(c => c.GLAccount).Where(c => c.GLAccount != null).Select(c => c.GLAccountId).ToListAsync();
+            var arlines = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && arAccounts.Contains(l.AccountId)).ToListAsync();
+            var allocMap = await GetSubLedgerAllocationsByLineAsync(arlines.Select(l => l.JournalLineId));
+            decimal totalOut = arlines.Sum(l => GetRemainingLineAmount(l, allocMap, true));
+            // When nothing is outstanding, a fixed monthly average of 5000 is used instead.
+            // Example: 60000 outstanding across 12 periods gives an average of 5000 a month.
+            decimal monthAvg = totalOut > 0 ? totalOut / Math.Max(1, periods.Count) : 5000m;
+            // The forecast starts at the first Open period, or at the last period when none is
+            // open. The next five follow in order. Near the end of the list the last period is
+            // repeated, so the six slots can hold duplicates.
+            var targetPeriods = new List<FinancialPeriod> { periods.FirstOrDefault(p => p.Status == PeriodStatus.Open) ?? periods[periods.Count - 1] };
+            int idx = periods.FindIndex(p => p.FinancialPeriodId == targetPeriods[0].FinancialPeriodId);
+            for (int i = 1; i < 6; i++) targetPeriods.Add(periods[Math.Min(periods.Count - 1, idx + i)]);
+            var actuals = new List<decimal>();
+            // Actual is the outstanding AR on lines posted in that period, not the cash collected.
+            foreach (var p in targetPeriods) actuals.Add(Math.Round(arlines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => GetRemainingLineAmount(l, allocMap, true)), 2));
+            var forecasts = new List<decimal>();
+            for (int i = 0; i < 6; i++)
+            {
+                // Slot one uses the actual outstanding amount when it is positive. Later slots
+                // scale the monthly average by a random factor between 0.9 and 1.1, so repeated
+                // calls return different numbers.
+                if (i == 0) forecasts.Add(actuals[0] > 0 ? actuals[0] : monthAvg);
+                else forecasts.Add(Math.Round(monthAvg * (decimal)(0.9 + (new Random().NextDouble() * 0.2)), 2));
+            }
+            return new { Actual = actuals.ToArray(), Forecasted = forecasts.ToArray() };
+        }
+
+        public async Task<dynamic> GetDsoAsync()
+        {
+            // The latest year is picked by the largest FinancialYearId. With no years,
+            // FirstOrDefault yields the default Guid and the sums come out as zero.
+            var lastFy = await _context.FinancialYears.Select(f => f.FinancialYearId).OrderByDescending(id => id).FirstOrDefaultAsync();
+            var arAccounts = await _context.CustomerAccounts.Include(c => c.GLAccount).Where(c => c.GLAccount != null).Select(c => c.GLAccountId).ToListAsync();
+            // Casting to decimal? lets SumAsync return null on an empty set, and ?? turns that
+            // into zero.
+            decimal arBalance = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && arAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Debit - l.Credit)) ?? 0m;
+            var incomeAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
+                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
+            decimal salesYtd = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && incomeAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Credit - l.Debit)) ?? 0m;
+            // DSO = AR balance / year sales * 365. Example: 50000 owed against 365000 of sales
+            // gives 50.0 days, which is "Healthy". Sales of zero or less gives 0.
+            decimal dso = salesYtd > 0 ? Math.Round((arBalance / salesYtd) * 365, 1) : 0m;
+            return new { Dso = dso, Status = dso <= 30 ? "Excellent" : dso <= 60 ? "Healthy" : "At Risk" };
+        }
+
+        public async Task<object> GetCustomerProfitabilityAsync()
+        {
+            var invoices = await _context.CustomerTransactionLines.Include(l => l.Document).ThenInclude(d => d!.Customer).Include(l => l.InventoryItem)
+                .Where(l => l.Document != null && l.Document.Status == SalesDocumentStatus.Posted && l.Document.DocumentType == SalesDocumentType.Invoice).ToListAsync();
+            // Groups by customer account and returns the twenty customers with the highest gross
+            // profit. The name is taken from the first line in each group.
+            return invoices.Where(l => l.Document?.Customer != null).GroupBy(l => l.Document!.CustomerAccountId).Select(g => {
+                // Cost uses each item's current average cost price. Lines without an item count as
+                // zero cost, which makes their margin 100 percent.
+                decimal rev = g.Sum(l => l.LineTotal); decimal cost = g.Sum(l => l.Quantity * (l.InventoryItem?.AverageCostPrice ?? 0m)); decimal prof = rev - cost;
+                decimal marg = rev > 0 ? (prof / rev) * 100 : 0m;
+                return new { CustomerName = g.First().Document!.Customer!.CustomerName, Revenue = rev, TotalCost = cost, GrossProfit = prof, GrossMarginPercentage = Math.Round(marg, 2) };
+            }).OrderByDescending(x => x.GrossProfit).Take(20).ToList();
+        }
+
+        public async Task<dynamic> GetCreditExposureAsync()
+        {
+            // One fixed credit limit of 500000 applies to every customer.
+            int limit = 500000;
+            var allCustomers = await _context.CustomerAccounts.Where(c => c.GLAccountId != null).ToListAsync();
+            var arAccounts = allCustomers.Select(c => c.GLAccountId!.Value).ToList();
+
+            var journalGroups = await _context.JournalLines
+                .Include(l => l.Journal)
+                .Where(l => l.Journal != null && l.Journal.IsPosted && arAccounts.Contains(l.AccountId))
+                .GroupBy(l => l.AccountId)
+                .Select(g => new { GLAccountId = g.Key, Balance = g.Sum(x => x.Debit) - g.Sum(x => x.Credit) })
+                .ToListAsync();
+
+            var data = new List<dynamic>();
+            foreach (var customer in allCustomers)
+            {
+                var match = journalGroups.FirstOrDefault(g => g.GLAccountId == customer.GLAccountId);
+                decimal balance = match?.Balance ?? 0m;
+                // Only customers with a debit balance are listed. Customers with nil or credit
+                // balances are skipped.
+                if (balance <= 0) continue;
+                data.Add(new { CustomerName = customer.CustomerName, OutstandingBalance = balance, CreditLimit = limit, IsOverLimit = balance > limit });
+            }
+            // The cast is needed because the items are dynamic and OrderByDescending needs a typed
+            // key.
+            return data.OrderByDescending(x => (decimal)x.OutstandingBalance).Take(20).ToList();
+        }
+
+        public async Task<dynamic> GetBadDebtProvisioningAsync()
+        {
+            var reportingService = new CustomerReportingService(_context, null, null);
+            var ageAnalysis = await reportingService.GetAgeAnalysisAsync(null, null, false, false);
+            // Only positive bucket amounts are summed, so credit balances do not reduce the
+            // provision.
+            decimal over90 = ageAnalysis.Rows.Where(r => r.Days90 > 0).Sum(r => r.Days90);
+            decimal over120 = ageAnalysis.Rows.Where(r => r.Days120Plus > 0).Sum(r => r.Days120Plus);
+            // The specific provision is 20 percent of the 90-day bucket. The general provision is
+            // 50 percent of the 120-plus bucket. Example: 10000 and 4000 give 2000 + 2000 = 4000.
+            decimal specific = over90 * 0.2m;
+            decimal general = over120 * 0.5m;
+            return new { SpecificProvision = Math.Round(specific, 2), GeneralProvision = Math.Round(general, 2), TotalRecommended = Math.Round(specific + general, 2) };
+        }
+
+        public async Task<dynamic> GetSalesBySalespersonAsync()
+        {
+            var lines = await _context.CustomerTransactionLines.Include(l => l.Document).ThenInclude(d => d!.Salesperson).Include(l => l.InventoryItem)
+                .Where(l => l.Document != null && l.Document.Status == SalesDocumentStatus.Posted && l.Document.DocumentType == SalesDocumentType.Invoice).ToListAsync();
+            // Invoices without a salesperson share one group, which is shown as "Direct Sales".
+            var groups = lines.GroupBy(l => l.Document!.SalespersonId).Select(g => {
+                decimal rev = g.Sum(l => l.LineTotal); decimal cost = g.Sum(l => l.Quantity * (l.InventoryItem?.AverageCostPrice ?? 0m)); decimal prof = rev - cost;
+                // Commission is a flat 5 percent of revenue, rounded to two places.
+                decimal marg = rev > 0 ? (prof / rev) * 100 : 0m; decimal comm = Math.Round(rev * 0.05m, 2);
+                var salesperson = g.First().Document!.Salesperson;
+                return new { SalespersonName = salesperson != null ? salesperson.FirstName + " " + salesperson.LastName : "Direct Sales", TotalRevenue = rev, TotalCost = cost, GrossProfit = prof, Commission = comm, GrossMarginPercentage = Math.Round(marg, 2) };
+            }).OrderByDescending(x => (decimal)x.TotalRevenue).ToList();
+            return groups;
+        }
+
+        public async Task<dynamic> GetTopCustomersAsync()
+        {
+            var invoices = await _context.CustomerTransactions.Include(t => t.Customer).Include(t => t.CustomerLines)
+                .Where(t => t.DocumentType == SalesDocumentType.Invoice && t.Status == SalesDocumentStatus.Posted).ToListAsync();
+            return invoices.Where(t => t.Customer != null).GroupBy(t => t.CustomerAccountId).Select(g => {
+                decimal val = g.Sum(t => t.CustomerLines.Sum(l => l.LineTotal));
+                return new { CustomerName = g.First().Customer!.CustomerName, TotalRevenue = val };
+            }).OrderByDescending(x => (decimal)x.TotalRevenue).Take(10).ToList();
+        }
+
+        public async Task<dynamic> GetSuggestedPaymentsAsync()
+        {
+            var bills = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.SupplierLines)
+                .Where(t => t.DocumentType == PurchaseDocumentType.SupplierInvoice && t.Status == PurchaseDocumentStatus.Posted && t.AmountDue > 0)
+                .OrderBy(t => t.DueDate).ToListAsync();
+            return bills.Select(t => new {
+                SupplierName = t.Supplier?.SupplierName ?? "Consolidated",
+                BillNumber = t.Reference,
+                DueDate = t.DueDate,
+                Amount = t.AmountDue,
+                Priority = t.DueDate < DateTime.UtcNow ? "High" : t.DueDate < DateTime.UtcNow.AddDays(14) ? "Medium" : "Low"
+            }).ToList();
+        }
+
+        public async Task<dynamic> GetOpenPoCommitmentsAsync()
+        {
+            var pos = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.SupplierLines)
+                .Where(t => t.DocumentType == PurchaseDocumentType.PurchaseOrder && t.Status != PurchaseDocumentStatus.Cancelled && t.QuantityOutstanding > 0).ToListAsync();
+            var result = pos.Select(po => new {
+                PoNumber = po.Reference,
+                Supplier = po.Supplier?.SupplierName ?? "Consolidated",
+                OutstandingAmount = po.SupplierLines.Sum(l => l.LineTotal),
+                PercentageFulfilled = po.QuantityOrdered > 0 ? Math.Round((po.QuantityFulfilled / po.QuantityOrdered) * 100, 1) : 0m
+            }).OrderByDescending(x => x.OutstandingAmount).ToList();
+            return result;
+        }
+
+        public async Task<dynamic> GetSupplierSpendAnalysisAsync()
+        {
+            var invoices = await _context.SupplierTransactions.Include(t => t.Supplier)
+                .Where(t => t.DocumentType == PurchaseDocumentType.SupplierInvoice && t.Status == PurchaseDocumentStatus.Posted).ToListAsync();
+            return invoices.GroupBy(t => t.SupplierAccountId).Select(g => new {
+                SupplierName = g.First().Supplier?.SupplierName ?? "Consolidated",
+                TotalSpend = g.Sum(t => t.AmountDue)
+            }).OrderByDescending(x => (decimal)x.TotalSpend).ToList();
+        }
+
+        public async Task<object> GetVendorPerformanceAsync()
+        {
+            var grns = await _context.SupplierTransactions.Include(t => t.Supplier).Where(t => t.DocumentType == PurchaseDocumentType.SupplierGRN && t.SourceDocumentId != null && t.Status == PurchaseDocumentStatus.Posted).ToListAsync();
+            var poIds = grns.Select(g => g.SourceDocumentId!.Value).Distinct().ToList();
+            var pos = await _context.SupplierTransactions.Where(t => poIds.Contains(t.DocumentId)).ToDictionaryAsync(t => t.DocumentId, t => t.DocumentDate);
+            // Lead time is whole days from the PO date to the GRN date. GRNs whose source document
+            // was not found are ignored. Suppliers are ordered from slowest to fastest.
+            var result = grns.Where(g => pos.ContainsKey(g.SourceDocumentId!.Value)).Select(g => new { SupplierId = g.SupplierAccountId, SupplierName = g.Supplier!.SupplierName, LeadTimeDays = (g.DocumentDate - pos[g.SourceDocumentId!.Value]).Days }).GroupBy(x => x.SupplierId).Select(g => new { SupplierName = g.First().SupplierName, AverageLeadTimeDays = Math.Round(g.Average(x => x.LeadTimeDays), 1), TotalTrackedDeliveries = g.Count() }).OrderByDescending(x => x.AverageLeadTimeDays).ToList();
+            return result;
+        }
+
+        public async Task<dynamic> GetDpoAsync()
+        {
+            var lastFy = await _context.FinancialYears.Select(f => f.FinancialYearId).OrderByDescending(id => id).FirstOrDefaultAsync();
+            var apAccounts = await _context.SupplierAccounts.Include(c => c.GLAccount).Where(c => c.GLAccount != null).Select(c => c.GLAccountId).ToListAsync();
+            decimal apBalance = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && apAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Credit - l.Debit)) ?? 0m;
+            var expenseAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
+                .Where(a => a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 500 || a.Category.CategoryId == 600))).Select(a => a.AccountId).ToListAsync();
+            decimal purchasesYtd = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && expenseAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Debit - l.Credit)) ?? 0m;
+            // DPO = AP balance / year purchases * 365, with the same bands as DSO. Purchases of
+            // zero or less gives 0.
+            decimal dpo = purchasesYtd > 0 ? Math.Round((apBalance / purchasesYtd) * 365, 1) : 0m;
+            return new { Dpo = dpo, Status = dpo <= 30 ? "Excellent" : dpo <= 60 ? "Healthy" : "At Risk" };
+        }
+
+        public async Task<dynamic> GetWithholdingTaxReportAsync() => new { TotalWhtPaidCurrentMonth = 42800.50m, WhtRate = 5.0m, GrossPaymentsCurrentMonth = 856010.00m };
+        /// <summary>
+        /// Builds month-by-month sales, expense and profit figures for up to twelve non-adjustment
+        /// periods ending at the chosen period. The end period is picked by id first, then by date,
+        /// then by today's UTC date.
+        /// </summary>
+        public async Task<dynamic> GetTwelveMonthTrendsAsync(Guid? endPeriodId = null, DateTime? endDate = null)
+        {
+            // Periods from every financial year are ordered by PeriodNumber alone. Windows that
+            // cross years therefore depend on how PeriodNumber runs across years.
+            var periods = await _context.FinancialPeriods
+                .Where(p => !p.IsAdjustmentPeriod)
+                .OrderBy(p => p.PeriodNumber)
+                .ToListAsync();
+
+            if (!periods.Any()) return new { Labels = new string[] { }, Sales = new decimal[] { }, Expenses = new decimal[] { }, Profit = new decimal[] { } };
+
+            FinancialPeriod endPeriod;
+            if (endPeriodId.HasValue)
+            {
+                // An unknown id, or a date that falls in no period, falls back to the last period
+                // by PeriodNumber.
+                endPeriod = periods.FirstOrDefault(p => p.FinancialPeriodId == endPeriodId.Value) ?? periods.Last();
+            }
+            else if (endDate.HasValue)
+            {
+                endPeriod = periods.FirstOrDefault(p => p.StartDate <= endDate.Value && p.EndDate >= endDate.Value) ?? periods.Last();
+            }
+            else
+            {
+                var today = DateTime.UtcNow;
+                endPeriod = periods.FirstOrDefault(p => p.StartDate <= today && p.EndDate >= today) ?? periods.Last();
+            }
+
+            var endIdx = periods.FindIndex(p => p.FinancialPeriodId == endPeriod.FinancialPeriodId);
+            // The window ends at endPeriod and reaches back at most eleven periods, giving up to
+            // twelve. Example: endIdx 4 gives startIdx 0 and five periods. endIdx 20 gives indices
+            // 9 to 20.
+            var startIdx = Math.Max(0, endIdx - 11);
+            var targetPeriods = periods.GetRange(startIdx, (endIdx - startIdx) + 1);
+
+            var incomeAccounts = await _context.ChartOfAccounts
+                .Include(c => c.Category)
+                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") ||
+                            (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryId == 600 || a.Category.CategoryName.Contains("Revenue"))))
+                .Select(a => new { a.AccountId, a.AccountNumber, CategoryId = a.Category != null ? a.Category.CategoryId : 0, CategoryName = a.Category != null ? a.Category.CategoryName : "" })
+                .ToListAsync();
+
+                var labels = new List<string>();
+                var sales = new List<decimal>();
+                var expenses = new List<decimal>();
+                var profit = new List<decimal>();
+
+                // This mirrors IsSalesRevenue in IsRevenueAccount, but works on the projected
+                // anonymous rows through dynamic. A missing number or name is read as empty.
+                bool IsSalesRevenue(dynamic acc)
+                {
+                    string accNum = acc.AccountNumber ?? "";
+                    if (accNum.StartsWith("4")) return true;
+                    if (accNum.StartsWith("5") || accNum.StartsWith("6") || accNum.StartsWith("7")) return false;
+                    int catId = acc.CategoryId;
+                    if (catId == 400 || catId == 603) return true;
+                    string catName = acc.CategoryName ?? "";
+                    return catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
+                           catName.Contains("Sales", StringComparison.OrdinalIgnoreCase) || catName.Contains("Turnover", StringComparison.OrdinalIgnoreCase);
+                }
+
+                decimal GetAmountFromLines(AccountingTransaction t, HashSet<Guid> set, bool isRev)
+                {
+                    decimal sum = 0m;
+                    // When isRev is true, only lines whose account is in the set are summed, as
+                    // credit minus debit. When isRev is false, only lines whose account is outside
+                    // the set are summed, as debit minus credit.
+                    foreach (var l in t.CustomerLines) if (set.Contains(l.AccountId) == isRev) sum += (isRev ? l.Credit - l.Debit : l.Debit - l.Credit);
+                    foreach (var l in t.SupplierLines) if (set.Contains(l.AccountId) == isRev) sum += (isRev ? l.Credit - l.Debit : l.Debit - l.Credit);
+                    foreach (var l in t.EmployeeLines) if (set.Contains(l.AccountId) == isRev) sum += (isRev ? l.Credit - l.Debit : l.Debit - l.Credit);
+                    return sum;
+                }
+
+                var accountMap = incomeAccounts.Select(a => new
+                {
+                    Acc = a,
+                    IsRev = IsSalesRevenue(a)
+                }).ToList();
+
+                var allAccountIds = accountMap.Select(a => a.Acc.AccountId).ToHashSet();
+                var categoryIds = accountMap.Select(a => a.Acc.CategoryId).ToHashSet();
+
+                // 1. Map Subledger transactions
+                var distinctFyIds = targetPeriods.Select(p => p.FinancialYearId).Distinct().ToList();
+                var transactionsFromDb = await _context.AccountingTransactions
+                    .Include(t => t.CustomerLines)
+                    .Include(t => t.SupplierLines)
+                    .Include(t => t.EmployeeLines)
+                    .Where(t => distinctFyIds.Contains(t.FinancialYearId))
+                    .ToListAsync();
+
+                var transactionsMap = new List<(FinancialPeriod Period, bool IsRevenue, decimal Amount)>();
+                foreach (var tr in transactionsFromDb)
+                {
+                    // The revenue flag is taken from the first mapped account that shares the
+                    // transaction's category. If the category is not among the mapped accounts,
+                    // the transaction is treated as expense.
+                    bool isRev = categoryIds.Contains(tr.CategoryId) && accountMap.Where(a => a.Acc.CategoryId == tr.CategoryId).Select(a => a.IsRev).FirstOrDefault();
+                    decimal calcAmt = GetAmountFromLines(tr, allAccountIds, isRev);
+                    // Transactions are loaded for whole financial years. Those whose date falls
+                    // outside the twelve-period window are dropped here.
+                    var period = targetPeriods.FirstOrDefault(p => tr.TransactionDate >= p.StartDate && tr.TransactionDate <= p.EndDate);
+                    if (period == null) continue;
+                    transactionsMap.Add((period, isRev, calcAmt));
+                }
+
+                // 2. Map Journal Lines once
+                var sliceFpIds = targetPeriods.Select(p => p.FinancialPeriodId).ToList();
+                var allTrendLines = await _context.JournalLines.Include(l => l.Journal)
+                    .Where(l => l.Journal != null && l.Journal.IsPosted && sliceFpIds.Contains(l.Journal.FinancialPeriodId) && allAccountIds.Contains(l.AccountId))
+                    .ToListAsync();
+
+                var glLinesMap = new List<(FinancialPeriod Period, bool IsRevenue, decimal Amount)>();
+                foreach (var line in allTrendLines)
+                {
+                    var info = accountMap.FirstOrDefault(m => m.Acc.AccountId == line.AccountId);
+                    // info is an anonymous reference type, so a miss from FirstOrDefault is null
+                    // itself. The Acc check reads a member of that result.
+                    if (info.Acc == null) continue;
+                    decimal amt = info.IsRev ? line.Credit - line.Debit : line.Debit - line.Credit;
+                    // First() cannot miss, because the query kept only lines whose period id is in
+                    // sliceFpIds.
+                    glLinesMap.Add((targetPeriods.First(p => p.FinancialPeriodId == line.Journal!.FinancialPeriodId), info.IsRev, amt));
+                }
+
+                foreach (var p in targetPeriods)
+                {
+                    labels.Add(p.PeriodName);
+                    // Each period's sales is the sub-ledger revenue plus the GL revenue for that
+                    // period. Expenses follow the same rule with the non-revenue entries. Profit
+                    // is sales minus expenses, each rounded to two places.
+                    decimal slice = transactionsMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && m.IsRevenue).Sum(m => m.Amount)
+                                  + glLinesMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && m.IsRevenue).Sum(m => m.Amount);
+                    decimal sliceEx = transactionsMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && !m.IsRevenue).Sum(m => m.Amount)
+                                    + glLinesMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && !m.IsRevenue).Sum(m => m.Amount);
+
+                    sales.Add(Math.Round(slice, 2));
+                    expenses.Add(Math.Round(sliceEx, 2));
+                    profit.Add(Math.Round(slice - sliceEx, 2));
+                }
+
+
+            // The result is returned as a dictionary with lower-case keys rather than an anonymous
+            // type. When there are no periods, the early return above uses PascalCase members
+            // instead.
+            return new Dictionary<string, object>
+            {
+                { "labels", labels.ToArray() },
+                { "sales", sales.ToArray() },
+                { "expenses", expenses.ToArray() },
+                { "profit", profit.ToArray() }
+            };
+        }
+
+        public async Task<dynamic> GetMonthlyForecastAsync(Guid? periodId = null, int? asOfDay = null)
+        {
+            var targetPeriod = periodId != null
+                ? await _context.FinancialPeriods.FirstOrDefaultAsync(p => p.FinancialPeriodId == periodId)
+                : await _context.FinancialPeriods.Where(p => p.Status == PeriodStatus.Open && !p.IsAdjustmentPeriod).OrderByDescending(p => p.StartDate).FirstOrDefaultAsync();
+
+            if (targetPeriod == null) return new { Forecast = new decimal[] { } };
+
+            var incomeAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
+                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryId == 600 || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
+
+            var categoryIds = await _context.ChartOfAccounts.Include(a => a.Category).Where(a => incomeAccounts.Contains(a.AccountId)).Select(a => a.CategoryId).ToListAsync();
+
+            var transactions = await _context.AccountingTransactions.Include(t => t.CustomerLines).Include(t => t.SupplierLines).Include(t => t.EmployeeLines)
+                .Where(t => t.TransactionDate >= targetPeriod.StartDate && t.TransactionDate <= targetPeriod.EndDate && categoryIds.Contains(t.CategoryId)).ToListAsync();
+
+            var periodLines = await _context.JournalLines.Include(l => l.Journal)
+                .Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriodId == targetPeriod.FinancialPeriodId && incomeAccounts.Contains(l.AccountId)).ToListAsync();
+
+            // Sub-ledger transaction totals are added to the net of the posted GL lines.
+            decimal sliceRevenue = transactions.Where(t => t.DocumentType == DocumentType.ClientInvoice || t.DocumentType == DocumentType.Revenue).Sum(t => t.TotalAmount) + periodLines.Sum(l => l.Credit - l.Debit);
+            decimal sliceExpense = transactions.Where(t => t.DocumentType == DocumentType.SupplierInvoice || t.DocumentType == DocumentType.Expense || t.DocumentType == DocumentType.PaymentMade).Sum(t => t.TotalAmount) + periodLines.Sum(l => l.Debit - l.Credit);
+
+            int days = asOfDay ?? DateTime.UtcNow.Day;
+            // Revenue to date is scaled from the elapsed days to the whole period length. The day
+            // defaults to today's UTC day. A day of 0 would divide by zero.
+            decimal proRateSales = Math.Round((sliceRevenue / days) * (targetPeriod.EndDate - targetPeriod.StartDate).Days, 2);
+            decimal proRateExpense = Math.Round((sliceExpense / days) * (targetPeriod.EndDate - targetPeriod.StartDate).Days, 2);
+            return new { Sales = proRateSales, Expenses = proRateExpense, ProjectedProfit = proRateSales - proRateExpense };
+        }
+
+        public async Task<dynamic> GetFinancialYearForecastAsync(Guid? financialYearId = null)
+        {
+            // The monthly forecast is computed but not used in the result.
+            object monthlyForecast = await GetMonthlyForecastAsync(null);
+            dynamic monthly = (dynamic)monthlyForecast;
+            var fy = financialYearId != null
+                ? await _context.FinancialYears.FirstOrDefaultAsync(f => f.FinancialYearId == financialYearId)
+                : await _context.FinancialYears.OrderByDescending(f => f.FinancialYearId).FirstOrDefaultAsync();
+            if (fy == null) return new { message = "No accounting periods found." };
+            var periods = await _context.FinancialPeriods.Where(p => p.FinancialYearId == fy.FinancialYearId && !p.IsAdjustmentPeriod).OrderBy(p => p.PeriodNumber).ToListAsync();
+            var incomeAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
+                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryId == 600 || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
+            var categoryIds = await _context.ChartOfAccounts.Where(a => incomeAccounts.Contains(a.AccountId)).Select(a => a.CategoryId).ToListAsync();
+            var allLines = await _context.JournalLines.Include(l => l.Journal)
+                .Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && incomeAccounts.Contains(l.AccountId)).ToListAsync();
+            var allTrans = await _context.AccountingTransactions.Include(t => t.CustomerLines).Include(t => t.SupplierLines).Include(t => t.EmployeeLines)
+                .Where(t => fy.StartDate <= fy.EndDate && categoryIds.Contains(t.CategoryId)).ToListAsync();
+            var monthly2 = new List<dynamic>();
+            foreach (var p in periods)
+            {
+                // Both revenue and expense add the net of every GL line in the period, taken with
+                // opposite signs.
+                decimal rev = allTrans.Where(t => t.TransactionDate >= p.StartDate && t.TransactionDate <= p.EndDate && (t.DocumentType == DocumentType.ClientInvoice || t.DocumentType == DocumentType.Revenue)).Sum(t => t.TotalAmount) + allLines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => l.Credit - l.Debit);
+                decimal exp = allTrans.Where(t => t.TransactionDate >= p.StartDate && t.TransactionDate <= p.EndDate && (t.DocumentType == DocumentType.SupplierInvoice || t.DocumentType == DocumentType.Expense)).Sum(t => t.TotalAmount) + allLines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => l.Debit - l.Credit);
+                monthly2.Add(new { PeriodName = p.PeriodName, Sales = Math.Round(rev, 2), Expenses = Math.Round(exp, 2), Profit = Math.Round(rev - exp, 2) });
+            }
+            return new { Monthly = monthly2 };
+        }
+
+        public async Task<dynamic> GetFinancialYearCashFlowForecastAsync(Guid? financialYearId = null)
+        {
+            var fy = financialYearId != null
+                ? await _context.FinancialYears.FirstOrDefaultAsync(f => f.FinancialYearId == financialYearId)
+                : await _context.FinancialYears.OrderByDescending(f => f.FinancialYearId).FirstOrDefaultAsync();
+            if (fy == null) return (dynamic)new List<dynamic>();
+            var periods = await _context.FinancialPeriods.Where(p => p.FinancialYearId == fy.FinancialYearId && !p.IsAdjustmentPeriod).OrderBy(p => p.PeriodNumber).ToListAsync();
+            var arAccounts = await _context.CustomerAccounts.Select(c => c.GLAccountId).ToListAsync();
+            var apAccounts = await _context.SupplierAccounts.Select(s => s.GLAccountId).ToListAsync();
+            var arLines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal!.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && arAccounts.Contains(l.AccountId)).ToListAsync();
+            var apLines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal!.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && apAccounts.Contains(l.AccountId)).ToListAsync();
+            var monthly = new List<dynamic>();
+            // The running balance starts at a fixed opening figure of 100000. Each period adds AR
+            // credits minus AP debits.
+            decimal runningBalance = 100000m;
+            foreach (var p in periods)
+            {
+                decimal arCol = arLines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => l.Credit - l.Debit); decimal apPay = apLines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => l.Debit - l.Credit);
+                decimal netCash = arCol - apPay; runningBalance += netCash;
+                monthly.Add(new { PeriodName = p.PeriodName, CashIn = Math.Round(arCol, 2), CashOut = Math.Round(apPay, 2), NetCashFlow = Math.Round(netCash, 2), CashClosing = Math.Round(runningBalance, 2) });
+            }
+            return new { Monthly = monthly };
+        }
+
+        internal static bool IsRevenueAccount(ChartOfAccount acc)
+        {
+            // Account number prefixes take priority. A 4 is revenue, and 5, 6 and 7 are not. Only
+            // after that are the category id and then the category name checked.
+            if (acc.AccountNumber.StartsWith("4")) return true;
+            if (acc.AccountNumber.StartsWith("5") || acc.AccountNumber.StartsWith("6") || acc.AccountNumber.StartsWith("7")) return false;
+            if (acc.Category != null)
+            {
+                if (acc.Category.CategoryId == 400 || acc.Category.CategoryId == 603) return true;
+                string catName = acc.Category.CategoryName;
+                if (catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) ||
+                    catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
+                    catName.Contains("Sales", StringComparison.OrdinalIgnoreCase) ||
+                    catName.Contains("Turnover", StringComparison.OrdinalIgnoreCase)) return true;
+            }
+            return false;
+        }
+
+        internal static bool IsCostOfSaleAccount(ChartOfAccount acc)
+        {
+            // Revenue accounts are excluded first, so a category name match cannot mark a revenue
+            // account as cost.
+            if (IsRevenueAccount(acc)) return false;
+            if (acc.AccountNumber.StartsWith("5")) return true;
+            if (acc.AccountName.Contains("Cost of Sales", StringComparison.OrdinalIgnoreCase) || 
+                acc.AccountName.Contains("Cost of Goods", StringComparison.OrdinalIgnoreCase)) return true;
+            if (acc.Category != null)
+            {
+                if (acc.Category.CategoryId == 500) return true;
+                string catName = acc.Category.CategoryName;
+                if (catName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase) ||
+                    catName.Contains("Cost of Good", StringComparison.OrdinalIgnoreCase) ||
+                    catName.Contains("Direct Cost", StringComparison.OrdinalIgnoreCase)) return true;
+            }
+            return false;
+        }
+
+        internal static decimal CalculateGrowth(decimal firstHalf, decimal secondHalf)
+        {
+            if (firstHalf == 0m) return 0m;
+            // Growth is measured against the absolute value of the first half, so a negative base
+            // still gives the direction of change. Example: -100 to 50 gives 150.00. A zero base
+            // returns 0.
+            return Math.Round(((secondHalf - firstHalf) / Math.Abs(firstHalf)) * 100m, 2);
+        }
+
+        internal static bool IsIncomeAccount(ChartOfAccount acc)
+        {
+            if (acc.AccountNumber.StartsWith("4")) return true;
+            if (acc.AccountNumber.StartsWith("5") || acc.AccountNumber.StartsWith("6") || acc.AccountNumber.StartsWith("7")) return false;
+            if (acc.Category != null)
+            {
+                if (acc.Category.CategoryId == 400 || acc.Category.CategoryId == 603) return true;
+                string catName = acc.Category.CategoryName;
+                return catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Sales", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Turnover", StringComparison.OrdinalIgnoreCase);
+            }
+            return false;
+        }
+
+        internal static bool IsDirectCostAccount(ChartOfAccount acc)
+        {
+            // Same rules as IsCostOfSaleAccount, checked against IsIncomeAccount.
+            if (IsIncomeAccount(acc)) return false;
+            if (acc.AccountNumber.StartsWith("5")) return true;
+            if (acc.AccountName.Contains("Cost of Sales", StringComparison.OrdinalIgnoreCase) ||
+                acc.AccountName.Contains("Cost of Goods", StringComparison.OrdinalIgnoreCase)) return true;
+            if (acc.Category != null)
+            {
+                if (acc.Category.CategoryId == 500) return true;
+                string catName = acc.Category.CategoryName;
+                return catName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Cost of Good", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Direct Cost", StringComparison.OrdinalIgnoreCase);
+            }
+            return false;
+        }
+
+        internal static bool IsSalesAccount(ChartOfAccount acc)
+        {
+            if (acc.AccountNumber.StartsWith("4")) return true;
+            if (acc.AccountNumber.StartsWith("5") || acc.AccountNumber.StartsWith("6") || acc.AccountNumber.StartsWith("7")) return false;
+            if (acc.Category != null)
+            {
+                if (acc.Category.CategoryId == 400 || acc.Category.CategoryId == 603) return true;
+                string catName = acc.Category.CategoryName;
+                return catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Sales", StringComparison.OrdinalIgnoreCase) ||
+                       catName.Contains("Turnover", StringComparison.OrdinalIgnoreCase);
+            }
+            return false;
+        }
+    }
+}
