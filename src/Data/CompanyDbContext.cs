@@ -113,7 +113,7 @@ namespace Talnomex.Backend.Data
         public DbSet<LogisticsVehicle> LogisticsVehicles { get; set; }
         public DbSet<LogisticsTrailer> LogisticsTrailers { get; set; }
         public DbSet<LogisticsDriver> LogisticsDrivers { get; set; }
-        public DbSet<Route> Routes { get; set; }
+        public DbSet<Models.Route> Routes { get; set; }
         public DbSet<LoadTrip> LoadTrips { get; set; }
         public DbSet<FuelTransaction> FuelTransactions { get; set; }
         public DbSet<TollTransaction> TollTransactions { get; set; }

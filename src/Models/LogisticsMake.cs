@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Talnomex.Backend.Models;
+
+public class LogisticsMake
+{
+    public Guid MakeId { get; set; }
+
+    public string Name { get; set; } = string.Empty;
+}
