@@ -47,6 +47,65 @@ public class AdminResetPasswordRequest
     public string? NewPassword { get; set; }
 }
 
+[ApiController]
+[Route("api/[controller]")]
+public class AuthController : ControllerBase
+{
+    private readonly CompanyDbContext _context;
+    private readonly IConfiguration _configuration;
+
+    public AuthController(CompanyDbContext context, IConfiguration configuration)
+    {
+        _context = context;
+        _configuration = configuration;
+    }
+
+    [HttpPost("login")]
+    public async Task<IActionResult> Login([FromBody] LoginRequest request)
+    {
+        var user = await _context.Users.SingleOrDefaultAsync(u => u.EmailAddress == request.Email);
+        if (user == null || user.IsSuspended || !BCrypt.Net.BCrypt.Verify(request.Password, user.PasswordHash))
+        {
+            return Unauthorized(new { message = "Invalid email or password." });
+        }
+
+        var claims = new[]
+        {
+            new Claim(ClaimTypes.NameIdentifier, user.UserId.ToString()),
+            new Claim(ClaimTypes.Email, user.EmailAddress),
+            new Claim(ClaimTypes.Name, user.FullName),
+            new Claim("FullName", user.FullName)
+        };
+        var key = new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(_configuration["Jwt:Key"]!));
+        var token = new JwtSecurityToken(
+            issuer: _configuration["Jwt:Issuer"],
+            audience: _configuration["Jwt:Audience"],
+            claims: claims,
+            expires: DateTime.UtcNow.AddHours(12),
+            signingCredentials: new SigningCredentials(key, SecurityAlgorithms.HmacSha256));
+
+        return Ok(new
+        {
+            token = new JwtSecurityTokenHandler().WriteToken(token),
+            userId = user.UserId,
+            email = user.EmailAddress,
+            fullName = user.FullName
+        });
+    }
+
+    [Authorize]
+    [HttpGet("my-permissions")]
+    public async Task<IActionResult> GetMyPermissions()
+    {
+        var userId = Guid.Parse(User.FindFirstValue(ClaimTypes.NameIdentifier)!);
+        var permissions = await _context.UserPermissions
+            .Where(up => up.UserId == userId)
+            .Select(up => up.Permission.PermissionName)
+            .ToListAsync();
+        return Ok(permissions);
+    }
+}
+
 public class SeedAdminRequest
 {
     public string Email { get; set; } = string.Empty;

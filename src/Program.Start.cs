@@ -1,0 +1,74 @@
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.FileProviders;
+using Talnomex.Backend.Data;
+using Talnomex.Backend.Services.BankIntegration;
+using Talnomex.Backend.Services.Payroll;
+using Talnomex.Backend.Services.Security;
+
+// The start of the program: registers the services, creates the schema and sets up the pipeline
+// with the helpers of the other half of this class.
+internal partial class Program
+{
+    private static async Task Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var configuration = builder.Configuration;
+
+        builder.Services.AddControllers().AddJsonOptions(ConfigureJsonOptions);
+        builder.Services.AddCors(ConfigureCors);
+        builder.Services.AddDbContext<CompanyDbContext>(options => ConfigureDatabase(options, configuration.GetConnectionString("DefaultConnection")!));
+        string jwtKey = configuration["Jwt:Key"]!;
+        builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+            .AddJwtBearer(options => ConfigureJwtBearer(options, configuration, jwtKey));
+        builder.Services.AddAuthorization();
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddHttpClient();
+        builder.Services.AddScoped<IBankConnector>(CreateBankConnector);
+
+        builder.Services.AddScoped<PublicHolidayService>();
+
+        var app = builder.Build();
+
+        string contentRoot = app.Environment.ContentRootPath;
+        string? frontendPath = new[] { Path.Combine(contentRoot, "..", "Frontend"), Path.Combine(contentRoot, "Frontend") }
+            .Where(DirectoryExists)
+            .Select(GetFullPath)
+            .FirstOrDefault(d => IsDirectoryNamed(d, "Frontend"));
+
+        using (var scope = app.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<CompanyDbContext>();
+            await context.Database.EnsureCreatedAsync();
+            PermissionSyncHelper.SyncPermissions(frontendPath ?? Path.Combine(contentRoot, "Frontend"), context);
+            await scope.ServiceProvider.GetRequiredService<PublicHolidayService>().SeedPublicHolidaysAsync();
+        }
+
+        app.Use(RewriteApiPathBaseAsync);
+        app.UseCors("AllowAll");
+
+        string uploadsPath = Path.Combine(contentRoot, "Uploads");
+        Directory.CreateDirectory(uploadsPath);
+        app.UseStaticFiles(new StaticFileOptions
+        {
+            FileProvider = new PhysicalFileProvider(uploadsPath),
+            RequestPath = "/Uploads",
+            OnPrepareResponse = ApplyUploadSecurityHeaders
+        });
+
+        if (frontendPath != null)
+        {
+            app.Use((context, next) => RewriteFrontendRouteAsync(context, next, frontendPath));
+            var frontendFiles = new PhysicalFileProvider(frontendPath);
+            app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = frontendFiles });
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = frontendFiles, OnPrepareResponse = ApplyNoCacheHeaders });
+        }
+
+        app.UseAuthentication();
+        app.Use(RestrictPortalAccessAsync);
+        app.UseAuthorization();
+        app.MapControllers();
+
+        await app.RunAsync();
+    }
+}
