@@ -8,8 +8,6 @@ using Talnomex.Backend.Data;
 
 namespace Talnomex.Backend.Migrations
 {
-    [DbContext(typeof(CompanyDbContext))]
-    [Migration("20260629213829_AddAllocationsJsonToCashBankTransactionLine")]
     public partial class AddAllocationsJsonToCashBankTransactionLine : Migration
     {
         /// <summary>

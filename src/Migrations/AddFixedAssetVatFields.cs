@@ -7,8 +7,6 @@ using Talnomex.Backend.Data;
 
 namespace Talnomex.Backend.Migrations
 {
-    [DbContext(typeof(CompanyDbContext))]
-    [Migration("20260611203447_AddFixedAssetVatFields")]
     public partial class AddFixedAssetVatFields : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -8,8 +8,6 @@ using Talnomex.Backend.Data;
 
 namespace Talnomex.Backend.Migrations;
 
-[DbContext(typeof(CompanyDbContext))]
-[Migration("20260625111653_AddIsPreviouslyImported")]
 public partial class AddIsPreviouslyImported : Migration
 {
 }

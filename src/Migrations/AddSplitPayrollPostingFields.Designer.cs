@@ -8,8 +8,6 @@ using Talnomex.Backend.Data;
 
 namespace Talnomex.Backend.Migrations
 {
-    [DbContext(typeof(CompanyDbContext))]
-    [Migration("20260702050052_AddSplitPayrollPostingFields")]
     public partial class AddSplitPayrollPostingFields : Migration
     {
     }

@@ -7,8 +7,6 @@ using Talnomex.Backend.Data;
 
 namespace Talnomex.Backend.Migrations
 {
-    [DbContext(typeof(CompanyDbContext))]
-    [Migration("20260613064536_AddSupplierDefaultExpenseAccount")]
     public partial class AddSupplierDefaultExpenseAccount : Migration
     {
     }

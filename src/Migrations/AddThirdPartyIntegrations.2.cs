@@ -7,8 +7,6 @@ using Talnomex.Backend.Data;
 
 namespace Talnomex.Backend.Migrations
 {
-    [DbContext(typeof(CompanyDbContext))]
-    [Migration("20260713223218_AddThirdPartyIntegrations")]
     public partial class AddThirdPartyIntegrations : Migration
     {
     }
