@@ -39,4 +39,7 @@ public class Employee
 
     [MaxLength(20)]
     public string? TaxNumber { get; set; }
+
+    [MaxLength(100)]
+    public string? JobTitle { get; set; }
 }

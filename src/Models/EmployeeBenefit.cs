@@ -28,7 +28,9 @@ public class EmployeeBenefit
     [MaxLength(10)]
     public string? SarsCode { get; set; }
 
-    public int Type { get; set; }
+    public BenefitType Type { get; set; }
+
+    public int TaxablePercentage { get; set; }
 
     public Guid? GLAccountId { get; set; }
 

@@ -29,7 +29,10 @@ public class EmployeeDeduction
     [MaxLength(10)]
     public string? SarsCode { get; set; }
 
-    public int Type { get; set; }
+    public DeductionType Type { get; set; }
+
+    [Column(TypeName = "numeric(18,2)")]
+    public decimal EmployerAmount { get; set; }
 
     [Column(TypeName = "numeric(18,2)")]
     public decimal AdjustmentAmount { get; set; }

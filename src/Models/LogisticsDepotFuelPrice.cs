@@ -7,4 +7,19 @@ namespace Talnomex.Backend.Models;
 
 public class LogisticsDepotFuelPrice
 {
+    [Key]
+    public Guid DepotFuelPriceId { get; set; }
+
+    public Guid DepotId { get; set; }
+    [ForeignKey("DepotId")]
+    public LogisticsDepot Depot { get; set; } = null!;
+
+    public Guid FuelTypeId { get; set; }
+    [ForeignKey("FuelTypeId")]
+    public LogisticsFuelType FuelType { get; set; } = null!;
+
+    public int PriceTier { get; set; }
+
+    [Column(TypeName = "decimal(18,4)")]
+    public decimal UnitPrice { get; set; }
 }

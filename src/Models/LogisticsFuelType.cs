@@ -7,4 +7,10 @@ namespace Talnomex.Backend.Models;
 
 public class LogisticsFuelType
 {
+    [Key]
+    public Guid FuelTypeId { get; set; }
+
+    [Required]
+    [MaxLength(100)]
+    public string Name { get; set; } = string.Empty;
 }

@@ -7,10 +7,15 @@ namespace Talnomex.Backend.Models;
 
 public class LogisticsIntegration
 {
+    [Key]
     public Guid IntegrationId { get; set; }
 
+    [Required]
+    [MaxLength(100)]
     public string CountryCode { get; set; } = string.Empty;
 
+    [Required]
+    [MaxLength(50)]
     public string AdapterName { get; set; } = string.Empty;
 
     public string? CredentialsJson { get; set; }

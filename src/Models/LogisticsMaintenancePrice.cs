@@ -7,4 +7,19 @@ namespace Talnomex.Backend.Models;
 
 public class LogisticsMaintenancePrice
 {
+    [Key]
+    public Guid MaintenancePriceId { get; set; }
+
+    public Guid MaintenanceDepotId { get; set; }
+    [ForeignKey("MaintenanceDepotId")]
+    public LogisticsMaintenanceDepot Depot { get; set; } = null!;
+
+    public Guid MaintenanceTypeId { get; set; }
+    [ForeignKey("MaintenanceTypeId")]
+    public LogisticsMaintenanceType MaintenanceType { get; set; } = null!;
+
+    public int PriceTier { get; set; }
+
+    [Column(TypeName = "decimal(18,4)")]
+    public decimal UnitPrice { get; set; }
 }

@@ -7,7 +7,10 @@ namespace Talnomex.Backend.Models;
 
 public class LogisticsMake
 {
+    [Key]
     public Guid MakeId { get; set; }
 
+    [Required]
+    [MaxLength(100)]
     public string Name { get; set; } = string.Empty;
 }

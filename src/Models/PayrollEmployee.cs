@@ -366,10 +366,10 @@ namespace Talnomex.Backend.Models
         public string Gender { get; set; } = "Unknown"; // Male, Female, Unknown
 
         // Adhoc BIK / Travel / Other Fixed Benefits assigned to this employee
-        public ICollection<EmployeeBenefit> Benefits { get; set; } = new List<EmployeeBenefit>();
+        public List<EmployeeBenefit> Benefits { get; set; } = new List<EmployeeBenefit>();
 
         // Fixed committed deductions (Garnishees, Orderholders, Maintenance) assigned to this employee
-        public ICollection<EmployeeDeduction> Deductions { get; set; } = new List<EmployeeDeduction>();
+        public List<EmployeeDeduction> Deductions { get; set; } = new List<EmployeeDeduction>();
 
         // Staff Loans / Advances assigned to this employee (dynamic repayments per pay run)
         public ICollection<StaffLoan> Loans { get; set; } = new List<StaffLoan>();

@@ -56,4 +56,6 @@ public class Payslip
 
     [Column(TypeName = "numeric(18,2)")]
     public decimal MedicalTaxCredit { get; set; }
+
+    public ICollection<PayslipLine> Lines { get; set; } = new List<PayslipLine>();
 }

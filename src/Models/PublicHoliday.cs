@@ -7,4 +7,13 @@ namespace Talnomex.Backend.Models;
 
 public class PublicHoliday
 {
+    [Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+    public Guid HolidayId { get; set; }
+
+    public DateTime Date { get; set; }
+
+    [Required]
+    [MaxLength(100)]
+    public string Name { get; set; } = string.Empty;
 }

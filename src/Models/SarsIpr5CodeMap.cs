@@ -9,7 +9,7 @@ public class SarsIpr5CodeMap
 {
     [Key]
     [MaxLength(10)]
-    public string? SarsCode { get; set; }
+    public string SarsCode { get; set; } = string.Empty;
 
     [Required]
     [MaxLength(255)]
