@@ -8,6 +8,12 @@ namespace Talnomex.Backend.Models;
 /// </summary>
 public class AccountCategory
 {
+    /// <summary>
+    /// The ids of the categories seeded in CompanyDbContext, for comparing with CategoryId.
+    /// </summary>
+    public const int NonCurrentAsset = 100, CurrentAsset = 110, Equity = 200, NonCurrentLiability = 300,
+        CurrentLiability = 310, Revenue = 400, CostOfSales = 500, Expense = 600;
+
     [Key]
     [DatabaseGenerated(DatabaseGeneratedOption.Identity)]
     public int CategoryId { get; set; }

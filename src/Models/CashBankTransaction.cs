@@ -36,6 +36,8 @@ public class CashBankTransaction
     public DateTime TransactionDate { get; set; }
 
     public Guid? CurrencyId { get; set; }
+    [ForeignKey("CurrencyId")]
+    public Currency? Currency { get; set; }
 
     [Column(TypeName = "numeric(18,6)")]
     public decimal ExchangeRate { get; set; }
@@ -44,4 +46,6 @@ public class CashBankTransaction
     public decimal ForeignTotalAmount { get; set; }
 
     public bool IsPreviouslyImported { get; set; }
+
+    public ICollection<CashBankTransactionLine> Lines { get; set; } = new List<CashBankTransactionLine>();
 }

@@ -40,4 +40,10 @@ public class ChartOfAccount
     public bool RequiresTaxCode { get; set; }
 
     public Guid? CsvImportTemplateId { get; set; }
+    [ForeignKey("CsvImportTemplateId")]
+    public CsvImportTemplate? CsvImportTemplate { get; set; }
+
+    public bool IsBankAccount { get; set; }
+
+    public bool IsSuspended { get; set; }
 }

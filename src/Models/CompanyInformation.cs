@@ -44,4 +44,52 @@ public class CompanyInformation
 
     [MaxLength(50)]
     public string? VatNo { get; set; }
+
+    [MaxLength(100)]
+    public string? BankName { get; set; }
+
+    [MaxLength(20)]
+    public string? BankBranchCode { get; set; }
+
+    [MaxLength(30)]
+    public string? BankAccountNumber { get; set; }
+
+    [MaxLength(255)]
+    public string? TradeName { get; set; }
+
+    [MaxLength(20)]
+    public string? Sic7Code { get; set; }
+
+    [MaxLength(100)]
+    public string? ContactSurname { get; set; }
+
+    [MaxLength(20)]
+    public string? ContactInitials { get; set; }
+
+    [MaxLength(100)]
+    public string? ContactFirstNames { get; set; }
+
+    [MaxLength(20)]
+    public string? ContactNumber { get; set; }
+
+    [MaxLength(50)]
+    public string? PhysicalUnitNo { get; set; }
+
+    [MaxLength(100)]
+    public string? PhysicalComplexName { get; set; }
+
+    [MaxLength(50)]
+    public string? PhysicalStreetNo { get; set; }
+
+    [MaxLength(100)]
+    public string? PhysicalStreetName { get; set; }
+
+    [MaxLength(100)]
+    public string? PhysicalSuburb { get; set; }
+
+    [MaxLength(100)]
+    public string? PhysicalCity { get; set; }
+
+    [MaxLength(20)]
+    public string? PhysicalPostalCode { get; set; }
 }

@@ -28,4 +28,6 @@ public class Currency
     public int DecimalPlaces { get; set; }
 
     public bool IsActive { get; set; }
+
+    public ICollection<ExchangeRate> Rates { get; set; } = new List<ExchangeRate>();
 }

@@ -22,5 +22,7 @@ public class ExchangeRate
 
     public DateTime CreatedAt { get; set; }
 
+    [Required]
+    [MaxLength(50)]
     public string Source { get; set; } = string.Empty;
 }

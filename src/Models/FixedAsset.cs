@@ -65,7 +65,7 @@ public class FixedAsset
     [MaxLength(100)]
     public string? SerialNumber { get; set; }
 
-    public int Status { get; set; }
+    public AssetStatus Status { get; set; }
 
     [Column(TypeName = "decimal(18,2)")]
     public decimal? TaxCostBasis { get; set; }
@@ -77,8 +77,23 @@ public class FixedAsset
     public decimal VatAmount { get; set; }
 
     public Guid? VatRateId { get; set; }
+    [ForeignKey("VatRateId")]
+    public VatRate? VatRate { get; set; }
 
     public int? DefaultPaymentDay { get; set; }
 
+    [MaxLength(100)]
     public string? SkipPaymentMonths { get; set; }
+
+    public DateTime? FirstPaymentDate { get; set; }
+
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal MonthlyServiceFee { get; set; }
+
+    [MaxLength(50)]
+    public string? InterestRateType { get; set; }
+
+    public ICollection<FixedAssetDepreciation> Depreciations { get; set; } = new List<FixedAssetDepreciation>();
+
+    public ICollection<AssetFinancingSchedule> FinancingSchedules { get; set; } = new List<AssetFinancingSchedule>();
 }

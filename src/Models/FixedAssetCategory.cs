@@ -23,7 +23,7 @@ public class FixedAssetCategory
     [ForeignKey("DepreciationExpenseAccountId")]
     public ChartOfAccount DepreciationExpenseAccount { get; set; } = null!;
 
-    public int DepreciationMethod { get; set; }
+    public DepreciationMethod DepreciationMethod { get; set; }
 
     [Column(TypeName = "decimal(18,2)")]
     public decimal DepreciationRate { get; set; }
@@ -32,8 +32,10 @@ public class FixedAssetCategory
     [MaxLength(100)]
     public string Name { get; set; } = string.Empty;
 
-    public int TaxDepreciationMethod { get; set; }
+    public DepreciationMethod TaxDepreciationMethod { get; set; }
 
     [Column(TypeName = "decimal(18,2)")]
     public decimal TaxDepreciationRate { get; set; }
+
+    public ICollection<FixedAsset> Assets { get; set; } = new List<FixedAsset>();
 }

@@ -30,4 +30,6 @@ public class JournalEntry
     public string Reference { get; set; } = string.Empty;
 
     public Guid? ReversalOfJournalId { get; set; }
+
+    public ICollection<JournalLine> Lines { get; set; } = new List<JournalLine>();
 }

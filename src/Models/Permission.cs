@@ -14,4 +14,6 @@ public class Permission
     [Required]
     [MaxLength(100)]
     public string PermissionName { get; set; } = string.Empty;
+
+    public ICollection<UserPermission> UserPermissions { get; set; } = new List<UserPermission>();
 }

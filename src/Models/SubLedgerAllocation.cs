@@ -33,16 +33,21 @@ public class SubLedgerAllocation
     public JournalLine TargetLine { get; set; } = null!;
 
     public Guid? CurrencyId { get; set; }
+    [ForeignKey("CurrencyId")]
+    public Currency? Currency { get; set; }
 
     [Column(TypeName = "numeric(18,2)")]
     public decimal ForeignAmount { get; set; }
 
+    [MaxLength(250)]
     public string? Notes { get; set; }
 
     [Column(TypeName = "numeric(18,2)")]
     public decimal RealizedFxGainLoss { get; set; }
 
     public Guid? RealizedFxJournalId { get; set; }
+    [ForeignKey("RealizedFxJournalId")]
+    public JournalEntry? RealizedFxJournal { get; set; }
 
     [Column(TypeName = "numeric(18,6)")]
     public decimal SourceExchangeRate { get; set; }
