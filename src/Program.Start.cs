@@ -27,6 +27,7 @@ internal partial class Program
         builder.Services.AddScoped<IBankConnector>(CreateBankConnector);
 
         builder.Services.AddScoped<PublicHolidayService>();
+        // area registrations
 
         var app = builder.Build();
 
