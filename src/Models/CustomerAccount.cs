@@ -19,9 +19,19 @@ public class CustomerAccount
     [Column(TypeName = "decimal(18,2)")]
     public decimal CurrentBalance { get; set; }
 
-    public Guid CustomerGroupId { get; set; }
+    /// <summary>
+    /// Balance in the account's own currency; the accounts list overwrites it from the posted
+    /// debtors-control lines for foreign-currency customers.
+    /// </summary>
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal ForeignCurrentBalance { get; set; }
+
+    /// <summary>
+    /// Optional: accounts are created and updated with or without a group.
+    /// </summary>
+    public Guid? CustomerGroupId { get; set; }
     [ForeignKey("CustomerGroupId")]
-    public CustomerGroup CustomerGroup { get; set; } = null!;
+    public CustomerGroup? CustomerGroup { get; set; }
 
     [Required]
     [MaxLength(255)]
@@ -31,7 +41,16 @@ public class CustomerAccount
     [ForeignKey("DefaultCurrencyId")]
     public Currency? DefaultCurrency { get; set; }
 
+    /// <summary>
+    /// Account-specific ledger account, if any.
+    /// </summary>
+    public Guid? GLAccountId { get; set; }
+    [ForeignKey("GLAccountId")]
+    public ChartOfAccount? GLAccount { get; set; }
+
     public bool IsSuspended { get; set; }
+
+    public bool IsActive { get; set; } = true;
 
     [MaxLength(100)]
     public string? RegistrationNumber { get; set; }
@@ -41,7 +60,26 @@ public class CustomerAccount
     [MaxLength(100)]
     public string? VatNumber { get; set; }
 
+    [MaxLength(100)]
     public string? SalesTerritory { get; set; }
 
     public Guid? SalespersonId { get; set; }
+    [ForeignKey("SalespersonId")]
+    public Employee? Salesperson { get; set; }
+
+    // Fleet fuel and maintenance billing settings.
+    public bool AllowDiesel { get; set; }
+
+    public int FuelPriceTier { get; set; }
+
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal FuelMarkupAmount { get; set; }
+
+    public bool AllowMaintenance { get; set; }
+
+    public int MaintenancePriceTier { get; set; }
+
+    public ICollection<CustomerEmail> Emails { get; set; } = new List<CustomerEmail>();
+
+    public ICollection<CustomerContact> Contacts { get; set; } = new List<CustomerContact>();
 }

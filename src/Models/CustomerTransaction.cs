@@ -21,7 +21,7 @@ public class CustomerTransaction
     [MaxLength(50)]
     public string DocumentNumber { get; set; } = string.Empty;
 
-    public int DocumentType { get; set; }
+    public SalesDocumentType DocumentType { get; set; }
 
     public Guid FinancialPeriodId { get; set; }
     [ForeignKey("FinancialPeriodId")]
@@ -33,9 +33,12 @@ public class CustomerTransaction
 
     public string? Reference { get; set; }
 
+    [MaxLength(500)]
+    public string? Description { get; set; }
+
     public Guid? SourceDocumentId { get; set; }
 
-    public int Status { get; set; }
+    public SalesDocumentStatus Status { get; set; }
 
     [Column(TypeName = "decimal(18,2)")]
     public decimal TotalGross { get; set; }
@@ -49,11 +52,15 @@ public class CustomerTransaction
     public string? VoidReason { get; set; }
 
     public Guid? BankChargeAccountId { get; set; }
+    [ForeignKey("BankChargeAccountId")]
+    public ChartOfAccount? BankChargeAccount { get; set; }
 
     [Column(TypeName = "numeric(18,2)")]
     public decimal BankChargeAmount { get; set; }
 
     public Guid? CurrencyId { get; set; }
+    [ForeignKey("CurrencyId")]
+    public Currency? Currency { get; set; }
 
     public DateTime? DueDate { get; set; }
 
@@ -71,7 +78,23 @@ public class CustomerTransaction
     [Column(TypeName = "numeric(18,2)")]
     public decimal ForeignTotalVat { get; set; }
 
+    /// <summary>
+    /// Further foreign-currency parts of the document total, next to net and VAT; nothing in this
+    /// program writes them, so they stay zero unless set elsewhere.
+    /// </summary>
+    [Column(TypeName = "numeric(18,2)")]
+    public decimal ForeignTotalCharges { get; set; }
+
+    [Column(TypeName = "numeric(18,2)")]
+    public decimal ForeignTotalAddSubs { get; set; }
+
     public bool IsExchangeRateLocked { get; set; }
 
     public bool ReturnStock { get; set; }
+
+    public Guid? SalespersonId { get; set; }
+    [ForeignKey("SalespersonId")]
+    public Employee? Salesperson { get; set; }
+
+    public ICollection<CustomerTransactionLine> Lines { get; set; } = new List<CustomerTransactionLine>();
 }

@@ -33,10 +33,26 @@ public class CustomerTransactionLine
     [Column(TypeName = "decimal(18,2)")]
     public decimal Quantity { get; set; }
 
-    public int Type { get; set; }
+    public SalesLineType Type { get; set; }
 
     [Column(TypeName = "decimal(18,2)")]
     public decimal UnitPrice { get; set; }
+
+    /// <summary>
+    /// Material and labour parts of the unit price, base and foreign, four decimals like the
+    /// foreign unit price.
+    /// </summary>
+    [Column(TypeName = "numeric(18,4)")]
+    public decimal MaterialPrice { get; set; }
+
+    [Column(TypeName = "numeric(18,4)")]
+    public decimal LabourPrice { get; set; }
+
+    [Column(TypeName = "numeric(18,4)")]
+    public decimal ForeignMaterialPrice { get; set; }
+
+    [Column(TypeName = "numeric(18,4)")]
+    public decimal ForeignLabourPrice { get; set; }
 
     [Column(TypeName = "decimal(18,2)")]
     public decimal VatAmount { get; set; }
@@ -61,4 +77,16 @@ public class CustomerTransactionLine
     public decimal ForeignVatAmount { get; set; }
 
     public Guid? WarehouseId { get; set; }
+    [ForeignKey("WarehouseId")]
+    public Warehouse? Warehouse { get; set; }
+
+    public Guid? ProjectId { get; set; }
+    [ForeignKey("ProjectId")]
+    public Project? Project { get; set; }
+
+    public Guid? CostCenterId { get; set; }
+    [ForeignKey("CostCenterId")]
+    public CostCenter? CostCenter { get; set; }
+
+    public int SortOrder { get; set; }
 }

@@ -13,7 +13,7 @@ public class RecurringInvoice
 
     public Guid CustomerAccountId { get; set; }
     [ForeignKey("CustomerAccountId")]
-    public CustomerAccount Customer { get; set; } = null!;
+    public CustomerAccount? Customer { get; set; }
 
     public int DayOfMonth { get; set; }
 
@@ -35,6 +35,8 @@ public class RecurringInvoice
     public decimal TotalVat { get; set; }
 
     public Guid? CurrencyId { get; set; }
+    [ForeignKey("CurrencyId")]
+    public Currency? Currency { get; set; }
 
     [Column(TypeName = "numeric(18,6)")]
     public decimal? FixedExchangeRate { get; set; }
@@ -43,4 +45,6 @@ public class RecurringInvoice
     public decimal ForeignTotalGross { get; set; }
 
     public bool UseSpotRateOnRun { get; set; }
+
+    public ICollection<RecurringInvoiceLine> Lines { get; set; } = new List<RecurringInvoiceLine>();
 }

@@ -7,4 +7,19 @@ namespace Talnomex.Backend.Models;
 
 public class SupplierContact
 {
+    [Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+    public Guid ContactId { get; set; }
+
+    public Guid SupplierAccountId { get; set; }
+    [ForeignKey("SupplierAccountId")]
+    public SupplierAccount SupplierAccount { get; set; } = null!;
+
+    [Required]
+    [MaxLength(255)]
+    public string ContactName { get; set; } = string.Empty;
+
+    [Required]
+    [MaxLength(50)]
+    public string ContactNumber { get; set; } = string.Empty;
 }

@@ -20,4 +20,9 @@ public class SupplierGroup
     public string GroupName { get; set; } = string.Empty;
 
     public bool IsSuspended { get; set; }
+
+    /// <summary>
+    /// Listing position; 0 marks a group that has not been given a position yet.
+    /// </summary>
+    public int SortOrder { get; set; }
 }

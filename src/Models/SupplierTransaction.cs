@@ -114,5 +114,21 @@ public class SupplierTransaction
     [ForeignKey("PostedJournalId")]
     public JournalEntry? PostedJournal { get; set; }
 
+    /// <summary>
+    /// Open amount and order quantities read by the purchase analytics; nothing in this model
+    /// derives them from Lines or the allocations.
+    /// </summary>
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal AmountDue { get; set; }
+
+    [Column(TypeName = "decimal(18,4)")]
+    public decimal QuantityOrdered { get; set; }
+
+    [Column(TypeName = "decimal(18,4)")]
+    public decimal QuantityFulfilled { get; set; }
+
+    [Column(TypeName = "decimal(18,4)")]
+    public decimal QuantityOutstanding { get; set; }
+
     public ICollection<SupplierTransactionLine> Lines { get; set; } = new List<SupplierTransactionLine>();
 }

@@ -19,9 +19,14 @@ public class SupplierTransactionLine
     [ForeignKey("DocumentId")]
     public SupplierTransaction Document { get; set; } = null!;
 
-    public Guid GlAccountId { get; set; }
+    public SalesLineType Type { get; set; }
+
+    /// <summary>
+    /// Null on note lines, which post nowhere.
+    /// </summary>
+    public Guid? GlAccountId { get; set; }
     [ForeignKey("GlAccountId")]
-    public ChartOfAccount GlAccount { get; set; } = null!;
+    public ChartOfAccount? GlAccount { get; set; }
 
     public Guid? ItemId { get; set; }
     [ForeignKey("ItemId")]
@@ -59,4 +64,16 @@ public class SupplierTransactionLine
     public decimal ForeignVatAmount { get; set; }
 
     public Guid? WarehouseId { get; set; }
+    [ForeignKey("WarehouseId")]
+    public Warehouse? Warehouse { get; set; }
+
+    public Guid? ProjectId { get; set; }
+    [ForeignKey("ProjectId")]
+    public Project? Project { get; set; }
+
+    public Guid? CostCenterId { get; set; }
+    [ForeignKey("CostCenterId")]
+    public CostCenter? CostCenter { get; set; }
+
+    public int SortOrder { get; set; }
 }
