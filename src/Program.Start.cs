@@ -12,6 +12,8 @@ internal partial class Program
 {
     private static async Task Main(string[] args)
     {
+        // The schema stores DateTime as "timestamp without time zone", as the migrations name it.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var builder = WebApplication.CreateBuilder(args);
         var configuration = builder.Configuration;
 
