@@ -30,6 +30,10 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
+        builder.Services.AddScoped<StatutoryCalculatorService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
+        builder.Services.AddScoped<IEmailService, Talnomex.Backend.Services.EmailService>();
 
         var app = builder.Build();
 

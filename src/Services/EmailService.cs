@@ -6,6 +6,7 @@ using MailKit.Security;
 using MimeKit;
 using Microsoft.Extensions.Configuration;
 using Talnomex.Backend.Data;
+using Talnomex.Backend.Services.Security;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
 

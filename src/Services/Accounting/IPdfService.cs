@@ -19,23 +19,16 @@ namespace Talnomex.Backend.Services.Accounting
         /// Takes the employee object directly, so a payslip can be previewed before one is stored.
         /// </summary>
         Task<byte[]> GenerateDraftPayslipPdfAsync(PayrollEmployee employee);
-        Task<byte[]> GenerateEmp201PdfAsync(Emp201Summary summary);
-        Task<byte[]> GeneratePaymentReconciliationPdfAsync(int year, int month, List<Payslip> payslips);
-        Task<byte[]> GenerateSarsCertificatePdfAsync(Guid employeeId, int taxYear);
         Task<byte[]> GenerateLeaveHistoryPdfAsync(Guid employeeId);
         Task<byte[]> GenerateCompanyLeaveReportPdfAsync(DateTime? startDate, DateTime? endDate);
         Task<byte[]> GeneratePayRegisterPdfAsync(int periodId);
-        Task<byte[]> GeneratePayrollTotalsPdfAsync(int periodId);
         Task<byte[]> GenerateEmployeeVariancePdfAsync(int periodId);
         Task<byte[]> GenerateLoanSummaryPdfAsync(int periodId);
         Task<byte[]> GenerateRetirementFundingReportPdfAsync(int periodId);
         Task<byte[]> GenerateYearToDateDetailPdfAsync(int periodId);
         Task<byte[]> GenerateMedicalAidReportPdfAsync(int periodId);
         Task<byte[]> GenerateNettPayListPdfAsync(int periodId);
-        Task<byte[]> GenerateTravelReimbursementPdfAsync(int periodId);
         Task<byte[]> GenerateEmp201ReturnPdfAsync(int periodId);
-        Task<byte[]> GenerateEtiDetailPdfAsync(int periodId);
-        Task<byte[]> GenerateCoidSummaryPdfAsync(int periodId);
         Task<byte[]> GenerateTaxReconciliationPdfAsync(int periodId);
         Task<byte[]> GenerateWeeklyTimesheetPdfAsync(int periodId);
         /// <summary>

@@ -234,5 +234,13 @@ namespace Talnomex.Backend.Services.Accounting
             document.GeneratePdf(stream);
             return stream.ToArray();
         }
+
+        // Header, row and footer cells of the reconciliation tables; HHS/RRS are the compact ones
+        // of the wide SARS-code table.
+        static IContainer HS(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold());
+        static IContainer RS(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(3).PaddingHorizontal(2);
+        static IContainer FS(IContainer c) => c.BorderTop(1).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold());
+        static IContainer HHS(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).PaddingVertical(3).PaddingHorizontal(1).DefaultTextStyle(x => x.SemiBold().FontSize(6));
+        static IContainer RRS(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(2).PaddingHorizontal(1).DefaultTextStyle(x => x.FontSize(6));
     }
 }

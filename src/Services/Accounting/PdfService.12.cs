@@ -239,17 +239,6 @@ namespace Talnomex.Backend.Services.Accounting
         }
 
         /// <summary>
-        /// Plain header style: a semibold font and a 1pt rule with no colour given.
-        /// </summary>
-        internal static IContainer ReportHeaderCell(IContainer container)
-        {
-            return container
-                .DefaultTextStyle(x => x.SemiBold())
-                .BorderBottom(1)
-                .PaddingVertical(3);
-        }
-
-        /// <summary>
         /// Body row drawn with a hairline in a very light grey.
         /// </summary>
         internal static IContainer ReportCell(IContainer container)
@@ -258,14 +247,6 @@ namespace Talnomex.Backend.Services.Accounting
                 .PaddingVertical(2)
                 .BorderBottom(0.1f)
                 .BorderColor(Colors.Grey.Lighten4);
-        }
-
-        internal static IContainer ListHeaderCell(IContainer container)
-        {
-            return container
-                .DefaultTextStyle(x => x.SemiBold())
-                .BorderBottom(1)
-                .PaddingVertical(3);
         }
 
         internal static IContainer ListCell(IContainer container)

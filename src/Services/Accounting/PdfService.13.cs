@@ -7,18 +7,6 @@ namespace Talnomex.Backend.Services.Accounting;
 
 public partial class PdfService : IPdfService
 {
-    /// <summary>
-    /// Each QuestPDF call wraps what follows it. The first padding therefore sits outside the
-    /// borders (10 pt of spacing), while the second sits between the borders and the text (5 pt).
-    /// </summary>
-    private static IContainer HeaderStyle(IContainer container) =>
-        container
-            .PaddingVertical(10)
-            .BorderTop(1)
-            .BorderBottom(1)
-            .BorderColor(Colors.Grey.Medium)
-            .PaddingVertical(5);
-
     private static IContainer LineItemStyle(IContainer container) =>
         container
             .DefaultTextStyle(x => x.SemiBold())
@@ -209,16 +197,6 @@ public partial class PdfService : IPdfService
             .BorderBottom(1)
             .PaddingVertical(3)
             .Background(Colors.Grey.Lighten5)
-            .PaddingHorizontal(2);
-
-    /// <summary>
-    /// This differs from ReportCellStyle and ListingCellStyle only in its 2 pt side padding.
-    /// </summary>
-    private static IContainer CellStyle(IContainer container) =>
-        container
-            .PaddingVertical(2)
-            .BorderBottom(0.1f)
-            .BorderColor(Colors.Grey.Lighten4)
             .PaddingHorizontal(2);
 
     private static IContainer TotalsFooterStyle(IContainer container) =>

@@ -63,10 +63,8 @@ public partial class PdfService : IPdfService
         table.Cell().Element(Data).Text("");
     }
     static IContainer Data(IContainer container) => container.PaddingVertical(1).BorderBottom(0.1f).BorderColor(Colors.Grey.Lighten4).PaddingHorizontal(2);
-    static IContainer HeaderStyle(IContainer container) => container.DefaultTextStyle(x => x.SemiBold()).BorderBottom(1).PaddingVertical(5);
     static IContainer BodyStyle(IContainer container) => container.BorderBottom(0.1f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(3);
     static IContainer Label(IContainer container) => container.PaddingVertical(2).BorderBottom(0.1f).BorderColor(Colors.Grey.Lighten4);
-    static IContainer SectionHeader(IContainer container) => container.DefaultTextStyle(x => x.SemiBold()).BorderBottom(1).PaddingVertical(5);
     static IContainer Line(IContainer container) => container.BorderBottom(0.1f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(4);
     /// <summary>
     /// Adds two cells, a label and an amount, for a two-column table. Negative and zero amounts are

@@ -18,28 +18,27 @@ namespace Talnomex.Backend.Services.Accounting
         /// </summary>
         public async Task<byte[]> GenerateYearToDateDetailPdfAsync(int periodId)
         {
-            var period = await _db.PayrollPeriods.FindAsync(periodId);
-            // Prefers the year flagged current; when none is flagged, falls back to the latest
+            var period = await _context.PayrollPeriods.FindAsync(periodId);
+            // Prefers the open year holding today; when there is none, falls back to the latest
             // year by start date, and when the table is empty both end up null.
-            var currentFinYear = await _db.FinancialYears.FirstOrDefaultAsync(f => f.IsCurrent)
-                              ?? await _db.FinancialYears.OrderByDescending(f => f.StartDate).FirstOrDefaultAsync();
-            var company = await _db.CompanyInformation.FirstOrDefaultAsync() ?? new CompanyInformation();
+            var currentFinYear = await _context.FinancialYears.FirstOrDefaultAsync(f => !f.IsClosed && DateTime.Today >= f.StartDate && DateTime.Today <= f.EndDate)
+                              ?? await _context.FinancialYears.OrderByDescending(f => f.StartDate).FirstOrDefaultAsync();
+            var company = await _context.CompanyInformation.FirstOrDefaultAsync() ?? new CompanyInformation();
 
             // With no financial year at all, the window runs from 1 March of last year to 28
             // February of this year, so 29 February of a leap year falls outside it.
             DateTime taxYearStart = currentFinYear?.StartDate ?? new DateTime(DateTime.Now.Year - 1, 3, 1);
             DateTime taxYearEnd = currentFinYear?.EndDate ?? new DateTime(DateTime.Now.Year, 2, 28);
 
-            // Status is compared as exact strings, so any other spelling or status is left out of
-            // the report.
-            var employees = await _db.PayrollEmployees.AsNoTracking()
-                .Where(e => e.Status == "Active" || e.Status == "Resigned")
+            // Active and resigned (terminated) employees are listed.
+            var employees = await _context.PayrollEmployees.AsNoTracking()
+                .Where(e => e.IsActive || e.TerminationDate != null)
                 .OrderBy(e => e.LastName).ThenBy(e => e.FirstName)
                 .ToListAsync();
 
             // All payslips for the whole window are loaded once with their period and lines, then
             // filtered per employee in memory rather than queried per table.
-            var allSlips = await _db.Payslips.AsNoTracking()
+            var allSlips = await _context.Payslips.AsNoTracking()
                 .Include(p => p.Period)
                 .Include(p => p.Lines)
                 .Where(p => p.Period.PaymentDate >= taxYearStart && p.Period.PaymentDate <= taxYearEnd)
@@ -101,25 +100,25 @@ namespace Talnomex.Backend.Services.Accounting
                                 var empSlips = allSlips.Where(s => s.PayrollEmployeeId == emp.PayrollEmployeeId).ToList();
 
                                 // Line 1: Gross
-                                DataRow(table, "1. Earnings (Cash)", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.GrossEarnings ?? 0);
+                                AddYearToDateRow(table, "1. Earnings (Cash)", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.GrossEarnings ?? 0);
 
                                 // Line 2: Deductions
-                                DataRow(table, "2. Deductions (Total)", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.TotalDeductions ?? 0, Colors.Red.Medium);
+                                AddYearToDateRow(table, "2. Deductions (Total)", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.TotalDeductions ?? 0, Colors.Red.Medium);
 
                                 // Line 3: Company Contributions (UIF + SDL)
-                                DataRow(table, "3. Co. Contributions", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.UIF + (s.GrossEarnings * 0.01m); }, Colors.Green.Medium);
+                                AddYearToDateRow(table, "3. Co. Contributions", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.UIF + (s.GrossEarnings * 0.01m); }, Colors.Green.Medium);
 
                                 // Line 4: Fringe Benefits
-                                DataRow(table, "4. Fringe Benefits", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.Lines.Where(l => l.LineType == "FringeBenefit").Sum(l => l.Amount); }, Colors.Grey.Medium);
+                                AddYearToDateRow(table, "4. Fringe Benefits", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.Lines.Where(l => l.LineType == "FringeBenefit").Sum(l => l.Amount); }, Colors.Grey.Medium);
 
                                 // Line 5: Tax Deductible Sum (SARS codes 4001 + 4003)
-                                DataRow(table, "5. Tax Deductible Sum", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.Lines.Where(l => l.SarsCode == "4001" || l.SarsCode == "4003").Sum(l => l.Amount); });
+                                AddYearToDateRow(table, "5. Tax Deductible Sum", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.Lines.Where(l => l.SarsCode == "4001" || l.SarsCode == "4003").Sum(l => l.Amount); });
 
                                 // Line 6: Nett
-                                DataRow(table, "6. Nett Pay", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.NetPay ?? 0, Colors.Blue.Medium, true);
+                                AddYearToDateRow(table, "6. Nett Pay", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.NetPay ?? 0, Colors.Blue.Medium, true);
 
                                 // Line 7: Total Cost
-                                DataRow(table, "7. Total Cost (CTC)", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.GrossEarnings + s.UIF + (s.GrossEarnings * 0.01m); }, Colors.Black, true);
+                                AddYearToDateRow(table, "7. Total Cost (CTC)", i => { var s = empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year); return s == null ? 0 : s.GrossEarnings + s.UIF + (s.GrossEarnings * 0.01m); }, Colors.Black, true);
                             });
                         }
                     });
@@ -129,26 +128,25 @@ namespace Talnomex.Backend.Services.Accounting
 
         public async Task<byte[]> GenerateMedicalAidReportPdfAsync(int periodId)
         {
-            var period = await _db.PayrollPeriods.FindAsync(periodId);
-            var currentFinYear = await _db.FinancialYears.FirstOrDefaultAsync(f => f.IsCurrent)
-                              ?? await _db.FinancialYears.OrderByDescending(f => f.StartDate).FirstOrDefaultAsync();
-            var company = await _db.CompanyInformation.FirstOrDefaultAsync() ?? new CompanyInformation();
+            var period = await _context.PayrollPeriods.FindAsync(periodId);
+            var currentFinYear = await _context.FinancialYears.FirstOrDefaultAsync(f => !f.IsClosed && DateTime.Today >= f.StartDate && DateTime.Today <= f.EndDate)
+                              ?? await _context.FinancialYears.OrderByDescending(f => f.StartDate).FirstOrDefaultAsync();
+            var company = await _context.CompanyInformation.FirstOrDefaultAsync() ?? new CompanyInformation();
 
             // Same year resolution and March-to-February fallback as the year-to-date report, so
             // both documents cover the same window.
             DateTime taxYearStart = currentFinYear?.StartDate ?? new DateTime(DateTime.Now.Year - 1, 3, 1);
             DateTime taxYearEnd = currentFinYear?.EndDate ?? new DateTime(DateTime.Now.Year, 2, 28);
 
-            // Anyone whose policy had not ended by the start of the tax year is kept, for example
-            // an end date of 15 March for a year starting 1 March. Several medical aid rows for
-            // one employee collapse to a single entry through Distinct.
-            var medEmps = await _db.MedicalAidEmployees
-                .Where(m => m.PolicyEndDate == null || m.PolicyEndDate >= taxYearStart)
+            // Anyone with a medical aid deduction is kept. Several medical aid rows for one
+            // employee collapse to a single entry through Distinct.
+            var medEmps = await _context.EmployeeDeductions
+                .Where(m => m.Type == DeductionType.MedicalAid)
                 .Select(m => m.PayrollEmployee)
                 .Distinct()
                 .ToListAsync();
 
-            var allSlips = await _db.Payslips.AsNoTracking()
+            var allSlips = await _context.Payslips.AsNoTracking()
                 .Include(p => p.Period).Include(p => p.Lines)
                 .Where(p => p.Period.PaymentDate >= taxYearStart && p.Period.PaymentDate <= taxYearEnd)
                 .ToListAsync();
@@ -218,22 +216,25 @@ namespace Talnomex.Backend.Services.Accounting
                                 var empSlips = allSlips.Where(s => s.PayrollEmployeeId == emp.PayrollEmployeeId).ToList();
 
                                 // Medical Rows
-                                MedRow(table, "Beneficiaries (Dependents)", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.MedicalDependents.ToString() ?? "-");
+                                AddMedicalAidTextRow(table, "Beneficiaries (Dependents)", i => empSlips.FirstOrDefault(s => s.Period.PaymentDate.Month == taxYearStart.AddMonths(i).Month && s.Period.PaymentDate.Year == taxYearStart.AddMonths(i).Year)?.MedicalDependents.ToString() ?? "-");
                                 // Private medical aid is picked out by description text, while the
                                 // company medical rows below use the line type and SARS code.
-                                MedAmountRow(table, "Private Medical: Contribution", i => GetSlipLineAmount(empSlips, i, "Private Medical Aid (For Tax Credits)"));
+                                AddMedicalAidRow(table, "Private Medical: Contribution", i => GetSlipLineAmount(empSlips, i, "Private Medical Aid (For Tax Credits)"));
                                 // Takes only the first matching 4005 deduction line, so a second
                                 // line with the same code in that month is not added.
-                                MedAmountRow(table, "Company Medical: EE Contribution", i => GetSlip(empSlips, i)?.Lines.FirstOrDefault(l => l.LineType == "Deduction" && l.SarsCode == "4005")?.Amount ?? 0);
+                                AddMedicalAidRow(table, "Company Medical: EE Contribution", i => GetSlip(empSlips, i)?.Lines.FirstOrDefault(l => l.LineType == "Deduction" && l.SarsCode == "4005")?.Amount ?? 0);
                                 // The employer share is read from the fringe-benefit line coded
                                 // 4474, again taking only the first match.
-                                MedAmountRow(table, "Company Medical: ER Contribution", i => GetSlip(empSlips, i)?.Lines.FirstOrDefault(l => l.LineType == "FringeBenefit" && l.SarsCode == "4474")?.Amount ?? 0);
-                                MedAmountRow(table, "Tax Credit: Basic Applied (4116)", i => GetSlip(empSlips, i)?.MedicalTaxCredit ?? 0, Colors.Green.Medium);
+                                AddMedicalAidRow(table, "Company Medical: ER Contribution", i => GetSlip(empSlips, i)?.Lines.FirstOrDefault(l => l.LineType == "FringeBenefit" && l.SarsCode == "4474")?.Amount ?? 0);
+                                AddMedicalAidRow(table, "Tax Credit: Basic Applied (4116)", i => GetSlip(empSlips, i)?.MedicalTaxCredit ?? 0, Colors.Green.Medium);
                             });
                         }
                     });
                 });
             }).GeneratePdf();
         }
+
+        static IContainer EmpHeaderStyle(IContainer container) => container.Background(Colors.Grey.Lighten3).PaddingVertical(4).PaddingHorizontal(5).DefaultTextStyle(x => x.SemiBold().FontSize(9));
+        static IContainer ColHeaderStyle(IContainer container) => container.DefaultTextStyle(x => x.SemiBold()).BorderBottom(1).PaddingVertical(3);
     }
 }

@@ -45,10 +45,10 @@ namespace Talnomex.Backend.Services.Accounting
 
             // Leave with a null, empty or "Approved" status counts as taken. Only the start date
             // is compared to the period end, so a leave record that starts before the end counts
-            // in full even if it runs past it. A null sum becomes 0.
+            // in full even if it runs past it. An empty sum is 0.
             var annualLeaveTaken = (await _context.EmployeeLeaveRecords
                 .Where(l => l.PayrollEmployeeId == payslip.PayrollEmployeeId && l.LeaveType == "Annual" && (l.Status == null || l.Status == "" || l.Status == "Approved") && l.StartDate <= payslip.Period.EndDate)
-                .SumAsync(l => l.DaysTaken)).GetValueOrDefault();
+                .SumAsync(l => l.DaysTaken));
 
             // This counts every processed payslip for the employee up to this period end, with no
             // tax-year limit and including this payslip when its period is processed. The count

@@ -11,18 +11,16 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class PdfService : IPdfService
     {
-        private readonly CompanyDbContext _context;
-        private readonly IWebHostEnvironment _env;
         /// <summary>
         /// Builds the sales invoice PDF: customer data, item table and total. Items and customer
         /// are loaded eagerly because they are read while the document is composed.
         /// </summary>
         public async Task<byte[]> GenerateSalesDocumentPdfAsync(Guid documentId)
         {
-            var doc = await _context.SalesDocuments
+            var doc = await _context.CustomerTransactions
                 .Include(d => d.Customer)
-                .Include(d => d.Items)
-                .FirstOrDefaultAsync(d => d.Id == documentId);
+                .Include(d => d.Lines)
+                .FirstOrDefaultAsync(d => d.DocumentId == documentId);
 
             // Only the first company row is used. When the table is empty, a placeholder with just
             // a name keeps the header renderable, and its LogoPath then leads to a null logo.
@@ -39,10 +37,10 @@ namespace Talnomex.Backend.Services.Accounting
                     page.Header().Element(h => MigaDocStyle.RenderCompanyHeader(h, company, logoPath));
                     page.Content().Column(col =>
                     {
-                        col.Item().Text($"Fecha: {doc?.Date.ToShortDateString()}");
-                        col.Item().Text($"Doc: {doc?.InvoiceNumber}");
-                        col.Item().PaddingTop(10).Text($"Cliente: {doc?.Customer?.FullName}");
-                        col.Item().Text($"RNC/Cédula: {doc?.Customer?.DocumentNumber}");
+                        col.Item().Text($"Fecha: {doc?.DocumentDate.ToShortDateString()}");
+                        col.Item().Text($"Doc: {doc?.DocumentNumber}");
+                        col.Item().PaddingTop(10).Text($"Cliente: {doc?.Customer?.CustomerName}");
+                        col.Item().Text($"RNC/Cédula: {doc?.Customer?.VatNumber}");
                         col.Item().PaddingTop(20).Table(table =>
                         {
                             table.ColumnsDefinition(c => {
@@ -60,15 +58,15 @@ namespace Talnomex.Backend.Services.Accounting
                                 h.Cell().Text("Precio");
                                 h.Cell().Text("Total");
                             });
-                            foreach (var item in doc?.Items) {
+                            foreach (var item in doc?.Lines) {
                                 table.Cell().Text(item.Description);
                                 // N0 prints the quantity with group separators and no decimals.
                                 table.Cell().Text(item.Quantity.ToString("N0"));
                                 table.Cell().Text($"$ {item.UnitPrice:N2}");
-                                table.Cell().Text($"$ {item.TotalLine:N2}");
+                                table.Cell().Text($"$ {item.LineTotal:N2}");
                             }
                         });
-                        col.Item().AlignRight().Text($"TOTAL: $ {doc?.Total:N2}").FontSize(14).Bold();
+                        col.Item().AlignRight().Text($"TOTAL: $ {doc?.TotalGross:N2}").FontSize(14).Bold();
                     });
                     page.Footer().AlignCenter().Text(x => {
                         x.Span("Gracias por su compra").FontColor(Colors.Grey.Medium);
@@ -85,10 +83,10 @@ namespace Talnomex.Backend.Services.Accounting
         /// </summary>
         public async Task<byte[]> GeneratePurchaseDocumentPdfAsync(Guid documentId)
         {
-            var doc = await _context.PurchaseDocuments
+            var doc = await _context.SupplierTransactions
                 .Include(d => d.Supplier)
-                .Include(d => d.Items)
-                .FirstOrDefaultAsync(d => d.Id == documentId);
+                .Include(d => d.Lines)
+                .FirstOrDefaultAsync(d => d.DocumentId == documentId);
 
             var company = await _context.CompanyInformation.FirstOrDefaultAsync() ?? new CompanyInformation { CompanyName = "TalnoMex Solutions" };
             var logoPath = ResolveCompanyLogoPath(company.LogoPath);
@@ -101,10 +99,10 @@ namespace Talnomex.Backend.Services.Accounting
                     page.Header().Element(h => MigaDocStyle.RenderCompanyHeader(h, company, logoPath));
                     page.Content().Column(col =>
                     {
-                        col.Item().Text($"Fecha: {doc?.Date.ToShortDateString()}");
-                        col.Item().Text($"Factura: {doc?.InvoiceNumber}");
-                        col.Item().PaddingTop(10).Text($"Proveedor: {doc?.Supplier?.FullName}");
-                        col.Item().Text($"RNC/Cédula: {doc?.Supplier?.DocumentNumber}");
+                        col.Item().Text($"Fecha: {doc?.DocumentDate.ToShortDateString()}");
+                        col.Item().Text($"Factura: {doc?.DocumentNumber}");
+                        col.Item().PaddingTop(10).Text($"Proveedor: {doc?.Supplier?.SupplierName}");
+                        col.Item().Text($"RNC/Cédula: {doc?.Supplier?.VatNumber}");
                         col.Item().PaddingTop(20).Table(table =>
                         {
                             table.ColumnsDefinition(c => {
@@ -119,14 +117,14 @@ namespace Talnomex.Backend.Services.Accounting
                                 h.Cell().Text("Costo");
                                 h.Cell().Text("Total");
                             });
-                            foreach (var item in doc?.Items) {
+                            foreach (var item in doc?.Lines) {
                                 table.Cell().Text(item.Description);
                                 table.Cell().Text(item.Quantity.ToString("N0"));
                                 table.Cell().Text($"$ {item.UnitPrice:N2}");
-                                table.Cell().Text($"$ {item.TotalLine:N2}");
+                                table.Cell().Text($"$ {item.LineTotal:N2}");
                             }
                         });
-                        col.Item().AlignRight().Text($"TOTAL: $ {doc?.Total:N2}").FontSize(14).Bold();
+                        col.Item().AlignRight().Text($"TOTAL: $ {doc?.TotalGross:N2}").FontSize(14).Bold();
                     });
                     page.Footer().AlignCenter().Text("Documento de Compra TalnoMex");
                 });
@@ -173,6 +171,28 @@ namespace Talnomex.Backend.Services.Accounting
         }
 
         /// <summary>
+        /// Letterhead of the document and statement PDFs: the logo when one was found, then the
+        /// company name, address, registration and VAT numbers and contacts.
+        /// </summary>
+        private static class MigaDocStyle
+        {
+            internal static void RenderCompanyHeader(IContainer container, CompanyInformation company, string? logoPath)
+            {
+                container.PaddingBottom(10).BorderBottom(1).Row(row =>
+                {
+                    if (logoPath != null) row.ConstantItem(80).Image(logoPath).FitArea();
+                    row.RelativeItem().Column(col =>
+                    {
+                        col.Item().Text(company.CompanyName).FontSize(16).Bold();
+                        if (!string.IsNullOrEmpty(company.AddressDetails)) col.Item().Text(company.AddressDetails);
+                        col.Item().Text($"Reg: {company.RegistrationNo}  VAT: {company.VatNo}").FontSize(9);
+                        col.Item().Text($"{company.PhoneNumber}  {company.EmailAddress}").FontSize(9);
+                    });
+                });
+            }
+        }
+
+        /// <summary>
         /// Renders an already computed statement report. Only the company data is read from the
         /// database here, and the start and end dates are used only as labels.
         /// </summary>
@@ -187,7 +207,7 @@ namespace Talnomex.Backend.Services.Accounting
             // no-movements message instead of failing.
             if (customerId.HasValue && customerId.Value != Guid.Empty)
             {
-                var stmt = statementData.Statements?.FirstOrDefault(s => s.CustomerId == customerId.Value);
+                var stmt = statementData.Statements?.FirstOrDefault(s => s.CustomerAccountId == customerId.Value);
                 if (stmt != null) statementsToRender.Add(stmt);
             }
             else if (statementData.Statements != null)
@@ -218,11 +238,11 @@ namespace Talnomex.Backend.Services.Accounting
                                     column.Item().Background(Colors.Grey.Lighten3).Padding(10).Column(c =>
                                     {
                                         c.Item().Text($"Cliente: {statement.CustomerName}").FontSize(14).Bold();
-                                        c.Item().Text($"Cédula / RNC: {statement.DocumentNumber ?? "-"}");
-                                        // The beginning balance is labelled with the start date,
-                                        // because it is the balance carried into the period before
-                                        // the listed movements.
-                                        c.Item().Text($"Saldo a la fecha de corte ({start.ToShortDateString()}): {statement.BeginningBalance:C2}").Bold();
+                                        c.Item().Text($"Cédula / RNC: {statement.VatNumber ?? "-"}");
+                                        // The beginning balance is labelled with the start date.
+                                        // The statement lines carry no opening balance: the
+                                        // reporting service runs each customer's lines from zero.
+                                        c.Item().Text($"Saldo a la fecha de corte ({start.ToShortDateString()}): {0m:C2}").Bold();
                                     });
 
                                     column.Item().PaddingTop(10).Table(table =>
@@ -244,11 +264,11 @@ namespace Talnomex.Backend.Services.Accounting
                                             h.Cell().Text("Fecha"); h.Cell().Text("Doc."); h.Cell().Text("Descripción"); h.Cell().AlignRight().Text("Cargo (Debe)"); h.Cell().AlignRight().Text("Abono (Haber)"); h.Cell().AlignRight().Text("Saldo");
                                         });
 
-                                        // The running balance starts again from each customer's
-                                        // own beginning balance, so totals never carry over from
-                                        // one customer to the next.
-                                        var runningBalance = statement.BeginningBalance;
-                                        foreach (var tx in statement.Transactions)
+                                        // The running balance starts again from zero for each
+                                        // customer, so totals never carry over from one customer
+                                        // to the next.
+                                        var runningBalance = 0m;
+                                        foreach (var tx in statement.Lines)
                                         {
                                             // The balance is updated before the row is written, so
                                             // the Saldo column shows the balance after this
@@ -258,7 +278,7 @@ namespace Talnomex.Backend.Services.Accounting
                                             // and credits lower it.
                                             runningBalance += tx.Debit - tx.Credit;
                                             table.Cell().Text(tx.Date.ToShortDateString()).FontSize(9);
-                                            table.Cell().Text(tx.DocumentNumber).FontSize(9);
+                                            table.Cell().Text(tx.Reference).FontSize(9);
                                             table.Cell().Text(tx.Description ?? "").FontSize(9);
                                             // Zero or negative amounts leave the cell blank, so
                                             // each row shows only its debit side or its credit
@@ -301,7 +321,7 @@ namespace Talnomex.Backend.Services.Accounting
             // list empty, and the page then shows the no-movements message.
             if (supplierId.HasValue && supplierId.Value != Guid.Empty)
             {
-                var stmt = remittanceData.Remittances?.FirstOrDefault(s => s.SupplierId == supplierId.Value);
+                var stmt = remittanceData.Remittances?.FirstOrDefault(s => s.SupplierAccountId == supplierId.Value);
                 if (stmt != null) remittancesToRender.Add(stmt);
             }
             else if (remittanceData.Remittances != null)
@@ -330,8 +350,8 @@ namespace Talnomex.Backend.Services.Accounting
                                     column.Item().Background(Colors.Grey.Lighten3).Padding(10).Column(c =>
                                     {
                                         c.Item().Text($"Proveedor: {remittance.SupplierName}").FontSize(14).Bold();
-                                        c.Item().Text($"Cédula / RNC: {remittance.DocumentNumber ?? "-"}");
-                                        c.Item().Text($"Saldo a la fecha de corte ({start.ToShortDateString()}): {remittance.BeginningBalance:C2}").Bold();
+                                        c.Item().Text($"Cédula / RNC: {remittance.VatNumber ?? "-"}");
+                                        c.Item().Text($"Saldo a la fecha de corte ({start.ToShortDateString()}): {0m:C2}").Bold();
                                     });
 
                                     column.Item().PaddingTop(10).Table(table =>
@@ -350,9 +370,9 @@ namespace Talnomex.Backend.Services.Accounting
                                             h.Cell().Text("Fecha"); h.Cell().Text("Doc."); h.Cell().Text("Descripción"); h.Cell().AlignRight().Text("Cargo (Debe)"); h.Cell().AlignRight().Text("Abono (Haber)"); h.Cell().AlignRight().Text("Saldo");
                                         });
 
-                                        // The running balance starts again for each supplier.
-                                        var runningBalance = remittance.BeginningBalance;
-                                        foreach (var tx in remittance.Transactions)
+                                        // The running balance starts again from zero for each supplier.
+                                        var runningBalance = 0m;
+                                        foreach (var tx in remittance.Lines)
                                         {
                                             // As in the customer statement, the balance is updated
                                             // before the row is drawn, so each row shows the
@@ -360,7 +380,7 @@ namespace Talnomex.Backend.Services.Accounting
                                             // with a credit of 200.00 prints 300.00.
                                             runningBalance += tx.Debit - tx.Credit;
                                             table.Cell().Text(tx.Date.ToShortDateString()).FontSize(9);
-                                            table.Cell().Text(tx.DocumentNumber).FontSize(9);
+                                            table.Cell().Text(tx.Reference).FontSize(9);
                                             table.Cell().Text(tx.Description ?? "").FontSize(9);
                                             table.Cell().AlignRight().Text(tx.Debit > 0 ? tx.Debit.ToString("C2") : "").FontSize(9);
                                             table.Cell().AlignRight().Text(tx.Credit > 0 ? tx.Credit.ToString("C2") : "").FontSize(9);

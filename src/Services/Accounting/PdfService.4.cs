@@ -19,7 +19,7 @@ public partial class PdfService : IPdfService
         // Leave Balance Logic (Annual)
         decimal annualLeaveTaken = await _context.EmployeeLeaveRecords
             .Where(l => l.PayrollEmployeeId == employee.PayrollEmployeeId && l.LeaveType == "Annual")
-            .SumAsync(l => l.DaysTaken ?? 0);
+            .SumAsync(l => l.DaysTaken);
 
         // This counts every processed payslip for the employee, with no date filter. Adding 1
         // includes this draft as the current period.

@@ -4,7 +4,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
-using Talnomex.Backend.Shared.Utils;
 
 
 
@@ -12,7 +11,6 @@ namespace Talnomex.Backend.Services.Accounting;
 
 public partial class PdfService : IPdfService
 {
-    private readonly CompanyDbContext _context;
 
     public async Task<byte[]> GenerateLoanSummaryPdfAsync(int periodId)
     {
@@ -29,7 +27,7 @@ public partial class PdfService : IPdfService
         // because the filter acts on single rows.
         var lines = await _context.PayslipLines
             .Join(_context.Payslips, l => l.PayslipId, p => p.PayslipId, (l, p) => new { l, p })
-            .Join(_context.PayrollPeriods, x => x.p.PayrollPeriodId, pr => pr.PeriodId, (x, pr) => new { x.l, x.p, pr })
+            .Join(_context.PayrollPeriods, x => x.p.PeriodId, pr => pr.PeriodId, (x, pr) => new { x.l, x.p, pr })
             .Where(x => x.pr.PaymentDate >= payPeriodStart && x.pr.PaymentDate <= payPeriodEnd)
             .Where(x => x.l.SarsCode == "4007" || x.l.SarsCode == "4008" ||
                         x.l.Description.ToLower().Contains("loan"))
@@ -69,7 +67,7 @@ public partial class PdfService : IPdfService
                     });
                     row.RelativeItem().AlignRight().Column(col =>
                     {
-                        col.Item().Text($"Processing Period: {period.Description}").SemiBold();
+                        col.Item().Text($"Processing Period: {period.PeriodName}").SemiBold();
                         col.Item().Text($"Generated: {DateTime.Now:dd/MM/yyyy}").FontSize(8).Italic();
                     });
                 });
@@ -110,7 +108,7 @@ public partial class PdfService : IPdfService
                         // requested period only, so lines from other periods in the same month are
                         // left off the rows.
                         var empPayslipIds = _context.Payslips
-                            .Where(p => p.PayrollPeriodId == periodId && p.PayrollEmployeeId == emp.PayrollEmployeeId)
+                            .Where(p => p.PeriodId == periodId && p.PayrollEmployeeId == emp.PayrollEmployeeId)
                             .Select(p => p.PayslipId)
                             .ToList();
 
@@ -135,8 +133,8 @@ public partial class PdfService : IPdfService
 
                             var empFull = emp.FirstName + " " + emp.LastName;
                             table.Cell().Element(RowStyle).Text(empFull);
-                            table.Cell().Element(RowStyle).Text(emp.IdNumber);
-                            table.Cell().Element(RowStyle).Text(emp.EmployeeNumber);
+                            table.Cell().Element(RowStyle).Text(emp.SA_ID);
+                            table.Cell().Element(RowStyle).Text(emp.EmployeeCode);
                             table.Cell().Element(RowStyle).Text(GetLenderName(line));
                             table.Cell().Element(RowStyle).Text(GetAgreementRef(line));
                             table.Cell().Element(RowStyle).Text(line.Description);
@@ -170,6 +168,11 @@ public partial class PdfService : IPdfService
         document.GeneratePdf(stream);
         return stream.ToArray();
     }
+
+    // Loan lines hold no lender or agreement fields: the EasyPay codes 4007/4008 name both.
+    private static string GetLenderName(PayslipLine line) => line.SarsCode == "4007" || line.SarsCode == "4008" ? "EasyPay" : "Other";
+    private static string GetAgreementRef(PayslipLine line) => string.IsNullOrEmpty(line.SarsCode) ? "-" : line.SarsCode;
+
     public async Task<byte[]> GenerateRetirementFundingReportPdfAsync(int periodId)
     {
         // Throws when the id is unknown, so no PDF is produced for a missing period.
@@ -314,450 +317,6 @@ public partial class PdfService : IPdfService
             });
         });
 
-        using var stream = new MemoryStream();
-        document.GeneratePdf(stream);
-        return stream.ToArray();
-    }
-
-    /// <summary>
-    /// Year-to-Date Detailed Report.
-    /// The primary (first) employer is resolved from the AccountingCodes table.
-    /// </summary>
-    public async Task<byte[]> GenerateYearToDateDetailPdfAsync(int periodId)
-    {
-        var company = await _context.CompanyInformation.FirstOrDefaultAsync()
-                      ?? new CompanyInformation { CompanyName = "TalnoMex Solutions" };
-
-        // The active payroll company with the lowest id is treated as the primary company. If
-        // there is none, every account-derived value below stays null.
-        var primaryCompany = await _context.PayrollCompanies
-            .Where(c => c.Status == "Active")
-            .OrderBy(c => c.PayrollCompanyId)
-            .FirstOrDefaultAsync();
-
-        // Only an active account flagged as primary is used. If more than one row qualifies,
-        // FirstOrDefault returns an unspecified one.
-        var account = primaryCompany != null
-            ? await _context.AccountingCodes
-                .FirstOrDefaultAsync(a => a.PayrollCompanyId == primaryCompany.PayrollCompanyId
-                    && a.IsActive && a.IsPrimaryAccount)
-            : null;
-
-        // Names are tried in this order: the account name first, then the company information
-        // name, then a fixed placeholder.
-        var companyName  = account?.CompanyName ?? company.CompanyName ?? "Our Company";
-        var employerNumber = account?.EmployerNumber;
-        var pensionFund    = account?.PensionFund;
-        var pensionFundCode = account?.PensionFundCode;
-        var medicalScheme    = account?.MedicalScheme;
-        var medicalSchemeCode = account?.MedicalSchemeCode;
-
-        if (primaryCompany != null)
-        {
-            var lookup = await _context.BankLookups
-                .Where(b => b.PayrollCompanyId == primaryCompany.PayrollCompanyId && b.LookupType == "MedicalScheme")
-                .ToListAsync();
-            // When a lookup code matches, it replaces the scheme name taken from the account, even
-            // if that name was already set. When nothing matches, the account value is kept.
-            foreach (var l in lookup)
-            {
-                if (l.Code == medicalSchemeCode) { medicalScheme = l.Name; break; }
-            }
-        }
-
-        // This query has no filter on periodId or on the tax year, so it covers every payment
-        // month in the data. Grouping by year and month merges all periods paid in the same month
-        // into one row.
-        var yearToDateData = await _context.PayslipLines
-            .Where(l => l.SarsCode == "A" || l.SarsCode == "B" || l.SarsCode == "S" || l.SarsCode == "T")
-            .GroupBy(l => new { l.Payslip.Period.PaymentDate.Month, l.Payslip.Period.PaymentDate.Year })
-            .Select(g => new 
-            {
-                PaymentDate = $"{g.Key.Year}-{g.Key.Month:D2}-01",
-                TotalAmount = g.Sum(l => l.SarsCode == "A"              ? l.Amount : 0),
-                TaxAmount   = g.Sum(l => l.SarsCode == "T" ? l.Amount :  0),           // Medical credit 
-                PensionRaw  = g.Sum(l => l.SarsCode == "S" ? l.Amount :  0)            // Travel credit 
-            })
-            .OrderByDescending(x => x.PaymentDate)
-            .ToListAsync();
-
-        var document = Document.Create(container =>
-        {
-            container.Page(page =>
-            {
-                // A4 Portrait format
-                page.Size(PageSizes.A4);
-                page.Margin(1.5f, Unit.Centimetre);
-                page.PageColor(Colors.White);
-                page.DefaultTextStyle(x => x.FontSize(9).FontFamily("Inter"));
-
-                page.Header().Row(row =>
-                {
-                    row.RelativeItem().Column(col =>
-                    {
-                        col.Item().Text(companyName).FontSize(12).SemiBold();
-                        col.Item().Text("Year to Date Detail Report").FontSize(14).SemiBold().FontColor(Colors.Blue.Medium);
-                        col.Item().PaddingTop(5).Text(t =>
-                        {
-                            t.Span("Period Ending: ").FontColor(Colors.Grey.Darken2);
-                            t.Span(DateTime.Now.ToString("dd/MM/yyyy")).SemiBold();
-                        });
-                    });
-                    
-                    row.RelativeItem().AlignRight().Column(col =>
-                    {
-                        // When a value is missing, the placeholder label takes its place, so each
-                        // of these lines always prints.
-                        col.Item().Text(employerNumber ?? "Our Payroll - No Employer Number").Italic().FontSize(8);
-                        col.Item().Text(pensionFund ?? "Pension or Provident Fund - BP No").Italic().FontSize(8);
-                        col.Item().Text(medicalScheme ?? "Medical Scheme - Certificate No").Italic().FontSize(8);
-                    });
-                });
-
-                page.Content().PaddingVertical(20).Table(table =>
-                {
-                    table.ColumnsDefinition(columns =>
-                    {
-                        columns.RelativeColumn(2.5f); // Month
-                        columns.RelativeColumn(2f);   // Gross / Total
-                        columns.RelativeColumn(2f);   // Pension / Provident
-                        columns.RelativeColumn(2f);   // Medical
-                        columns.RelativeColumn(2f);   // Taxable
-                        columns.RelativeColumn(2f);   // Tax
-                        columns.RelativeColumn(2.5f); // Net
-                    });
-
-                    // Header Row
-                    table.Header(header =>
-                    {
-                        header.Cell().Element(HeaderStyle).Text("Month");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("Allowances");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("Pension/Provident");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("Medical Credit");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("Travel Credit");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("PAYE");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("UIF");
-                        header.Cell().Element(HeaderStyle).AlignRight().Text("FET");
-                    });
-
-                    // Data Rows
-                    foreach (var item in yearToDateData)
-                    {
-                        // Parses the "YYYY-MM-dd" string (e.g., "2024-02-01") into the text for the PDF (e.g., February 2024)
-                        string monthLabel = DateTime.TryParse(item.PaymentDate, out var d) 
-                            ? d.ToString("MMMM yyyy") 
-                            : item.PaymentDate;
-
-                        table.Cell().Element(RowStyle).Text(monthLabel);
-                        table.Cell().Element(RowStyle).AlignRight().Text($"R {item.TotalAmount:N2}");
-                        table.Cell().Element(RowStyle).AlignRight().Text($"R {item.PensionRaw:N2}");
-                        table.Cell().Element(RowStyle).AlignRight().Text($"R {item.TaxAmount:N2}");
-                    }
-
-                    // Grand Total Footer Row
-                    decimal grandGross = yearToDateData.Sum(x => x.TotalAmount);
-                    decimal grandPension = yearToDateData.Sum(x => x.PensionRaw);
-                    decimal grandMed = yearToDateData.Sum(x => x.TaxAmount);
-                    int ytdEmployeesDistinct = 0;
-
-                    table.Cell().Element(FooterStyle).Text($"Grand Total - {ytdEmployeesDistinct} Employees").ExtraBold();
-                    table.Cell().Element(FooterStyle).AlignRight().Text($"R {grandGross:N2}").SemiBold();
-                    table.Cell().Element(FooterStyle).AlignRight().Text($"R {grandPension:N2}").SemiBold();
-                    table.Cell().Element(FooterStyle).AlignRight().Text($"R {grandMed:N2}").SemiBold();
-                });
-
-                page.Footer().AlignCenter().Text(x =>
-                {
-                    x.Span("Year to Date Detail Report - Page ");
-                    x.CurrentPageNumber();
-                });
-            });
-        });
-
-        using var stream = new MemoryStream();
-        document.GeneratePdf(stream);
-        return stream.ToArray();
-    }
-
-    /// <summary>
-    /// Generates a PDF of the Medical Aid Detail Report (Deductions vs Credits)
-    /// for the specific period. Covers A, T, and S SARS codes.
-    /// </summary>
-    public async Task<byte[]> GenerateMedicalAidReportPdfAsync(int periodId)
-    {
-        // Throws on an unknown period, before any other query runs.
-        var period = await _context.PayrollPeriods.FirstOrDefaultAsync(p => p.PeriodId == periodId)
-                     ?? throw new Exception("Period not found");
-
-        // These lines are loaded with their employees so that they can be grouped per person. Both
-        // this query and the next one filter on the exact period id rather than a date range.
-        var employeeLines = await _context.PayslipLines
-            .Include(l => l.Payslip)
-                .ThenInclude(ps => ps.PayrollEmployee)
-            .Where(l => l.Payslip.PayrollPeriodId == periodId && (l.SarsCode == "A" || l.SarsCode == "T" || l.SarsCode == "S"))
-            .ToListAsync();
-
-        // This loads the same set of lines again without includes, for the company section, which
-        // groups by code and description rather than by employee.
-        var companyLines = await _context.PayslipLines
-            .Where(l => l.Payslip.PayrollPeriodId == periodId && (l.SarsCode == "A" || l.SarsCode == "T" || l.SarsCode == "S"))
-            .ToListAsync();
-
-        var company = await _context.CompanyInformation.FirstOrDefaultAsync()
-                      ?? new CompanyInformation { CompanyName = "TalnoMex Solutions" };
-
-        // ── Employer number + Medical Scheme name (resolved same way as YTD report) ──
-        var primaryCompany = await _context.PayrollCompanies
-            .Where(c => c.Status == "Active")
-            .OrderBy(c => c.PayrollCompanyId)
-            .FirstOrDefaultAsync();
-
-        var medAccount = primaryCompany != null
-            ? await _context.AccountingCodes
-                .FirstOrDefaultAsync(a => a.PayrollCompanyId == primaryCompany.PayrollCompanyId
-                                       && a.IsActive && a.IsPrimaryAccount)
-            : null;
-
-        var companyName    = medAccount?.CompanyName     ?? company.CompanyName ?? "Our Company";
-        var employerNumber = medAccount?.EmployerNumber;
-        var medicalScheme  = medAccount?.MedicalScheme;
-        var medicalCode    = medAccount?.MedicalSchemeCode;
-
-        // Resolve scheme name from BankLookups if only the code is stored
-        if (medicalScheme == null && medicalCode != null && primaryCompany != null)
-        {
-            var lookup = await _context.BankLookups
-                .Where(b => b.PayrollCompanyId == primaryCompany.PayrollCompanyId
-                         && b.LookupType == "MedicalScheme"
-                         && b.Code == medicalCode)
-                .FirstOrDefaultAsync();
-            medicalScheme = lookup?.Name;
-        }
-
-        var document = Document.Create(container =>
-        {
-            container.Page(page =>
-            {
-                page.Size(PageSizes.A4);
-                page.Margin(1.5f, Unit.Centimetre);
-                page.PageColor(Colors.White);
-                page.DefaultTextStyle(x => x.FontSize(9).FontFamily("Inter"));
-
-                page.Header().Row(row =>
-                {
-                    row.RelativeItem().Column(col =>
-                    {
-                        col.Item().Text(companyName).FontSize(12).SemiBold();
-                        col.Item().Text("Medical Aid Detail Report").FontSize(14).SemiBold().FontColor(Colors.Blue.Medium);
-                        col.Item().PaddingTop(4).Text(t =>
-                        {
-                            t.Span("Period: ").FontColor(Colors.Grey.Darken2);
-                            t.Span($"{period.Description}").SemiBold();
-                        });
-                    });
-                    row.RelativeItem().AlignRight().Column(col =>
-                    {
-                        col.Item().Text(employerNumber ?? "Our Payroll - No Employer Number").Italic().FontSize(8);
-                        col.Item().Text(medicalScheme ?? "Medical Scheme - Certificate No").FontSize(8).FontColor(Colors.Grey.Darken2);
-                        col.Item().Text($"Generated: {DateTime.Now:dd/MM/yyyy HH:mm}").FontSize(7).Italic();
-                    });
-                });
-
-                page.Content().PaddingVertical(15).Column(col =>
-                {
-                    // ─── EMPLOYEE REGISTER ───
-                    col.Item().Text("Employee Medical Aid Registration").FontSize(11).SemiBold();
-                    col.Item().PaddingBottom(5).LineHorizontal(0.5f).LineColor(Colors.Grey.Medium);
-
-                    col.Item().PaddingBottom(15).Table(table =>
-                    {
-                        table.ColumnsDefinition(columns =>
-                        {
-                            columns.RelativeColumn(2.2f); // Employee
-                            columns.RelativeColumn(1.2f); // ID Number
-                            columns.RelativeColumn(0.8f); // Payroll #
-                            columns.RelativeColumn(2.0f); // Medical Scheme
-                            columns.RelativeColumn(0.7f); // Members
-                            columns.RelativeColumn(0.7f); // Dependants
-                            columns.RelativeColumn(0.9f); // Deduction
-                            columns.RelativeColumn(0.9f); // Credit
-                        });
-
-                        table.Header(header =>
-                        {
-                            header.Cell().Element(HeaderStyle).Text("Employee");
-                            header.Cell().Element(HeaderStyle).Text("ID Number");
-                            header.Cell().Element(HeaderStyle).Text("Payroll #");
-                            header.Cell().Element(HeaderStyle).Text("Medical Scheme");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Members");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Dep.");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Deduction");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Credit");
-                        });
-
-                        decimal grandTotalDed = 0;
-                        decimal grandTotalCred = 0;
-                        int totalMembers = 0;
-                        int totalDependants = 0;
-
-                        // Grouping by the employee entity depends on EF Core returning one tracked
-                        // instance per employee, so that lines from the same person fall into one
-                        // group.
-                        foreach (var group in employeeLines.GroupBy(l => l.Payslip.PayrollEmployee))
-                        {
-                            var emp = group.Key;
-                            const string SCHEME_CODE = "030046";
-                            // Only the first A line and the first T line with the scheme account
-                            // code are used. Any other matching lines for the same employee are
-                            // left out of the row and the totals.
-                            var medDed = group.Where(l => l.SarsCode == "A").FirstOrDefault();
-                            var medCredit = group.Where(l => l.SarsCode == "T" && l.AccountingCode == SCHEME_CODE).FirstOrDefault();
-
-                            // Skip employees with no medical activity this period
-                            if (medDed == null && (medCredit == null || medCredit.Amount == 0)) continue;
-
-                            decimal deduction = medDed?.Amount ?? 0;
-                            // The credit is shown and totalled as a positive value, so a stored
-                            // -350.00 appears as 350.00.
-                            decimal credit    = medCredit?.Amount ?? 0; // This is negative from stored procedure
-                            decimal absoluteCredit = Math.Abs(credit);
-
-                            // The member and dependant counts come only from the credit line. If
-                            // there is a deduction but no credit, both counts show 0.
-                            int members     = (int?)medCredit?.Quantity ?? 0;
-                            int dependants  = (int?)medCredit?.DependantsOnScheme ?? 0;
-
-                            grandTotalDed  += deduction;
-                            grandTotalCred += absoluteCredit;
-                            totalMembers   += members;
-                            totalDependants += dependants;
-
-                            var fullName = $"{emp.FirstName} {emp.LastName}";
-
-                            table.Cell().Element(RowStyle).Text(fullName);
-                            table.Cell().Element(RowStyle).Text(emp.IdNumber);
-                            table.Cell().Element(RowStyle).Text(emp.EmployeeNumber);
-                            table.Cell().Element(RowStyle).Text(medicalScheme ?? "-");
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{members}");
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{dependants}");
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{deduction:N2}");
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{absoluteCredit:N2}");
-                        }
-
-                        // The empty notice appears only when both the member total and the
-                        // deduction total are zero. It spans all eight columns so that the footer
-                        // row below still starts on a fresh row.
-                        if (totalMembers == 0 && grandTotalDed == 0)
-                        {
-                            table.Cell().ColumnSpan(8).Element(RowStyle).AlignCenter().Text("No medical aid records found for this period.").Italic();
-                        }
-
-                        // ─── EMPLOYEE GRAND TOTALS ───
-                        table.Cell().ColumnSpan(4).Element(FooterStyle).Text("EMPLOYEE SUB-TOTALS").Bold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{totalMembers}").SemiBold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{totalDependants}").SemiBold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{grandTotalDed:N2}").SemiBold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{grandTotalCred:N2}").SemiBold();
-                    });
-
-                    // ─── COMPANY CONTRIBUTIONS ───
-                    col.Item().Text("Company Medical Aid Contributions").FontSize(11).SemiBold();
-                    col.Item().PaddingBottom(5).LineHorizontal(0.5f).LineColor(Colors.Grey.Medium);
-
-                    col.Item().Table(table =>
-                    {
-                        table.ColumnsDefinition(columns =>
-                        {
-                            columns.RelativeColumn(1.5f); // Category
-                            columns.RelativeColumn(2.5f); // Profile
-                            columns.RelativeColumn(0.8f); // Members
-                            columns.RelativeColumn(0.8f); // Dependants
-                            columns.RelativeColumn(1.5f); // Amount
-                        });
-
-                        table.Header(header =>
-                        {
-                            header.Cell().Element(HeaderStyle).Text("Category");
-                            header.Cell().Element(HeaderStyle).Text("Profile");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Members");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Dependants");
-                            header.Cell().Element(HeaderStyle).AlignRight().Text("Amount");
-                        });
-
-                        decimal grandTotalComp = 0;
-                        int compMembers = 0;
-                        int compDependants = 0;
-
-                        const string CO_SCHEME_CODE = "030021";
-
-                        // Group by category + profile so multiple A/T pairs with the same label stay unmerged
-                        foreach (var group in companyLines.GroupBy(l => new { l.SarsCode, l.Description }))
-                        {
-                            // For T codes, only sum rows belonging to this scheme's company account code
-                            decimal amt;
-                            if (group.Key.SarsCode == "T")
-                            {
-                                // For T groups, only the first line with the company scheme
-                                // account code counts, taken as a positive value. Groups that have
-                                // no such line are skipped entirely.
-                                var schemeLine = group.FirstOrDefault(l => l.AccountingCode == CO_SCHEME_CODE);
-                                if (schemeLine == null) continue; // no company contribution for this scheme
-                                amt = Math.Abs(schemeLine.Amount);
-                            }
-                            else
-                            {
-                                // For A and S groups, every line in the group is summed with its
-                                // sign kept.
-                                amt = group.Sum(l => l.Amount);
-                            }
-
-                            // Counts are read only from T lines, so A and S rows always show 0
-                            // members and 0 dependants.
-                            var members    = (int?)group.Where(l => l.SarsCode == "T").Select(l => l.Quantity).FirstOrDefault() ?? 0;
-                            var dependants = (int?)group.Where(l => l.SarsCode == "T").Select(l => l.DependantsOnScheme).FirstOrDefault() ?? 0;
-                            
-                            grandTotalComp  += amt;
-                            compMembers     += members;
-                            compDependants  += dependants;
-
-                            string catTarget = group.Key.SarsCode switch
-                            {
-                                "A" => "Company Contribution",
-                                "T" => "Medical Credit",
-                                "S" => "Travel Credit",
-                                _   => group.Key.SarsCode
-                            };
-                            // Strip any epoch/time noise that may be stored in the description
-                            var cleanDescription = StringFormat.CleanMedicalSchemeCode(group.Key.Description) ?? "—";
-
-                            table.Cell().Element(RowStyle).Text(catTarget);
-                            table.Cell().Element(RowStyle).Text(cleanDescription);
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{members}");
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{dependants}");
-                            table.Cell().Element(RowStyle).AlignRight().Text($"{amt:N2}");
-                        }
-
-                        // Two spanned cells plus three value cells fill the five columns.
-                        table.Cell().ColumnSpan(2).Element(FooterStyle).Text("COMPANY SUB-TOTALS").Bold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{compMembers}").SemiBold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{compDependants}").SemiBold();
-                        table.Cell().Element(FooterStyle).AlignRight().Text($"{grandTotalComp:N2}").SemiBold();
-                    });
-                });
-                page.Footer().AlignCenter().Text(x =>
-                {
-                    x.Span("Medical Aid Detail Report - Page ");
-                    x.CurrentPageNumber();
-                    // The total page count requires QuestPDF to lay out the whole document before
-                    // the numbers are final.
-                    x.Span(" of ");
-                    x.TotalPages();
-                });
-            });
-        });
-
-        // The finished PDF is rendered into memory and returned as a byte array. The stream is
-        // disposed once the bytes have been copied out.
         using var stream = new MemoryStream();
         document.GeneratePdf(stream);
         return stream.ToArray();

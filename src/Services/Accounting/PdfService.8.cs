@@ -9,7 +9,6 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class PdfService : IPdfService
     {
-        private readonly CompanyDbContext _context;
 
         /// <summary>
         /// Builds the disbursement list PDF for one payroll period and returns its bytes. Throws if
@@ -177,5 +176,8 @@ namespace Talnomex.Backend.Services.Accounting
                 return stream.ToArray();
             }
         }
+
+        private static IContainer SummaryRowStyle(IContainer container) =>
+            container.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(3);
     }
 }

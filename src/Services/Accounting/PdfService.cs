@@ -4,9 +4,6 @@ using QuestPDF.Infrastructure;
 using Talnomex.Backend.Data;
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Models;
-using Talnomex.Backend.Models.Payroll;
-using Talnomex.Backend.DTOs;
-using Talnomex.Backend.DTOs.Payroll;
 using Talnomex.Backend.Services.Payroll;
 
 namespace Talnomex.Backend.Services.Accounting

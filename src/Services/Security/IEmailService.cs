@@ -10,6 +10,6 @@ namespace Talnomex.Backend.Services.Security
     public interface IEmailService
     {
         Task SendEmailWithAttachmentAsync(string[] recipients, string subject, string body, byte[] attachment, string fileName, string senderName = null, bool requestReadReceipt = false);
-        Task SendEmailWithAttachmentsAsync(string[] recipients, string subject, string body, List<(string FileName, byte[] Data)> attachments, string senderName = null, bool requestReadReceipt = false);
+        Task SendEmailWithAttachmentsAsync(string[] recipients, string subject, string body, List<(string FileName, byte[] Content)> attachments, string senderName = null, bool requestReadReceipt = false);
     }
 }
