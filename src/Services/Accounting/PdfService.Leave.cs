@@ -9,7 +9,8 @@ namespace Talnomex.Backend.Services.Accounting
     public partial class PdfService : IPdfService
     {
         /// <summary>
-        /// One employee's leave records, newest first, with the balances held on the employee.
+        /// One employee's leave records, newest first, with the entitlement and opening balance
+        /// held on the employee and the approved annual leave taken.
         /// Throws if the employee id matches no row.
         /// </summary>
         public async Task<byte[]> GenerateLeaveHistoryPdfAsync(Guid employeeId)
@@ -28,8 +29,8 @@ namespace Talnomex.Backend.Services.Accounting
                 col => col.Item().PaddingTop(15).Row(row =>
                 {
                     row.RelativeItem().Text($"Annual entitlement: {employee.AnnualLeaveEntitlement} days");
-                    row.RelativeItem().Text($"Taken to date: {employee.TakenLeaveToDate:N2}");
-                    row.RelativeItem().AlignRight().Text($"Current balance: {employee.CurrentLeaveBalance:N2}").SemiBold();
+                    row.RelativeItem().Text($"Opening balance: {employee.AnnualLeaveOpeningBalance:N2}");
+                    row.RelativeItem().AlignRight().Text($"Annual leave taken: {records.Where(l => l.LeaveType == "Annual" && l.Status == "Approved").Sum(l => l.DaysTaken):N2}").SemiBold();
                 }));
         }
 
