@@ -30,6 +30,10 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // pay: VIP payroll, employee and leave imports (system tools)
+        builder.Services.AddScoped<VipPayrollPdfImportService>();
+        builder.Services.AddScoped<VipEmployeeExcelImportService>();
+        builder.Services.AddScoped<VipLeavePdfImportService>();
         // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
         builder.Services.AddScoped<StatutoryCalculatorService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();

@@ -422,13 +422,13 @@ namespace Talnomex.Backend.Controllers
             emp.TakenLeaveToDate = (await _context.EmployeeLeaveRecords
                 .Where(l => l.PayrollEmployeeId == emp.PayrollEmployeeId && l.LeaveType == "Annual"
                             && (l.Status == null || l.Status == "" || l.Status == "Approved"))
-                .SumAsync(l => l.DaysTaken)) ?? 0m;
+                .SumAsync(l => l.DaysTaken));
 
             // 3. Pending (Awaiting manager approval — not yet deducted)
             emp.PendingLeaveDays = (await _context.EmployeeLeaveRecords
                 .Where(l => l.PayrollEmployeeId == emp.PayrollEmployeeId && l.LeaveType == "Annual"
                             && l.Status == "Pending")
-                .SumAsync(l => l.DaysTaken)) ?? 0m;
+                .SumAsync(l => l.DaysTaken));
 
             // 4. Final Balance
             emp.CurrentLeaveBalance = emp.AnnualLeaveOpeningBalance + emp.AccruedLeaveToDate - emp.TakenLeaveToDate;

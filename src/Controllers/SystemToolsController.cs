@@ -49,7 +49,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run subledger repair.");
+                return StatusCode(403, "Access Denied: You do not have permission to run subledger repair.");
 
             if (request.FinancialPeriodId == Guid.Empty)
                 return BadRequest("A valid Financial Period must be selected.");
@@ -236,7 +236,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run fleet credit notes repair.");
+                return StatusCode(403, "Access Denied: You do not have permission to run fleet credit notes repair.");
 
             int? targetPeriod = null;
             if (request.FinancialPeriodId != Guid.Empty)
@@ -268,7 +268,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run fleet period realignment.");
+                return StatusCode(403, "Access Denied: You do not have permission to run fleet period realignment.");
 
             var (fixedTransactions, updatedTransactions, logs) = await importService.RealignFleetTransactionPeriodsAsync(request.FinancialPeriodId, request.AdjustDatesToPeriod);
             return Ok(new { logs });
@@ -279,7 +279,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run General Ledger repair.");
+                return StatusCode(403, "Access Denied: You do not have permission to run General Ledger repair.");
 
             if (request.FinancialPeriodId == Guid.Empty)
                 return BadRequest("A valid Financial Period must be selected.");
@@ -423,7 +423,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run bank reconciliation tools.");
+                return StatusCode(403, "Access Denied: You do not have permission to run bank reconciliation tools.");
 
             if (request.FromFinancialPeriodId == Guid.Empty || request.ToFinancialPeriodId == Guid.Empty)
                 return BadRequest("Both 'From' and 'To' Financial Periods must be selected.");
@@ -645,7 +645,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to preview VIP Payroll PDF import.");
+                return StatusCode(403, "Access Denied: You do not have permission to preview VIP Payroll PDF import.");
 
             if (files == null || !files.Any())
                 return BadRequest(new { message = "Please select at least one Sage VIP Payroll PDF file to preview." });
@@ -702,7 +702,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run VIP Payroll PDF import.");
+                return StatusCode(403, "Access Denied: You do not have permission to run VIP Payroll PDF import.");
 
             if (files == null || !files.Any())
                 return BadRequest(new { message = "Please select at least one Sage VIP Payroll PDF file to import." });
@@ -761,7 +761,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to repair VIP Payroll YTD balances.");
+                return StatusCode(403, "Access Denied: You do not have permission to repair VIP Payroll YTD balances.");
 
             try
             {
@@ -784,7 +784,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to preview VIP Employee Excel import.");
+                return StatusCode(403, "Access Denied: You do not have permission to preview VIP Employee Excel import.");
 
             if (files == null || !files.Any())
                 return BadRequest(new { message = "Please select at least one Sage VIP Excel (.xlsx) or CSV (.csv) file to preview." });
@@ -836,7 +836,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run VIP Employee Excel import.");
+                return StatusCode(403, "Access Denied: You do not have permission to run VIP Employee Excel import.");
 
             if (files == null || !files.Any())
                 return BadRequest(new { message = "Please select at least one Sage VIP Excel (.xlsx) or CSV (.csv) file to import." });
@@ -895,7 +895,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to preview VIP Leave PDF import.");
+                return StatusCode(403, "Access Denied: You do not have permission to preview VIP Leave PDF import.");
 
             if (files == null || !files.Any())
                 return BadRequest(new { message = "Please select at least one Sage VIP Leave Report (REP 74) PDF file to preview." });
@@ -948,7 +948,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run VIP Leave PDF update.");
+                return StatusCode(403, "Access Denied: You do not have permission to run VIP Leave PDF update.");
 
             if (files == null || !files.Any())
                 return BadRequest(new { message = "Please select at least one Sage VIP Leave Report (REP 74) PDF file to update." });
@@ -1003,7 +1003,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to run database clear.");
+                return StatusCode(403, "Access Denied: You do not have permission to run database clear.");
 
             var logs = new List<string>();
             logs.Add("Starting database transaction purge...");
@@ -1092,7 +1092,7 @@ namespace Talnomex.Backend.Controllers
         {
             var hasRepairPerm = await CheckHasRepairPermissionAsync();
             if (!hasRepairPerm)
-                return Forbid("Access Denied: You do not have permission to purge payroll data.");
+                return StatusCode(403, "Access Denied: You do not have permission to purge payroll data.");
 
             var logs = new List<string>();
             logs.Add("Starting full Payroll Data purge (Master Details + Payroll Transactions)...");
