@@ -46,4 +46,9 @@ if ! port_up 2525; then
   setsid nohup /usr/bin/aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/maildir" >"$RUN/aiosmtpd.log" 2>&1 &
 fi
 wait_port 2525
+# Exchange-rate stand-in (stubs/exchange-rates): answers as open.er-api.com and api.frankfurter.dev.
+if ! port_up 5081; then
+  setsid nohup python3 "$ROOT/stubs/exchange-rates/server.py" 5081 >"$RUN/exchange-rates.log" 2>&1 &
+fi
+wait_port 5081
 echo "services up (run folder $RUN)"

@@ -30,6 +30,8 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // setup: company, settings, currencies, periods, year end, chart of accounts
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.YearEndService>();
 
         var app = builder.Build();
 

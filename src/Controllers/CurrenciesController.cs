@@ -13,11 +13,13 @@ namespace Talnomex.Backend.Controllers
     {
         private readonly CompanyDbContext _context;
         private readonly IHttpClientFactory _httpClientFactory;
+        private readonly IConfiguration _configuration;
 
-        public CurrenciesController(CompanyDbContext context, IHttpClientFactory httpClientFactory)
+        public CurrenciesController(CompanyDbContext context, IHttpClientFactory httpClientFactory, IConfiguration configuration)
         {
             _context = context;
             _httpClientFactory = httpClientFactory;
+            _configuration = configuration;
         }
 
         [HttpGet]
@@ -382,7 +384,7 @@ namespace Talnomex.Backend.Controllers
                 // ends the sync with a 502 status, and the fallback feed is not tried.
                 client.Timeout = TimeSpan.FromSeconds(10);
 
-                var response = await client.GetAsync($"https://open.er-api.com/v6/latest/{home.Code}");
+                var response = await client.GetAsync($"{_configuration["ExchangeRates:ErApiUrl"] ?? "https://open.er-api.com/v6/latest"}/{home.Code}");
                 if (response.IsSuccessStatusCode)
                 {
                     var json = await response.Content.ReadAsStringAsync();
@@ -403,7 +405,7 @@ namespace Talnomex.Backend.Controllers
                 if (ratesPerHome.Count == 0)
                 {
                     feedSource = "ECB (Frankfurter)";
-                    response = await client.GetAsync($"https://api.frankfurter.dev/v1/latest?base={home.Code}");
+                    response = await client.GetAsync($"{_configuration["ExchangeRates:FrankfurterUrl"] ?? "https://api.frankfurter.dev/v1/latest"}?base={home.Code}");
                     if (response.IsSuccessStatusCode)
                     {
                         var json = await response.Content.ReadAsStringAsync();

@@ -428,7 +428,7 @@ namespace Talnomex.Backend.Data
 
             // Seed default Currency (ZAR Base Currency)
             modelBuilder.Entity<Currency>().HasData(
-                new Currency { CurrencyId = Guid.Parse("00000000-0000-0000-0000-000000000001"), Code = "ZAR", Name = "South African Rand", Symbol = "R", IsHome = true }
+                new Currency { CurrencyId = Guid.Parse("00000000-0000-0000-0000-000000000001"), Code = "ZAR", Name = "South African Rand", Symbol = "R", IsHome = true, DecimalPlaces = 2, IsActive = true }
             );
 
             // Configure unique Code on Currency

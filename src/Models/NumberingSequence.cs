@@ -11,7 +11,7 @@ namespace Talnomex.Backend.Models
         public string ModuleKey { get; set; } = string.Empty; // e.g., "Leasing", "Equipment"
 
         [Required]
-        [MaxLength(3)]
+        [MaxLength(4)] // the default supplier-invoice prefix "SINV" has four letters
         public string Prefix { get; set; } = string.Empty; // e.g., "LST", "ASS"
 
         /// <summary>
