@@ -224,8 +224,15 @@ public class SetupTests(AppServer app) : IClassFixture<AppServer>
         await AccountsAsync(client);
         var year = Id(await YearAsync(client, "FY2019", "2018-03-01"), "financialYearId");
         Assert.Contains((await Get(client, "/api/YearEnd/years")).EnumerateArray(), y => Id(y, "financialYearId") == year);
+        // An income balance made with the program's own endpoints: an opening balance on a
+        // balance-sheet account that is then reclassified as revenue.
+        var income = Id(await Post(client, "/api/GLAccounts", new { accountNumber = "4900", accountName = "Other income", categoryId = 310, openingBalance = 500m, openingBalanceDate = "2018-06-30" }), "accountId");
+        await Ok(await client.PutAsJsonAsync($"/api/GLAccounts/{income}", new { accountName = "Other income", categoryId = 400, isActive = true }));
 
         await Ok(await client.PostAsync($"/api/YearEnd/close/{year}", null));
+        const string closing = "SELECT sum(l.\"{0}\") FROM \"JournalLines\" l JOIN \"ChartOfAccounts\" a ON a.\"AccountId\" = l.\"AccountId\" JOIN \"JournalEntries\" j ON j.\"JournalId\" = l.\"JournalId\" WHERE j.\"Reference\" = 'YEC-FY2019' AND a.\"AccountNumber\" = '{1}'";
+        Assert.Equal(500m, await app.ScalarAsync(string.Format(closing, "Debit", "4900")));
+        Assert.Equal(500m, await app.ScalarAsync(string.Format(closing, "Credit", "3900")));
         await Refused(await client.PostAsync($"/api/YearEnd/close/{year}", null), "already be closed");
         var periods = (await Get(client, "/api/FinancialPeriods")).EnumerateArray().Where(p => Id(p, "financialYearId") == year).ToList();
         Assert.Equal(12, periods.Count);
@@ -247,7 +254,8 @@ public class SetupTests(AppServer app) : IClassFixture<AppServer>
         await Refused(await client.GetAsync($"/api/Budgets/grid/{Guid.NewGuid()}"), "not found", HttpStatusCode.NotFound);
         var grid = await Get(client, $"/api/Budgets/grid/{yearId}?costCenterId={centre}");
         var rows = grid.GetProperty("accounts").EnumerateArray().Select(a => a.GetProperty("accountNumber").GetString()).ToList();
-        Assert.Equal(["4100", "6100", "6200", "6300", "6400"], rows);
+        // Income and expense posting accounts only (the year-end test may add 4900).
+        Assert.Equal(["4100", "6100", "6200", "6300", "6400"], rows.Where(n => n != "4900"));
 
         var sales = Id(accounts["4100"], "accountId");
         var march = Id(year.GetProperty("periods")[0], "financialPeriodId");
