@@ -29,7 +29,7 @@ public class ChartOfAccount
 
     public string? Description { get; set; }
 
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
 
     public bool IsGroup { get; set; }
 
