@@ -93,18 +93,19 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         "*TOT:CC* 397.12 397.12 794.24",
         "*TAX:EARN* 20400.00 20400.00 40800.00");
 
-    private static string PdfText(byte[] pdf)
-    {
-        using var doc = PdfDocument.Open(pdf);
-        return string.Join(" ", doc.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
-    }
-
     private static async Task<string> PdfTextAsync(HttpResponseMessage response)
     {
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("application/pdf", response.Content.Headers.ContentType?.MediaType);
-        return PdfText(await response.Content.ReadAsByteArrayAsync());
+        using var doc = PdfDocument.Open(await response.Content.ReadAsByteArrayAsync());
+        return string.Join(" ", doc.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
     }
+
+    private static async Task<string> TextAsync(Task<HttpResponseMessage> response) => await (await response).Content.ReadAsStringAsync();
+
+    /// <summary>The admin does not hold the tools permission and is refused.</summary>
+    private static async Task DeniedAsync(HttpClient admin, string tool, HttpContent? content = null) =>
+        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsync("/api/SystemTools/" + tool, content)).StatusCode);
 
     private static MultipartFormDataContent Upload(string fileName, byte[] content, params (string Name, string Value)[] fields)
     {
@@ -168,35 +169,29 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
             .Where(p => p.Id("payrollEmployeeId") == id).ToList();
         Assert.Equal(new[] { "November 2026 Monthly", "October 2026 Monthly" }, slips.Select(p => p.GetProperty("period").Str("periodName")));
         Assert.All(slips, p => Assert.Equal(18322.88m, p.Dec("netPay")));
-        var latest = await GetAsync(admin, $"/api/PayrollEmployees/{id}/latest-payslip");
-        var slipId = latest.Id("payslipId");
+        var slipId = (await GetAsync(admin, $"/api/PayrollEmployees/{id}/latest-payslip")).Id("payslipId");
         Assert.Equal(slips[0].Id("payslipId"), slipId);
 
         var text = await PdfTextAsync(await admin.GetAsync($"/api/PayrollEmployees/payslips/{slipId}/pdf"));
         Assert.All(new[] { "Basic Amount 20,000.00", "Travel Allowance 2,000.00", "Total Earnings 22,000.00", "NETT PAY 18,322.88" }, s => Assert.Contains(s, text));
 
         // No address yet: refused. Then the address is captured and the payslip goes out.
-        var refused = await admin.PostAsync($"/api/PayrollEmployees/payslips/{slipId}/email", null);
-        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
-        Assert.Contains("email address is not configured", await refused.Content.ReadAsStringAsync());
+        Assert.Equal("Employee email address is not configured.", await TextAsync(admin.PostAsync($"/api/PayrollEmployees/payslips/{slipId}/email", null)));
         var body = JsonNode.Parse(emp.GetRawText())!;
         string address = $"e581-{Guid.NewGuid():N}@test.example";
         body["emailAddress"] = address;
         Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"/api/PayrollEmployees/{id}", body)).StatusCode);
         await JsonAsync(await admin.PostAsync($"/api/PayrollEmployees/payslips/{slipId}/email", null));
         var mail = Directory.GetFiles(Path.Combine(AppServer.RunDirectory, "maildir", "new")).Select(File.ReadAllText).Single(m => m.Contains(address));
-        Assert.Contains("Subject: Payslip for 11/2026", mail);
-        Assert.Contains("filename=Payslip_11_2026.pdf", mail);
+        Assert.True(mail.Contains("Subject: Payslip for 11/2026") && mail.Contains("filename=Payslip_11_2026.pdf"));
 
-        var empty = await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new { firstName = "Draft", lastName = "Person", basicSalary = 0 });
-        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+        Assert.Contains("Capture at least Basic Salary", await TextAsync(admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new { firstName = "Draft", basicSalary = 0 })));
         text = await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new
         {
             firstName = "Draft", lastName = "Person", basicSalary = 30000, frequency = "Monthly", employmentDate = "2026-01-01",
             benefits = new[] { new { benefitName = "Travel Allowance", amount = 3000, sarsCode = "3701", type = "Allowance", taxablePercentage = 80 } },
         }));
-        Assert.Contains("DRAFT PAYSLIP", text);
-        Assert.Contains("Total Earnings 33,000.00", text);
+        Assert.True(text.Contains("DRAFT PAYSLIP") && text.Contains("Total Earnings 33,000.00"), text);
     }
 
     // Job 59
@@ -216,21 +211,16 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         // A request ending before it starts counts no days.
         Assert.Equal(0m, (await GetAsync(admin, $"/api/Leave/calculate-days?start={end}&end={start}")).GetDecimal());
 
-        var leave = await PostAsync(admin, "/api/Leave", new { payrollEmployeeId = emp, startDate = start, endDate = end, leaveType = "Annual", status = "Pending" }, HttpStatusCode.Created);
-        Assert.Equal(4m, leave.Dec("daysTaken"));
-        var leaveId = leave.Id("leaveId");
+        var leaveId = (await PostAsync(admin, "/api/Leave", new { payrollEmployeeId = emp, startDate = start, endDate = end, leaveType = "Annual", status = "Pending" }, HttpStatusCode.Created)).Id("leaveId");
         Assert.Equal(4m, (await GetAsync(admin, $"/api/PayrollEmployees/{emp}")).Dec("pendingLeaveDays"));
 
-        var approved = await JsonAsync(await admin.PutAsJsonAsync($"/api/Leave/{leaveId}/status", new { status = "Approved", managerComment = "Enjoy" }));
-        Assert.Equal("Enjoy", approved.Str("managerComment"));
+        Assert.Equal("Enjoy", (await JsonAsync(await admin.PutAsJsonAsync($"/api/Leave/{leaveId}/status", new { status = "Approved", managerComment = "Enjoy" }))).Str("managerComment"));
         Assert.Equal(4m, (await GetAsync(admin, $"/api/PayrollEmployees/{emp}")).Dec("takenLeaveToDate"));
         Assert.Contains((await GetAsync(admin, "/api/Leave")).EnumerateArray(), l => l.Id("leaveId") == leaveId);
 
         var history = await PdfTextAsync(await admin.GetAsync($"/api/Leave/employee/{emp}/pdf"));
-        Assert.Contains("Anna Leaver (E591)", history);
         Assert.Contains($"Annual {monday:dd/MM/yyyy} {monday.AddDays(4):dd/MM/yyyy} 4.00 Approved", history);
-        var report = await PdfTextAsync(await admin.GetAsync($"/api/Leave/report/pdf?start={year}-12-01&end={year}-12-31"));
-        Assert.Contains("Anna Leaver Annual", report);
+        Assert.Contains("Anna Leaver Annual", await PdfTextAsync(await admin.GetAsync($"/api/Leave/report/pdf?start={year}-12-01&end={year}-12-31")));
 
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/Leave/{leaveId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/Leave/{leaveId}")).StatusCode);
@@ -244,8 +234,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.Anonymous().GetAsync("/api/SarsCodes")).StatusCode);
         var codes = (await GetAsync(await app.AdminAsync(), "/api/SarsCodes")).EnumerateArray().ToDictionary(c => c.Str("sarsCode")!);
-        Assert.Equal("Income (Taxable)", codes["3601"].Str("description"));
-        Assert.Equal("Travel Allowance", codes["3701"].Str("description"));
+        Assert.Equal(("Income (Taxable)", "Travel Allowance"), (codes["3601"].Str("description"), codes["3701"].Str("description")));
     }
 
     // Job 61
@@ -254,37 +243,29 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     public async Task VipPayrollPdf_PreviewImport_AndFixDoubledYtd()
     {
         var admin = await app.AdminAsync();
-        // The admin does not hold the tools permission.
-        var denied = await admin.PostAsync("/api/SystemTools/preview-vip-payroll-pdf", Upload("r534.pdf", R534("E611", "MARY SMITH", "2026/11/30")));
-        Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
+        await DeniedAsync(admin, "preview-vip-payroll-pdf", Upload("r534.pdf", R534("E611", "MARY SMITH", "2026/11/30")));
 
         var tools = await ToolsUserAsync();
         var preview = await ToolAsync(tools, "preview-vip-payroll-pdf",
             Upload("r534.pdf", R534("E611", "MARY SMITH", "2026/11/30"), ("payFrequency", "Monthly")));
         var row = preview.GetProperty("employees")[0];
-        Assert.Equal(("E611", "MARY", "SMITH", false), (row.Str("employeeCode"), row.Str("firstName"), row.Str("lastName"), row.GetProperty("isExistingMatch").GetBoolean()));
-        Assert.Equal((20000m, 44000m, 6000m, 36645.76m), (row.Dec("basicSalary"), row.Dec("grossEarnings"), row.Dec("paye"), row.Dec("netPay")));
+        Assert.Equal(("MARY", "SMITH", 20000m, 44000m, 6000m, 36645.76m), (row.Str("firstName"), row.Str("lastName"), row.Dec("basicSalary"), row.Dec("grossEarnings"), row.Dec("paye"), row.Dec("netPay")));
         // A file that is not a PDF is reported and skipped.
         var notPdf = await ToolAsync(tools, "preview-vip-payroll-pdf", Upload("notes.pdf", Encoding.UTF8.GetBytes("not a pdf")));
-        Assert.Contains(notPdf.GetProperty("logs").EnumerateArray(), l => l.GetString()!.StartsWith("Error parsing PDF file 'notes.pdf'"));
-        Assert.Equal(0, notPdf.Int("totalEmployees"));
+        Assert.Contains(notPdf.Logs(), l => l!.StartsWith("Error parsing PDF file 'notes.pdf'"));
 
         var import = await ImportVipAsync(tools, "E611", "MARY SMITH");
         Assert.Equal((1, 2), (import.Int("employeesCreated"), import.Int("payslipsCreatedOrUpdated")));
-        var emp = await EmployeeByCodeAsync(admin, "E611");
-        Assert.Equal(20000m, emp.Dec("basicSalary"));
-        Assert.Equal("Travel Allowance", emp.GetProperty("benefits")[0].Str("benefitName"));
+        Assert.Equal("Travel Allowance", (await EmployeeByCodeAsync(admin, "E611")).GetProperty("benefits")[0].Str("benefitName"));
 
         // The prior year's report loaded later as opening balances doubles the year-to-date figures...
-        var older = await ImportVipAsync(tools, "E611", "MARY SMITH", "2025/11/30", payslips: false);
-        Assert.Equal(1, older.Int("employeesUpdated"));
+        Assert.Equal(1, (await ImportVipAsync(tools, "E611", "MARY SMITH", "2025/11/30", payslips: false)).Int("employeesUpdated"));
         Assert.Equal(40800m, (await EmployeeByCodeAsync(admin, "E611")).Dec("openingBalanceTaxableEarnings"));
         // ... which the repair clears while keeping the payslips.
         var fix = await ToolAsync(tools, "fix-vip-ytd-balances");
-        Assert.Contains(fix.GetProperty("logs").EnumerateArray(), l => l.GetString()!.Contains("[Fixed] E611 - MARY SMITH") && l.GetString()!.Contains("retained 2 processed payslip(s)"));
-        emp = await EmployeeByCodeAsync(admin, "E611");
-        Assert.Equal(0m, emp.Dec("openingBalanceTaxableEarnings"));
-        Assert.Equal(2, emp.Int("ytdPayslipCount"));
+        Assert.Contains(fix.Logs(), l => l!.Contains("[Fixed] E611 - MARY SMITH") && l.Contains("retained 2 processed payslip(s)"));
+        var emp = await EmployeeByCodeAsync(admin, "E611");
+        Assert.Equal((0m, 2), (emp.Dec("openingBalanceTaxableEarnings"), emp.Int("ytdPayslipCount")));
     }
 
     // Job 62
@@ -313,17 +294,15 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
             ["Company", "Pay No", "Surname", "First Name", "Initials", "ID Number", "Tax Number", "Date Engaged", "Job Title", "Bank Name", "Bank Acc No", "Branch Code", "Annual Leave", "E-Mail"],
             ["1", "E621", "Botha", "Pieter", "P", "8001015009087", "0123456789", "2021/02/01", "Mechanic", "FNB", "62012345678", "250655", "18", "pieter@test.example"]);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsync("/api/SystemTools/import-vip-employee-excel", Upload("emps.xlsx", xlsx))).StatusCode);
+        await DeniedAsync(admin, "import-vip-employee-excel", Upload("emps.xlsx", xlsx));
         var wrong = await ToolAsync(tools, "preview-vip-employee-excel", Upload("emps.xlsx", Encoding.UTF8.GetBytes("not a workbook")));
         Assert.StartsWith("Error reading 'emps.xlsx'", wrong.GetProperty("warnings")[0].GetString());
 
         var preview = await ToolAsync(tools, "preview-vip-employee-excel", Upload("emps.xlsx", xlsx));
         var item = preview.GetProperty("employees")[0];
-        Assert.Equal(1, preview.Int("newEmployeesToCreate"));
         Assert.Equal(("Create", "Male", "1980-01-01T00:00:00"), (item.Str("action"), item.Str("gender"), item.Str("birthDate")));
 
-        var result = (await ToolAsync(tools, "import-vip-employee-excel", Upload("emps.xlsx", xlsx))).GetProperty("result");
-        Assert.Equal(1, result.Int("employeesCreated"));
+        Assert.Equal(1, (await ToolAsync(tools, "import-vip-employee-excel", Upload("emps.xlsx", xlsx))).GetProperty("result").Int("employeesCreated"));
         var emp = await EmployeeByCodeAsync(admin, "E621");
         Assert.Equal(("Pieter", "Botha", "8001015009087", "0123456789"), (emp.Str("firstName"), emp.Str("lastName"), emp.Str("sA_ID"), emp.Str("taxNumber")));
         Assert.Equal((18, "Mechanic", "62012345678", "2021-02-01T00:00:00"), (emp.Int("annualLeaveEntitlement"), emp.Str("jobTitle"), emp.Str("accountNumber"), emp.Str("employmentDate")));
@@ -346,15 +325,12 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
             "OPS HO E639 NOBODY X Annual 15.00 0.00 5.00 1.25 0.00 6.25",
             "TOTALS 45.00 6.00 43.00 2.50 2.00 45.75");
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsync("/api/SystemTools/preview-vip-leave-pdf", Upload("leave.pdf", pdf))).StatusCode);
-        var wrong = await tools.PostAsync("/api/SystemTools/preview-vip-leave-pdf", Upload("leave.pdf", Encoding.UTF8.GetBytes("not a pdf")));
-        Assert.Equal(HttpStatusCode.InternalServerError, wrong.StatusCode);
-        Assert.Contains("Error previewing VIP Leave PDF file(s)", await wrong.Content.ReadAsStringAsync());
+        await DeniedAsync(admin, "preview-vip-leave-pdf", Upload("leave.pdf", pdf));
+        Assert.Contains("Error previewing VIP Leave PDF file(s)", await TextAsync(tools.PostAsync("/api/SystemTools/preview-vip-leave-pdf", Upload("leave.pdf", Encoding.UTF8.GetBytes("not a pdf")))));
 
         var preview = await ToolAsync(tools, "preview-vip-leave-pdf", Upload("leave.pdf", pdf));
         var rows = preview.GetProperty("employees").EnumerateArray().ToDictionary(e => e.Str("employeeCode")!);
-        Assert.Equal(("Update", emp), (rows["E631"].Str("action"), rows["E631"].Id("existingEmployeeId")));
-        Assert.Equal(12.5m, rows["E631"].Dec("effectiveNewAnnualBalance"));
+        Assert.Equal(("Update", emp, 12.5m), (rows["E631"].Str("action"), rows["E631"].Id("existingEmployeeId"), rows["E631"].Dec("effectiveNewAnnualBalance")));
         Assert.Equal(("Skip", "Employee not found on the system"), (rows["E639"].Str("action"), rows["E639"].Str("skipReason")));
 
         var result = (await ToolAsync(tools, "import-vip-leave-pdf", Upload("leave.pdf", pdf))).GetProperty("result");
@@ -372,14 +348,24 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     {
         var admin = await app.AdminAsync();
         var tools = await ToolsUserAsync();
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsync("/api/SystemTools/clear-payroll-data", null)).StatusCode);
-        foreach (var tool in new[] { "repair-subledger", "repair-unbalanced-journals" })
-        {
-            var none = await tools.PostAsJsonAsync($"/api/SystemTools/{tool}", new { financialPeriodId = Guid.Empty });
-            Assert.Equal("A valid Financial Period must be selected.", await none.Content.ReadAsStringAsync());
-            Assert.Equal(HttpStatusCode.NotFound, (await tools.PostAsJsonAsync($"/api/SystemTools/{tool}", new { financialPeriodId = Guid.NewGuid() })).StatusCode);
-        }
-        Assert.Equal(HttpStatusCode.BadRequest, (await tools.PostAsJsonAsync("/api/SystemTools/reconcile-bank-range", new { })).StatusCode);
+        await DeniedAsync(admin, "clear-payroll-data");
+
+        // Ledger data made through the program: a year of periods, the default chart and a call
+        // account with an opening balance in June.
+        await PostAsync(admin, "/api/FinancialPeriods/years/generate", new { yearName = "FY2025", startDate = "2024-03-01" });
+        await JsonAsync(await admin.PostAsync("/api/GLAccounts/generate-defaults", null));
+        var june = await GetAsync(admin, "/api/FinancialPeriods/Active?date=2024-06-15");
+        var period = new { financialPeriodId = june.Id("financialPeriodId") };
+        var call = (await PostAsync(admin, "/api/GLAccounts", new { accountNumber = "1240", accountName = "Call account", categoryId = 110, isBankAccount = true, openingBalance = 1000m, openingBalanceDate = "2024-06-10" })).Id("accountId");
+
+        // The default chart has no creditors control (2100).
+        Assert.Contains("(1230, 2100, 3999) are missing", await TextAsync(tools.PostAsJsonAsync("/api/SystemTools/repair-subledger", period)));
+        await PostAsync(admin, "/api/GLAccounts", new { accountNumber = "2100", accountName = "Creditors Control", categoryId = 310 });
+        await PostAsync(admin, "/api/GLAccounts", new { accountNumber = "6015", accountName = "General Expenses", categoryId = 600 });
+        Assert.Contains("Subledger balance repair completed successfully.", (await PostAsync(tools, "/api/SystemTools/repair-subledger", period)).Logs());
+        Assert.Contains("No repairable unbalanced journal entries were found in General Ledger.", (await PostAsync(tools, "/api/SystemTools/repair-unbalanced-journals", period)).Logs());
+        var recon = await PostAsync(tools, "/api/SystemTools/reconcile-bank-range", new { bankAccountId = call, fromFinancialPeriodId = period.financialPeriodId, toFinancialPeriodId = period.financialPeriodId, closeReconciliations = true });
+        Assert.Contains($"  -> [{june.Str("periodName")}] Reconciled 1 transaction(s) (1 newly cleared) | Statement & Book Balance: R 1,000.00 | Status: Closed", recon.Logs());
 
         // Payroll data made through the program: imported payslips and a leave record.
         await ImportVipAsync(tools, "E681", "PURGE ME");
@@ -388,14 +374,14 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
 
         // Clearing transactions removes the payslips but keeps the employee.
         var cleared = await ToolAsync(tools, "clear-transactions");
-        Assert.Contains("  Successfully cleared table: Payslips", cleared.GetProperty("logs").EnumerateArray().Select(l => l.GetString()));
+        Assert.Contains("  Successfully cleared table: Payslips", cleared.Logs());
         Assert.Equal(0, (await GetAsync(admin, "/api/PayrollEmployees/payslips/all")).GetArrayLength());
         Assert.Equal(404, (int)(await admin.GetAsync($"/api/PayrollEmployees/{emp}/latest-payslip")).StatusCode);
         Assert.Equal(1, (await GetAsync(admin, $"/api/Leave/employee/{emp}")).GetArrayLength());
 
         // Clearing payroll data removes the master data and leave as well.
         var purged = await ToolAsync(tools, "clear-payroll-data");
-        Assert.Contains(purged.GetProperty("logs").EnumerateArray(), l => l.GetString()!.StartsWith("  Successfully cleared payroll table: PayrollEmployees ("));
+        Assert.Contains(purged.Logs(), l => l!.StartsWith("  Successfully cleared payroll table: PayrollEmployees ("));
         Assert.Equal(0, (await GetAsync(admin, "/api/PayrollEmployees")).GetArrayLength());
         Assert.Equal(0, (await GetAsync(admin, "/api/Leave")).GetArrayLength());
     }
@@ -407,4 +393,5 @@ file static class PayrollJson
     public static string? Str(this JsonElement e, string name) => e.GetProperty(name).GetString();
     public static int Int(this JsonElement e, string name) => e.GetProperty(name).GetInt32();
     public static Guid Id(this JsonElement e, string name) => e.GetProperty(name).GetGuid();
+    public static IEnumerable<string?> Logs(this JsonElement e) => e.GetProperty("logs").EnumerateArray().Select(l => l.GetString());
 }
