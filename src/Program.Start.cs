@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
 using Talnomex.Backend.Data;
+using Talnomex.Backend.Services.Accounting;
+using Talnomex.Backend.Services.Billing;
 using Talnomex.Backend.Services.BankIntegration;
 using Talnomex.Backend.Services.Payroll;
 using Talnomex.Backend.Services.Security;
@@ -30,6 +32,17 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // gl: general ledger, cash book and bank
+        builder.Services.AddScoped<ForexService>();
+        builder.Services.AddScoped<SubLedgerAllocationService>();
+        builder.Services.AddScoped<IBankConnector, FnbBankConnector>();
+        builder.Services.AddScoped<IBankConnectorFactory, BankConnectorFactory>();
+        builder.Services.AddScoped<IEncryptionService, AesEncryptionService>();
+        builder.Services.AddScoped<BankSyncService>();
+        builder.Services.AddScoped<IStdbBillingService, StdbBillingService>();
+        builder.Services.AddScoped<BankPdfImportService>();
+        builder.Services.AddScoped<BankReconciliationService>();
+        builder.Services.AddScoped<CsvImportService>();
 
         var app = builder.Build();
 

@@ -1007,7 +1007,7 @@ public class CashBankTransactionsController : ControllerBase
 
                 // VAT lines are added only for account-mapped lines and are always booked in home
                 // currency. Input VAT applies to outflows, output VAT to inflows.
-                if (line.MappingType == EntityMappingType.Account && line.VatAmount != 0)
+                if (line.MappingType == EntityMappingType.GL_Account && line.VatAmount != 0)
                 {
                     var vatControl = tx.TotalAmount < 0 ? vatInputControl : vatOutputControl;
                     journal.Lines.Add(new JournalLine

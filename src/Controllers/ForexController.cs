@@ -42,7 +42,7 @@ public class ForexController : ControllerBase
             // Only the period id from the body is used. A missing FinancialPeriodId binds to
             // Guid.Empty and still reaches the service.
             await _forexService.ProcessRevaluationAsync(request.FinancialPeriodId);
-            return Ok(new cf<bool, string>(true, "Revaluation journals posted successfully."));
+            return Ok(new Tuple<bool, string>(true, "Revaluation journals posted successfully."));
         }
         catch (Exception ex)
         {

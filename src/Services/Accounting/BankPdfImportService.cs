@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using UglyToad.PdfPig;
-using Talnomex.Backend.Services.Processing;
 
 namespace Talnomex.Backend.Services.Accounting
 {

@@ -257,7 +257,7 @@ namespace Talnomex.Backend.Services.Accounting
             {
                 var h = headers[i].ToLowerInvariant();
 
-                if (type == CsvImportType.BankTransactions)
+                if (type == CsvImportType.BankImport)
                 {
                     if (h.Contains("date") || h.Contains("datum") || h.Contains("txn"))
                         mappings.TransactionDateColumn = i;
@@ -290,7 +290,7 @@ namespace Talnomex.Backend.Services.Accounting
 
             // Required columns that were not found fall back to fixed positions 0, 1, 2 (and 3 for
             // invoices). A fallback can point at a column already mapped to another field.
-            if (type == CsvImportType.BankTransactions)
+            if (type == CsvImportType.BankImport)
             {
                 if (!mappings.TransactionDateColumn.HasValue) mappings.TransactionDateColumn = 0;
                 if (!mappings.DescriptionColumn.HasValue) mappings.DescriptionColumn = 1;
@@ -322,7 +322,7 @@ namespace Talnomex.Backend.Services.Accounting
             int importedCount = 0;
             int startRow = headerRowIndex + 1;
 
-            if (importType == CsvImportType.BankTransactions)
+            if (importType == CsvImportType.BankImport)
             {
                 if (targetBankAccountId == null)
                     throw new ArgumentException("BankAccountId is required for bank transaction imports.");
