@@ -25,7 +25,6 @@ public class JournalEntry
 
     public DateTime JournalDate { get; set; }
 
-    [Required]
     [MaxLength(50)]
     public string Reference { get; set; } = string.Empty;
 
