@@ -350,22 +350,28 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         var tools = await ToolsUserAsync();
         await DeniedAsync(admin, "clear-payroll-data");
 
-        // Ledger data made through the program: a year of periods, the default chart and a call
-        // account with an opening balance in June.
+        // Ledger data made through the program: a year of periods, the default chart (which has no
+        // creditors control 2100 nor 3999), a customer whose opening balance was captured twice
+        // and a receipt of 150 into the bank.
         await PostAsync(admin, "/api/FinancialPeriods/years/generate", new { yearName = "FY2025", startDate = "2024-03-01" });
         await JsonAsync(await admin.PostAsync("/api/GLAccounts/generate-defaults", null));
         var june = await GetAsync(admin, "/api/FinancialPeriods/Active?date=2024-06-15");
         var period = new { financialPeriodId = june.Id("financialPeriodId") };
-        var call = (await PostAsync(admin, "/api/GLAccounts", new { accountNumber = "1240", accountName = "Call account", categoryId = 110, isBankAccount = true, openingBalance = 1000m, openingBalanceDate = "2024-06-10" })).Id("accountId");
-
-        // The default chart has no creditors control (2100).
         Assert.Contains("(1230, 2100, 3999) are missing", await TextAsync(tools.PostAsJsonAsync("/api/SystemTools/repair-subledger", period)));
-        await PostAsync(admin, "/api/GLAccounts", new { accountNumber = "2100", accountName = "Creditors Control", categoryId = 310 });
-        await PostAsync(admin, "/api/GLAccounts", new { accountNumber = "6015", accountName = "General Expenses", categoryId = 600 });
-        Assert.Contains("Subledger balance repair completed successfully.", (await PostAsync(tools, "/api/SystemTools/repair-subledger", period)).Logs());
+        foreach (var (number, name, category) in new[] { ("2100", "Creditors Control", 310), ("3999", "Opening Balance Equity", 200), ("6015", "General Expenses", 600) })
+            await PostAsync(admin, "/api/GLAccounts", new { accountNumber = number, accountName = name, categoryId = category });
+        var acc = (await GetAsync(admin, "/api/GLAccounts")).EnumerateArray().ToDictionary(a => a.Str("accountNumber")!, a => a.Id("accountId"));
+        var customer = (await PostAsync(admin, "/api/CustomerAccounts", new { customerName = "Acme" })).Id("customerAccountId");
+        object Line(string account, decimal debit, decimal credit) => new { accountId = acc[account], debit, credit, customerAccountId = account == "1230" ? customer : (Guid?)null };
+        foreach (var (reference, lines) in new[] { ("OB-ACME", new[] { Line("1230", 500, 0), Line("3999", 0, 500) }), ("OB-ACME", new[] { Line("1230", 500, 0), Line("3999", 0, 500) }), ("RC-1", new[] { Line("1210", 150, 0), Line("1230", 0, 150) }) })
+            await PostAsync(admin, "/api/Journals", new { journalDate = "2024-06-10", reference, description = reference, isPosted = true, lines }, HttpStatusCode.Created);
+
+        var repair = await PostAsync(tools, "/api/SystemTools/repair-subledger", period);
+        Assert.Contains($"Removed 1 duplicate customer opening balance journal entries in {june.Str("periodName")}.", repair.Logs());
+        Assert.Equal(350m, (await GetAsync(admin, "/api/CustomerAccounts")).EnumerateArray().Single(c => c.Id("customerAccountId") == customer).Dec("currentBalance"));
         Assert.Contains("No repairable unbalanced journal entries were found in General Ledger.", (await PostAsync(tools, "/api/SystemTools/repair-unbalanced-journals", period)).Logs());
-        var recon = await PostAsync(tools, "/api/SystemTools/reconcile-bank-range", new { bankAccountId = call, fromFinancialPeriodId = period.financialPeriodId, toFinancialPeriodId = period.financialPeriodId, closeReconciliations = true });
-        Assert.Contains($"  -> [{june.Str("periodName")}] Reconciled 1 transaction(s) (1 newly cleared) | Statement & Book Balance: R 1,000.00 | Status: Closed", recon.Logs());
+        var recon = await PostAsync(tools, "/api/SystemTools/reconcile-bank-range", new { bankAccountId = acc["1210"], fromFinancialPeriodId = period.financialPeriodId, toFinancialPeriodId = period.financialPeriodId, closeReconciliations = true });
+        Assert.Contains($"  -> [{june.Str("periodName")}] Reconciled 1 transaction(s) (1 newly cleared) | Statement & Book Balance: R 150.00 | Status: Closed", recon.Logs());
 
         // Payroll data made through the program: imported payslips and a leave record.
         await ImportVipAsync(tools, "E681", "PURGE ME");
