@@ -91,7 +91,7 @@ namespace Talnomex.Backend.Controllers
             {
                 // A literal "null" body deserializes to null rather than throwing, hence the
                 // separate null check.
-                mappings = System.Text.Json.JsonSerializer.Deserialize<Services.Accounting.CsvImportService.ColumnMappings>(mappingsJson);
+                mappings = System.Text.Json.JsonSerializer.Deserialize<Services.Accounting.CsvImportService.ColumnMappings>(mappingsJson, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web));
                 if (mappings == null)
                     return BadRequest("Invalid column mappings JSON.");
             }
@@ -194,7 +194,7 @@ namespace Talnomex.Backend.Controllers
             {
                 // Mappings come from the stored template, so a file is always read with the
                 // delimiter and header row saved alongside them.
-                mappings = System.Text.Json.JsonSerializer.Deserialize<Services.Accounting.CsvImportService.ColumnMappings>(template.ColumnMappingsJson);
+                mappings = System.Text.Json.JsonSerializer.Deserialize<Services.Accounting.CsvImportService.ColumnMappings>(template.ColumnMappingsJson, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web));
                 if (mappings == null)
                     return BadRequest("Invalid template column mappings.");
             }

@@ -224,7 +224,7 @@ namespace Talnomex.Backend.Services.Accounting
                 {
                     // Unreadable mapping JSON is ignored and leaves the default empty mappings, so
                     // the preview still returns.
-                    result.SuggestedMappings = JsonSerializer.Deserialize<ColumnMappings>(matchedTemplate.ColumnMappingsJson) ?? new ColumnMappings();
+                    result.SuggestedMappings = JsonSerializer.Deserialize<ColumnMappings>(matchedTemplate.ColumnMappingsJson, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? new ColumnMappings();
                 }
                 catch { }
             }
