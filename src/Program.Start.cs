@@ -30,6 +30,8 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // master data: fixed assets
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.FixedAssetService>();
 
         var app = builder.Build();
 

@@ -19,7 +19,8 @@ public class FixedAsset
     [MaxLength(255)]
     public string AssetName { get; set; } = string.Empty;
 
-    [Required]
+    // Sent empty by the client: the number is generated on save and the preview runs without one.
+    [Required(AllowEmptyStrings = true)]
     [MaxLength(20)]
     public string AssetNumber { get; set; } = string.Empty;
 

@@ -113,4 +113,27 @@ namespace Talnomex.Backend.Models.Dtos
         public string PeriodName { get; set; } = string.Empty;
         public string Message { get; set; } = string.Empty;
     }
+
+    /// <summary>
+    /// A journal the asset calculations would post, shown before anything is saved.
+    /// </summary>
+    public class ProposedJournalDto
+    {
+        public string Reference { get; set; } = string.Empty;
+        public DateTime JournalDate { get; set; }
+        public string Description { get; set; } = string.Empty;
+        public string PeriodName { get; set; } = string.Empty;
+        public decimal TotalDebit { get; set; }
+        public decimal TotalCredit { get; set; }
+        public List<ProposedJournalLineDto> Lines { get; set; } = new();
+    }
+
+    public class ProposedJournalLineDto
+    {
+        public string AccountNumber { get; set; } = string.Empty;
+        public string AccountName { get; set; } = string.Empty;
+        public decimal Debit { get; set; }
+        public decimal Credit { get; set; }
+        public string Narration { get; set; } = string.Empty;
+    }
 }
