@@ -49,6 +49,8 @@ internal partial class Program
         builder.Services.AddScoped<BankPdfImportService>();
         builder.Services.AddScoped<BankReconciliationService>();
         builder.Services.AddScoped<CsvImportService>();
+        // master data: fixed assets
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.FixedAssetService>();
 
         var app = builder.Build();
 
