@@ -30,6 +30,13 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // sales: sales, purchases, inventory, recurring invoices, invoice scanning
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.ForexService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SubLedgerAllocationService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SalesService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.PurchaseService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.RecurringInvoiceService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.InvoiceOcrService>();
 
         var app = builder.Build();
 

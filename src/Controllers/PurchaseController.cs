@@ -274,8 +274,8 @@ namespace Talnomex.Backend.Controllers
             var txs = await _context.SupplierTransactions
                 .Where(t => t.SupplierAccountId == supplierId &&
                             (t.DocumentType == PurchaseDocumentType.SupplierInvoice ||
-                             t.DocumentType == PurchaseDocumentType.SupplierDebit ||
-                             (t.DocumentType == PurchaseDocumentType.IncomingJournal && t.TotalGross < 0)) &&
+                             t.DocumentType == PurchaseDocumentType.SupplierDebitNote ||
+                             (t.DocumentType == PurchaseDocumentType.SupplierPayment && t.TotalGross < 0)) &&
                             (t.Status == PurchaseDocumentStatus.Posted ||
                              t.Status == PurchaseDocumentStatus.PartiallyPaid ||
                              t.Status == PurchaseDocumentStatus.Paid))
@@ -287,7 +287,7 @@ namespace Talnomex.Backend.Controllers
             var lineToRemittanceMap = await _context.SupplierPaymentRemittanceLines
                 .AsNoTracking()
                 .Include(l => l.Remittance)
-                .Where(l => docIds.Contains(l.InvoiceDocumentId) && l.Remittance != null && (l.Remittance.Status == SupplierPaymentRemittanceStatus.Draft || l.Remittance.Status == SupplierPaymentRemittanceStatus.Saved))
+                .Where(l => docIds.Contains(l.InvoiceDocumentId) && l.Remittance != null && (l.Remittance.Status == SupplierPaymentRemittanceStatus.Draft || l.Remittance.Status == SupplierPaymentRemittanceStatus.TransferredForPayment))
                 .ToDictionaryAsync(l => l.InvoiceDocumentId, l => new { l.RemittanceId, RemittanceNumber = l.Remittance.RemittanceNumber });
 
             var infos = new List<object>();
@@ -349,11 +349,11 @@ namespace Talnomex.Backend.Controllers
                 // read above. Posted credit notes are left out, since subtracting them again would
                 // count them twice.
                 decimal allocated = await _context.SupplierTransactions
-                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.CreditNote && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
+                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.ReturnToSupplier && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
                     .SumAsync(t => t.TotalGross);
 
                 decimal allocatedForeign = await _context.SupplierTransactions
-                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.CreditNote && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
+                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.ReturnToSupplier && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
                     .SumAsync(t => t.ForeignTotalGross);
 
                 rBal = Math.Max(0, Math.Round(rBal - allocated, 2));
@@ -480,8 +480,8 @@ namespace Talnomex.Backend.Controllers
             // 1. Fetch supplier credit transactions
             var txs = await _context.SupplierTransactions
                 .Where(t => t.SupplierAccountId == supplierId &&
-                            (t.DocumentType == PurchaseDocumentType.CreditNote ||
-                             t.DocumentType == PurchaseDocumentType.IncomingJournal) &&
+                            (t.DocumentType == PurchaseDocumentType.ReturnToSupplier ||
+                             t.DocumentType == PurchaseDocumentType.SupplierPayment) &&
                             (t.Status == PurchaseDocumentStatus.Posted ||
                              t.Status == PurchaseDocumentStatus.PartiallyPaid ||
                              t.Status == PurchaseDocumentStatus.Paid) &&

@@ -270,8 +270,8 @@ namespace Talnomex.Backend.Controllers {
                           || t.DocumentType == SalesDocumentType.DebitNote
                           || (t.DocumentType == SalesDocumentType.Receipt && t.TotalGross < decimal.Zero))
                          && (t.Status == SalesDocumentStatus.Posted
-                          || t.Status == SalesDocumentStatus.PartiallySettled
-                          || t.Status == SalesDocumentStatus.ConvertedToReceipt))
+                          || t.Status == SalesDocumentStatus.PartiallyPaid
+                          || t.Status == SalesDocumentStatus.Paid))
                 .OrderBy(t => t.DocumentDate)
                 .ToListAsync();
 
@@ -399,8 +399,8 @@ namespace Talnomex.Backend.Controllers {
                          && (t.DocumentType == SalesDocumentType.CreditNote
                           || t.DocumentType == SalesDocumentType.Receipt)
                          && (t.Status == SalesDocumentStatus.Posted
-                          || t.Status == SalesDocumentStatus.PartiallySettled
-                          || t.Status == SalesDocumentStatus.ConvertedToReceipt)
+                          || t.Status == SalesDocumentStatus.PartiallyPaid
+                          || t.Status == SalesDocumentStatus.Paid)
                          && t.PostedJournalId.HasValue)
                 .OrderBy(t => t.DocumentDate)
                 .ToListAsync();

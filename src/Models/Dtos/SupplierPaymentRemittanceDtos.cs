@@ -212,4 +212,28 @@ namespace Talnomex.Backend.Models.Dtos
         public List<SupplierBankExportRowDto> Remittances { get; set; } = new();
         public string SampleFilePreview { get; set; } = string.Empty;
     }
+
+    /// <summary>
+    /// One transferred remittance as it would go into the supplier bank file.
+    /// </summary>
+    public class SupplierBankExportRowDto
+    {
+        public Guid RemittanceId { get; set; }
+        public string RemittanceNumber { get; set; } = string.Empty;
+        public Guid SupplierAccountId { get; set; }
+        public string SupplierName { get; set; } = string.Empty;
+        public string BeneficiaryName { get; set; } = string.Empty;
+        public string BankName { get; set; } = string.Empty;
+        public string BranchCode { get; set; } = string.Empty;
+        public string AccountNumber { get; set; } = string.Empty;
+        public string AccountType { get; set; } = string.Empty;
+        public string AcbAccountTypeCode { get; set; } = "1";
+        public string Reference { get; set; } = string.Empty;
+        public int InvoiceCount { get; set; }
+        public decimal TotalAmount { get; set; }
+        public string StatusName { get; set; } = string.Empty;
+        public bool IsIncludedByDefault { get; set; }
+        public bool HasValidBankDetails { get; set; }
+        public string? ValidationWarning { get; set; }
+    }
 }

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
 using Talnomex.Backend.Models.Dtos;
-using Talnomex.Backend.Services.Billing;
 using System.Text.Json;
 
 namespace Talnomex.Backend.Services.Accounting

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
-using Talnomex.Backend.Models.Dtos.Sales;
 using Talnomex.Backend.Models.Dtos;
 
 namespace Talnomex.Backend.Services.Accounting
@@ -13,7 +12,7 @@ namespace Talnomex.Backend.Services.Accounting
         /// when they are not already attached and falling back to the home currency when none is
         /// set.
         /// </summary>
-        private async Task<SupplierTransactionDto> MapToDtoAsync(SupplierTransaction doc)
+        public async Task<SupplierTransactionDto> MapToDtoAsync(SupplierTransaction doc)
         {
             var homeCurrency = await _forexService.GetHomeCurrencyAsync();
             var supplier = doc.Supplier ?? await _context.SupplierAccounts.FindAsync(doc.SupplierAccountId);
@@ -72,8 +71,8 @@ namespace Talnomex.Backend.Services.Accounting
                     if (journalLine != null)
                     {
                         var openBalance = await _allocationService.GetLineOpenBalanceAsync(journalLine, false, homeCurrency);
-                        remainingBase = openBalance.OpenBaseAmount;
-                        remainingForeign = openBalance.OpenForeignAmount;
+                        remainingBase = openBalance.OpenBase;
+                        remainingForeign = openBalance.OpenForeign;
                         // Allocated is total minus still open, rounded to 2 places and floored at
                         // zero; for example a total of 1000 with 250 open gives 250 allocated, and
                         // an open amount above the total gives 0.
@@ -87,7 +86,7 @@ namespace Talnomex.Backend.Services.Accounting
 
             // Quotations, orders and GRNs become read-only once another document links to them.
             bool isLinkableDocument = doc.DocumentType == PurchaseDocumentType.SupplierQuotation
-                || doc.DocumentType == PurchaseDocumentType.SupplierOrder
+                || doc.DocumentType == PurchaseDocumentType.PurchaseOrder
                 || doc.DocumentType == PurchaseDocumentType.SupplierGRN;
 
             (Guid RemittanceId, string RemittanceNumber, string Status)? remittanceLock =
@@ -153,5 +152,35 @@ namespace Talnomex.Backend.Services.Accounting
 
             return dto;
         }
+
+        /// <summary>
+        /// One document line for display; account, item and VAT rate details come from the loaded
+        /// navigations.
+        /// </summary>
+        private static SupplierTransactionLineDto MapLineToDto(SupplierTransactionLine l) => new SupplierTransactionLineDto
+        {
+            LineId = l.LineId,
+            Type = l.Type,
+            ItemId = l.ItemId,
+            ItemCode = l.InventoryItem?.ItemCode,
+            GlAccountId = l.GlAccountId,
+            GlAccountCode = l.GlAccount?.AccountNumber,
+            GlAccountName = l.GlAccount?.AccountName,
+            Description = l.Description,
+            Quantity = l.Quantity,
+            UnitPrice = l.UnitPrice,
+            DiscountPercent = l.DiscountPercent,
+            ForeignUnitPrice = l.ForeignUnitPrice,
+            ForeignDiscountAmount = l.ForeignDiscountAmount,
+            ForeignVatAmount = l.ForeignVatAmount,
+            ForeignLineTotal = l.ForeignLineTotal,
+            VatRateId = l.VatRateId,
+            VatAmount = l.VatAmount,
+            LineTotal = l.LineTotal,
+            VatPercentage = l.VatRate?.Percentage ?? 0,
+            WarehouseId = l.WarehouseId,
+            ProjectId = l.ProjectId,
+            CostCenterId = l.CostCenterId
+        };
     }
 }

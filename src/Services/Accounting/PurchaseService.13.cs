@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
-using Talnomex.Backend.Infrastructure;
 using Talnomex.Backend.Models.Dtos;
-using static Talnomex.Backend.Data.AppDbContext;
 
 namespace Talnomex.Backend.Services.Accounting;
 
@@ -13,7 +11,7 @@ public partial class PurchaseService
     /// Shared mapping engine converting EF entities into strictly financial Relational DTOs.
     /// Calculates dynamic IsEditable eligibility and payment statuses.
     /// </summary>
-    private async Task<List<SupplierTransactionDto>> GetDtosAsync(List<SupplierTransaction>? docs)
+    public async Task<List<SupplierTransactionDto>> MapToDtosBatchAsync(List<SupplierTransaction>? docs)
     {
         // Returns before any database or forex call when there is nothing to map.
         if (docs is null || docs.Count == 0)

@@ -30,8 +30,8 @@ namespace Talnomex.Backend.Services.Accounting
             // Conversion only moves forward along quotation, order, GRN, invoice; steps may be
             // skipped, but no document converts to its own type or an earlier one.
             bool validConversion =
-                (source.DocumentType == PurchaseDocumentType.SupplierQuotation && request.TargetDocumentType is PurchaseDocumentType.SupplierOrder or PurchaseDocumentType.SupplierGRN or PurchaseDocumentType.SupplierInvoice) ||
-                (source.DocumentType == PurchaseDocumentType.SupplierOrder && request.TargetDocumentType is PurchaseDocumentType.SupplierGRN or PurchaseDocumentType.SupplierInvoice) ||
+                (source.DocumentType == PurchaseDocumentType.SupplierQuotation && request.TargetDocumentType is PurchaseDocumentType.PurchaseOrder or PurchaseDocumentType.SupplierGRN or PurchaseDocumentType.SupplierInvoice) ||
+                (source.DocumentType == PurchaseDocumentType.PurchaseOrder && request.TargetDocumentType is PurchaseDocumentType.SupplierGRN or PurchaseDocumentType.SupplierInvoice) ||
                 (source.DocumentType == PurchaseDocumentType.SupplierGRN && request.TargetDocumentType == PurchaseDocumentType.SupplierInvoice);
             if (!validConversion)
                 throw new Exception($"Cannot convert {source.DocumentType} to {request.TargetDocumentType}.");
@@ -97,8 +97,8 @@ namespace Talnomex.Backend.Services.Accounting
                 Description = string.IsNullOrWhiteSpace(source.Description)
                     ? "Converted from " + source.DocumentNumber
                     : source.Description,
-                Status = request.AutoPost && (request.TargetDocumentType == PurchaseDocumentType.SupplierOrder || request.TargetDocumentType == PurchaseDocumentType.SupplierGRN)
-                    ? PurchaseDocumentStatus.Approved : PurchaseDocumentStatus.Draft,
+                Status = request.AutoPost && (request.TargetDocumentType == PurchaseDocumentType.PurchaseOrder || request.TargetDocumentType == PurchaseDocumentType.SupplierGRN)
+                    ? PurchaseDocumentStatus.Open : PurchaseDocumentStatus.Draft,
                 SourceDocumentId = source.DocumentId,
                 CurrencyId = currencyId,
                 ExchangeRate = rate,

@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Models.Dtos;
 using Talnomex.Backend.Models;
 using Talnomex.Backend.Data;
-using Talnomex.Backend.Helpers;
 
 namespace Talnomex.Backend.Services.Accounting
 {
@@ -24,7 +23,7 @@ namespace Talnomex.Backend.Services.Accounting
                 {
                     var hold = await GetActiveRemittanceHoldAsync(alloc.InvoiceId);
                     if (hold != null)
-                        throw new Exception($"Invoice {hold.Value.heldInvoiceNumber} is currently on hold in Payment Remittance {hold.Value.remittanceNumber}. Remove it from the remittance or release the remittance to pay it.");
+                        throw new Exception($"Invoice {hold.Value.DocumentNumber} is currently on hold in Payment Remittance {hold.Value.RemittanceNumber}. Remove it from the remittance or release the remittance to pay it.");
                 }
             }
 

@@ -19,7 +19,7 @@ namespace Talnomex.Backend.Services.Accounting
             request.DocumentDate = today;
             // Strict resolution against the effective date; an empty period id is passed when none
             // was given.
-            var resolvedPeriodId = await ResolveOpenPeriodIdAsync(request.FinancialPeriodId ?? Guid.Empty, today, strict: true);
+            var resolvedPeriodId = await ResolveOpenPeriodIdAsync(request.FinancialPeriodId ?? Guid.Empty, today, allowAutoFallback: false);
             request.FinancialPeriodId = resolvedPeriodId;
 
             var doc = await _context.SupplierTransactions
@@ -110,8 +110,8 @@ namespace Talnomex.Backend.Services.Accounting
             }
             // Currency and rate are resolved again because supplier, date or source may have
             // changed; the source document is passed in for linked types.
-            var (_, currency, isInBaseCurrency, exchangeRate) = await ResolveCurrencyAndRateAsync(
-                request.SupplierAccountId, doc.DocumentType, request.DocumentDate, request.CurrencyId, request.ExchangeRate, request.SourceDocumentId);
+            var (_, currency, isInBaseCurrency, exchangeRate) = await ResolveTransactionCurrencyAndRateAsync(
+                request.SupplierAccountId, request.CurrencyId, request.ExchangeRate, doc.DocumentType, request.DocumentDate, request.SourceDocumentId);
 
             doc.CurrencyId = currency.CurrencyId;
             doc.ExchangeRate = exchangeRate;

@@ -48,7 +48,7 @@ public partial class PurchaseService
             var hold = await GetActiveRemittanceHoldAsync(doc.SourceDocumentId.Value);
             if (hold.HasValue)
                 throw new Exception(
-                    $"Cannot post {doc.DocumentNumber} because linked invoice {hold.Value.InvoiceNo} is currently on hold in Payment Remittance {hold.Value.RemittanceNo}. Remove the invoice from the remittance before posting credits or debits.");
+                    $"Cannot post {doc.DocumentNumber} because linked invoice {hold.Value.DocumentNumber} is currently on hold in Payment Remittance {hold.Value.RemittanceNumber}. Remove the invoice from the remittance before posting credits or debits.");
         }
 
         foreach (var line in doc.Lines)
@@ -354,7 +354,7 @@ public partial class PurchaseService
         {
             // Stock moves only for invoices and for returns flagged ReturnStock, and only for item
             // lines on non-service items. Debit notes and payments never touch stock.
-            foreach (var line in doc.Lines.Where(l => l.Type == SalesLineType.Item && l.ItemId.HasValue))
+            foreach (var line in doc.Lines.Where(l => l.Type == SalesLineType.Inventory && l.ItemId.HasValue))
             {
                 var item = await _context.InventoryItems.FindAsync(line.ItemId!.Value);
                 if (item != null && !item.IsService)

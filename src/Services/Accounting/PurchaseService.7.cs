@@ -225,7 +225,7 @@ public partial class PurchaseService
         };
 
         // Lines are built against the supplier id and home-currency flag resolved here.
-        await PopulateRemittanceLinesAsync(remittance, request.Invoices, supplier.SupplierAccountId, homeCurrency, isHome);
+        await PopulateRemittanceLinesAsync(remittance, request.Invoices, supplier.SupplierAccountId, homeCurrency, isHome, null);
 
         _context.SupplierPaymentRemittances.Add(remittance);
         await _context.SaveChangesAsync();

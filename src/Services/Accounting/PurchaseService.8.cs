@@ -232,7 +232,7 @@ public partial class PurchaseService
 
         // An unset payment date means today; any time part is dropped.
         var paymentDate = request.PaymentDate == default ? DateTime.Today : request.PaymentDate.Date;
-        var periodId = await ResolveOpenPeriodIdAsync(request.FinancialPeriodId ?? Guid.Empty, paymentDate, required: true);
+        var periodId = await ResolveOpenPeriodIdAsync(request.FinancialPeriodId ?? Guid.Empty, paymentDate, allowAutoFallback: false);
 
         var homeCurrency = await _forexService.GetHomeCurrencyAsync();
         // The currency comes from the loaded navigation, then a lookup by CurrencyId, then the
@@ -274,7 +274,7 @@ public partial class PurchaseService
 
         // The payment is created before the status changes. If creation throws, the remittance
         // stays TransferredForPayment and can be released again.
-        var paymentResult = await CreatePaymentAsync(createRequest, transactionCoordinated: true);
+        var paymentResult = await CreatePaymentAsync(createRequest, allowRemittanceHeldInvoices: true);
 
         remittance.Status = SupplierPaymentRemittanceStatus.Released;
         remittance.PaymentDate = paymentDate;

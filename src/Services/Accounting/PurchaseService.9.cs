@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
 using Talnomex.Backend.Models.Dtos;
-using Talnomex.Backend.Services.Auth;
-using Talnomex.Backend.Services.FileStorage;
 using Talnomex.Backend.Services.Payroll;
 using System;
 using System.Collections.Generic;

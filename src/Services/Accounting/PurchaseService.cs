@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
 using Talnomex.Backend.Models.Dtos;
-using Talnomex.Backend.Utils;
 
 namespace Talnomex.Backend.Services.Accounting
 {
@@ -144,7 +143,7 @@ namespace Talnomex.Backend.Services.Accounting
                         }
                     }
 
-                    if (line.Type == SalesLineType.Item && line.GlAccountId == null)
+                    if (line.Type == SalesLineType.Inventory && line.GlAccountId == null)
                     {
                         // This fallback takes the first active non-group account that matches any
                         // of these patterns, with no ordering, so which account is picked depends
@@ -330,12 +329,12 @@ namespace Talnomex.Backend.Services.Accounting
                 var holdRemittance = await GetActiveRemittanceHoldAsync(request.SourceDocumentId.Value);
                 if (holdRemittance.HasValue)
                 {
-                    throw new Exception($"Cannot create a {request.DocumentType} against invoice {holdRemittance.Value.Reference} because it is currently on hold in Payment Remittance {holdRemittance.Value.RemittanceNumber}. Remove the invoice from the remittance before making credit or debit changes.");
+                    throw new Exception($"Cannot create a {request.DocumentType} against invoice {holdRemittance.Value.DocumentNumber} because it is currently on hold in Payment Remittance {holdRemittance.Value.RemittanceNumber}. Remove the invoice from the remittance before making credit or debit changes.");
                 }
             }
 
-            var (homeCurrency, docCurrency, isHome, exchangeRate) = await ResolveCurrencyAndRateAsync(
-                request.SupplierAccountId, request.DocumentType, request.DocumentDate, request.CurrencyId, request.ExchangeRate, request.SourceDocumentId);
+            var (homeCurrency, docCurrency, isHome, exchangeRate) = await ResolveTransactionCurrencyAndRateAsync(
+                request.SupplierAccountId, request.CurrencyId, request.ExchangeRate, request.DocumentType, request.DocumentDate, request.SourceDocumentId);
 
             var document = new SupplierTransaction
             {
