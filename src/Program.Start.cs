@@ -30,6 +30,10 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
+        builder.Services.AddScoped<StatutoryCalculatorService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
+        builder.Services.AddScoped<IEmailService, Talnomex.Backend.Services.EmailService>();
         // sales: sales, purchases, inventory, recurring invoices, invoice scanning
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.ForexService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SubLedgerAllocationService>();
