@@ -416,7 +416,7 @@ namespace Talnomex.Backend.Controllers
                     .Where(l => l.AccountId == creditorsAccount.AccountId &&
                                 l.SupplierAccountId == supplierId &&
                                 l.Credit > 0 &&
-                                !l.IsFxAdjustment &&
+                                !l.IsFxAdjustment && l.AllocatedAmount < l.Credit &&
                                 !excludedJournalIds.Contains(l.JournalId))
                     .OrderBy(l => l.Journal.JournalDate)
                     .ToListAsync();
@@ -549,7 +549,7 @@ namespace Talnomex.Backend.Controllers
                 .Where(l => l.AccountId == creditorsAccount.AccountId &&
                             l.SupplierAccountId == supplierId &&
                             l.Debit > 0 &&
-                            !l.IsFxAdjustment &&
+                            !l.IsFxAdjustment && l.AllocatedAmount < l.Debit &&
                             !seenLineIds.Contains(l.JournalLineId))
                 .OrderBy(l => l.Journal.JournalDate)
                 .ToListAsync();

@@ -344,7 +344,7 @@ namespace Talnomex.Backend.Controllers {
                     .Where(l => l.AccountId == debtorsAccount.AccountId
                         && l.CustomerAccountId == customerAccountId
                         && l.Debit > decimal.Zero
-                        && !l.IsFxAdjustment
+                        && !l.IsFxAdjustment && l.AllocatedAmount < l.Debit
                         && !legacyOpeningExclusions.Contains(l.JournalId))
                     .OrderBy(l => l.Journal.JournalDate)
                     .ToListAsync();
@@ -453,7 +453,7 @@ namespace Talnomex.Backend.Controllers {
                 .Where(l => l.AccountId == debtorsAccount.AccountId
                     && l.CustomerAccountId == customerAccountId
                     && l.Credit > decimal.Zero
-                    && !l.IsFxAdjustment
+                    && !l.IsFxAdjustment && l.AllocatedAmount < l.Credit
                     && !seenLineIds.Contains(l.JournalLineId))
                 .OrderBy(l => l.Journal.JournalDate)
                 .ToListAsync();

@@ -106,9 +106,10 @@ namespace Talnomex.Backend.Services.Accounting
             result.IsHomeCurrency = currency.IsHome || currency.CurrencyId == home.CurrencyId;
             result.SuggestedExchangeRate = result.IsHomeCurrency ? 1m : await _forexService.GetCurrentRateAsync(currency.CurrencyId, result.DocumentDate);
 
+            // The account: the supplier's default expense account, else the one on its latest invoice.
             result.DefaultGlAccountId = supplier?.DefaultExpenseAccountId
                 ?? (supplier == null ? null : await _context.SupplierTransactionLines.AsNoTracking()
-                    .Where(l => l.Document.SupplierAccountId == supplier.SupplierAccountId && l.GlAccountId != null)
+                    .Where(l => l.Document.SupplierAccountId == supplier.SupplierAccountId && l.Document.DocumentType == PurchaseDocumentType.SupplierInvoice && l.GlAccountId != null)
                     .OrderByDescending(l => l.Document.DocumentDate).Select(l => l.GlAccountId).FirstOrDefaultAsync(ct));
 
             // VAT applies when the document prints a VAT amount above zero; the rate is the one in

@@ -12,7 +12,7 @@ namespace Talnomex.Backend.Services.Accounting;
 public partial class PurchaseService
 {
     /// <summary>
-    /// Posts one supplier document and returns false when it is missing or already posted.
+    /// Posts one supplier document and returns false when it is missing, already posted or voided.
     /// Quotations, orders and GRNs are only marked Open, with no journal. Other types build one
     /// journal, move stock and average cost for invoices and stock returns, adjust the supplier
     /// balance, save, and then run allocations. The allocations run after the save because they
@@ -31,7 +31,7 @@ public partial class PurchaseService
             .Include(d => d.Currency)
             .FirstOrDefaultAsync(d => d.DocumentId == documentId);
 
-        if (doc == null || doc.Status == PurchaseDocumentStatus.Posted)
+        if (doc == null || doc.Status == PurchaseDocumentStatus.Posted || doc.Status == PurchaseDocumentStatus.Void)
             return false;
 
         await ValidatePeriodOpenAsync(doc.FinancialPeriodId);

@@ -910,9 +910,9 @@ namespace Talnomex.Backend.Services.Accounting
                 .Include(d => d.Currency)
                 .FirstOrDefaultAsync(d => d.DocumentId == documentId);
 
-            // Returns false rather than throwing when the document is missing or already posted,
-            // so repeated calls do not post twice.
-            if (doc == null || doc.Status == SalesDocumentStatus.Posted) return false;
+            // Returns false rather than throwing when the document is missing, already posted or
+            // voided, so repeated calls do not post twice and a voided draft never posts.
+            if (doc == null || doc.Status == SalesDocumentStatus.Posted || doc.Status == SalesDocumentStatus.Void) return false;
 
             await ValidatePeriodOpenAsync(doc.FinancialPeriodId);
 
