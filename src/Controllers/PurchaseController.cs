@@ -294,11 +294,11 @@ namespace Talnomex.Backend.Controllers
 
             foreach (var doc in txs)
             {
-                // A draft or saved remittance holds at most one line per invoice here;
+                // A draft or transferred remittance holds at most one line per invoice here;
                 // ToDictionaryAsync throws if two such lines point at the same invoice, which
                 // fails the whole request.
                 bool hasRemittance = lineToRemittanceMap.TryGetValue(doc.DocumentId, out var currRemit);
-                // With onlyOutstanding, an invoice already queued on a draft or saved remittance
+                // With onlyOutstanding, an invoice already queued on a draft or transferred remittance
                 // is hidden, so it cannot be offered for payment twice. Without the flag it is
                 // still listed and flagged through IsAlreadyInRemittance.
                 if (onlyOutstanding && hasRemittance)
@@ -492,7 +492,7 @@ namespace Talnomex.Backend.Controllers
             var seenLineIds = new HashSet<Guid>();
             var infos = new List<object>();
 
-            // Credit notes and incoming journals are only usable if posted, because their open
+            // Returns and payments are only usable if posted, because their open
             // amount is read from the journal line they posted.
             foreach (var doc in txs)
             {

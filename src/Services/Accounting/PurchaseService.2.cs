@@ -82,7 +82,7 @@ namespace Talnomex.Backend.Services.Accounting
 
             // Only a converted invoice gets a due date, 30 days after the document date (1 March
             // gives 31 March). An invoice gets no default reference from the source number.
-            // Auto-post approves an order or GRN directly, but an invoice stays Draft here and is
+            // Auto-post opens an order or GRN directly, but an invoice stays Draft here and is
             // posted further down.
             var createRequest = new CreatePurchaseDocumentRequest
             {
