@@ -34,6 +34,8 @@ internal partial class Program
         builder.Services.AddScoped<StatutoryCalculatorService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
         builder.Services.AddScoped<IEmailService, Talnomex.Backend.Services.EmailService>();
+        // setup: company, settings, currencies, periods, year end, chart of accounts
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.YearEndService>();
         // sales: sales, purchases, inventory, recurring invoices, invoice scanning
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.ForexService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SubLedgerAllocationService>();
