@@ -53,6 +53,13 @@ internal partial class Program
         builder.Services.AddScoped<BankPdfImportService>();
         builder.Services.AddScoped<BankReconciliationService>();
         builder.Services.AddScoped<CsvImportService>();
+        // master data: fixed assets
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.FixedAssetService>();
+        // sales: sales, purchases, inventory, recurring invoices, invoice scanning
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SalesService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.PurchaseService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.RecurringInvoiceService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.InvoiceOcrService>();
 
         var app = builder.Build();
 
