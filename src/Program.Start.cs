@@ -30,6 +30,10 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // logi: logistics import (MariaDB source), its timer worker, legacy Firebird import
+        builder.Services.AddScoped<Talnomex.Backend.Services.Logistics.LogisticsImportService>();
+        builder.Services.AddHostedService<Talnomex.Backend.Services.Logistics.LogisticsImportWorker>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.LegacyFirebirdImportService>();
 
         var app = builder.Build();
 

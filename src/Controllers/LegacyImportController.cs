@@ -45,7 +45,7 @@ namespace Talnomex.Backend.Controllers
                     return BadRequest(new { message = "From Date cannot be after To Date." });
                 }
 
-                var result = await _importService.ExecuteAsync(request);
+                var result = await _importService.ImportAsync(request);
                 return Ok(result);
             }
             catch (Exception ex)

@@ -29,7 +29,7 @@ public class LogisticsImportController : ControllerBase
         {
             var settings = await _context.SystemSettings.ToListAsync();
 
-            await _importService.ImportTransactionsAsync(settings);
+            await _importService.ImportTransactionsAsync(settings, HttpContext.RequestAborted);
             return Ok(new { message = "Logistics MySQL import completed successfully." });
         });
     }
@@ -39,7 +39,7 @@ public class LogisticsImportController : ControllerBase
     {
         return Run(async () =>
         {
-            var consolidatedCount = await _importService.ConsolidateExistingSplitTransactionsAsync();
+            var consolidatedCount = await _importService.ConsolidateSplitPaymentReceiptEntriesAsync();
             return Ok(new
             {
                 message = $"Consolidated {consolidatedCount} split transaction groups successfully."
@@ -52,7 +52,7 @@ public class LogisticsImportController : ControllerBase
     {
         return Run(async () =>
         {
-            await _importService.RecalculateAllCustomerAndSupplierBalancesAsync(null, null);
+            await _importService.RecalculateAllBalancesAsync(null, null);
             return Ok(new
             {
                 message = "Customer and supplier account balances recalculated successfully from general ledger."

@@ -96,5 +96,17 @@ public class CustomerTransaction
     [ForeignKey("SalespersonId")]
     public Employee? Salesperson { get; set; }
 
+    /// <summary>
+    /// Allocated total and last payment of the document, cleared by the logistics import when it
+    /// frees an invoice for a credit note.
+    /// </summary>
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal AllocatedAmount { get; set; }
+    public DateTime? LastPaymentDate { get; set; }
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal? LastPaymentAmount { get; set; }
+    public string? LastPaymentReferenceNumber { get; set; }
+    public string? LastPaymentJournalNo { get; set; }
+
     public ICollection<CustomerTransactionLine> Lines { get; set; } = new List<CustomerTransactionLine>();
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using FirebirdSql.Data.FirebirdClient;
 using Microsoft.EntityFrameworkCore;
-using Talnomex.Backend.DataContext;
 using Talnomex.Backend.Models;
 
 namespace Talnomex.Backend.Services

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Talnomex.Backend.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

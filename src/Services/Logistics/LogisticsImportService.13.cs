@@ -23,8 +23,8 @@ namespace Talnomex.Backend.Services.Logistics
             ChartOfAccount? creditorsAcc,
             ChartOfAccount? configuredBankClearanceAcc,
             Func<int, FinancialPeriod?> getPeriodForTranPeriod,
-            Dictionary<string, CustomerAccount> customers,
-            Dictionary<string, SupplierAccount> suppliers,
+            List<CustomerAccount> customers,
+            List<SupplierAccount> suppliers,
             CancellationToken cancellationToken)
         {
             // Rows with the same type, transaction number and account code, compared

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Talnomex.Backend.DbContext;
 using Talnomex.Backend.Models;
 
 namespace Talnomex.Backend.Services.Logistics;

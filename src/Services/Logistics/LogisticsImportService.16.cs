@@ -31,7 +31,7 @@ namespace Talnomex.Backend.Services.Logistics
                 var settings = await _context.SystemSettings.ToListAsync(cancellationToken);
                 // A missing key or a null value gives an empty string, so every check below has to
                 // treat empty as "not configured".
-                string Get(string key) => settings.FirstOrDefault(s => s.Key == key)?.Value?.Trim() ?? string.Empty;
+                string Get(string key) => settings.FirstOrDefault(s => s.SettingKey == key)?.SettingValue?.Trim() ?? string.Empty;
 
                 string server = Get("LOGISTICS_MYSQL_SERVER");
                 string database = Get("LOGISTICS_MYSQL_DATABASE");
@@ -231,7 +231,7 @@ namespace Talnomex.Backend.Services.Logistics
                     // Only entries whose reference or source reference matches the credit note
                     // pattern are compared. Other journals that share the same Reference are left
                     // alone.
-                    var entries = existingJes.Where(j => IsCreditNoteReference(j.SourceReference, "CC", "DC") || IsCreditNoteReference(j.Reference, "CC", "DC")).ToList();
+                    var entries = existingJes.Where(j => IsCreditNoteReference(j.Description, "CC", "DC") || IsCreditNoteReference(j.Reference, "CC", "DC")).ToList();
 
                     bool needsImport = false;
                     // A note with no importable gross is never compared or imported, even if
@@ -472,8 +472,8 @@ namespace Talnomex.Backend.Services.Logistics
 
                 // The rebuild and balance recalculation run once after all groups, including when
                 // no group changed anything.
-                await RebuildControlLineAllocatedAmountsAsync(debtorsAcc, creditorsAcc, logs, cancellationToken);
-                await RecalculateAllCustomerAndSupplierBalancesAsync(debtorsAcc, creditorsAcc, cancellationToken);
+                await RebuildAllocationsAsync(debtorsAcc, creditorsAcc, logs, cancellationToken);
+                await RecalculateAllBalancesAsync(debtorsAcc, creditorsAcc, cancellationToken);
                 logs.Add("Recalculated all customer and supplier current balances to match GL control accounts.");
             }
             catch (Exception ex)
@@ -486,5 +486,10 @@ namespace Talnomex.Backend.Services.Logistics
 
             return (inserted, retroactiveCount, logs);
         }
+
+        // A credit note journal carries its type code (CC/DC) at the start of its text, or names
+        // a credit note, as the Description written by ProcessCreditNoteRowsAsync does.
+        private static bool IsCreditNoteReference(string? text, params string[] typeCodes) =>
+            !string.IsNullOrWhiteSpace(text) && (typeCodes.Any(c => text.StartsWith(c, StringComparison.OrdinalIgnoreCase)) || text.Contains("Credit Note", StringComparison.OrdinalIgnoreCase));
     }
 }

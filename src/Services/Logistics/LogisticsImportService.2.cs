@@ -624,16 +624,16 @@ namespace Talnomex.Backend.Services.Logistics
             if (paymentReceiptRows.Count > 0)
             {
                 _logger.LogInformation("Processing {Count} payment/receipt split rows for consolidation and allocation.", paymentReceiptRows.Count);
-                await ProcessPaymentReceiptRowsAsync(
-                    connStr, paymentReceiptRows, FindBestPeriod, configuredBankClearanceAcc, debtorsAcc, creditorsAcc,
+                await ImportPaymentReceiptsAsync(
+                    connStr, paymentReceiptRows, debtorsAcc, creditorsAcc, configuredBankClearanceAcc, FindBestPeriod,
                     customers, suppliers, cancellationToken);
             }
 
             // PHASE 3: Scan existing Postgres transactions and consolidate split entries for the same reference/account unit
-            await ConsolidateExistingSplitTransactionsAsync(cancellationToken);
+            await ConsolidateSplitPaymentReceiptEntriesAsync(cancellationToken);
 
             // PHASE 4: Recalculate all customer and supplier balances
-            await RecalculateAllCustomerAndSupplierBalancesAsync(debtorsAcc, creditorsAcc, cancellationToken);
+            await RecalculateAllBalancesAsync(debtorsAcc, creditorsAcc, cancellationToken);
         }
     }
 }

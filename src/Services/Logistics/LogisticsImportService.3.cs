@@ -15,8 +15,6 @@ namespace Talnomex.Backend.Services.Logistics
 {
     public partial class LogisticsImportService
     {
-        private readonly CompanyDbContext _context;
-        private readonly ILogger<LogisticsImportService> _logger;
 
         /// <summary>
         /// Always returns at least one line, and the line subtotals always sum to row.Subtotal.

@@ -19,8 +19,6 @@ namespace Talnomex.Backend.Services.Logistics
 {
     public partial class LogisticsImportService
     {
-        private readonly CompanyDbContext _context;
-        private readonly ILogger<LogisticsImportService> _logger;
 
         /// <summary>
         /// Returns counts plus a log of every change. On any exception it returns the counts
@@ -348,7 +346,7 @@ namespace Talnomex.Backend.Services.Logistics
                 logs.Add("Recalculating customer and supplier current balances...");
                 // This runs after the save, so the recalculation sees the realigned periods. It
                 // runs on every successful pass, including ones that changed nothing.
-                await RecalculateAllCustomerAndSupplierBalancesAsync(debtorsAcc, creditorsAcc, cancellationToken);
+                await RecalculateAllBalancesAsync(debtorsAcc, creditorsAcc, cancellationToken);
                 logs.Add("Balance recalculation completed.");
 
                 return (realignedCount, dateAdjustedCount, logs);

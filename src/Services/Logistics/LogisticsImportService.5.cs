@@ -8,8 +8,6 @@ namespace Talnomex.Backend.Services.Logistics
 {
     public partial class LogisticsImportService
     {
-        private readonly CompanyDbContext _context;
-        private readonly ILogger<LogisticsImportService> _logger;
 
         /// <summary>
         /// Finds or creates the customer account for a fleet client code. The first pass matches

@@ -2,9 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using MySqlConnector;
 using Talnomex.Backend.Data;
-using Talnomex.Backend.Services.Operations.Legal;
-using Talnomex.Backend.Common;
-using Talnomex.Backend.Database.Modules.Logistics;
 
 namespace Talnomex.Backend.Services.Logistics;
 

@@ -18,8 +18,6 @@ namespace Talnomex.Backend.Services.Logistics;
 
 public partial class LogisticsImportService
 {
-    private readonly CompanyDbContext _context;
-    private readonly ILogger<LogisticsImportService> _logger;
     
     // Import grouped credit note rows as journal entries and mark them in MySQL
     public async Task ProcessCreditNoteRowsAsync(
@@ -128,13 +126,13 @@ public partial class LogisticsImportService
                 foreach (var row in rows)
                 {
                     var shares = await CalculateRowSharesAsync(connStr, row, cancellationToken);
-                    var ownShare = shares.ownShare;
-                    var subsShare = shares.subsShare;
-                    var miscLines = shares.miscLines;
+                    var ownShare = shares.OwnInvoicedSubtotal;
+                    var subsShare = shares.SubsidiariesSubtotal;
+                    var miscLines = shares.MiscLines;
                     
-                    if (string.IsNullOrWhiteSpace(firstDepotName) && !string.IsNullOrWhiteSpace(shares.depotName))
+                    if (string.IsNullOrWhiteSpace(firstDepotName) && !string.IsNullOrWhiteSpace(shares.DepotName))
                     {
-                        firstDepotName = shares.depotName;
+                        firstDepotName = shares.DepotName;
                     }
                     
                     // Own-fleet customer lines for SystemType 2 or 7 with no subs share add

@@ -12,8 +12,6 @@ namespace Talnomex.Backend.Services.Logistics;
 
 public partial class LogisticsImportService
 {
-    private readonly CompanyDbContext _context;
-    private readonly ILogger<LogisticsImportService> _logger;
 
     /// <summary>
     /// Returns an empty list for a blank connection string or transaction number, and also on any

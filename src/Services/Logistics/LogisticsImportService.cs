@@ -1,9 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
-using Talnomex.Backend.Models.Logistics;
-using Talnomex.Backend.Models.Inventory;
-using Talnomex.Backend.Models.Master;
 using Microsoft.Extensions.Logging;
 
 namespace Talnomex.Backend.Services.Logistics
