@@ -228,7 +228,7 @@ namespace Talnomex.Backend.Services.Logistics
                         .Where(j => j.Reference == tranNo)
                         .ToListAsync(cancellationToken);
 
-                    // Only entries whose reference or source reference matches the credit note
+                    // Only entries whose reference or description matches the credit note
                     // pattern are compared. Other journals that share the same Reference are left
                     // alone.
                     var entries = existingJes.Where(j => IsCreditNoteReference(j.Description, "CC", "DC") || IsCreditNoteReference(j.Reference, "CC", "DC")).ToList();
