@@ -39,6 +39,9 @@ public class LogisticsImportTests(AppServer app) : IClassFixture<AppServer>
 
         Assert.Contains("completed", await Ledger.PostMessageAsync(c, "/api/Logistics/import"));
 
+        // FUEL400 is own-fleet fuel (no subsidiary rows), which the import skips; INV900 falls in a
+        // period the ledger lacks, so it stays pending.
+
         Assert.Equal("Y Imported successfully|Y Imported successfully|Y Imported successfully|Y Imported successfully|Y Imported successfully|"
             + "Y Ignored (Own Fleet)|Y Imported successfully|N Financial period 202706 not found in Postgres|Y ", await src.StatusAsync());
         Assert.Equal("1230 1150.00/0.00; 2150 0.00/150.00; 4100 0.00/1000.00", await Ledger.LinesAsync(app, "INV100"));
@@ -278,9 +281,10 @@ internal static class Legacy
         var dir = Path.Combine(AppServer.RunDirectory, "fb", "legacy-" + Guid.NewGuid().ToString("N")[..12]);
         Directory.CreateDirectory(dir);
         File.SetUnixFileMode(dir, (UnixFileMode)0b111_111_111); // the server runs as user firebird
-        await CreateAsync(Path.Combine(dir, "masters.hd"), """
-            CREATE TABLE DEBTORS (DEB_CODE VARCHAR(20), DEB_NAME VARCHAR(60), DEB_REG_NO VARCHAR(20), DEB_VAT_NO VARCHAR(20), DEB_ADDRESS_1 VARCHAR(60), DEB_ADDRESS_2 VARCHAR(60), DEB_ADDRESS_3 VARCHAR(60), DEB_TEL_1 VARCHAR(20), DEB_CREDIT_LIMIT NUMERIC(15,2));
-            CREATE TABLE CREDITORS (CRE_CODE VARCHAR(20), CRE_NAME VARCHAR(60), CRE_REG_NO VARCHAR(20), CRE_VAT_NO VARCHAR(20), CRE_ADDRESS_1 VARCHAR(60), CRE_ADDRESS_2 VARCHAR(60), CRE_ADDRESS_3 VARCHAR(60), CRE_TEL_1 VARCHAR(20), CRE_CREDIT_LIMIT NUMERIC(15,2));
+        const string party = "{0}_CODE VARCHAR(20), {0}_NAME VARCHAR(60), {0}_REG_NO VARCHAR(20), {0}_VAT_NO VARCHAR(20), {0}_ADDRESS_1 VARCHAR(60), {0}_ADDRESS_2 VARCHAR(60), {0}_ADDRESS_3 VARCHAR(60), {0}_TEL_1 VARCHAR(20), {0}_CREDIT_LIMIT NUMERIC(15,2)";
+        await CreateAsync(Path.Combine(dir, "masters.hd"), $"""
+            CREATE TABLE DEBTORS ({string.Format(party, "DEB")});
+            CREATE TABLE CREDITORS ({string.Format(party, "CRE")});
             CREATE TABLE GENERALLED (GL_CODE VARCHAR(20), GL_DESCRIPTION VARCHAR(60), GL_GROUP VARCHAR(20), GL_TYPE INTEGER);
             CREATE TABLE COSTING (COST_CODE VARCHAR(20), COST_DESC VARCHAR(60));
             INSERT INTO DEBTORS VALUES ('D001','Harbor Freight Traders',NULL,NULL,'1 Dock Road',NULL,'Port Town','0111234567',5000);
