@@ -38,6 +38,8 @@ internal partial class Program
         builder.Services.AddScoped<StatutoryCalculatorService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
         builder.Services.AddScoped<IEmailService, Talnomex.Backend.Services.EmailService>();
+        // setup: company, settings, currencies, periods, year end, chart of accounts
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.YearEndService>();
 
         var app = builder.Build();
 
