@@ -274,8 +274,8 @@ namespace Talnomex.Backend.Controllers
             var txs = await _context.SupplierTransactions
                 .Where(t => t.SupplierAccountId == supplierId &&
                             (t.DocumentType == PurchaseDocumentType.SupplierInvoice ||
-                             t.DocumentType == PurchaseDocumentType.SupplierDebit ||
-                             (t.DocumentType == PurchaseDocumentType.IncomingJournal && t.TotalGross < 0)) &&
+                             t.DocumentType == PurchaseDocumentType.SupplierDebitNote ||
+                             (t.DocumentType == PurchaseDocumentType.SupplierPayment && t.TotalGross < 0)) &&
                             (t.Status == PurchaseDocumentStatus.Posted ||
                              t.Status == PurchaseDocumentStatus.PartiallyPaid ||
                              t.Status == PurchaseDocumentStatus.Paid))
@@ -287,18 +287,18 @@ namespace Talnomex.Backend.Controllers
             var lineToRemittanceMap = await _context.SupplierPaymentRemittanceLines
                 .AsNoTracking()
                 .Include(l => l.Remittance)
-                .Where(l => docIds.Contains(l.InvoiceDocumentId) && l.Remittance != null && (l.Remittance.Status == SupplierPaymentRemittanceStatus.Draft || l.Remittance.Status == SupplierPaymentRemittanceStatus.Saved))
+                .Where(l => docIds.Contains(l.InvoiceDocumentId) && l.Remittance != null && (l.Remittance.Status == SupplierPaymentRemittanceStatus.Draft || l.Remittance.Status == SupplierPaymentRemittanceStatus.TransferredForPayment))
                 .ToDictionaryAsync(l => l.InvoiceDocumentId, l => new { l.RemittanceId, RemittanceNumber = l.Remittance.RemittanceNumber });
 
             var infos = new List<object>();
 
             foreach (var doc in txs)
             {
-                // A draft or saved remittance holds at most one line per invoice here;
+                // A draft or transferred remittance holds at most one line per invoice here;
                 // ToDictionaryAsync throws if two such lines point at the same invoice, which
                 // fails the whole request.
                 bool hasRemittance = lineToRemittanceMap.TryGetValue(doc.DocumentId, out var currRemit);
-                // With onlyOutstanding, an invoice already queued on a draft or saved remittance
+                // With onlyOutstanding, an invoice already queued on a draft or transferred remittance
                 // is hidden, so it cannot be offered for payment twice. Without the flag it is
                 // still listed and flagged through IsAlreadyInRemittance.
                 if (onlyOutstanding && hasRemittance)
@@ -349,11 +349,11 @@ namespace Talnomex.Backend.Controllers
                 // read above. Posted credit notes are left out, since subtracting them again would
                 // count them twice.
                 decimal allocated = await _context.SupplierTransactions
-                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.CreditNote && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
+                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.ReturnToSupplier && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
                     .SumAsync(t => t.TotalGross);
 
                 decimal allocatedForeign = await _context.SupplierTransactions
-                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.CreditNote && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
+                    .Where(t => t.SourceDocumentId == doc.DocumentId && t.DocumentType == PurchaseDocumentType.ReturnToSupplier && t.Status != PurchaseDocumentStatus.Void && t.Status != PurchaseDocumentStatus.Posted)
                     .SumAsync(t => t.ForeignTotalGross);
 
                 rBal = Math.Max(0, Math.Round(rBal - allocated, 2));
@@ -416,7 +416,7 @@ namespace Talnomex.Backend.Controllers
                     .Where(l => l.AccountId == creditorsAccount.AccountId &&
                                 l.SupplierAccountId == supplierId &&
                                 l.Credit > 0 &&
-                                !l.IsFxAdjustment &&
+                                !l.IsFxAdjustment && l.AllocatedAmount < l.Credit &&
                                 !excludedJournalIds.Contains(l.JournalId))
                     .OrderBy(l => l.Journal.JournalDate)
                     .ToListAsync();
@@ -480,8 +480,8 @@ namespace Talnomex.Backend.Controllers
             // 1. Fetch supplier credit transactions
             var txs = await _context.SupplierTransactions
                 .Where(t => t.SupplierAccountId == supplierId &&
-                            (t.DocumentType == PurchaseDocumentType.CreditNote ||
-                             t.DocumentType == PurchaseDocumentType.IncomingJournal) &&
+                            (t.DocumentType == PurchaseDocumentType.ReturnToSupplier ||
+                             t.DocumentType == PurchaseDocumentType.SupplierPayment) &&
                             (t.Status == PurchaseDocumentStatus.Posted ||
                              t.Status == PurchaseDocumentStatus.PartiallyPaid ||
                              t.Status == PurchaseDocumentStatus.Paid) &&
@@ -492,7 +492,7 @@ namespace Talnomex.Backend.Controllers
             var seenLineIds = new HashSet<Guid>();
             var infos = new List<object>();
 
-            // Credit notes and incoming journals are only usable if posted, because their open
+            // Returns and payments are only usable if posted, because their open
             // amount is read from the journal line they posted.
             foreach (var doc in txs)
             {
@@ -549,7 +549,7 @@ namespace Talnomex.Backend.Controllers
                 .Where(l => l.AccountId == creditorsAccount.AccountId &&
                             l.SupplierAccountId == supplierId &&
                             l.Debit > 0 &&
-                            !l.IsFxAdjustment &&
+                            !l.IsFxAdjustment && l.AllocatedAmount < l.Debit &&
                             !seenLineIds.Contains(l.JournalLineId))
                 .OrderBy(l => l.Journal.JournalDate)
                 .ToListAsync();
