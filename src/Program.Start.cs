@@ -36,6 +36,10 @@ internal partial class Program
         builder.Services.AddScoped<VipPayrollPdfImportService>();
         builder.Services.AddScoped<VipEmployeeExcelImportService>();
         builder.Services.AddScoped<VipLeavePdfImportService>();
+        // logi: logistics import (MariaDB source), its timer worker, legacy Firebird import
+        builder.Services.AddScoped<Talnomex.Backend.Services.Logistics.LogisticsImportService>();
+        builder.Services.AddHostedService<Talnomex.Backend.Services.Logistics.LogisticsImportWorker>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.LegacyFirebirdImportService>();
         // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
         builder.Services.AddScoped<StatutoryCalculatorService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
