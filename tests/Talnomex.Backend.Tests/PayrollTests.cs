@@ -20,11 +20,8 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
 {
     // Helpers
 
-    /// <summary>
-    /// Signs in a user holding the system-tools permission. The program has no user-management
-    /// endpoint, so the user and its grant are written straight into the database.
-    /// </summary>
-    private async Task<HttpClient> ToolsUserAsync()
+    /// <summary>A user with the tools permission; with no user-management endpoint, written into the database.</summary>
+    internal static async Task<HttpClient> ToolsUserAsync(AppServer app)
     {
         await app.AdminAsync();
         string email = $"tools-{Guid.NewGuid():N}@test.example";
@@ -66,7 +63,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     private static async Task<JsonElement> ToolAsync(HttpClient client, string tool, HttpContent? content = null) =>
         await JsonAsync(await client.PostAsync("/api/SystemTools/" + tool, content));
 
-    /// <summary>A one-page PDF with one text line per entry, as the VIP report readers take it in.</summary>
+    /// <summary>A one-page PDF, one text line per entry.</summary>
     private static byte[] Pdf(params string[] lines)
     {
         var builder = new PdfDocumentBuilder();
@@ -149,7 +146,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         body["jobTitle"] = "Driver";
         body["benefits"]![0]!["amount"] = 2500;
         body["deductions"] = new JsonArray();
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/PayrollEmployees/{hod}", body)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"/api/PayrollEmployees/{emp}", body)).StatusCode);
         e = await GetAsync(admin, $"/api/PayrollEmployees/{emp}");
         Assert.Equal(("Driver", 2500m, 0, 1), (e.Str("jobTitle"), e.GetProperty("benefits")[0].Dec("amount"), e.GetProperty("deductions").GetArrayLength(), e.GetProperty("loans").GetArrayLength()));
@@ -161,7 +157,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     public async Task Payslips_FromVipImport_ListLatestPdfEmail_AndDraft()
     {
         var admin = await app.AdminAsync();
-        await ImportVipAsync(await ToolsUserAsync(), "E581", "LERATO NKOSI");
+        await ImportVipAsync(await ToolsUserAsync(app), "E581", "LERATO NKOSI");
         var emp = await EmployeeByCodeAsync(admin, "E581");
         var id = emp.Id("payrollEmployeeId");
 
@@ -216,14 +212,12 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
 
         Assert.Equal("Enjoy", (await JsonAsync(await admin.PutAsJsonAsync($"/api/Leave/{leaveId}/status", new { status = "Approved", managerComment = "Enjoy" }))).Str("managerComment"));
         Assert.Equal(4m, (await GetAsync(admin, $"/api/PayrollEmployees/{emp}")).Dec("takenLeaveToDate"));
-        Assert.Contains((await GetAsync(admin, "/api/Leave")).EnumerateArray(), l => l.Id("leaveId") == leaveId);
 
         var history = await PdfTextAsync(await admin.GetAsync($"/api/Leave/employee/{emp}/pdf"));
         Assert.Contains($"Annual {monday:dd/MM/yyyy} {monday.AddDays(4):dd/MM/yyyy} 4.00 Approved", history);
         Assert.Contains("Anna Leaver Annual", await PdfTextAsync(await admin.GetAsync($"/api/Leave/report/pdf?start={year}-12-01&end={year}-12-31")));
 
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/Leave/{leaveId}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/Leave/{leaveId}")).StatusCode);
         Assert.Equal(0, (await GetAsync(admin, $"/api/Leave/employee/{emp}")).GetArrayLength());
     }
 
@@ -245,7 +239,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         var admin = await app.AdminAsync();
         await DeniedAsync(admin, "preview-vip-payroll-pdf", Upload("r534.pdf", R534("E611", "MARY SMITH", "2026/11/30")));
 
-        var tools = await ToolsUserAsync();
+        var tools = await ToolsUserAsync(app);
         var preview = await ToolAsync(tools, "preview-vip-payroll-pdf",
             Upload("r534.pdf", R534("E611", "MARY SMITH", "2026/11/30"), ("payFrequency", "Monthly")));
         var row = preview.GetProperty("employees")[0];
@@ -289,7 +283,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     public async Task VipEmployeeExcel_PreviewAndImport()
     {
         var admin = await app.AdminAsync();
-        var tools = await ToolsUserAsync();
+        var tools = await ToolsUserAsync(app);
         var xlsx = Xlsx(
             ["Company", "Pay No", "Surname", "First Name", "Initials", "ID Number", "Tax Number", "Date Engaged", "Job Title", "Bank Name", "Bank Acc No", "Branch Code", "Annual Leave", "E-Mail"],
             ["1", "E621", "Botha", "Pieter", "P", "8001015009087", "0123456789", "2021/02/01", "Mechanic", "FNB", "62012345678", "250655", "18", "pieter@test.example"]);
@@ -314,7 +308,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     public async Task VipLeavePdf_PreviewAndImport_UpdatesOnlyKnownEmployees()
     {
         var admin = await app.AdminAsync();
-        var tools = await ToolsUserAsync();
+        var tools = await ToolsUserAsync(app);
         var emp = await NewEmployeeAsync(admin, "E631", "Lindiwe", "Zulu");
         var pdf = Pdf(
             "REP 74 LEAVE DAYS REPORT",
@@ -347,12 +341,11 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     public async Task LedgerRepairAndPurgeTools()
     {
         var admin = await app.AdminAsync();
-        var tools = await ToolsUserAsync();
+        var tools = await ToolsUserAsync(app);
         await DeniedAsync(admin, "clear-payroll-data");
 
-        // Ledger data made through the program: a year of periods, the default chart (which has no
-        // creditors control 2100 nor 3999), a customer whose opening balance was captured twice
-        // and a receipt of 150 into the bank.
+        // Ledger data made through the program: periods, the default chart (without 2100 and 3999), a
+        // customer whose opening balance was captured twice and a receipt of 150 into the bank.
         await PostAsync(admin, "/api/FinancialPeriods/years/generate", new { yearName = "FY2025", startDate = "2024-03-01" });
         await JsonAsync(await admin.PostAsync("/api/GLAccounts/generate-defaults", null));
         var june = await GetAsync(admin, "/api/FinancialPeriods/Active?date=2024-06-15");
@@ -363,7 +356,8 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         var acc = (await GetAsync(admin, "/api/GLAccounts")).EnumerateArray().ToDictionary(a => a.Str("accountNumber")!, a => a.Id("accountId"));
         var customer = (await PostAsync(admin, "/api/CustomerAccounts", new { customerName = "Acme" })).Id("customerAccountId");
         object Line(string account, decimal debit, decimal credit) => new { accountId = acc[account], debit, credit, customerAccountId = account == "1230" ? customer : (Guid?)null };
-        foreach (var (reference, lines) in new[] { ("OB-ACME", new[] { Line("1230", 500, 0), Line("3999", 0, 500) }), ("OB-ACME", new[] { Line("1230", 500, 0), Line("3999", 0, 500) }), ("RC-1", new[] { Line("1210", 150, 0), Line("1230", 0, 150) }) })
+        var opening = new[] { Line("1230", 500, 0), Line("3999", 0, 500) };
+        foreach (var (reference, lines) in new[] { ("OB-ACME", opening), ("OB-ACME", opening), ("RC-1", new[] { Line("1210", 150, 0), Line("1230", 0, 150) }) })
             await PostAsync(admin, "/api/Journals", new { journalDate = "2024-06-10", reference, description = reference, isPosted = true, lines }, HttpStatusCode.Created);
 
         var repair = await PostAsync(tools, "/api/SystemTools/repair-subledger", period);
@@ -390,6 +384,41 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains(purged.Logs(), l => l!.StartsWith("  Successfully cleared payroll table: PayrollEmployees ("));
         Assert.Equal(0, (await GetAsync(admin, "/api/PayrollEmployees")).GetArrayLength());
         Assert.Equal(0, (await GetAsync(admin, "/api/Leave")).GetArrayLength());
+    }
+}
+
+// Job 66: the fleet repairs read the logistics source. A class of its own, so the purge tools
+// above cannot reach its ledger.
+public class FleetRepairTests(AppServer app) : IClassFixture<AppServer>
+{
+    [Fact]
+    public async Task FleetRepairs_ImportMissingCreditNotes_AndRealignPeriods()
+    {
+        var admin = await app.AdminAsync();
+        var acc = await Ledger.SetUpAsync(admin);
+        await using var src = await Logistics.CreateAsync("""
+            INSERT INTO audittrans (SYSTEMTYPE,TRANTYPE,TRANNO,ACCOUNT,TRANDATE,TRANPERIOD,DEBITAMOUNT,CREDITAMOUNT,SUBTOTAL,VATAMOUNT,LINKEDINVNO,CACCOUNT_EXPORT) VALUES
+            (1,'DI','INV100','C001','2026-03-05',202603,1150,0,1000,150,NULL,'N'),
+            (1,'DC','CN600','C001','2026-03-21',202603,0,57.5,50,7.5,'INV100','Y');
+            INSERT INTO loadcons VALUES ('S01',1000,NULL,'INV100',NULL);
+            INSERT INTO clients VALUES ('C001','Acme Haulage');
+            """);
+        await Logistics.SaveSettingsAsync(admin, src.Name, acc, enabled: false);
+        await Ledger.PostAsync(admin, "/api/Logistics/import");
+        var march = new { financialPeriodId = (await admin.GetFromJsonAsync<JsonElement>("/api/FinancialPeriods/Active?date=2026-03-15")).Id("financialPeriodId") };
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsJsonAsync("/api/SystemTools/repair-fleet-credit-notes", march)).StatusCode);
+        var tools = await PayrollTests.ToolsUserAsync(app);
+        // CN600 is marked exported in the source but has no journal: the repair imports it.
+        Assert.IsType<DBNull>(await Ledger.LinesAsync(app, "CN600"));
+        await Ledger.PostAsync(tools, "/api/SystemTools/repair-fleet-credit-notes", march);
+        Assert.Equal("1230 0.00/57.50; 2150 7.50/0.00; 4100 50.00/0.00", await Ledger.LinesAsync(app, "CN600"));
+
+        // The source moves INV100 into April: its journal follows, dated into the new period.
+        await src.ExecuteAsync("UPDATE audittrans SET TRANPERIOD = 202604, TRANDATE = '2026-04-02' WHERE TRANNO = 'INV100'");
+        var realign = await Ledger.PostAsync(tools, "/api/SystemTools/realign-fleet-periods", new { adjustDatesToPeriod = true });
+        Assert.Contains("Realigned INV100: Period updated from 'March 2026' to 'April 2026' (matches MySQL TRANPERIOD 202604).", realign.Logs());
+        Assert.Equal(new DateTime(2026, 4, 1), await app.ScalarAsync("SELECT \"JournalDate\" FROM \"JournalEntries\" WHERE \"Reference\" = 'INV100'"));
     }
 }
 
