@@ -157,7 +157,7 @@ namespace Talnomex.Backend.Services.Payroll
                     foreach (var deduction in emp.Deductions)
                     {
                         // Try to use the specific GL Account linked to this deduction
-                        var accId = deduction.GLAccountId ?? (deduction.Type == DeductionType.Pension ? pensionAcc : (deduction.Type == DeductionType.MedicalAid ? medicalAcc : pensionAcc));
+                        var accId = deduction.GLAccountId ?? (deduction.Type == DeductionType.PensionFund ? pensionAcc : (deduction.Type == DeductionType.MedicalAid ? medicalAcc : pensionAcc));
 
                         // Deductions with no GL account fall to the pension account unless typed
                         // as medical aid.
