@@ -18,6 +18,11 @@ public partial class PdfService : IPdfService
     /// </summary>
     internal static IContainer CellStyle(IContainer container) { return container.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).PaddingVertical(3).PaddingHorizontal(2); }
     /// <summary>
+    /// Bordered register cell, centred unless leftAlign; header and total cells are shaded and bold.
+    /// </summary>
+    internal static IContainer CellStyle(IContainer container, bool isHeader, bool isTotal, bool leftAlign = false) { container = container.Border(0.5f).BorderColor(Colors.Grey.Lighten2).PaddingVertical(2).PaddingHorizontal(2); if (isHeader || isTotal) container = container.Background(Colors.Grey.Lighten3).DefaultTextStyle(x => x.SemiBold()); return leftAlign ? container.AlignLeft() : container.AlignCenter(); }
+    internal static IContainer CellStyleTotals(IContainer container) => CellStyle(container, false, true);
+    /// <summary>
     /// Header cells set bold 7pt text as the default for their content, so callers pass plain text.
     /// </summary>
     internal static IContainer HeaderStyle(IContainer container) { return container.Background(Colors.Grey.Lighten3).BorderBottom(1).BorderColor(Colors.Grey.Medium).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold().FontSize(7)); }
