@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
 using Talnomex.Backend.Data;
+using Talnomex.Backend.Services.Accounting;
 using Talnomex.Backend.Services.BankIntegration;
 using Talnomex.Backend.Services.Payroll;
 using Talnomex.Backend.Services.Security;
@@ -30,6 +31,13 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // rep1: GL, customer and supplier reports (ReportsController, MonthEndStatementsController)
+        builder.Services.AddScoped<GlReportingService>();
+        builder.Services.AddScoped<CustomerReportingService>();
+        builder.Services.AddScoped<SupplierReportingService>();
+        builder.Services.AddScoped<VatComplianceService>();
+        builder.Services.AddScoped<InventoryReconciliationService>();
+        builder.Services.AddScoped<DebtServiceReportingService>();
 
         var app = builder.Build();
 

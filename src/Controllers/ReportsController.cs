@@ -125,7 +125,7 @@ public class ReportsController : ControllerBase
     {
         // A missing periodIds query is turned into an empty array so the service never receives
         // null for it; the dates and submission id are forwarded as given.
-        var report = await _reportingService.GetVatDetailReportAsync(periodIds ?? Array.Empty<Guid>(), startDate, endDate, submissionId);
+        var report = await _reportingService.GetVatDetailAsync(periodIds ?? Array.Empty<Guid>(), submissionId, startDate, endDate);
         return Ok(report);
     }
 
@@ -211,7 +211,7 @@ public class ReportsController : ControllerBase
         // caller sees the same wording the service throws.
         try
         {
-            var result = await _reportingService.GetTransactionTotalsReportAsync(transactionType, periodId, fromDate, toDate);
+            var result = await _reportingService.GetTransactionTotalsReportAsync(fromDate, toDate, periodId, transactionType);
             return Ok(result);
         }
         catch (Exception ex)
@@ -292,14 +292,14 @@ public class ReportsController : ControllerBase
     [HttpGet("project-profitability/summary")]
     public async Task<IActionResult> GetProjectsProfitabilitySummary([FromQuery] Guid[] periodIds)
     {
-        var result = await _reportingService.GetProjectsProfitabilitySummaryAsync(periodIds);
+        var result = await _reportingService.GetProjectReportAsync(periodIds);
         return Ok(result);
     }
 
     [HttpGet("project-profitability/detail")]
     public async Task<IActionResult> GetProjectProfitabilityDetail([FromQuery] Guid? projectId, [FromQuery] Guid[] periodIds)
     {
-        var result = await _reportingService.GetProjectProfitabilityDetailAsync(projectId, periodIds);
+        var result = await _reportingService.GetPnLReportAsync(periodIds, projectId);
         return Ok(result);
     }
 
@@ -310,7 +310,7 @@ public class ReportsController : ControllerBase
         [FromQuery] DateTime? startDate = null,
         [FromQuery] DateTime? endDate = null)
     {
-        var result = await _reportingService.GetProjectsReportSummaryAsync(status, periodIds, startDate, endDate);
+        var result = await _reportingService.GetProjectSummaryReportAsync(status, periodIds, startDate, endDate);
         return Ok(result);
     }
 
@@ -321,7 +321,7 @@ public class ReportsController : ControllerBase
         [FromQuery] DateTime? startDate = null,
         [FromQuery] DateTime? endDate = null)
     {
-        var result = await _reportingService.GetProjectFullDetailAsync(projectId, periodIds, startDate, endDate);
+        var result = await _reportingService.GetProjectReportAsync(projectId, startDate, endDate, periodIds);
         // A null result from the service is the only case mapped to 404.
         if (result == null) return NotFound("Project not found.");
         return Ok(result);
@@ -334,7 +334,7 @@ public class ReportsController : ControllerBase
         [FromQuery] DateTime? startDate = null,
         [FromQuery] DateTime? endDate = null)
     {
-        var result = await _reportingService.GetProjectComparativeReportAsync(status, periodIds, startDate, endDate);
+        var result = await _reportingService.GetProjectComparativeReportAsync(periodIds, status, startDate, endDate);
         return Ok(result);
     }
     [HttpGet("customer/age-analysis")]

@@ -6,7 +6,7 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class CustomerReportingService
     {
-        public async Task<AgeAnalysisReport> GetCustomerAgeAnalysisAsync(
+        public async Task<AgeAnalysisReport> GetAgeAnalysisAsync(
             Guid? periodId, 
             Guid? customerGroupId, 
             bool includeZeroBalances,
@@ -27,7 +27,7 @@ namespace Talnomex.Backend.Services.Accounting
 
             if (periodId.HasValue)
             {
-                selectedPeriod = periods.FirstOrDefault(p => p.PeriodId == periodId.Value);
+                selectedPeriod = periods.FirstOrDefault(p => p.FinancialPeriodId == periodId.Value);
                 if (selectedPeriod != null)
                 {
                     referenceDate = selectedPeriod.EndDate;

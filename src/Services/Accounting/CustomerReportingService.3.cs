@@ -15,7 +15,7 @@ namespace Talnomex.Backend.Services.Accounting
         /// Returns the customer's posted, non-FX-adjustment receivable lines that still have an
         /// open balance, ordered by journal date.
         /// </summary>
-        public async Task<List<AllocationCandidate>> ApplyLedgerAllocationsAsync(Guid customerId)
+        public async Task<List<AllocationCandidate>> GetAllocationCandidatesAsync(Guid customerId)
         {
             var homeCurrency = await _forexService.GetHomeCurrencyAsync();
             var debtorsAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "1230");

@@ -6,7 +6,7 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class CustomerReportingService
     {
-        public async Task<CustomerLedgerReport> GetCustomerLedgerAsync(
+        public async Task<CustomerLedgerReport> GetLedgerDetailsAsync(
             Guid? customerId,
             DateTime start,
             DateTime end,

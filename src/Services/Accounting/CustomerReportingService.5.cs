@@ -7,12 +7,12 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class CustomerReportingService
     {
-        public async Task<StatementReport> GetStatementsAsync(
+        public async Task<StatementReport> GetStatementAsync(
+            Guid? customerId,
             DateTime start,
             DateTime end,
-            Guid? customerId,
             bool includeZeroBalances = false,
-            bool useAccountCurrency = false)
+            bool useAccountCurrency = true)
         {
             // 1. Fetch configuration and parent objects
             var homeCurrency = await _forexService.GetHomeCurrencyAsync();

@@ -6,7 +6,7 @@ namespace Talnomex.Backend.Services.Accounting;
 
 public partial class GlReportingService
 {
-    public async Task<List<PnLRow>> GetProfitAndLossAsync(Guid periodId)
+    public async Task<List<PnLRow>> GetProfitLossAsync(Guid periodId)
     {
         var period = await _context.FinancialPeriods.FindAsync(periodId);
         // An unknown period yields an empty statement rather than an error.

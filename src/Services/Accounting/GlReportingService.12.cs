@@ -339,7 +339,7 @@ public partial class GlReportingService
             .Include(l => l.Document).ThenInclude(d => d.Supplier)
             .Where(l => l.ProjectId == projectId && l.Document != null &&
                         (l.Document.DocumentType == PurchaseDocumentType.PurchaseOrder || l.Document.DocumentType == PurchaseDocumentType.SupplierGRN) &&
-                        (l.Document.Status == PurchaseStatus.Open || l.Document.Status == PurchaseStatus.Draft))
+                        (l.Document.Status == PurchaseDocumentStatus.Open || l.Document.Status == PurchaseDocumentStatus.Draft))
             .OrderByDescending(l => l.Document!.DocumentDate)
             .Select(l => new ProjectCommittedOrPipelineLineDto
             {
@@ -362,8 +362,8 @@ public partial class GlReportingService
             .AsNoTracking()
             .Include(l => l.Document).ThenInclude(d => d.Customer)
             .Where(l => l.ProjectId == projectId && l.Document != null &&
-                        (l.Document.DocumentType == SalesDocumentType.Quotation || l.Document.DocumentType == SalesDocumentType.SalesOrder) &&
-                        (l.Document.Status == SalesStatus.Open || l.Document.Status == SalesStatus.Draft))
+                        (l.Document.DocumentType == SalesDocumentType.Quotation || l.Document.DocumentType == SalesDocumentType.Order) &&
+                        (l.Document.Status == SalesDocumentStatus.Open || l.Document.Status == SalesDocumentStatus.Draft))
             .OrderByDescending(l => l.Document!.DocumentDate)
             .Select(l => new ProjectCommittedOrPipelineLineDto
             {
@@ -420,5 +420,26 @@ public partial class GlReportingService
         };
 
         return report;
+    }
+
+    // Running net profit of the months mapped so far; the caller resets it before each run.
+    private decimal _runningNetProfit;
+
+    // One trend point per month of project lines, split into revenue (400), cost of sales (500)
+    // and other expenses as in the summary totals.
+    private ProjectMonthlyTrendDto MapMonthlyTrend<TKey>(IGrouping<TKey, JournalLine> month)
+    {
+        var date = month.First().Journal!.JournalDate;
+        var trend = new ProjectMonthlyTrendDto
+        {
+            YearMonth = date.ToString("yyyy-MM"),
+            PeriodLabel = date.ToString("MMMM yyyy"),
+            Revenue = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() == 400).Sum(l => l.Credit - l.Debit),
+            CostOfSales = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() == 500).Sum(l => l.Debit - l.Credit),
+            Expenses = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() != 400 && l.Account!.CategoryId.GetValueOrDefault() != 500).Sum(l => l.Debit - l.Credit)
+        };
+        _runningNetProfit += trend.NetProfit;
+        trend.CumulativeNetProfit = _runningNetProfit;
+        return trend;
     }
 }

@@ -612,7 +612,7 @@ public partial class GlReportingService
         // 5. GROUPING
         var groups = filteredRows
             .GroupBy(r => r.TransactionType)
-            .OrderBy(g => GetTransactionTypeOrder(g.Key))
+            .OrderBy(g => GetTransactionSortPriority(g.Key))
             .Select(g => new TransactionTotalGroupDto
             {
                 TransactionType = g.Key,
@@ -628,7 +628,7 @@ public partial class GlReportingService
 
         // The flat list uses the same ordering as the groups, so both views line up.
         var rows = filteredRows
-            .OrderBy(r => GetTransactionTypeOrder(r.TransactionType))
+            .OrderBy(r => GetTransactionSortPriority(r.TransactionType))
             .ThenBy(r => r.Date)
             .ThenBy(r => r.TransactionNumber)
             .ToList();

@@ -91,59 +91,5 @@ namespace Talnomex.Backend.Services.Accounting
 
             return cashFlow;
         }
-
-        /// <summary>
-        /// Net change in posted balances for the active, non-control accounts mapped to a category,
-        /// within the period, or before its start when priorToPeriod is true.
-        /// Excludes opening and closing journals and system-generated postings.
-        /// bankOnly restricts to bank sub-accounts (identified via the bank GL code map).
-        /// </summary>
-        private async Task<decimal> GetCategoryMovementAsync(int categoryId, Guid periodId, bool priorToPeriod = false, bool bankOnly = false)
-        {
-            var period = await _context.FinancialPeriods.FindAsync(periodId);
-            // An unknown period yields zero rather than an error, so the statement still builds.
-            if (period == null) return 0;
-
-            // The codes query is left unexecuted and is composed into the journal line query
-            // below, so the whole filter runs as one database query.
-            var codes = (
-                from g in _context.BalanceCategoryGlMaps
-                join a in _context.ChartOfAccounts on g.GlCode equals a.AccountCode
-                where g.CategoryId == categoryId
-                    && a.IsActive == true && !a.IsHeader
-                    && !a.IsControl && !a.IsSystemManaged
-                select g.GlCode).Distinct();
-
-            var bankCodeSet = bankOnly
-                ? _context.BankGlCodeMaps.Where(m => m.GlCode != null)
-                    .Select(m => m.GlCode!)
-                : null;
-
-            // Opening and closing journals and system-generated postings are left out, so year-end
-            // rollovers do not show up as movements.
-            var lines = _context.JournalLines
-                .Include(l => l.Journal)
-                .Include(l => l.Account)
-                .Where(l => l.Journal.IsPosted
-                    && l.Journal.JournalType != "Closing" && l.Journal.JournalType != "Opening"
-                    && l.Journal.IsSystemGenerated != true
-                    && l.Account != null && codes.Contains(l.Account.AccountCode));
-
-            // Only narrows further when bankOnly was requested; otherwise every mapped account
-            // code counts.
-            if (bankCodeSet != null)
-                lines = lines.Where(l => bankCodeSet.Contains(l.Account!.AccountCode));
-
-            // With priorToPeriod the filter uses the journal entry date before the period start,
-            // not the period id, so it counts every earlier posting regardless of financial year.
-            lines = priorToPeriod
-                ? lines.Where(l => l.Journal.EntryDate.Date < period.StartDate.Date)
-                : lines.Where(l => l.Journal.FinancialPeriodId == periodId);
-
-            // Each line's debit minus credit is multiplied by the account's NormalSide, so the
-            // result is signed relative to that account's normal balance. Callers negate it to
-            // turn a balance movement into a cash effect.
-            return await lines.SumAsync(l => (l.Debit - l.Credit) * l.Account!.NormalSide);
-        }
     }
 }

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
-using Talnomex.Backend.Helpers;
 using Talnomex.Backend.Models.Dtos;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -62,44 +61,5 @@ public partial class GlReportingService
             .Where(l => l.Account.CategoryId == categoryId && l.Journal.IsPosted && 
                        (l.Journal.FinancialPeriodId == periodId || (period != null && l.Journal.FinancialPeriodId == null && l.Journal.JournalDate >= period.StartDate && l.Journal.JournalDate <= period.EndDate)))
             .SumAsync(l => l.Debit - l.Credit);
-    }
-
-    public async Task<ControlAccountReconciliation> GetControlAccountReconciliationAsync(Guid? periodId, string type)
-    {
-        // Any type other than AP, INV or FA falls back to the AR category.
-        int categoryId = 3; // AR
-        if (type == "AP") categoryId = 8; // AP
-        else if (type == "INV") categoryId = 5; // Inventory
-        else if (type == "FA") categoryId = 4; // Fixed Assets
-
-        // With no active account in the category, the result carries Guid.Empty and a name built
-        // from the type.
-        var gl = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.CategoryId == categoryId && a.IsActive);
-        
-        // Without a period the GL side is 0, so the variance is the negated subledger total.
-        decimal glBalance = periodId.HasValue ? await CalculateCategoryBalance(categoryId, periodId.Value, false, false) : 0;
-
-        decimal subledgerBalance = 0;
-        // Only AR and AP have a subledger. For INV and FA the subledger is 0 and the variance
-        // equals the GL balance.
-        if (type == "AR")
-        {
-            var aging = await GetArAgingAsync();
-            subledgerBalance = aging.Summary.TotalBalance;
-        }
-        else if (type == "AP")
-        {
-            var aging = await GetApAgingAsync();
-            subledgerBalance = aging.Summary.TotalBalance;
-        }
-
-        return new ControlAccountReconciliation
-        {
-            AccountId = gl?.AccountId ?? Guid.Empty,
-            AccountName = gl?.AccountName ?? type + " Control",
-            GeneralLedgerBalance = glBalance,
-            SubledgerBalance = subledgerBalance,
-            Variance = glBalance - subledgerBalance
-        };
     }
 }

@@ -12,7 +12,7 @@ namespace Talnomex.Backend.Services.Accounting
         /// <summary>
         /// Reconciles the GL balance of the debtors or creditors control account against the sub-ledger total (Ageing).
         /// </summary>
-        public async Task<ControlAccountReconciliation> GetControlAccountReconciliationAsync(Guid? periodId, string type)
+        public async Task<ControlAccountReconciliation> GetControlAccountReconciliationAsync(string type, Guid? periodId = null)
         {
             var result = new ControlAccountReconciliation();
 

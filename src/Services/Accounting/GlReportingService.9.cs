@@ -10,7 +10,7 @@ public partial class GlReportingService
     /// <summary>
     /// Returns one row per non-balance-sheet category, in CategoryId order.
     /// </summary>
-    public async Task<List<ManagementReportRow>> GenerateManagementReportAsync(Guid periodId)
+    public async Task<List<ManagementReportRow>> GetManagementReportAsync(Guid periodId)
     {
         // FinancialYear is included because its start date is read below.
         var period = await _context.FinancialPeriods

@@ -1,8 +1,6 @@
 using System.Linq.Expressions;
 using Talnomex.Backend.Data;
-using Talnomex.Backend.Helpers;
 using Talnomex.Backend.Models;
-using Talnomex.Backend.Models.AccStructures;
 using Talnomex.Backend.Models.Dtos;
 using Microsoft.EntityFrameworkCore;
 using MimeKit.Encodings;

@@ -11,7 +11,7 @@ public partial class SupplierReportingService
     /// a period the reference date is today and no date filter is applied; with an unknown period
     /// id the reference date also stays today.
     /// </summary>
-    public async Task<AgeAnalysisReport> GetSupplierAgeAnalysisAsync(Guid? periodId, Guid? supplierGroupId, bool includeZeroBalances, bool useAccountCurrency)
+    public async Task<AgeAnalysisReport> GetAgeAnalysisAsync(Guid? periodId, Guid? supplierGroupId, bool includeZeroBalances, bool useAccountCurrency)
     {
         var report = new AgeAnalysisReport { Title = "Supplier Age Analysis" };
         Currency homeCurrency = await _forexService.GetHomeCurrencyAsync();
@@ -26,7 +26,7 @@ public partial class SupplierReportingService
         } else {
             // With no period given, the current period, or else the latest one by start date, is
             // used only for the report label and the aging buckets, not for filtering lines.
-            filterPeriod = periods.FirstOrDefault(p => p.IsCurrent) ?? periods.LastOrDefault();
+            filterPeriod = periods.FirstOrDefault(p => DateTime.Today >= p.StartDate && DateTime.Today <= p.EndDate) ?? periods.LastOrDefault();
         }
 
         var creditorsAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "2100");

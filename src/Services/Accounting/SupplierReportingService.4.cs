@@ -7,7 +7,7 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class SupplierReportingService
     {
-        public async Task<List<AllocationCandidate>> FetchOpeningBalanceAllocationCandidatesAsync(Guid supplierId)
+        public async Task<List<AllocationCandidate>> GetAllocationCandidatesAsync(Guid supplierId)
         {
             var homeCurrency = await _forexService.GetHomeCurrencyAsync();
             

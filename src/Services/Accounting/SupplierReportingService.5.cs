@@ -7,19 +7,10 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class SupplierReportingService
     {
-        private readonly DistributionDbContext _context;
-        private readonly ForexService _forexService;
-
-        public SupplierReportingService(DistributionDbContext context, ForexService forexService)
-        {
-            _context = context;
-            _forexService = forexService;
-        }
-
         /// <summary>
         /// Get Supplier Ledger Report directly from the General Ledger lines.
         /// </summary>
-        public async Task<SupplierLedgerReport> GetSupplierLedgerReportAsync(Guid? supplierId, DateTime start, DateTime end, bool useAccountCurrency = true)
+        public async Task<SupplierLedgerReport> GetLedgerDetailsAsync(Guid? supplierId, DateTime start, DateTime end, bool useAccountCurrency = true)
         {
             // Reversed dates are swapped rather than rejected, so the report always covers at
             // least one day.
@@ -155,7 +146,8 @@ namespace Talnomex.Backend.Services.Accounting
                 // Foreign opening balance should not include fx adjustment rows.
                 decimal foreignOpeningBalance = preLines
                     .Where(l => !l.IsFxAdjustment)
-                    .Sum(l => GetLineForeignSignedAmount(l, homeCurrency.CurrencyId));
+                    .Sum(l => (l.Credit > 0 ? GetLineForeignOriginalAbs(l, homeCurrency.CurrencyId) : 0m)
+                            - (l.Debit > 0 ? GetLineForeignOriginalAbs(l, homeCurrency.CurrencyId) : 0m));
 
                 // Closing balances start equal to the opening balances so a supplier with no
                 // period lines still reports a consistent closing figure.

@@ -6,12 +6,12 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class SupplierReportingService
     {
-        public async Task<StatementReport> RunSupplierRemittanceReportAsync(
+        public async Task<StatementReport> GetRemittanceAsync(
+            Guid? supplierId,
             DateTime start,
             DateTime end,
-            Guid? supplierId,
-            bool useAccountCurrency = false,
-            bool includeZeroBalances = false)
+            bool includeZeroBalances = false,
+            bool useAccountCurrency = true)
         {
             var homeCurrency = await _forexService.GetHomeCurrencyAsync();
             var currencyDict = await _context.Currencies.ToDictionaryAsync(c => c.CurrencyId);
