@@ -436,9 +436,9 @@ public class ReportsController : ControllerBase
     }
 
     /// <summary>
-    /// Shapes allocations into anonymous objects. The navigations Currency, SourceLine, TargetLine,
-    /// their Journal and Currency are read directly, so the service must return them loaded or the
-    /// projection will fail.
+    /// Shapes allocations into anonymous objects. The navigations Currency, SourceLine, TargetLine
+    /// and their Journal are read directly, so the service must return them loaded or the
+    /// projection will fail; a line without a currency (home) leaves its code and symbol out.
     /// </summary>
     [HttpGet("customer/allocations/{customerId}")]
     public async Task<IActionResult> GetCustomerAllocations(Guid customerId)
@@ -465,8 +465,8 @@ public class ReportsController : ControllerBase
                 Reference = a.SourceLine.Journal.Reference,
                 Narration = a.SourceLine.Narration ?? a.SourceLine.Journal.Description,
                 Amount = a.SourceLine.Debit > 0 ? a.SourceLine.Debit : -a.SourceLine.Credit,
-                Currency = a.SourceLine.Currency.Code,
-                Symbol = a.SourceLine.Currency.Symbol
+                Currency = a.SourceLine.Currency?.Code,
+                Symbol = a.SourceLine.Currency?.Symbol
             },
             TargetLine = new
             {
@@ -474,8 +474,8 @@ public class ReportsController : ControllerBase
                 Reference = a.TargetLine.Journal.Reference,
                 Narration = a.TargetLine.Narration ?? a.TargetLine.Journal.Description,
                 Amount = a.TargetLine.Debit > 0 ? a.TargetLine.Debit : -a.TargetLine.Credit,
-                Currency = a.TargetLine.Currency.Code,
-                Symbol = a.TargetLine.Currency.Symbol
+                Currency = a.TargetLine.Currency?.Code,
+                Symbol = a.TargetLine.Currency?.Symbol
             }
         });
         return Ok(result);
@@ -611,8 +611,8 @@ public class ReportsController : ControllerBase
                 Reference = a.SourceLine.Journal.Reference,
                 Narration = a.SourceLine.Narration ?? a.SourceLine.Journal.Description,
                 Amount = a.SourceLine.Debit > 0 ? a.SourceLine.Debit : -a.SourceLine.Credit,
-                Currency = a.SourceLine.Currency.Code,
-                Symbol = a.SourceLine.Currency.Symbol
+                Currency = a.SourceLine.Currency?.Code,
+                Symbol = a.SourceLine.Currency?.Symbol
             },
             TargetLine = new
             {
@@ -620,8 +620,8 @@ public class ReportsController : ControllerBase
                 Reference = a.TargetLine.Journal.Reference,
                 Narration = a.TargetLine.Narration ?? a.TargetLine.Journal.Description,
                 Amount = a.TargetLine.Debit > 0 ? a.TargetLine.Debit : -a.TargetLine.Credit,
-                Currency = a.TargetLine.Currency.Code,
-                Symbol = a.TargetLine.Currency.Symbol
+                Currency = a.TargetLine.Currency?.Code,
+                Symbol = a.TargetLine.Currency?.Symbol
             }
         });
         return Ok(result);

@@ -193,7 +193,10 @@ public partial class GlReportingService
         // order.
         foreach (var l in groupLines.OrderBy(l => l.Journal.JournalDate).ThenBy(l => l.Journal.Reference))
         {
-            decimal vatVal = isOutput ? l.Credit - l.Debit : l.Debit - l.Credit;
+            // A revenue or expense line that carries its own VatAmount (the fallback when no VAT
+            // account line exists) reports that amount, signed by the side it sits on.
+            decimal vatVal = l.VatAmount != 0 ? (isOutput == (l.Credit >= l.Debit) ? 1 : -1) * Math.Abs(l.VatAmount)
+                : isOutput ? l.Credit - l.Debit : l.Debit - l.Credit;
             // The amount excluding VAT is worked back from the VAT amount alone at 15% and rounded
             // to 2 places. For example, VAT 15.00 gives 100.00 and VAT 7.50 gives 50.00. A zero
             // VAT value gives zero and skips the division.

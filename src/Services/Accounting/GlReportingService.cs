@@ -25,6 +25,7 @@ namespace Talnomex.Backend.Services.Accounting
         {
             // 1. Fetch all Chart of Accounts
             var accounts = await _context.ChartOfAccounts
+                .Include(a => a.Category)
                 .OrderBy(a => a.AccountNumber)
                 .ToListAsync();
             bool byPeriod = periodIds != null && periodIds.Any();
@@ -32,7 +33,7 @@ namespace Talnomex.Backend.Services.Accounting
             DateTime endDate = DateTime.MinValue;
 
            var periods = await _context.FinancialPeriods
-               .Where(p => byPeriod ? p.FinancialPeriodId == periodIds.First() : false)
+               .Where(p => byPeriod ? periodIds.Contains(p.FinancialPeriodId) : false)
                .OrderBy(p => p.StartDate)
                .ToListAsync();
 
@@ -143,7 +144,9 @@ namespace Talnomex.Backend.Services.Accounting
             // and debits of 3000 give 2000, shown as a credit on the synthetic row, and a loss is
             // shown as a debit.
             decimal periodNetProfit = plRows.Sum(r => r.Credit - r.Debit);
-            decimal ytdNetProfit = plRows.Sum(r => -(r.YtdBalance));
+            // The trial balance leaves YtdBalance at 0, so the year-to-date profit comes from the
+            // closing balances of the P&L rows.
+            decimal ytdNetProfit = plRows.Sum(r => -(r.ClosingBalance));
             decimal pyNetProfit = plRows.Sum(r => -(r.PriorYearBalance));
 
             // Add synthetic Net Profit/Loss row to Equity
