@@ -1,0 +1,248 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Talnomex.Backend.Tests;
+
+// Jobs 40-46: GL, cash-flow, VAT, project, customer, supplier and control-account reports, on
+// books made through the program: the default chart plus 2100 Trade Creditors, the FY2026 year
+// (March 2025 to February 2026) and posted journals with customer and supplier lines.
+public class ReportTests(AppServer app) : IClassFixture<AppServer>
+{
+    /// <summary>Ids of what the books were made of; P1..P3 are March, April and May 2025.</summary>
+    public record Books(HttpClient Client, string P1, string P2, string P3, string Acme, string NoMail, string Rentco, Dictionary<string, string> Lines);
+
+    private static readonly ConcurrentDictionary<string, Task<Books>> Made = new();
+
+    private Task<Books> BooksAsync() => Made.GetOrAdd(app.Database, _ => MakeBooksAsync(app));
+
+    private static async Task<JsonElement> Ok(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
+        return response.Content.Headers.ContentLength == 0 ? default : await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private static async Task Refused(HttpResponseMessage response, string text, HttpStatusCode status = HttpStatusCode.BadRequest)
+    {
+        Assert.Equal(status, response.StatusCode);
+        Assert.Contains(text, await response.Content.ReadAsStringAsync());
+    }
+
+    private static async Task<JsonElement> Get(HttpClient client, string url) => await Ok(await client.GetAsync(url));
+
+    private static async Task<JsonElement> Post(HttpClient client, string url, object body) => await Ok(await client.PostAsJsonAsync(url, body));
+
+    private static string S(JsonElement e, string name) => e.GetProperty(name).GetString()!;
+
+    private static decimal D(JsonElement e, string name) => e.GetProperty(name).GetDecimal();
+
+    private static JsonElement Find(JsonElement list, string name, string value) =>
+        list.EnumerateArray().First(e => e.GetProperty(name).GetString() == value);
+
+    private static async Task<Books> MakeBooksAsync(AppServer app)
+    {
+        var client = await app.AdminAsync();
+        await Ok(await client.PostAsync("/api/GLAccounts/generate-defaults", null));
+        await Post(client, "/api/GLAccounts", new { accountNumber = "2100", accountName = "Trade Creditors", categoryId = 310 });
+        var acc = (await Get(client, "/api/GLAccounts")).EnumerateArray().ToDictionary(a => S(a, "accountNumber"), a => S(a, "accountId"));
+        await Post(client, "/api/FinancialPeriods/years/generate", new { yearName = "FY2026", startDate = "2025-03-01" });
+        var periods = (await Get(client, "/api/FinancialPeriods")).EnumerateArray().ToDictionary(p => p.GetProperty("periodNumber").GetInt32(), p => S(p, "financialPeriodId"));
+        var acme = S(await Post(client, "/api/CustomerAccounts", new { customerName = "Acme Ltd", terms = 30 }), "customerAccountId");
+        await Post(client, $"/api/CustomerAccounts/{acme}/emails", new { emailAddress = "accounts@acme.example" });
+        var noMail = S(await Post(client, "/api/CustomerAccounts", new { customerName = "NoMail Ltd", terms = 30 }), "customerAccountId");
+        var rentco = S(await Post(client, "/api/SupplierAccounts", new { supplierName = "Rentco", terms = 30 }), "supplierAccountId");
+        const string std = "00000000-0000-0000-0000-000000000002";
+
+        object L(string account, decimal debit, decimal credit, string narration, string? customer = null, string? supplier = null, decimal vat = 0) =>
+            new { accountId = acc[account], debit, credit, narration, customerAccountId = customer, supplierAccountId = supplier, vatRateId = vat == 0 ? null : std, vatAmount = vat };
+        var lines = new Dictionary<string, string>();
+        async Task Journal(string date, string reference, params object[] journalLines)
+        {
+            var j = await Post(client, "/api/Journals", new { journalDate = date, description = reference, reference, isPosted = true, lines = journalLines });
+            foreach (var l in j.GetProperty("lines").EnumerateArray().Where(l => l.TryGetProperty("customerAccountId", out _) || l.TryGetProperty("supplierAccountId", out _)))
+                lines[reference] = S(l, "journalLineId");
+        }
+        await Journal("2025-03-05", "CAP1", L("1210", 100000, 0, "Capital in"), L("3100", 0, 100000, "Capital in"));
+        await Journal("2025-04-10", "INV1", L("1230", 11500, 0, "INV1 Acme", customer: acme), L("4100", 0, 10000, "Sales"), L("2600", 0, 1500, "Output VAT"));
+        await Journal("2025-04-15", "BILL1", L("6200", 2000, 0, "April rent"), L("2600", 300, 0, "Input VAT"), L("2100", 0, 2300, "Rentco April", supplier: rentco));
+        await Journal("2025-04-25", "SAL1", L("6100", 3000, 0, "April salaries"), L("1210", 0, 3000, "April salaries"));
+        await Journal("2025-05-08", "INV2", L("1230", 2300, 0, "INV2 Acme", customer: acme), L("4100", 0, 2000, "Consulting", vat: 300), L("2600", 0, 300, "Output VAT"));
+        await Journal("2025-05-09", "EXP2", L("6200", 400, 0, "Parking", vat: 60), L("2600", 60, 0, "Input VAT"), L("1210", 0, 460, "Parking"));
+        await Journal("2025-05-12", "REC1", L("1210", 5000, 0, "Receipt Acme"), L("1230", 0, 5000, "Receipt Acme", customer: acme));
+        await Journal("2025-05-20", "PAY1", L("2100", 1000, 0, "Payment Rentco", supplier: rentco), L("1210", 0, 1000, "Payment Rentco"));
+        await Journal("2025-05-22", "STOCK1", L("1250", 800, 0, "Stock bought"), L("1210", 0, 800, "Stock bought"));
+        return new Books(client, periods[1], periods[2], periods[3], acme, noMail, rentco, lines);
+    }
+
+    [Fact]
+    public async Task Job40_StatementsAndLedgers_AddUpToTheJournals()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        Assert.Empty((await Get(c, "/api/Reports/trial-balance")).EnumerateArray());
+        var tb = await Get(c, $"/api/Reports/trial-balance?fromPeriodId={b.P1}&toPeriodId={b.P3}&suppressZero=true");
+        Assert.Equal(9, tb.GetArrayLength());
+        Assert.Equal(0m, tb.EnumerateArray().Sum(r => D(r, "closingBalance")));
+        var bank = Find(tb, "accountNumber", "1210");
+        Assert.Equal((105000m, 5260m, 99740m), (D(bank, "debit"), D(bank, "credit"), D(bank, "closingBalance")));
+        Assert.True(Find(tb, "accountNumber", "1230").GetProperty("isBalanceSheet").GetBoolean());
+        Assert.Equal("Revenue", S(Find(tb, "accountNumber", "4100"), "categoryName"));
+
+        var bs = await Get(c, $"/api/Reports/balance-sheet?periodIds={b.P1}&periodIds={b.P2}&periodIds={b.P3}");
+        Assert.Equal(-6600m, D(Find(bs, "accountNumber", "3998"), "closingBalance"));
+        Assert.Equal(0m, bs.EnumerateArray().Sum(r => D(r, "closingBalance")));
+
+        Assert.Empty((await Get(c, $"/api/Reports/profit-loss/{Guid.NewGuid()}")).EnumerateArray());
+        var pl = await Get(c, $"/api/Reports/profit-loss/{b.P2}");
+        Assert.Equal(10000m, D(Find(pl, "categoryName", "Revenue"), "categoryTotalCurrent"));
+        Assert.Equal(-5000m, D(Find(pl, "categoryName", "Operating Expenses"), "categoryTotalCurrent"));
+
+        var bankId = S(bank, "accountId");
+        var detail = await Get(c, $"/api/Reports/gl-detail?accountId={bankId}&startDate=2025-04-01&endDate=2025-05-31");
+        Assert.Equal(("Opening Balance", 100000m), (S(detail[0], "description"), D(detail[0], "balance")));
+        Assert.Equal(99740m, D(detail[detail.GetArrayLength() - 1], "balance"));
+        var ledger = Find(await Get(c, "/api/Reports/general-ledger?startDate=2025-04-01&endDate=2025-04-30"), "accountNumber", "1210");
+        Assert.Equal((100000m, 3000m, 97000m), (D(ledger, "openingBalance"), D(ledger, "periodCredit"), D(ledger, "closingBalance")));
+        var cash = await Get(c, "/api/Reports/cash-balance");
+        Assert.Equal(22, cash.GetArrayLength());
+
+        var totals = await Get(c, $"/api/Reports/transaction-totals?transactionType=ALL&periodId={b.P2}");
+        Assert.Equal(11500m, D(Find(totals.GetProperty("groups"), "transactionType", "Customer Invoice"), "totalIncl"));
+        Assert.Equal(3000m, D(Find(totals.GetProperty("groups"), "transactionType", "Cash Book"), "totalIncl"));
+        var management = await Get(c, $"/api/Reports/management-report/{b.P2}");
+        Assert.Equal(10000m, D(Find(management, "categoryName", "Revenue"), "totalActualCurrent"));
+    }
+
+    [Fact]
+    public async Task Job41_CashFlowAndDebtService_FollowTheBank()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var flow = await Get(c, $"/api/Reports/cash-flow/{b.P2}");
+        var operating = flow.GetProperty("sections")[0].GetProperty("lines");
+        Assert.Equal(5000m, D(Find(operating, "description", "Net profit before taxation"), "amount"));
+        Assert.Equal(-11500m, D(Find(operating, "description", "(Increase)/Decrease in Trade Receivables"), "amount"));
+        Assert.Equal((100000m, 97000m), (D(flow, "cashAtBeginningOfPeriod"), D(flow, "cashAtEndOfPeriod")));
+
+        var dscr = await Get(c, $"/api/Reports/dscr/{b.P3}?trendPeriods=3");
+        Assert.Equal((2000m, 400m, 1600m), (D(dscr, "revenue"), D(dscr, "operatingExpenses"), D(dscr, "ebitda")));
+        Assert.Equal(3, dscr.GetProperty("periodTrends").GetArrayLength());
+
+        var ops = await Get(c, $"/api/Reports/operational-cash-flow/{b.P2}");
+        Assert.Equal((100000m, 97000m, 3000m), (D(ops, "openingCashBalance"), D(ops, "closingCashBalance"), D(ops, "totalDirectOperatingOutflows")));
+        await Refused(await c.GetAsync($"/api/Reports/operational-cash-flow/{Guid.NewGuid()}"), "Financial period not found");
+    }
+
+    [Fact]
+    public async Task Job42_Vat201AndFinalising_ClaimTheMayLines()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var vat = await Get(c, $"/api/Reports/vat201?periodIds={b.P3}");
+        Assert.Equal((2000m, 300m, 400m, 60m, 240m), (D(vat, "standardRateSales"), D(vat, "standardRateVat"), D(vat, "otherGoodsPurchases"), D(vat, "otherGoodsVat"), D(vat, "netVatPayable")));
+        var detail = await Get(c, $"/api/Reports/vat-detail?periodIds={b.P3}");
+        Assert.Equal((300m, 60m), (D(detail, "totalOutputVat"), D(detail, "totalInputVat")));
+        Assert.Equal(2000m, D(detail.GetProperty("groups")[0], "totalAmountExcl"));
+
+        Assert.Equal(2, (await Get(c, "/api/Reports/vat/unsubmitted?upTo=2025-05-31")).GetArrayLength());
+        var submission = await Post(c, "/api/Reports/vat/finalize", new { name = "May 2025", start = "2025-05-01", end = "2025-05-31" });
+        Assert.Equal((300m, 60m), (D(submission, "totalOutputVat"), D(submission, "totalInputVat")));
+        var claimed = await Get(c, $"/api/Reports/vat/submission/{S(submission, "submissionId")}/details");
+        Assert.Equal(["Consulting", "Parking"], claimed.EnumerateArray().Select(l => S(l, "narration")).ToArray());
+        Assert.Empty((await Get(c, "/api/Reports/vat/unsubmitted?upTo=2025-05-31")).EnumerateArray());
+        Assert.Empty((await Get(c, $"/api/Reports/vat/submission/{Guid.NewGuid()}/details")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Job43_ProjectReports_PutUntaggedLinesInTheUnassignedBucket()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var periods = $"periodIds={b.P1}&periodIds={b.P2}&periodIds={b.P3}";
+        var summary = (await Get(c, $"/api/Reports/project-profitability/summary?{periods}")).EnumerateArray().Single();
+        Assert.Equal(("UNASSIGNED", 12000m, 5400m, 6600m), (S(summary, "projectCode"), D(summary, "revenue"), D(summary, "expenses"), D(summary, "netProfit")));
+        var detail = await Get(c, $"/api/Reports/project-profitability/detail?{periods}");
+        Assert.Equal(12000m, D(Find(detail, "categoryName", "Revenue"), "categoryTotalCurrent"));
+        Assert.Empty((await Get(c, "/api/Reports/projects/summary")).EnumerateArray());
+        Assert.Empty((await Get(c, $"/api/Reports/projects/comparative?{periods}")).GetProperty("columns").EnumerateArray());
+        await Refused(await c.GetAsync($"/api/Reports/projects/{Guid.NewGuid()}/detail"), "Project not found", HttpStatusCode.NotFound);
+    }
+
+    [Fact]
+    public async Task Job44_CustomerReports_AgeAndMatchTheReceipt()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var row = (await Get(c, $"/api/Reports/customer/age-analysis?periodId={b.P3}")).GetProperty("rows").EnumerateArray().Single();
+        Assert.Equal(("Acme Ltd", -2700m, 11500m, 8800m), (S(row, "accountName"), D(row, "current"), D(row, "days30"), D(row, "total")));
+        var statement = await Get(c, $"/api/Reports/customer/statement/{b.Acme}?start=2025-04-01&end=2025-05-31");
+        Assert.Equal((8800m, 3), (D(statement, "totalDue"), statement.GetProperty("lines").GetArrayLength()));
+        var ledger = (await Get(c, $"/api/Reports/customer/ledger-details/{b.Acme}?start=2025-04-01&end=2025-05-31")).GetProperty("ledgers")[0];
+        Assert.Equal((13800m, 5000m, 8800m), (D(ledger, "totalDebit"), D(ledger, "totalCredit"), D(ledger, "closingBalance")));
+        Assert.Empty((await Get(c, "/api/Reports/customer/invoices")).GetProperty("rows").EnumerateArray());
+
+        await Refused(await c.PostAsJsonAsync("/api/Reports/customer/allocate", new { matches = Array.Empty<object>() }), "Customer ID required");
+        await Ok(await c.PostAsJsonAsync("/api/Reports/customer/allocate", new
+        {
+            customerAccountId = b.Acme,
+            allocationDate = "2025-05-12",
+            matches = new[] { new { sourceLineId = b.Lines["REC1"], targetLineId = b.Lines["INV1"], amount = 5000m } }
+        }));
+        var candidates = await Get(c, $"/api/Reports/customer/allocation-candidates/{b.Acme}");
+        Assert.Equal(6500m, D(Find(candidates, "reference", "INV1"), "remainingAmount"));
+        Assert.DoesNotContain(candidates.EnumerateArray(), x => S(x, "reference") == "REC1");
+        row = (await Get(c, $"/api/Reports/customer/age-analysis?periodId={b.P3}")).GetProperty("rows")[0];
+        Assert.Equal((2300m, 6500m, 8800m), (D(row, "current"), D(row, "days30"), D(row, "total")));
+        var allocation = (await Get(c, $"/api/Reports/customer/allocations/{b.Acme}")).EnumerateArray().Single();
+        Assert.Equal(("REC1", "INV1", 5000m), (S(allocation.GetProperty("sourceLine"), "reference"), S(allocation.GetProperty("targetLine"), "reference"), D(allocation, "amount")));
+        await Ok(await c.DeleteAsync($"/api/Reports/customer/unallocate/{S(allocation, "allocationId")}"));
+        Assert.Empty((await Get(c, $"/api/Reports/customer/allocations/{b.Acme}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Job45_SupplierReports_AgeAndMatchThePayment()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var row = (await Get(c, $"/api/Reports/supplier/age-analysis?periodId={b.P3}")).GetProperty("rows").EnumerateArray().Single();
+        Assert.Equal(("Rentco", -1000m, 2300m, 1300m), (S(row, "accountName"), D(row, "current"), D(row, "days30"), D(row, "total")));
+        var remittance = await Get(c, $"/api/Reports/supplier/remittance/{b.Rentco}?start=2025-04-01&end=2025-05-31");
+        Assert.Equal((1300m, 2), (D(remittance, "totalDue"), remittance.GetProperty("lines").GetArrayLength()));
+        var ledger = (await Get(c, $"/api/Reports/supplier/ledger-details?supplierId={b.Rentco}&start=2025-04-01&end=2025-05-31")).GetProperty("ledgers")[0];
+        Assert.Equal((1000m, 2300m, 1300m), (D(ledger, "totalDebit"), D(ledger, "totalCredit"), D(ledger, "closingBalance")));
+        Assert.Empty((await Get(c, "/api/Reports/supplier/invoices")).GetProperty("rows").EnumerateArray());
+
+        await Refused(await c.PostAsJsonAsync("/api/Reports/supplier/allocate", new { matches = Array.Empty<object>() }), "Supplier ID required");
+        await Ok(await c.PostAsJsonAsync("/api/Reports/supplier/allocate", new
+        {
+            supplierAccountId = b.Rentco,
+            matches = new[] { new { sourceLineId = b.Lines["PAY1"], targetLineId = b.Lines["BILL1"], amount = 1000m } }
+        }));
+        var candidates = await Get(c, $"/api/Reports/supplier/allocation-candidates/{b.Rentco}");
+        Assert.Equal(-1300m, D(Find(candidates, "reference", "BILL1"), "remainingAmount"));
+        var allocation = (await Get(c, $"/api/Reports/supplier/allocations/{b.Rentco}")).EnumerateArray().Single();
+        Assert.Equal(1000m, D(allocation, "paymentAmount"));
+        await Ok(await c.DeleteAsync($"/api/Reports/supplier/unallocate/{S(allocation, "allocationId")}"));
+        Assert.Equal(-2300m, D(Find(await Get(c, $"/api/Reports/supplier/allocation-candidates/{b.Rentco}"), "reference", "BILL1"), "remainingAmount"));
+    }
+
+    [Fact]
+    public async Task Job46_ControlAccounts_AgreeWithTheSubLedgers()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var debtors = await Get(c, $"/api/Reports/reconciliation/debtors?periodId={b.P3}");
+        Assert.Equal((8800m, 8800m, 0m), (D(debtors, "glBalance"), D(debtors, "subLedgerTotal"), D(debtors, "difference")));
+        var creditors = await Get(c, $"/api/Reports/reconciliation/creditors?periodId={b.P3}");
+        Assert.Equal(("2100", 1300m, 1300m), (S(creditors, "controlAccountNumber"), D(creditors, "glBalance"), D(creditors, "subLedgerTotal")));
+
+        var receipts = (await Get(c, "/api/Reports/subledger/unallocated/debtors")).EnumerateArray().Single();
+        Assert.Equal(("REC1", "Acme Ltd", 5000m), (S(receipts, "reference"), S(receipts, "clientOrSupplierName"), D(receipts, "remainingAmount")));
+        Assert.Equal(1000m, D((await Get(c, "/api/Reports/subledger/unallocated/creditors"))[0], "remainingAmount"));
+        Assert.Empty((await Get(c, "/api/Reports/purchases/accruals")).EnumerateArray());
+        Assert.Empty((await Get(c, "/api/Reports/sales/analysis?start=2025-05-31&end=2025-04-01")).EnumerateArray());
+        var stock = Find(await Get(c, "/api/Reports/inventory-reconciliation"), "accountNumber", "1250");
+        Assert.Equal((800m, 0m, 800m), (D(stock, "glBalance"), D(stock, "stockValue"), D(stock, "variance")));
+    }
+}
