@@ -2,10 +2,11 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using UglyToad.PdfPig;
 
 namespace Talnomex.Backend.Tests;
 
-// Jobs 40-46: GL, cash-flow, VAT, project, customer, supplier and control-account reports, on
+// Jobs 38-46: month-end statements and their templates; GL, cash-flow, VAT, project, customer, supplier and control-account reports, on
 // books made through the program: the default chart plus 2100 Trade Creditors, the FY2026 year
 // (March 2025 to February 2026) and posted journals with customer and supplier lines.
 public class ReportTests(AppServer app) : IClassFixture<AppServer>
@@ -33,6 +34,9 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
 
     private static async Task<JsonElement> Post(HttpClient client, string url, object body) => await Ok(await client.PostAsJsonAsync(url, body));
 
+    /// <summary>Acme's address is unique per run, so its mail is told apart in the shared sink.</summary>
+    private static string AcmeMail(AppServer app) => $"accounts.{app.Database}@acme.example";
+
     private static string S(JsonElement e, string name) => e.GetProperty(name).GetString()!;
 
     private static decimal D(JsonElement e, string name) => e.GetProperty(name).GetDecimal();
@@ -49,7 +53,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         await Post(client, "/api/FinancialPeriods/years/generate", new { yearName = "FY2026", startDate = "2025-03-01" });
         var periods = (await Get(client, "/api/FinancialPeriods")).EnumerateArray().ToDictionary(p => p.GetProperty("periodNumber").GetInt32(), p => S(p, "financialPeriodId"));
         var acme = S(await Post(client, "/api/CustomerAccounts", new { customerName = "Acme Ltd", terms = 30 }), "customerAccountId");
-        await Post(client, $"/api/CustomerAccounts/{acme}/emails", new { emailAddress = "accounts@acme.example" });
+        await Post(client, $"/api/CustomerAccounts/{acme}/emails", new { emailAddress = AcmeMail(app) });
         var noMail = S(await Post(client, "/api/CustomerAccounts", new { customerName = "NoMail Ltd", terms = 30 }), "customerAccountId");
         var rentco = S(await Post(client, "/api/SupplierAccounts", new { supplierName = "Rentco", terms = 30 }), "supplierAccountId");
         const string std = "00000000-0000-0000-0000-000000000002";
@@ -73,6 +77,60 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         await Journal("2025-05-20", "PAY1", L("2100", 1000, 0, "Payment Rentco", supplier: rentco), L("1210", 0, 1000, "Payment Rentco"));
         await Journal("2025-05-22", "STOCK1", L("1250", 800, 0, "Stock bought"), L("1210", 0, 800, "Stock bought"));
         return new Books(client, periods[1], periods[2], periods[3], acme, noMail, rentco, lines);
+    }
+
+    private static async Task<string> PdfTextAsync(HttpResponseMessage response)
+    {
+        Assert.Equal("application/pdf", response.Content.Headers.ContentType!.MediaType);
+        using var pdf = PdfDocument.Open(await response.Content.ReadAsByteArrayAsync());
+        return string.Join(" ", pdf.GetPages().Select(p => p.Text));
+    }
+
+    [Fact]
+    public async Task Job38_MonthEndStatements_PrintAndMailTheOpenItems()
+    {
+        var b = await BooksAsync();
+        var c = b.Client;
+        var acme = Find(await Get(c, "/api/MonthEndStatements/Outstanding"), "customerName", "Acme Ltd");
+        Assert.Equal(8800m, D(acme, "balanceBase"));
+        Assert.Equal(AcmeMail(app), acme.GetProperty("emails")[0].GetString());
+
+        using var anonymous = app.Anonymous();
+        var statement = await PdfTextAsync(await anonymous.GetAsync($"/api/MonthEndStatements/customer/{b.Acme}/pdf?start=2025-04-01&end=2025-05-31"));
+        Assert.Contains("Acme Ltd", statement);
+        Assert.Contains("8,800.00", statement);
+        var remittance = await PdfTextAsync(await anonymous.GetAsync($"/api/MonthEndStatements/supplier/{b.Rentco}/pdf?start=2025-04-01&end=2025-05-31"));
+        Assert.Contains("Rentco", remittance);
+        Assert.Contains("1,300.00", remittance);
+
+        var template = Find(await Get(c, "/api/MonthEndStatements/Templates"), "templateName", "Standard Month End Statement");
+        await Refused(await c.PostAsJsonAsync("/api/MonthEndStatements/Send", new { customerIds = new[] { b.Acme }, templateId = Guid.NewGuid() }), "Template not found", HttpStatusCode.NotFound);
+        var sent = await Post(c, "/api/MonthEndStatements/Send", new { customerIds = new[] { b.Acme, b.NoMail }, templateId = S(template, "templateId"), selectedMonth = "2025-05" });
+        Assert.Equal((1, 1), (sent.GetProperty("sentCount").GetInt32(), sent.GetProperty("failedCount").GetInt32()));
+        Assert.Equal("No email address configured on account.", S(Find(sent.GetProperty("details"), "customerName", "NoMail Ltd"), "reason"));
+
+        var mail = Directory.GetFiles(Path.Combine(AppServer.RunDirectory, "maildir", "new")).Select(File.ReadAllText)
+            .Single(m => m.Contains($"X-RcptTo: {AcmeMail(app)}"));
+        Assert.Contains("Subject: Your Statement of Account - TalnoMex", mail);
+        Assert.Contains("<p>Dear Acme Ltd,</p>", mail);
+        Assert.Contains("filename=\"Statement_Acme Ltd_20250531.pdf\"", mail);
+        var logs = await Get(c, "/api/MonthEndStatements/Logs");
+        Assert.Equal(8800m, D(Find(logs, "statusMessage", "Sent Successfully"), "totalOutstanding"));
+        Assert.Equal("NoMail Ltd", S(Find(logs, "statusMessage", "Failed: No email address configured on account."), "customerName"));
+    }
+
+    [Fact]
+    public async Task Job39_StatementTemplates_AreKeptAndRetired()
+    {
+        var c = (await BooksAsync()).Client;
+        var standard = Find(await Get(c, "/api/MonthEndStatements/Templates"), "templateName", "Standard Month End Statement");
+        Assert.Contains("{CustomerName}", S(standard, "bodyHtml"));
+        var id = S(await Post(c, "/api/MonthEndStatements/Templates", new { templateName = "Reminder", subject = "Overdue", bodyHtml = "<p>Please pay</p>", isActive = true }), "templateId");
+        await Refused(await c.PutAsJsonAsync($"/api/MonthEndStatements/Templates/{id}", new { templateId = Guid.NewGuid(), templateName = "Reminder", subject = "x", bodyHtml = "x", isActive = true }), "ID mismatch");
+        await Ok(await c.PutAsJsonAsync($"/api/MonthEndStatements/Templates/{id}", new { templateId = id, templateName = "Reminder", subject = "Final notice", bodyHtml = "<p>Please pay now</p>", isActive = true }));
+        Assert.Equal("Final notice", S(Find(await Get(c, "/api/MonthEndStatements/Templates"), "templateId", id), "subject"));
+        await Ok(await c.DeleteAsync($"/api/MonthEndStatements/Templates/{id}"));
+        Assert.DoesNotContain((await Get(c, "/api/MonthEndStatements/Templates")).EnumerateArray(), t => S(t, "templateId") == id);
     }
 
     [Fact]
