@@ -12,7 +12,7 @@ namespace Talnomex.Backend.Tests;
 public class ReportTests(AppServer app) : IClassFixture<AppServer>
 {
     /// <summary>Ids of what the books were made of; P1..P3 are March, April and May 2025.</summary>
-    public record Books(HttpClient Client, string P1, string P2, string P3, string Acme, string NoMail, string Rentco, Dictionary<string, string> Lines);
+    public record Books(HttpClient Client, string P1, string P2, string P3, string Acme, string NoMail, string Rentco, Dictionary<string, string> Accounts, Dictionary<string, string> Lines);
 
     private static readonly ConcurrentDictionary<string, Task<Books>> Made = new();
 
@@ -76,7 +76,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         await Journal("2025-05-12", "REC1", L("1210", 5000, 0, "Receipt Acme"), L("1230", 0, 5000, "Receipt Acme", customer: acme));
         await Journal("2025-05-20", "PAY1", L("2100", 1000, 0, "Payment Rentco", supplier: rentco), L("1210", 0, 1000, "Payment Rentco"));
         await Journal("2025-05-22", "STOCK1", L("1250", 800, 0, "Stock bought"), L("1210", 0, 800, "Stock bought"));
-        return new Books(client, periods[1], periods[2], periods[3], acme, noMail, rentco, lines);
+        return new Books(client, periods[1], periods[2], periods[3], acme, noMail, rentco, acc, lines);
     }
 
     private static async Task<string> PdfTextAsync(HttpResponseMessage response)
@@ -143,7 +143,8 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(9, tb.GetArrayLength());
         Assert.Equal(0m, tb.EnumerateArray().Sum(r => D(r, "closingBalance")));
         var bank = Find(tb, "accountNumber", "1210");
-        Assert.Equal((105000m, 5260m, 99740m), (D(bank, "debit"), D(bank, "credit"), D(bank, "closingBalance")));
+        Assert.Equal((99740m, 0m, 99740m), (D(bank, "debit"), D(bank, "credit"), D(bank, "closingBalance")));
+        Assert.Equal(-12000m, D(Find(tb, "accountNumber", "4100"), "ytdBalance"));
         Assert.True(Find(tb, "accountNumber", "1230").GetProperty("isBalanceSheet").GetBoolean());
         Assert.Equal("Revenue", S(Find(tb, "accountNumber", "4100"), "categoryName"));
 
@@ -156,8 +157,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(10000m, D(Find(pl, "categoryName", "Revenue"), "categoryTotalCurrent"));
         Assert.Equal(-5000m, D(Find(pl, "categoryName", "Operating Expenses"), "categoryTotalCurrent"));
 
-        var bankId = S(bank, "accountId");
-        var detail = await Get(c, $"/api/Reports/gl-detail?accountId={bankId}&startDate=2025-04-01&endDate=2025-05-31");
+        var detail = await Get(c, $"/api/Reports/gl-detail?accountId={b.Accounts["1210"]}&startDate=2025-04-01&endDate=2025-05-31");
         Assert.Equal(("Opening Balance", 100000m), (S(detail[0], "description"), D(detail[0], "balance")));
         Assert.Equal(99740m, D(detail[detail.GetArrayLength() - 1], "balance"));
         var ledger = Find(await Get(c, "/api/Reports/general-ledger?startDate=2025-04-01&endDate=2025-04-30"), "accountNumber", "1210");

@@ -4,7 +4,6 @@ namespace Talnomex.Backend.Models.Dtos;
 
 public class TrialBalanceRow
 {
-    public Guid AccountId { get; set; }
     public string AccountNumber { get; set; } = string.Empty;
     public string AccountName { get; set; } = string.Empty;
     public int? CategoryId { get; set; }

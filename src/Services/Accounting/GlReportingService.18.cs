@@ -7,7 +7,7 @@ namespace Talnomex.Backend.Services.Accounting
 {
     public partial class GlReportingService
     {
-        public async Task<List<TrialBalanceRow>> GenerateTrialBalance(List<Guid> periodIds, bool suppressZero)
+        public async Task<List<TrialBalanceRow>> GetTrialBalanceAsync(Guid[] periodIds, bool suppressZero = false)
         {
             var periods = await _context.FinancialPeriods
                 .Include(p => p.FinancialYear)

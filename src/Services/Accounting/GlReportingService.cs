@@ -19,116 +19,6 @@ namespace Talnomex.Backend.Services.Accounting
         }
 
         /// <summary>
-        /// Calculates the Trial Balance based on posted journals for a given period.
-        /// </summary>
-        public async Task<List<TrialBalanceRow>> GetTrialBalanceAsync(Guid[] periodIds, bool suppressZero = false)
-        {
-            // 1. Fetch all Chart of Accounts
-            var accounts = await _context.ChartOfAccounts
-                .Include(a => a.Category)
-                .OrderBy(a => a.AccountNumber)
-                .ToListAsync();
-            bool byPeriod = periodIds != null && periodIds.Any();
-            DateTime startDate = new DateTime(2000, 1, 1);
-            DateTime endDate = DateTime.MinValue;
-
-           var periods = await _context.FinancialPeriods
-               .Where(p => byPeriod ? periodIds.Contains(p.FinancialPeriodId) : false)
-               .OrderBy(p => p.StartDate)
-               .ToListAsync();
-
-           if (byPeriod && periods.Any())
-           {
-               startDate = periods.First().StartDate;
-               endDate = periods.Last().EndDate;
-           }
-           else
-           {
-               // If no period selected, don't produce a trial balance result
-               return new List<TrialBalanceRow>();
-           }
-
-            // ==========================================
-            // BALANCE B/F CALCULATION (Prior to start date)
-            // ==========================================
-            var bfData = await _context.JournalLines
-                .Include(l => l.Journal)
-                .Where(l => l.Journal.IsPosted && l.Journal.JournalDate < startDate)
-                .GroupBy(l => l.AccountId)
-                .Select(g => new 
-                { 
-                    AccountId = g.Key, 
-                    Dr = g.Sum(l => l.Debit), 
-                    Cr = g.Sum(l => l.Credit) 
-                })
-                .ToDictionaryAsync(k => k.AccountId, v => new { v.Dr, v.Cr });
-
-            // 2. Fetch all Posted Journal Lines (Applying filters directly to the query)
-            var postedLinesQuery = _context.JournalLines
-                .Include(l => l.Journal)
-                .Where(l => l.Journal.IsPosted);
-
-            if (byPeriod)
-            {
-                postedLinesQuery = postedLinesQuery.Where(l => l.Journal.JournalDate >= startDate && l.Journal.JournalDate <= endDate);
-            }
-
-            var postedLines = await postedLinesQuery.ToListAsync();
-
-            // 3. Aggregate Movements and YTD per Account
-            var results = new List<TrialBalanceRow>();
-
-            foreach (var acc in accounts)
-            {
-                // Filtering runs in memory once per account over every loaded line, so the cost
-                // grows with accounts times lines in the period.
-                var accountLines = postedLines.Where(l => l.AccountId == acc.AccountId).ToList();
-
-                decimal periodDebit = accountLines.Sum(l => l.Debit);
-                decimal periodCredit = accountLines.Sum(l => l.Credit);
-
-                // Suppression looks only at movement in the range. An account with an opening
-                // balance but no lines in the period is dropped even though its closing balance is
-                // not zero.
-                if (suppressZero && periodDebit == 0 && periodCredit == 0)
-                    continue;
-
-                decimal openingBalance = 0;
-                // The opening balance is debit minus credit of all posted lines dated before
-                // startDate, across all years. Accounts with no earlier lines open at 0.
-                if (bfData.TryGetValue(acc.AccountId, out var bf))
-                    openingBalance = bf.Dr - bf.Cr;
-
-                string categoryName = acc.Category?.CategoryName ?? "General";
-                // An account counts as balance sheet if its category says so or its category
-                // number is 100 to 299. For example, 150 is balance sheet and 300 is not. An
-                // account with no category is never balance sheet.
-                bool isBS = acc.Category?.IsBalanceSheet == true || (acc.Category?.CategoryId >= 100 && acc.Category?.CategoryId < 300);
-
-                results.Add(new TrialBalanceRow
-                {
-                    AccountId = acc.AccountId,
-                    AccountNumber = acc?.AccountNumber,
-                    AccountName = acc?.AccountName,
-                    CategoryId = acc?.CategoryId,
-                    CategoryName = categoryName,
-                    IsBalanceSheet = isBS,
-                    OpeningBalance = openingBalance,
-                    Debit = periodDebit,
-                    Credit = periodCredit,
-                    ClosingBalance = openingBalance + periodDebit - periodCredit,
-                    YtdBalance = 0, // Not used in static ranges
-                    PriorYearBalance = 0, // Not used deeply here
-                });
-            }
-
-            // 4. Sort logically by Category then Account Number
-            return results
-                .OrderBy(r => r.CategoryId ?? 999)
-                .ThenBy(r => r.AccountNumber)
-                .ToList();
-        }
-        /// <summary>
         /// Calculates Balance Sheet including a synthesized Net Profit/Loss row.
         /// </summary>
         public async Task<List<TrialBalanceRow>> GetBalanceSheetAsync(Guid[] periodIds)
@@ -144,9 +34,7 @@ namespace Talnomex.Backend.Services.Accounting
             // and debits of 3000 give 2000, shown as a credit on the synthetic row, and a loss is
             // shown as a debit.
             decimal periodNetProfit = plRows.Sum(r => r.Credit - r.Debit);
-            // The trial balance leaves YtdBalance at 0, so the year-to-date profit comes from the
-            // closing balances of the P&L rows.
-            decimal ytdNetProfit = plRows.Sum(r => -(r.ClosingBalance));
+            decimal ytdNetProfit = plRows.Sum(r => -(r.YtdBalance));
             decimal pyNetProfit = plRows.Sum(r => -(r.PriorYearBalance));
 
             // Add synthetic Net Profit/Loss row to Equity
