@@ -74,80 +74,6 @@ public class SalesAnalysisRow
     public decimal TotalCost { get; set; }
 }
 
-public class PnLAccountLine
-{
-    public string AccountNumber { get; set; } = string.Empty;
-    public string AccountName { get; set; } = string.Empty;
-    public decimal CurrentAmount { get; set; }
-    public decimal PreviousAmount { get; set; }
-}
-
-public class SubLedgerLine
-{
-    public string Name { get; set; } = string.Empty;
-    public decimal Balance { get; set; }
-    public string CurrencyCode { get; set; } = string.Empty;
-    public string CurrencySymbol { get; set; } = string.Empty;
-    public decimal ForeignBalance { get; set; }
-}
-
-public class ManagementAccountLine
-{
-    public string AccountNumber { get; set; } = string.Empty;
-    public string AccountName { get; set; } = string.Empty;
-    public decimal ActualCurrent { get; set; }
-    public decimal BudgetCurrent { get; set; }
-    public decimal VarianceCurrent { get; set; }
-    public decimal ActualYtd { get; set; }
-    public decimal BudgetYtd { get; set; }
-    public decimal VarianceYtd { get; set; }
-}
-
-public class VatDetailTransactionRowDto
-{
-    public DateTime TransactionDate { get; set; }
-    public string TransactionNo { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
-    public string AccountNumber { get; set; } = string.Empty;
-    public string AccountName { get; set; } = string.Empty;
-    public string VatRateName { get; set; } = string.Empty;
-    public decimal VatRatePercentage { get; set; }
-    public decimal AmountExcl { get; set; }
-    public decimal AmountVat { get; set; }
-}
-
-public class TransactionTotalItemDto
-{
-    public string TransactionType { get; set; } = string.Empty;
-    public string TransactionNumber { get; set; } = string.Empty;
-    public string AccountCode { get; set; } = string.Empty;
-    public string AccountName { get; set; } = string.Empty;
-    public string Account { get; set; } = string.Empty;
-    public string TransactionDescription { get; set; } = string.Empty;
-    public DateTime Date { get; set; }
-    public decimal Excl { get; set; }
-    public decimal Vat { get; set; }
-    public decimal Incl { get; set; }
-    public decimal Debit { get; set; }
-    public decimal Credit { get; set; }
-    public string? Reference { get; set; }
-    public string Status { get; set; } = string.Empty;
-}
-
-public class CostCenterColumn
-{
-    public Guid CostCenterId { get; set; }
-    public string Code { get; set; } = string.Empty;
-    public string Name { get; set; } = string.Empty;
-}
-
-public class CostCenterAccountRow
-{
-    public string AccountNumber { get; set; } = string.Empty;
-    public string AccountName { get; set; } = string.Empty;
-    public Dictionary<string, decimal> Values { get; set; } = new();
-}
-
 public class OperationalCashFlowSectionDto
 {
     public string SectionKey { get; set; } = string.Empty;
@@ -166,33 +92,6 @@ public class OperationalCashFlowBankSummaryDto
     public decimal Inflows { get; set; }
     public decimal Outflows { get; set; }
     public decimal ClosingBalance { get; set; }
-}
-
-public class BankCashPositionDto
-{
-    public Guid AccountId { get; set; }
-    public string AccountNumber { get; set; } = string.Empty;
-    public string AccountName { get; set; } = string.Empty;
-    public decimal CurrentBalance { get; set; }
-}
-
-public class ForecastItemDetailDto
-{
-    public string Category { get; set; } = string.Empty;
-    public string EntityName { get; set; } = string.Empty;
-    public string Reference { get; set; } = string.Empty;
-    public DateTime DueDate { get; set; }
-    public decimal Amount { get; set; }
-    public string Notes { get; set; } = string.Empty;
-}
-
-public class AdHocCashFlowItemDto
-{
-    public DateTime Date { get; set; }
-    public decimal Amount { get; set; }
-    public string Description { get; set; } = string.Empty;
-    public string Category { get; set; } = string.Empty;
-    public string? Section { get; set; }
 }
 
 public class AgeAnalysisRow
