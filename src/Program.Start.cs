@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Services.Accounting;
+using Talnomex.Backend.Services.Billing;
 using Talnomex.Backend.Services.BankIntegration;
 using Talnomex.Backend.Services.Payroll;
 using Talnomex.Backend.Services.Security;
@@ -38,12 +39,34 @@ internal partial class Program
         builder.Services.AddScoped<VatComplianceService>();
         builder.Services.AddScoped<InventoryReconciliationService>();
         builder.Services.AddScoped<DebtServiceReportingService>();
+        // logi: logistics import (MariaDB source), its timer worker, legacy Firebird import
+        builder.Services.AddScoped<Talnomex.Backend.Services.Logistics.LogisticsImportService>();
+        builder.Services.AddHostedService<Talnomex.Backend.Services.Logistics.LogisticsImportWorker>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.LegacyFirebirdImportService>();
         // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
         builder.Services.AddScoped<StatutoryCalculatorService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
         builder.Services.AddScoped<IEmailService, Talnomex.Backend.Services.EmailService>();
         // setup: company, settings, currencies, periods, year end, chart of accounts
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.YearEndService>();
+        // gl: general ledger, cash book and bank
+        builder.Services.AddScoped<ForexService>();
+        builder.Services.AddScoped<SubLedgerAllocationService>();
+        builder.Services.AddScoped<IBankConnector, FnbBankConnector>();
+        builder.Services.AddScoped<IBankConnectorFactory, BankConnectorFactory>();
+        builder.Services.AddScoped<IEncryptionService, AesEncryptionService>();
+        builder.Services.AddScoped<BankSyncService>();
+        builder.Services.AddScoped<IStdbBillingService, StdbBillingService>();
+        builder.Services.AddScoped<BankPdfImportService>();
+        builder.Services.AddScoped<BankReconciliationService>();
+        builder.Services.AddScoped<CsvImportService>();
+        // master data: fixed assets
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.FixedAssetService>();
+        // sales: sales, purchases, inventory, recurring invoices, invoice scanning
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SalesService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.PurchaseService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.RecurringInvoiceService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.InvoiceOcrService>();
 
         var app = builder.Build();
 
