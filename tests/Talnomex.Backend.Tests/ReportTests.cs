@@ -11,8 +11,8 @@ namespace Talnomex.Backend.Tests;
 // (March 2025 to February 2026) and posted journals with customer and supplier lines.
 public class ReportTests(AppServer app) : IClassFixture<AppServer>
 {
-    /// <summary>Ids of what the books were made of; P1..P3 are March, April and May 2025.</summary>
-    public record Books(HttpClient Client, string P1, string P2, string P3, string Acme, string NoMail, string Rentco, Dictionary<string, string> Accounts, Dictionary<string, string> Lines);
+    /// <summary>Ids of what the books were made of; P1..P5 are March to July 2025.</summary>
+    public record Books(HttpClient Client, string P1, string P2, string P3, string P4, string P5, string Acme, string NoMail, string Rentco, Dictionary<string, string> Accounts, Dictionary<string, string> Lines);
 
     private static readonly ConcurrentDictionary<string, Task<Books>> Made = new();
 
@@ -43,6 +43,16 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
 
     private static JsonElement Find(JsonElement list, string name, string value) =>
         list.EnumerateArray().First(e => e.GetProperty(name).GetString() == value);
+
+    /// <summary>A sales or purchase document with one 15% VAT service line on a GL account.</summary>
+    private static object Document(Books b, string type, string party, string date, string account, decimal qty, decimal price, string? period = null) => new Dictionary<string, object?>
+    {
+        ["documentType"] = type, ["financialPeriodId"] = period, [type.StartsWith("Supplier") || type == "PurchaseOrder" ? "supplierAccountId" : "customerAccountId"] = party, ["documentDate"] = date,
+        ["lines"] = new[] { new { type = "GLAccount", glAccountId = b.Accounts[account], description = "Service", quantity = qty, unitPrice = price, vatRateId = "00000000-0000-0000-0000-000000000002" } }
+    };
+
+    private static async Task<string> PartyAsync(HttpClient c, string kind, string name) =>
+        S(await Post(c, $"/api/{kind}Accounts", new Dictionary<string, object> { [$"{kind.ToLower()}Name"] = name, ["terms"] = 30 }), $"{kind.ToLower()}AccountId");
 
     private static async Task<Books> MakeBooksAsync(AppServer app)
     {
@@ -76,7 +86,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         await Journal("2025-05-12", "REC1", L("1210", 5000, 0, "Receipt Acme"), L("1230", 0, 5000, "Receipt Acme", customer: acme));
         await Journal("2025-05-20", "PAY1", L("2100", 1000, 0, "Payment Rentco", supplier: rentco), L("1210", 0, 1000, "Payment Rentco"));
         await Journal("2025-05-22", "STOCK1", L("1250", 800, 0, "Stock bought"), L("1210", 0, 800, "Stock bought"));
-        return new Books(client, periods[1], periods[2], periods[3], acme, noMail, rentco, acc, lines);
+        return new Books(client, periods[1], periods[2], periods[3], periods[4], periods[5], acme, noMail, rentco, acc, lines);
     }
 
     private static async Task<string> PdfTextAsync(HttpResponseMessage response)
@@ -163,7 +173,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         var ledger = Find(await Get(c, "/api/Reports/general-ledger?startDate=2025-04-01&endDate=2025-04-30"), "accountNumber", "1210");
         Assert.Equal((100000m, 3000m, 97000m), (D(ledger, "openingBalance"), D(ledger, "periodCredit"), D(ledger, "closingBalance")));
         var cash = await Get(c, "/api/Reports/cash-balance");
-        Assert.Equal(22, cash.GetArrayLength());
+        Assert.Equal((100000m, 0m), (cash.EnumerateArray().Where(l => S(l, "reference") == "CAP1").Sum(l => D(l, "debit")), D(cash[cash.GetArrayLength() - 1], "balance")));
 
         var totals = await Get(c, $"/api/Reports/transaction-totals?transactionType=ALL&periodId={b.P2}");
         Assert.Equal(11500m, D(Find(totals.GetProperty("groups"), "transactionType", "Customer Invoice"), "totalIncl"));
@@ -238,7 +248,12 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal((8800m, 3), (D(statement, "totalDue"), statement.GetProperty("lines").GetArrayLength()));
         var ledger = (await Get(c, $"/api/Reports/customer/ledger-details/{b.Acme}?start=2025-04-01&end=2025-05-31")).GetProperty("ledgers")[0];
         Assert.Equal((13800m, 5000m, 8800m), (D(ledger, "totalDebit"), D(ledger, "totalCredit"), D(ledger, "closingBalance")));
-        Assert.Empty((await Get(c, "/api/Reports/customer/invoices")).GetProperty("rows").EnumerateArray());
+        var beta = await PartyAsync(c, "Customer", "Beta Ltd");
+        var invoice = await Post(c, "/api/Sales", Document(b, "Invoice", beta, "2025-06-10", "4100", 4, 250, b.P4));
+        await Ok(await c.PostAsync($"/api/Sales/{S(invoice, "documentId")}/post", null));
+        var invoices = await Get(c, $"/api/Reports/customer/invoices?periodId={b.P4}&customerId={beta}");
+        Assert.Equal(("June 2025 (P4)", 1150m, "Posted"), (S(invoices, "periodName"), D(invoices, "totalGross"), S(invoices.GetProperty("rows")[0], "status")));
+        Assert.Empty((await Get(c, $"/api/Reports/customer/invoices?customerId={beta}&status=Draft")).GetProperty("rows").EnumerateArray());
 
         await Refused(await c.PostAsJsonAsync("/api/Reports/customer/allocate", new { matches = Array.Empty<object>() }), "Customer ID required");
         await Ok(await c.PostAsJsonAsync("/api/Reports/customer/allocate", new
@@ -269,7 +284,11 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal((1300m, 2), (D(remittance, "totalDue"), remittance.GetProperty("lines").GetArrayLength()));
         var ledger = (await Get(c, $"/api/Reports/supplier/ledger-details?supplierId={b.Rentco}&start=2025-04-01&end=2025-05-31")).GetProperty("ledgers")[0];
         Assert.Equal((1000m, 2300m, 1300m), (D(ledger, "totalDebit"), D(ledger, "totalCredit"), D(ledger, "closingBalance")));
-        Assert.Empty((await Get(c, "/api/Reports/supplier/invoices")).GetProperty("rows").EnumerateArray());
+        var parts = await PartyAsync(c, "Supplier", "Parts Co");
+        await Post(c, "/api/Purchase", Document(b, "SupplierInvoice", parts, "2025-06-12", "6200", 2, 300));
+        var bills = await Get(c, $"/api/Reports/supplier/invoices?supplierId={parts}&status=Draft");
+        Assert.Equal(("Supplier Draft Invoices Report", 600m, 690m), (S(bills, "title"), D(bills, "totalNet"), D(bills, "totalGross")));
+        Assert.Empty((await Get(c, $"/api/Reports/supplier/invoices?supplierId={parts}&status=Posted")).GetProperty("rows").EnumerateArray());
 
         await Refused(await c.PostAsJsonAsync("/api/Reports/supplier/allocate", new { matches = Array.Empty<object>() }), "Supplier ID required");
         await Ok(await c.PostAsJsonAsync("/api/Reports/supplier/allocate", new
@@ -298,8 +317,20 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         var receipts = (await Get(c, "/api/Reports/subledger/unallocated/debtors")).EnumerateArray().Single();
         Assert.Equal(("REC1", "Acme Ltd", 5000m), (S(receipts, "reference"), S(receipts, "clientOrSupplierName"), D(receipts, "remainingAmount")));
         Assert.Equal(1000m, D((await Get(c, "/api/Reports/subledger/unallocated/creditors"))[0], "remainingAmount"));
-        Assert.Empty((await Get(c, "/api/Reports/purchases/accruals")).EnumerateArray());
-        Assert.Empty((await Get(c, "/api/Reports/sales/analysis?start=2025-05-31&end=2025-04-01")).EnumerateArray());
+        var gamma = await PartyAsync(c, "Customer", "Gamma Ltd");
+        var sale = await Post(c, "/api/Sales", Document(b, "Invoice", gamma, "2025-07-15", "4100", 3, 200, b.P5));
+        await Ok(await c.PostAsync($"/api/Sales/{S(sale, "documentId")}/post", null));
+        var analysis = (await Get(c, "/api/Reports/sales/analysis?start=2025-07-01&end=2025-07-31")).EnumerateArray().Single();
+        Assert.Equal(("4100", 3m, 600m), (S(analysis, "itemCode"), D(analysis, "quantity"), D(analysis, "totalRevenue")));
+        Assert.Empty((await Get(c, "/api/Reports/sales/analysis?start=2025-07-31&end=2025-07-01")).EnumerateArray());
+
+        var tools = await PartyAsync(c, "Supplier", "Tools Co");
+        var order = await Post(c, "/api/Purchase", Document(b, "PurchaseOrder", tools, "2025-07-02", "6200", 1, 1000));
+        var grn = await Post(c, $"/api/Purchase/{S(order, "documentId")}/convert", new { targetDocumentType = "SupplierGRN", autoPost = true });
+        var accrual = Find(await Get(c, "/api/Reports/purchases/accruals"), "grnNumber", S(grn, "documentNumber"));
+        Assert.Equal(("Tools Co", 1150m), (S(accrual, "supplierName"), D(accrual, "totalValue")));
+        await Post(c, $"/api/Purchase/{S(grn, "documentId")}/convert", new { targetDocumentType = "SupplierInvoice", reference = "TC-1" });
+        Assert.DoesNotContain((await Get(c, "/api/Reports/purchases/accruals")).EnumerateArray(), r => S(r, "grnNumber") == S(grn, "documentNumber"));
         var stock = Find(await Get(c, "/api/Reports/inventory-reconciliation"), "accountNumber", "1250");
         Assert.Equal((800m, 0m, 800m), (D(stock, "glBalance"), D(stock, "stockValue"), D(stock, "variance")));
     }
