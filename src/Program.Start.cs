@@ -39,6 +39,10 @@ internal partial class Program
         builder.Services.AddScoped<VatComplianceService>();
         builder.Services.AddScoped<InventoryReconciliationService>();
         builder.Services.AddScoped<DebtServiceReportingService>();
+        // pay: VIP payroll, employee and leave imports (system tools)
+        builder.Services.AddScoped<VipPayrollPdfImportService>();
+        builder.Services.AddScoped<VipEmployeeExcelImportService>();
+        builder.Services.AddScoped<VipLeavePdfImportService>();
         // logi: logistics import (MariaDB source), its timer worker, legacy Firebird import
         builder.Services.AddScoped<Talnomex.Backend.Services.Logistics.LogisticsImportService>();
         builder.Services.AddHostedService<Talnomex.Backend.Services.Logistics.LogisticsImportWorker>();
