@@ -32,6 +32,13 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // rep1: GL, customer and supplier reports (ReportsController, MonthEndStatementsController)
+        builder.Services.AddScoped<GlReportingService>();
+        builder.Services.AddScoped<CustomerReportingService>();
+        builder.Services.AddScoped<SupplierReportingService>();
+        builder.Services.AddScoped<VatComplianceService>();
+        builder.Services.AddScoped<InventoryReconciliationService>();
+        builder.Services.AddScoped<DebtServiceReportingService>();
         // pay: VIP payroll, employee and leave imports (system tools)
         builder.Services.AddScoped<VipPayrollPdfImportService>();
         builder.Services.AddScoped<VipEmployeeExcelImportService>();
