@@ -30,6 +30,8 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // rep2: cost-centre reports, VAT submissions, tax forecast, dashboard, analytics, cash forecast, scheduled reports
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.TaxForecastingService>();
 
         var app = builder.Build();
 

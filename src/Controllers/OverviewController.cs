@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
 using Talnomex.Backend.Services.Accounting;
-using Talnomex.Backend.Services.Logistics.ProcurementProcess.Suppliers;
 
 namespace Talnomex.Backend.Controllers
 {
@@ -257,7 +256,7 @@ namespace Talnomex.Backend.Controllers
             var unlinkedPoIds = openIds.Except(grnPoIds).ToList();
             decimal pendingQuantity = await _context.SupplierTransactionLines
                 .Where(l => unlinkedPoIds.Contains(l.DocumentId)
-                          && (int)l.Type == (int)SupplierTransactionType.Item
+                          && (int)l.Type == (int)SalesLineType.Inventory
                           && l.ItemId != null)
                 .SumAsync(l => l.Quantity);
 

@@ -182,3 +182,30 @@ public class DirectorsCashKpisDto
     public decimal ActualNetOperatingCashFlow { get; set; }
     public decimal ActualNetCashMovement { get; set; }
 }
+
+public class BankCashPositionDto
+{
+    public Guid AccountId { get; set; }
+    public string AccountNumber { get; set; } = string.Empty;
+    public string AccountName { get; set; } = string.Empty;
+    public decimal CurrentBalance { get; set; }
+}
+
+public class ForecastItemDetailDto
+{
+    public string Category { get; set; } = string.Empty;
+    public string EntityName { get; set; } = string.Empty;
+    public string Reference { get; set; } = string.Empty;
+    public DateTime DueDate { get; set; }
+    public decimal Amount { get; set; }
+    public string Notes { get; set; } = string.Empty;
+}
+
+public class AdHocCashFlowItemDto
+{
+    public DateTime Date { get; set; }
+    public decimal Amount { get; set; }
+    public string Section { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string Category { get; set; } = string.Empty;
+}

@@ -568,7 +568,7 @@ namespace Talnomex.Backend.Services.Accounting
         {
             var assets = await _context.FixedAssets.AsNoTracking()
                 .Include(a => a.FinancingSchedules)
-                .Where(a => a.Status == 1 && (a.FinancePeriodMonths > 0 || a.MonthlyRepaymentAmount > 0))
+                .Where(a => a.Status == AssetStatus.Active && (a.FinancePeriodMonths > 0 || a.MonthlyRepaymentAmount > 0))
                 .ToListAsync();
 
             decimal scheduledPrincipal = 0, scheduledFinance = 0;
