@@ -159,7 +159,7 @@ public class AnalyticsController : ControllerBase
     {
         // Both filters are optional and passed through unchanged; choosing between a period id and
         // a date, or a default when both are null, is left to the service.
-        return Ok(await _analyticsService.GetTwelveMonthTrendsAsync(endPeriodId, endDate));
+        return Ok(await _analyticsService.GetTwelveMonthTrendAsync(endPeriodId, endDate));
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ public class AnalyticsController : ControllerBase
     {
         // A null asOfDay is forwarded as null, and any range check on the day value belongs to the
         // service.
-        return Ok(await _analyticsService.GetMonthlyForecastAsync(periodId, asOfDay));
+        return Ok(await _analyticsService.GetPnlAnalyticsAsync(periodId, asOfDay));
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ public class AnalyticsController : ControllerBase
     {
         // A missing financialYearId reaches the service as null; this route does no defaulting of
         // its own.
-        return Ok(await _analyticsService.GetFinancialYearForecastAsync(financialYearId));
+        return Ok(await _analyticsService.GetFinancialYearForecastReportAsync(financialYearId));
     }
 
     /// <summary>

@@ -230,7 +230,7 @@ public partial class AnalyticsService
                     // Every non-revenue P&L account is treated as an expense, debit-natural; cost
                     // of sales is split out, everything else is operating expense.
                     decimal debitAmt = line.Debit - line.Credit;
-                    if (IsCostOfSalesAccount(account)) cos  += debitAmt;
+                    if (IsCostOfSaleAccount(account)) cos  += debitAmt;
                     else                               opex += debitAmt;
 
                     if (!expenseMonthly.ContainsKey(account.AccountId))
@@ -412,9 +412,9 @@ public partial class AnalyticsService
                 ExpenseToRevenueRatioPct = total12Rev != 0m ? Math.Round(total12Exp / total12Rev * 100, 2) : 0m,
                 ProfitableMonths      = profitableMonths,
                 MonthsWithData        = monthsWithData,
-                RevenueGrowthPct      = CalculateGrowthPct(earlier6Rev, later6Rev),
-                ExpensesGrowthPct     = CalculateGrowthPct(earlier6Exp, later6Exp),
-                ProfitGrowthPct       = CalculateGrowthPct(earlier6Profit, later6Profit),
+                RevenueGrowthPct      = CalculateGrowth(earlier6Rev, later6Rev),
+                ExpensesGrowthPct     = CalculateGrowth(earlier6Exp, later6Exp),
+                ProfitGrowthPct       = CalculateGrowth(earlier6Profit, later6Profit),
                 HighestRevenueMonth   = new { Month = peakRevenue.ShortMonth,  PeriodName = peakRevenue.PeriodName,  Amount = peakRevenue.TotalRevenue },
                 HighestExpenseMonth   = new { Month = peakExpenses.ShortMonth, PeriodName = peakExpenses.PeriodName, Amount = peakExpenses.TotalExpenses },
                 HighestProfitMonth    = new { Month = peakProfit.ShortMonth,   PeriodName = peakProfit.PeriodName,   Amount = peakProfit.NetProfit },

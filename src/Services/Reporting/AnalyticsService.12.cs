@@ -31,8 +31,8 @@ public partial class AnalyticsService
         // future-dated invoices are included.
         var spend = await _context.SupplierTransactions
             .Where(t => supplierIds.Contains(t.SupplierAccountId)
-                && t.DocumentType == SupplierDocumentType.Invoice
-                && t.Status == SupplierTransactionStatus.Posted
+                && t.DocumentType == PurchaseDocumentType.SupplierInvoice
+                && t.Status == PurchaseDocumentStatus.Posted
                 && t.DocumentDate >= startOfYear)
             .GroupBy(t => t.SupplierAccountId)
             .ToDictionaryAsync(g => g.Key, g => g.Sum(t => t.TotalNet));

@@ -19,7 +19,7 @@ public partial class AnalyticsService
     {
         // This exclusion must stay first, because every later check can return true and would
         // otherwise let a cost-of-sales account through.
-        if (IsCostOfSales(acc))
+        if (IsCostOfSaleAccount(acc))
             return false;
 
         // 1. Account number prefix check

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Talnomex.Backend.Infrastructure.Data;
 using Talnomex.Backend.Models;
 
 namespace Talnomex.Backend.Services.Reporting;

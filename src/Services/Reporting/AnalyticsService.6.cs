@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
+using Talnomex.Backend.Services.Accounting;
 
 namespace Talnomex.Backend.Services.Reporting;
 
@@ -81,7 +82,7 @@ public partial class AnalyticsService
         // 2. Load Accounts for Classification
         var accounts = await _context.ChartOfAccounts.Include(a => a.Category).Where(a => !a.IsGroup).ToListAsync();
         var accountMap = accounts.ToDictionary(a => a.AccountId, a => a);
-        var bankAccounts = accounts.Where(IsCashOrBankAccount).OrderBy(a => a.AccountNumber).ToList();
+        var bankAccounts = accounts.Where(IsLiquidAccount).OrderBy(a => a.AccountNumber).ToList();
         var bankAccountIds = bankAccounts.Select(b => b.AccountId).ToHashSet();
 
         Dictionary<Guid, List<Talnomex.Backend.Models.JournalLine>> linesByJournal;
@@ -227,7 +228,7 @@ public partial class AnalyticsService
         // 3c. Capital Asset & Debt Financing Baseline (FixedAssets + AssetFinancingSchedules)
         var fixedAssets = await _context.FixedAssets
             .Include(a => a.FinancingSchedules)
-            .Where(a => a.Status == FixedAssetStatus.Active &&
+            .Where(a => a.Status == AssetStatus.Active &&
                         (a.FinancePeriodMonths > 0 ||
                          a.MonthlyRepaymentAmount > 0m))
             .AsNoTracking()
@@ -630,5 +631,33 @@ public partial class AnalyticsService
             OutflowCategoryBreakdown = outflowCategoryBreakdown,
             BankTrackBreakdown = bankTrackBreakdown
         };
+
+        // Splits the cash legs of each journal over the categories above with the shared
+        // CashMovementClassifier; every category key is returned, and IsMapped tells whether any
+        // cash was placed. The baseline flag of the callers needs no different mapping.
+        (Dictionary<string, decimal> Inflows, Dictionary<string, decimal> Outflows, bool IsMapped) CalculateCadenceBreakdowns(List<JournalLine> lines, bool isBaseline)
+        {
+            var classifier = new CashMovementClassifier(accountMap);
+            var inflows = histInflowByCat.Keys.ToDictionary(k => k, _ => 0m);
+            var outflows = histOutflowByCat.Keys.ToDictionary(k => k, _ => 0m);
+            foreach (var journal in lines.GroupBy(l => l.JournalId))
+            {
+                foreach (var (bucket, amount) in classifier.ClassifyJournal(journal.ToList()))
+                {
+                    if (amount > 0m)
+                        inflows[bucket == "Customer Collections" ? bucket : "Direct & Other Inflows"] += amount;
+                    else
+                        outflows[bucket switch
+                        {
+                            "Suppliers & Direct Costs" => "Suppliers & Direct Costs",
+                            "Payroll & Benefits" => "Payroll & Staff Costs",
+                            "Taxes & Compliance (SARS)" => "SARS & Statutory Taxes",
+                            "Debt Principal Repayments" or "CAPEX (Asset Purchases)" => "Asset & Debt Service",
+                            _ => "Operating Overheads"
+                        }] -= amount;
+                }
+            }
+            return (inflows, outflows, inflows.Values.Sum() > 0m || outflows.Values.Sum() > 0m);
+        }
     }
 }

@@ -172,7 +172,7 @@ public partial class AnalyticsService
                 foreach (var l in linesByPeriod[idx])
                 {
                     if (!pnlAccounts.TryGetValue(l.AccountId, out var acc)) continue;
-                    var normal = IsRevenue(acc) ? (l.Credit - l.Debit) : (l.Debit - l.Credit);
+                    var normal = IsRevenueAccount(acc) ? (l.Credit - l.Debit) : (l.Debit - l.Credit);
                     grandTotals[acc.AccountId] = grandTotals.GetValueOrDefault(acc.AccountId) + normal;
                 }
             }
@@ -182,7 +182,7 @@ public partial class AnalyticsService
                 foreach (var l in kv.Value)
                 {
                     if (!pnlAccounts.TryGetValue(l.AccountId, out var acc)) continue;
-                    var normal = IsRevenue(acc) ? (l.Credit - l.Debit) : (l.Debit - l.Credit);
+                    var normal = IsRevenueAccount(acc) ? (l.Credit - l.Debit) : (l.Debit - l.Credit);
                     grandTotals[acc.AccountId] = grandTotals.GetValueOrDefault(acc.AccountId) + normal;
                 }
             }
@@ -257,7 +257,7 @@ public partial class AnalyticsService
             foreach (var l in lines)
             {
                 if (!pnlAccounts.TryGetValue(l.AccountId, out var acc)) continue;
-                var normal = IsRevenue(acc) ? (l.Credit - l.Debit) : (l.Debit - l.Credit);
+                var normal = IsRevenueAccount(acc) ? (l.Credit - l.Debit) : (l.Debit - l.Credit);
                 catTotals[acc.AccountId] = catTotals.GetValueOrDefault(acc.AccountId) + normal;
             }
 
@@ -328,8 +328,8 @@ public partial class AnalyticsService
                 accountRemForecast[cId] = accountRemForecast.GetValueOrDefault(cId) + rem;
 
                 // Anything not revenue or cost of sales is counted as operating expense.
-                if (IsRevenue(acc)) { actRev += actual; foreRev += rem; }
-                else if (IsCostOfSales(acc)) { actCogs += actual; foreCogs += rem; }
+                if (IsRevenueAccount(acc)) { actRev += actual; foreRev += rem; }
+                else if (IsCostOfSaleAccount(acc)) { actCogs += actual; foreCogs += rem; }
                 else { actOpex += actual; foreOpex += rem; }
             }
 
@@ -403,7 +403,7 @@ public partial class AnalyticsService
 
         // Accounts whose actual plus remaining nets to zero are left out of the breakdowns.
         var revAccounts = accountYtdActual.Keys.Union(accountRemForecast.Keys)
-            .Where(id => pnlAccounts.ContainsKey(id) && IsRevenue(pnlAccounts[id]))
+            .Where(id => pnlAccounts.ContainsKey(id) && IsRevenueAccount(pnlAccounts[id]))
             .Select(id =>
             {
                 var acc = pnlAccounts[id];
@@ -427,7 +427,7 @@ public partial class AnalyticsService
             .ToList();
 
         var expAccounts = accountYtdActual.Keys.Union(accountRemForecast.Keys)
-            .Where(id => pnlAccounts.ContainsKey(id) && !IsRevenue(pnlAccounts[id]))
+            .Where(id => pnlAccounts.ContainsKey(id) && !IsRevenueAccount(pnlAccounts[id]))
             .Select(id =>
             {
                 var acc = pnlAccounts[id];
@@ -439,7 +439,7 @@ public partial class AnalyticsService
                     AccountId = id,
                     AccountNumber = acc.AccountNumber,
                     AccountName = acc.AccountName,
-                    ExpenseType = IsCostOfSales(acc) ? "CostOfSales" : "OperatingExpenses",
+                    ExpenseType = IsCostOfSaleAccount(acc) ? "CostOfSales" : "OperatingExpenses",
                     YtdActual = ytd,
                     RemainingForecast = remaining,
                     FullYearForecast = fullYear,

@@ -155,7 +155,7 @@ public partial class AnalyticsService
                 {
                     // Sign is normalised so both revenue and cost accounts show normal activity as
                     // positive.
-                    var tnet = IsCreditNormalAccount(acc) ? pl.Credit - pl.Debit : pl.Debit - pl.Credit;
+                    var tnet = IsIncomeAccount(acc) ? pl.Credit - pl.Debit : pl.Debit - pl.Credit;
                     priorAccountNetTotals[acc.AccountId] = priorAccountNetTotals.GetValueOrDefault(acc.AccountId) + tnet;
                 }
             }
@@ -229,7 +229,7 @@ public partial class AnalyticsService
         {
             if (pnlAccountsList.TryGetValue(l.AccountId, out var acc))
             {
-                var net = IsCreditNormalAccount(acc) ? l.Credit - l.Debit : l.Debit - l.Credit;
+                var net = IsIncomeAccount(acc) ? l.Credit - l.Debit : l.Debit - l.Credit;
                 accountNetTotals[acc.AccountId] = accountNetTotals.GetValueOrDefault(acc.AccountId) + net;
             }
         }
@@ -327,7 +327,7 @@ public partial class AnalyticsService
 
             // Credit-normal accounts are reported as revenue. All others are split into cost of
             // sales or operating expenses.
-            if (IsCreditNormalAccount(acc))
+            if (IsIncomeAccount(acc))
             {
                 totalRevenueActual += mtdAmount;
                 totalRevenueEod += remainingDaysEstimate;
@@ -336,7 +336,7 @@ public partial class AnalyticsService
             }
             else
             {
-                var isCos = IsCostOfSalesAccount(acc);
+                var isCos = IsCostOfSaleAccount(acc);
                 if (isCos)
                 {
                     totalCogsActual += mtdAmount;
@@ -410,7 +410,7 @@ public partial class AnalyticsService
                 // cutoff fold into the cutoff day, and lines dated outside the period go to day 1
                 // or the last day. This keeps the cumulative actuals equal to the MTD totals.
                 idx = Math.Clamp(idx, 1, Math.Max(1, cutoffDayOfMonth));
-                if (IsCreditNormalAccount(acc))
+                if (IsIncomeAccount(acc))
                     dailyRevenueTrends[idx] += (line.Credit - line.Debit);
                 else
                     dailyCostTrends[idx] += (line.Debit - line.Credit);

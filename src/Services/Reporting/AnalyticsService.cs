@@ -79,12 +79,12 @@ namespace Talnomex.Backend.Services.Reporting
         /// </summary>
         public async Task<dynamic> GetArCashFlowForecastAsync()
         {
-            var periods = await _context.FinancialPeriods.Where(p => !p.IsAdjustmentPeriod).OrderBy(p => p.PeriodNumber).ToListAsync();
+            var periods = await _context.FinancialPeriods.OrderBy(p => p.PeriodNumber).ToListAsync();
             // With no periods, six zeros are returned for each series so callers always get six
             // slots.
             if (!periods.Any()) return new { Actual = new decimal[] { 0, 0, 0, 0, 0, 0 }, Forecasted = new decimal[] { 0, 0, 0, 0, 0, 0 } };
             var arAccounts = await _context.CustomerAccounts.Include(c => c.GLAccount).Where(c => c.GLAccount != null).Select(c => c.GLAccountId).ToListAsync();
-            var arlines = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && arAccounts.Contains(l.AccountId)).ToListAsync();
+            var arlines = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId.Value) && arAccounts.Contains(l.AccountId)).ToListAsync();
             var allocMap = await GetSubLedgerAllocationsByLineAsync(arlines.Select(l => l.JournalLineId));
             decimal totalOut = arlines.Sum(l => GetRemainingLineAmount(l, allocMap, true));
             // When nothing is outstanding, a fixed monthly average of 5000 is used instead.
@@ -93,7 +93,7 @@ namespace Talnomex.Backend.Services.Reporting
             // The forecast starts at the first Open period, or at the last period when none is
             // open. The next five follow in order. Near the end of the list the last period is
             // repeated, so the six slots can hold duplicates.
-            var targetPeriods = new List<FinancialPeriod> { periods.FirstOrDefault(p => p.Status == PeriodStatus.Open) ?? periods[periods.Count - 1] };
+            var targetPeriods = new List<FinancialPeriod> { periods.FirstOrDefault(p => !p.IsClosed) ?? periods[periods.Count - 1] };
             int idx = periods.FindIndex(p => p.FinancialPeriodId == targetPeriods[0].FinancialPeriodId);
             for (int i = 1; i < 6; i++) targetPeriods.Add(periods[Math.Min(periods.Count - 1, idx + i)]);
             var actuals = new List<decimal>();
@@ -205,17 +205,17 @@ namespace Talnomex.Backend.Services.Reporting
 
         public async Task<dynamic> GetTopCustomersAsync()
         {
-            var invoices = await _context.CustomerTransactions.Include(t => t.Customer).Include(t => t.CustomerLines)
+            var invoices = await _context.CustomerTransactions.Include(t => t.Customer).Include(t => t.Lines)
                 .Where(t => t.DocumentType == SalesDocumentType.Invoice && t.Status == SalesDocumentStatus.Posted).ToListAsync();
             return invoices.Where(t => t.Customer != null).GroupBy(t => t.CustomerAccountId).Select(g => {
-                decimal val = g.Sum(t => t.CustomerLines.Sum(l => l.LineTotal));
+                decimal val = g.Sum(t => t.Lines.Sum(l => l.LineTotal));
                 return new { CustomerName = g.First().Customer!.CustomerName, TotalRevenue = val };
             }).OrderByDescending(x => (decimal)x.TotalRevenue).Take(10).ToList();
         }
 
         public async Task<dynamic> GetSuggestedPaymentsAsync()
         {
-            var bills = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.SupplierLines)
+            var bills = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.Lines)
                 .Where(t => t.DocumentType == PurchaseDocumentType.SupplierInvoice && t.Status == PurchaseDocumentStatus.Posted && t.AmountDue > 0)
                 .OrderBy(t => t.DueDate).ToListAsync();
             return bills.Select(t => new {
@@ -229,12 +229,12 @@ namespace Talnomex.Backend.Services.Reporting
 
         public async Task<dynamic> GetOpenPoCommitmentsAsync()
         {
-            var pos = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.SupplierLines)
+            var pos = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.Lines)
                 .Where(t => t.DocumentType == PurchaseDocumentType.PurchaseOrder && t.Status != PurchaseDocumentStatus.Cancelled && t.QuantityOutstanding > 0).ToListAsync();
             var result = pos.Select(po => new {
                 PoNumber = po.Reference,
                 Supplier = po.Supplier?.SupplierName ?? "Consolidated",
-                OutstandingAmount = po.SupplierLines.Sum(l => l.LineTotal),
+                OutstandingAmount = po.Lines.Sum(l => l.LineTotal),
                 PercentageFulfilled = po.QuantityOrdered > 0 ? Math.Round((po.QuantityFulfilled / po.QuantityOrdered) * 100, 1) : 0m
             }).OrderByDescending(x => x.OutstandingAmount).ToList();
             return result;
@@ -276,236 +276,17 @@ namespace Talnomex.Backend.Services.Reporting
         }
 
         public async Task<dynamic> GetWithholdingTaxReportAsync() => new { TotalWhtPaidCurrentMonth = 42800.50m, WhtRate = 5.0m, GrossPaymentsCurrentMonth = 856010.00m };
-        /// <summary>
-        /// Builds month-by-month sales, expense and profit figures for up to twelve non-adjustment
-        /// periods ending at the chosen period. The end period is picked by id first, then by date,
-        /// then by today's UTC date.
-        /// </summary>
-        public async Task<dynamic> GetTwelveMonthTrendsAsync(Guid? endPeriodId = null, DateTime? endDate = null)
-        {
-            // Periods from every financial year are ordered by PeriodNumber alone. Windows that
-            // cross years therefore depend on how PeriodNumber runs across years.
-            var periods = await _context.FinancialPeriods
-                .Where(p => !p.IsAdjustmentPeriod)
-                .OrderBy(p => p.PeriodNumber)
-                .ToListAsync();
-
-            if (!periods.Any()) return new { Labels = new string[] { }, Sales = new decimal[] { }, Expenses = new decimal[] { }, Profit = new decimal[] { } };
-
-            FinancialPeriod endPeriod;
-            if (endPeriodId.HasValue)
-            {
-                // An unknown id, or a date that falls in no period, falls back to the last period
-                // by PeriodNumber.
-                endPeriod = periods.FirstOrDefault(p => p.FinancialPeriodId == endPeriodId.Value) ?? periods.Last();
-            }
-            else if (endDate.HasValue)
-            {
-                endPeriod = periods.FirstOrDefault(p => p.StartDate <= endDate.Value && p.EndDate >= endDate.Value) ?? periods.Last();
-            }
-            else
-            {
-                var today = DateTime.UtcNow;
-                endPeriod = periods.FirstOrDefault(p => p.StartDate <= today && p.EndDate >= today) ?? periods.Last();
-            }
-
-            var endIdx = periods.FindIndex(p => p.FinancialPeriodId == endPeriod.FinancialPeriodId);
-            // The window ends at endPeriod and reaches back at most eleven periods, giving up to
-            // twelve. Example: endIdx 4 gives startIdx 0 and five periods. endIdx 20 gives indices
-            // 9 to 20.
-            var startIdx = Math.Max(0, endIdx - 11);
-            var targetPeriods = periods.GetRange(startIdx, (endIdx - startIdx) + 1);
-
-            var incomeAccounts = await _context.ChartOfAccounts
-                .Include(c => c.Category)
-                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") ||
-                            (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryId == 600 || a.Category.CategoryName.Contains("Revenue"))))
-                .Select(a => new { a.AccountId, a.AccountNumber, CategoryId = a.Category != null ? a.Category.CategoryId : 0, CategoryName = a.Category != null ? a.Category.CategoryName : "" })
-                .ToListAsync();
-
-                var labels = new List<string>();
-                var sales = new List<decimal>();
-                var expenses = new List<decimal>();
-                var profit = new List<decimal>();
-
-                // This mirrors IsSalesRevenue in IsRevenueAccount, but works on the projected
-                // anonymous rows through dynamic. A missing number or name is read as empty.
-                bool IsSalesRevenue(dynamic acc)
-                {
-                    string accNum = acc.AccountNumber ?? "";
-                    if (accNum.StartsWith("4")) return true;
-                    if (accNum.StartsWith("5") || accNum.StartsWith("6") || accNum.StartsWith("7")) return false;
-                    int catId = acc.CategoryId;
-                    if (catId == 400 || catId == 603) return true;
-                    string catName = acc.CategoryName ?? "";
-                    return catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
-                           catName.Contains("Sales", StringComparison.OrdinalIgnoreCase) || catName.Contains("Turnover", StringComparison.OrdinalIgnoreCase);
-                }
-
-                decimal GetAmountFromLines(AccountingTransaction t, HashSet<Guid> set, bool isRev)
-                {
-                    decimal sum = 0m;
-                    // When isRev is true, only lines whose account is in the set are summed, as
-                    // credit minus debit. When isRev is false, only lines whose account is outside
-                    // the set are summed, as debit minus credit.
-                    foreach (var l in t.CustomerLines) if (set.Contains(l.AccountId) == isRev) sum += (isRev ? l.Credit - l.Debit : l.Debit - l.Credit);
-                    foreach (var l in t.SupplierLines) if (set.Contains(l.AccountId) == isRev) sum += (isRev ? l.Credit - l.Debit : l.Debit - l.Credit);
-                    foreach (var l in t.EmployeeLines) if (set.Contains(l.AccountId) == isRev) sum += (isRev ? l.Credit - l.Debit : l.Debit - l.Credit);
-                    return sum;
-                }
-
-                var accountMap = incomeAccounts.Select(a => new
-                {
-                    Acc = a,
-                    IsRev = IsSalesRevenue(a)
-                }).ToList();
-
-                var allAccountIds = accountMap.Select(a => a.Acc.AccountId).ToHashSet();
-                var categoryIds = accountMap.Select(a => a.Acc.CategoryId).ToHashSet();
-
-                // 1. Map Subledger transactions
-                var distinctFyIds = targetPeriods.Select(p => p.FinancialYearId).Distinct().ToList();
-                var transactionsFromDb = await _context.AccountingTransactions
-                    .Include(t => t.CustomerLines)
-                    .Include(t => t.SupplierLines)
-                    .Include(t => t.EmployeeLines)
-                    .Where(t => distinctFyIds.Contains(t.FinancialYearId))
-                    .ToListAsync();
-
-                var transactionsMap = new List<(FinancialPeriod Period, bool IsRevenue, decimal Amount)>();
-                foreach (var tr in transactionsFromDb)
-                {
-                    // The revenue flag is taken from the first mapped account that shares the
-                    // transaction's category. If the category is not among the mapped accounts,
-                    // the transaction is treated as expense.
-                    bool isRev = categoryIds.Contains(tr.CategoryId) && accountMap.Where(a => a.Acc.CategoryId == tr.CategoryId).Select(a => a.IsRev).FirstOrDefault();
-                    decimal calcAmt = GetAmountFromLines(tr, allAccountIds, isRev);
-                    // Transactions are loaded for whole financial years. Those whose date falls
-                    // outside the twelve-period window are dropped here.
-                    var period = targetPeriods.FirstOrDefault(p => tr.TransactionDate >= p.StartDate && tr.TransactionDate <= p.EndDate);
-                    if (period == null) continue;
-                    transactionsMap.Add((period, isRev, calcAmt));
-                }
-
-                // 2. Map Journal Lines once
-                var sliceFpIds = targetPeriods.Select(p => p.FinancialPeriodId).ToList();
-                var allTrendLines = await _context.JournalLines.Include(l => l.Journal)
-                    .Where(l => l.Journal != null && l.Journal.IsPosted && sliceFpIds.Contains(l.Journal.FinancialPeriodId) && allAccountIds.Contains(l.AccountId))
-                    .ToListAsync();
-
-                var glLinesMap = new List<(FinancialPeriod Period, bool IsRevenue, decimal Amount)>();
-                foreach (var line in allTrendLines)
-                {
-                    var info = accountMap.FirstOrDefault(m => m.Acc.AccountId == line.AccountId);
-                    // info is an anonymous reference type, so a miss from FirstOrDefault is null
-                    // itself. The Acc check reads a member of that result.
-                    if (info.Acc == null) continue;
-                    decimal amt = info.IsRev ? line.Credit - line.Debit : line.Debit - line.Credit;
-                    // First() cannot miss, because the query kept only lines whose period id is in
-                    // sliceFpIds.
-                    glLinesMap.Add((targetPeriods.First(p => p.FinancialPeriodId == line.Journal!.FinancialPeriodId), info.IsRev, amt));
-                }
-
-                foreach (var p in targetPeriods)
-                {
-                    labels.Add(p.PeriodName);
-                    // Each period's sales is the sub-ledger revenue plus the GL revenue for that
-                    // period. Expenses follow the same rule with the non-revenue entries. Profit
-                    // is sales minus expenses, each rounded to two places.
-                    decimal slice = transactionsMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && m.IsRevenue).Sum(m => m.Amount)
-                                  + glLinesMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && m.IsRevenue).Sum(m => m.Amount);
-                    decimal sliceEx = transactionsMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && !m.IsRevenue).Sum(m => m.Amount)
-                                    + glLinesMap.Where(m => m.Period.FinancialPeriodId == p.FinancialPeriodId && !m.IsRevenue).Sum(m => m.Amount);
-
-                    sales.Add(Math.Round(slice, 2));
-                    expenses.Add(Math.Round(sliceEx, 2));
-                    profit.Add(Math.Round(slice - sliceEx, 2));
-                }
-
-
-            // The result is returned as a dictionary with lower-case keys rather than an anonymous
-            // type. When there are no periods, the early return above uses PascalCase members
-            // instead.
-            return new Dictionary<string, object>
-            {
-                { "labels", labels.ToArray() },
-                { "sales", sales.ToArray() },
-                { "expenses", expenses.ToArray() },
-                { "profit", profit.ToArray() }
-            };
-        }
-
-        public async Task<dynamic> GetMonthlyForecastAsync(Guid? periodId = null, int? asOfDay = null)
-        {
-            var targetPeriod = periodId != null
-                ? await _context.FinancialPeriods.FirstOrDefaultAsync(p => p.FinancialPeriodId == periodId)
-                : await _context.FinancialPeriods.Where(p => p.Status == PeriodStatus.Open && !p.IsAdjustmentPeriod).OrderByDescending(p => p.StartDate).FirstOrDefaultAsync();
-
-            if (targetPeriod == null) return new { Forecast = new decimal[] { } };
-
-            var incomeAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
-                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryId == 600 || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
-
-            var categoryIds = await _context.ChartOfAccounts.Include(a => a.Category).Where(a => incomeAccounts.Contains(a.AccountId)).Select(a => a.CategoryId).ToListAsync();
-
-            var transactions = await _context.AccountingTransactions.Include(t => t.CustomerLines).Include(t => t.SupplierLines).Include(t => t.EmployeeLines)
-                .Where(t => t.TransactionDate >= targetPeriod.StartDate && t.TransactionDate <= targetPeriod.EndDate && categoryIds.Contains(t.CategoryId)).ToListAsync();
-
-            var periodLines = await _context.JournalLines.Include(l => l.Journal)
-                .Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriodId == targetPeriod.FinancialPeriodId && incomeAccounts.Contains(l.AccountId)).ToListAsync();
-
-            // Sub-ledger transaction totals are added to the net of the posted GL lines.
-            decimal sliceRevenue = transactions.Where(t => t.DocumentType == DocumentType.ClientInvoice || t.DocumentType == DocumentType.Revenue).Sum(t => t.TotalAmount) + periodLines.Sum(l => l.Credit - l.Debit);
-            decimal sliceExpense = transactions.Where(t => t.DocumentType == DocumentType.SupplierInvoice || t.DocumentType == DocumentType.Expense || t.DocumentType == DocumentType.PaymentMade).Sum(t => t.TotalAmount) + periodLines.Sum(l => l.Debit - l.Credit);
-
-            int days = asOfDay ?? DateTime.UtcNow.Day;
-            // Revenue to date is scaled from the elapsed days to the whole period length. The day
-            // defaults to today's UTC day. A day of 0 would divide by zero.
-            decimal proRateSales = Math.Round((sliceRevenue / days) * (targetPeriod.EndDate - targetPeriod.StartDate).Days, 2);
-            decimal proRateExpense = Math.Round((sliceExpense / days) * (targetPeriod.EndDate - targetPeriod.StartDate).Days, 2);
-            return new { Sales = proRateSales, Expenses = proRateExpense, ProjectedProfit = proRateSales - proRateExpense };
-        }
-
-        public async Task<dynamic> GetFinancialYearForecastAsync(Guid? financialYearId = null)
-        {
-            // The monthly forecast is computed but not used in the result.
-            object monthlyForecast = await GetMonthlyForecastAsync(null);
-            dynamic monthly = (dynamic)monthlyForecast;
-            var fy = financialYearId != null
-                ? await _context.FinancialYears.FirstOrDefaultAsync(f => f.FinancialYearId == financialYearId)
-                : await _context.FinancialYears.OrderByDescending(f => f.FinancialYearId).FirstOrDefaultAsync();
-            if (fy == null) return new { message = "No accounting periods found." };
-            var periods = await _context.FinancialPeriods.Where(p => p.FinancialYearId == fy.FinancialYearId && !p.IsAdjustmentPeriod).OrderBy(p => p.PeriodNumber).ToListAsync();
-            var incomeAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
-                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryId == 600 || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
-            var categoryIds = await _context.ChartOfAccounts.Where(a => incomeAccounts.Contains(a.AccountId)).Select(a => a.CategoryId).ToListAsync();
-            var allLines = await _context.JournalLines.Include(l => l.Journal)
-                .Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && incomeAccounts.Contains(l.AccountId)).ToListAsync();
-            var allTrans = await _context.AccountingTransactions.Include(t => t.CustomerLines).Include(t => t.SupplierLines).Include(t => t.EmployeeLines)
-                .Where(t => fy.StartDate <= fy.EndDate && categoryIds.Contains(t.CategoryId)).ToListAsync();
-            var monthly2 = new List<dynamic>();
-            foreach (var p in periods)
-            {
-                // Both revenue and expense add the net of every GL line in the period, taken with
-                // opposite signs.
-                decimal rev = allTrans.Where(t => t.TransactionDate >= p.StartDate && t.TransactionDate <= p.EndDate && (t.DocumentType == DocumentType.ClientInvoice || t.DocumentType == DocumentType.Revenue)).Sum(t => t.TotalAmount) + allLines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => l.Credit - l.Debit);
-                decimal exp = allTrans.Where(t => t.TransactionDate >= p.StartDate && t.TransactionDate <= p.EndDate && (t.DocumentType == DocumentType.SupplierInvoice || t.DocumentType == DocumentType.Expense)).Sum(t => t.TotalAmount) + allLines.Where(l => l.Journal!.FinancialPeriodId == p.FinancialPeriodId).Sum(l => l.Debit - l.Credit);
-                monthly2.Add(new { PeriodName = p.PeriodName, Sales = Math.Round(rev, 2), Expenses = Math.Round(exp, 2), Profit = Math.Round(rev - exp, 2) });
-            }
-            return new { Monthly = monthly2 };
-        }
-
         public async Task<dynamic> GetFinancialYearCashFlowForecastAsync(Guid? financialYearId = null)
         {
             var fy = financialYearId != null
                 ? await _context.FinancialYears.FirstOrDefaultAsync(f => f.FinancialYearId == financialYearId)
                 : await _context.FinancialYears.OrderByDescending(f => f.FinancialYearId).FirstOrDefaultAsync();
             if (fy == null) return (dynamic)new List<dynamic>();
-            var periods = await _context.FinancialPeriods.Where(p => p.FinancialYearId == fy.FinancialYearId && !p.IsAdjustmentPeriod).OrderBy(p => p.PeriodNumber).ToListAsync();
+            var periods = await _context.FinancialPeriods.Where(p => p.FinancialYearId == fy.FinancialYearId).OrderBy(p => p.PeriodNumber).ToListAsync();
             var arAccounts = await _context.CustomerAccounts.Select(c => c.GLAccountId).ToListAsync();
             var apAccounts = await _context.SupplierAccounts.Select(s => s.GLAccountId).ToListAsync();
-            var arLines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal!.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && arAccounts.Contains(l.AccountId)).ToListAsync();
-            var apLines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal!.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId) && apAccounts.Contains(l.AccountId)).ToListAsync();
+            var arLines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal!.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId.Value) && arAccounts.Contains(l.AccountId)).ToListAsync();
+            var apLines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal!.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId.Value) && apAccounts.Contains(l.AccountId)).ToListAsync();
             var monthly = new List<dynamic>();
             // The running balance starts at a fixed opening figure of 100000. Each period adds AR
             // credits minus AP debits.
