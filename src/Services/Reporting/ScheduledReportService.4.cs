@@ -4,13 +4,8 @@ using System.Text;
 using MimeKit;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
-using Talnomex.Backend.Db;
-using Talnomex.Backend.Models.Scheduling;
-using Talnomex.Backend.Services.Crud;
-using Talnomex.Backend.Services.Communication;
 using Talnomex.Backend.Models.Dtos;
 using Talnomex.Backend.Models;
-using Talnomex.Backend.Common;
 
 namespace Talnomex.Backend.Services.Reporting;
 
@@ -24,7 +19,7 @@ public partial class ScheduledReportService
     /// </summary>
     public async Task<GeneratedReportPayload?> GenerateReportPayloadAsync(string reportKey)
     {
-        var ctx = await ResolveActivePeriodContextAsync();
+        var ctx = await ResolveDueReportingWindowAsync();
         // This can be empty when ctx.Item3 holds no periods. The trial balance, balance sheet,
         // VAT201 and project cases pass it on as it is, with no check for empty.
         var periodIds = ctx.Item3.Select(p => p.FinancialPeriodId).ToArray();
@@ -574,7 +569,7 @@ public partial class ScheduledReportService
 
             case "FY_FINANCIAL_FORECAST":
                 {
-                    var data = await _analytics.GetFinancialYearForecastAsync(ctx.FinYear?.FinancialYearId);
+                    var data = await _analytics.GetFinancialYearForecastReportAsync(ctx.FinYear?.FinancialYearId);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
@@ -626,7 +621,7 @@ public partial class ScheduledReportService
 
             case "MONTHLY_FORECAST":
                 {
-                    var data = await _analytics.GetMonthlyForecastAsync(ctx.Period?.FinancialPeriodId, null);
+                    var data = await _analytics.GetPnlAnalyticsAsync(ctx.Period?.FinancialPeriodId, null);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
@@ -694,7 +689,7 @@ public partial class ScheduledReportService
 
             case "TWELVE_MONTH_TRENDS":
                 {
-                    var data = await _analytics.GetTwelveMonthTrendsAsync(ctx.Period?.FinancialPeriodId, null);
+                    var data = await _analytics.GetTwelveMonthTrendAsync(ctx.Period?.FinancialPeriodId, null);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;

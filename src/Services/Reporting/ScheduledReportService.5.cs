@@ -11,7 +11,7 @@ namespace Talnomex.Backend.Services.Reporting
         /// step falls back so that any existing data yields a result; only an empty period table
         /// returns a null period.
         /// </summary>
-        private async Task<(FinancialYear? ActiveYear, FinancialPeriod? ActivePeriod, List<FinancialPeriod> AuditTrailPeriods)> ResolveDueReportingWindowAsync(CancellationToken cancellationToken = default)
+        private async Task<(FinancialYear? FinYear, FinancialPeriod? Period, List<FinancialPeriod> AuditTrailPeriods)> ResolveDueReportingWindowAsync(CancellationToken cancellationToken = default)
         {
             var today = DateTime.Today;
 
@@ -29,12 +29,12 @@ namespace Talnomex.Backend.Services.Reporting
                 .ToListAsync(cancellationToken);
 
             // 2. Resolve active Fiscal Year
-            var activeYear = years.FirstOrDefault(y => y.IsOpen && y.StartDate <= today && y.EndDate >= today)
-                          ?? years.FirstOrDefault(y => y.IsOpen)
+            var activeYear = years.FirstOrDefault(y => !y.IsClosed && y.StartDate <= today && y.EndDate >= today)
+                          ?? years.FirstOrDefault(y => !y.IsClosed)
                           ?? years.FirstOrDefault();
 
             // 3. Resolve active Fiscal Period (today's month if open, else latest posted, else latest period)
-            var activePeriod = periods.FirstOrDefault(p => p.IsOpen && p.StartDate <= today && p.EndDate >= today);
+            var activePeriod = periods.FirstOrDefault(p => !p.IsClosed && p.StartDate <= today && p.EndDate >= today);
 
             // No open period covers today, so use the period of the most recent posted journal;
             // unposted or unassigned entries are ignored.

@@ -217,7 +217,7 @@ public partial class ScheduledReportService
             var reportPayloads = new List<GeneratedReportPayload>();
             foreach (var key in reportKeys)
             {
-                var payload = await BuildReportPayloadAsync(key, companyName);
+                var payload = await GenerateReportPayloadAsync(key);
                 // A null payload is skipped silently, so the email can contain fewer reports than
                 // were selected.
                 if (payload != null)

@@ -86,7 +86,7 @@ namespace Talnomex.Backend.Services.Reporting
                     _logger.LogInformation("Executing due scheduled report subscription {SubscriptionId}...", subId);
                     // Success is judged from the returned log; a failed send is only a warning, an
                     // exception an error.
-                    var log = await reportService.ExecuteSubscriptionAsync(subId, isManual: false);
+                    var log = await reportService.ExecuteSubscriptionAsync(subId, isManualTrigger: false);
                     if (log.IsSuccess)
                     {
                         _logger.LogInformation("Scheduled report {SubscriptionId} sent successfully to {Recipients}.", subId, log.Recipients);
