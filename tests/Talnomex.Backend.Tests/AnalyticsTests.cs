@@ -1,0 +1,151 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Talnomex.Backend.Tests;
+
+/// <summary>
+/// Books made through the program's own endpoints: the default chart, a financial year around
+/// today, a cost centre with a budget, and two posted journals in the current period
+/// (a cash sale of 1000 + 150 VAT on the cost centre, rent of 400 + 60 VAT paid from the bank).
+/// </summary>
+public sealed class ReportingBooks : IAsyncLifetime
+{
+    public AppServer App { get; } = new();
+    public HttpClient Client { get; private set; } = null!;
+    public Dictionary<string, string> Accounts { get; private set; } = new();
+    public string YearId { get; private set; } = "";
+    public string PeriodId { get; private set; } = "";
+    public string CostCenterId { get; private set; } = "";
+    public DateTime Today { get; } = DateTime.Today;
+    public DateTime MonthStart => new(Today.Year, Today.Month, 1);
+
+    public async Task InitializeAsync()
+    {
+        await App.InitializeAsync();
+        Client = await App.AdminAsync();
+        await ReportingApi.Ok(await Client.PostAsync("/api/GLAccounts/generate-defaults", null));
+        Accounts = (await ReportingApi.Get(Client, "/api/GLAccounts")).EnumerateArray()
+            .ToDictionary(a => a.GetProperty("accountNumber").GetString()!, a => a.GetProperty("accountId").GetString()!);
+        var fyStart = new DateTime(Today.Month >= 3 ? Today.Year : Today.Year - 1, 3, 1);
+        YearId = (await ReportingApi.Post(Client, "/api/FinancialPeriods/years/generate", new { yearName = "FY Test", startDate = fyStart.ToString("yyyy-MM-dd") })).GetProperty("financialYearId").GetString()!;
+        PeriodId = (await ReportingApi.Get(Client, "/api/FinancialPeriods")).EnumerateArray()
+            .First(p => p.GetProperty("startDate").GetDateTime() <= Today && p.GetProperty("endDate").GetDateTime() >= Today)
+            .GetProperty("financialPeriodId").GetString()!;
+        CostCenterId = (await ReportingApi.Post(Client, "/api/CostCenters", new { costCenterCode = "BR1", costCenterName = "Branch One" })).GetProperty("costCenterId").GetString()!;
+
+        await JournalAsync(Today, "Cash sale", ("1210", 1150m, 0m, 0m, null), ("4100", 0m, 1000m, 150m, CostCenterId), ("2600", 0m, 150m, 0m, null));
+        await JournalAsync(MonthStart, "Office rent", ("6200", 400m, 0m, 60m, CostCenterId), ("2600", 60m, 0m, 0m, null), ("1210", 0m, 460m, 0m, null));
+        await ReportingApi.Ok(await Client.PostAsJsonAsync("/api/Budgets/save-batch", new[] { new { accountId = Accounts["6200"], financialPeriodId = PeriodId, costCenterId = CostCenterId, budgetAmount = 500m } }));
+    }
+
+    public async Task<JsonElement> JournalAsync(DateTime date, string description, params (string Account, decimal Debit, decimal Credit, decimal Vat, string? CostCenter)[] lines) =>
+        await ReportingApi.Post(Client, "/api/Journals", new
+        {
+            journalDate = date.ToString("yyyy-MM-dd"),
+            description,
+            isPosted = true,
+            lines = lines.Select(l => new { accountId = Accounts[l.Account], debit = l.Debit, credit = l.Credit, vatAmount = l.Vat, costCenterId = l.CostCenter }).ToArray()
+        });
+
+    public Task DisposeAsync() => App.DisposeAsync();
+}
+
+internal static class ReportingApi
+{
+    public static async Task<JsonElement> Ok(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    public static async Task Refused(HttpResponseMessage response, string text, HttpStatusCode status = HttpStatusCode.BadRequest)
+    {
+        Assert.Equal(status, response.StatusCode);
+        Assert.Contains(text, await response.Content.ReadAsStringAsync());
+    }
+
+    public static async Task<JsonElement> Get(HttpClient client, string url) => await Ok(await client.GetAsync(url));
+    public static async Task<JsonElement> Post(HttpClient client, string url, object body) => await Ok(await client.PostAsJsonAsync(url, body));
+    public static decimal Dec(this JsonElement e, string name) => e.GetProperty(name).GetDecimal();
+}
+
+// Jobs 47 (cost-centre reports), 49 (tax forecast) and 50 (dashboard) over the same books.
+public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks>
+{
+    private HttpClient Client => books.Client;
+
+    [Fact]
+    public async Task CostCentreReports_SplitTheJournalsByCentre_AgainstTheBudget()
+    {
+        var cc = books.CostCenterId;
+        var summary = await ReportingApi.Get(Client, $"/api/Reports/cost-centers/summary?periodIds={books.PeriodId}");
+        var row = summary.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("costCenter").GetProperty("costCenterId").GetString() == cc);
+        Assert.Equal(1000m, row.GetProperty("actual").Dec("revenue"));
+        Assert.Equal(400m, row.GetProperty("actual").Dec("operatingExpenses"));
+        Assert.Equal(600m, row.GetProperty("actual").Dec("netProfit"));
+        Assert.Equal(500m, row.GetProperty("budget").Dec("operatingExpenses"));
+        Assert.Equal(1100m, row.Dec("netProfitVariance"));
+        Assert.Equal(0m, summary.Dec("reconciliationDifference"));
+
+        var pnl = await ReportingApi.Get(Client, $"/api/Reports/cost-centers/{cc}/pnl?periodIds={books.PeriodId}");
+        var rent = pnl.GetProperty("sections").EnumerateArray().Single(s => s.GetProperty("sectionName").GetString() == "Operating Expenses").GetProperty("lines")[0];
+        Assert.Equal(("6200", 400m, 500m, 100m), (rent.GetProperty("accountNumber").GetString(), rent.Dec("actual"), rent.Dec("budget"), rent.Dec("variance")));
+
+        var budget = (await ReportingApi.Get(Client, $"/api/Reports/cost-centers/budget-vs-actual?periodIds={books.PeriodId}")).GetProperty("rows")
+            .EnumerateArray().Single(r => r.GetProperty("costCenter").GetProperty("costCenterId").GetString() == cc);
+        Assert.Equal("On Track", budget.GetProperty("status").GetString());
+        Assert.Equal(600m, (await ReportingApi.Get(Client, $"/api/Reports/cost-centers/comparative?periodIds={books.PeriodId}")).GetProperty("grandTotals").Dec(cc));
+
+        await ReportingApi.Refused(await Client.GetAsync($"/api/Reports/cost-centers/{Guid.NewGuid()}/pnl"), "Cost centre not found", HttpStatusCode.NotFound);
+    }
+
+    [Fact]
+    public async Task TaxForecast_TakesProfitAndUnsubmittedVatFromTheLedger()
+    {
+        var f = await ReportingApi.Get(Client, "/api/TaxForecasting/summary");
+        Assert.Equal("FY Test", f.GetProperty("yearName").GetString());
+        Assert.Equal((1000m, 400m, 600m), (f.Dec("ytdRevenue"), f.Dec("ytdExpenses"), f.Dec("ytdTaxableIncome")));
+        Assert.Equal(Math.Round(f.Dec("projectedAnnualTaxableIncome") * 0.27m, 2), f.Dec("estimatedCITFlatRate"));
+        Assert.Equal((150m, 60m, 90m), (f.Dec("unsubmittedOutputVat"), f.Dec("unsubmittedInputVat"), f.Dec("currentVatLiability")));
+        Assert.Contains(f.GetProperty("complianceEvents").EnumerateArray(), e => e.GetProperty("title").GetString() == "VAT201 Bi-Monthly Return");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/TaxForecasting/summary")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Dashboard_ShowsBankProfitAndCreditors()
+    {
+        var s = await ReportingApi.Get(Client, "/api/Overview/stats");
+        Assert.Equal(690m, s.Dec("totalBank"));
+        Assert.Equal((1000m, 400m, 600m), (s.Dec("salesThisMonth"), s.Dec("expensesThisMonth"), s.Dec("netProfitThisMonth")));
+        // "VAT Payable" counts as a creditor by its name: 150 - 60.
+        Assert.Equal(90m, s.Dec("totalCreditors"));
+        Assert.Equal("No items pending warehouse arrival", s.GetProperty("alertTexts")[0].GetString());
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/Overview/stats")).StatusCode);
+    }
+}
+
+// Job 48: the VAT register stamps the lines it submits, so it runs on books of its own.
+public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingBooks>
+{
+    [Fact]
+    public async Task VatSubmission_TotalsAndStampsTheUnsubmittedLines()
+    {
+        var client = books.Client;
+        var range = $"start={books.MonthStart:yyyy-MM-dd}&end={books.Today:yyyy-MM-dd}";
+        var open = await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range);
+        Assert.Equal((150m, 60m, 2), (open.Dec("totalOutputVat"), open.Dec("totalInputVat"), open.GetProperty("transactionCount").GetInt32()));
+
+        var body = new { submissionName = "Current period", startDate = books.MonthStart, endDate = books.Today };
+        var sub = await ReportingApi.Post(client, "/api/VatSubmissions", body);
+        Assert.Equal((150m, 60m), (sub.Dec("totalOutputVat"), sub.Dec("totalInputVat")));
+        await ReportingApi.Refused(await client.PostAsJsonAsync("/api/VatSubmissions", body), "No VAT transactions found");
+
+        Assert.Equal(0, (await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range)).GetProperty("transactionCount").GetInt32());
+        Assert.Equal("Current period", (await ReportingApi.Get(client, "/api/VatSubmissions"))[0].GetProperty("submissionName").GetString());
+        Assert.Equal(0m, (await ReportingApi.Get(client, "/api/TaxForecasting/summary")).Dec("currentVatLiability"));
+    }
+}
