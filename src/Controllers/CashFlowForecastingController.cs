@@ -109,14 +109,14 @@ public class CashFlowForecastingController : ControllerBase
         var classifier = await CashMovementClassifier.CreateAsync(_context);
         var actuals = await _directCashFlow.BuildAsync(
             classifier, period.FinancialPeriodId, period.PeriodName,
-            period.StartDate.Date, period.EndDate.Date, includeDrillDown: true);
+            period.StartDate.Date, period.EndDate.Date, includeKpis: true);
 
         OperationalCashFlowReportDto? priorActuals = null;
         if (prior != null)
         {
             priorActuals = await _directCashFlow.BuildAsync(
                 classifier, prior.FinancialPeriodId, prior.PeriodName,
-                prior.StartDate.Date, prior.EndDate.Date, includeDrillDown: false);
+                prior.StartDate.Date, prior.EndDate.Date, includeKpis: false);
 
             // Prior lines are summed per category, so a category that appears in more than one
             // section or line is compared as a single total.

@@ -8,7 +8,7 @@ public partial class AnalyticsService
     public async Task<object> GetHighRiskCustomersAsync()
     {
         var agedAnalysis = await new Accounting.CustomerReportingService(_context, null!, null!)
-            .GetAgeAnalysisAsync();
+            .GetAgeAnalysisAsync(null, null, false, false);
 
         // Only positive limits are loaded, so the ratio used for ordering never divides by zero.
         var creditLimits = await _context.CustomerAccounts
@@ -16,8 +16,8 @@ public partial class AnalyticsService
             .ToDictionaryAsync(c => c.CustomerAccountId, c => c.CreditLimit);
 
         var highRisk = agedAnalysis.Rows
-            .Where(r => creditLimits.TryGetValue(r.CustomerAccountId, out var limit) && r.Balance > 0)
-            .Select(r => new { r.CustomerName, CreditLimit = creditLimits[r.CustomerAccountId], Balance = r.Balance })
+            .Where(r => creditLimits.TryGetValue(r.AccountId.GetValueOrDefault(), out var limit) && r.Total > 0)
+            .Select(r => new { CustomerName = r.AccountName, CreditLimit = creditLimits[r.AccountId.GetValueOrDefault()], Balance = r.Total })
             .Where(x => x.Balance > x.CreditLimit * (decimal)0.8)
             .OrderByDescending(x => x.Balance / x.CreditLimit)
             .ToList();

@@ -579,7 +579,11 @@ public partial class AnalyticsService
                 YtdOutflows = Math.Round(bYtdOut, 2),
                 RemForecastedOutflows = bFcstOut,
                 FullYearOutflows = Math.Round(bYtdOut + bFcstOut, 2),
-                NetCashImpact = Math.Round((bYtdIn - bYtdOut) + (bFcstIn - bFcstOut), 2)
+                NetCashImpact = Math.Round((bYtdIn - bYtdOut) + (bFcstIn - bFcstOut), 2),
+                // Balances per bank for the scheduled bank-balances report.
+                OpeningBalance = Math.Round(bankOpeningByAcc.GetValueOrDefault(b.AccountId), 2),
+                CurrentBalance = Math.Round(bankOpeningByAcc.GetValueOrDefault(b.AccountId) + bYtdIn - bYtdOut, 2),
+                ForecastClosingBalance = Math.Round(bankOpeningByAcc.GetValueOrDefault(b.AccountId) + bYtdIn - bYtdOut + bFcstIn - bFcstOut, 2)
             };
         }).ToList();
 

@@ -41,11 +41,11 @@ public partial class ScheduledReportService
                 {
                     var rows = await _glReporting.GetTrialBalanceAsync(periodIds, true);
 
-                    var totalDebit = rows.Sum(r => r.DebitAmount);
-                    var totalCredit = rows.Sum(r => r.CreditAmount);
+                    var totalDebit = rows.Sum(r => r.Debit);
+                    var totalCredit = rows.Sum(r => r.Credit);
                     // Summing Balance gives the net difference shown in the KPI and the summary
                     // row. A balanced ledger nets to about zero.
-                    var totalDifference = rows.Sum(r => r.Balance);
+                    var totalDifference = rows.Sum(r => r.YtdBalance);
 
                     return new GeneratedReportPayload
                     {
@@ -68,9 +68,9 @@ public partial class ScheduledReportService
                             r.AccountName,
                             r.CategoryName,
                             FmtCurr(r.OpeningBalance),
-                            FmtCurr(r.DebitAmount),
-                            FmtCurr(r.CreditAmount),
-                            FmtCurr(r.Balance)
+                            FmtCurr(r.Debit),
+                            FmtCurr(r.Credit),
+                            FmtCurr(r.YtdBalance)
                         }).ToList(),
                         SummaryRow = new[] { "TOTAL", $"{rows.Count} Accounts", "", FmtCurr(rows.Sum(r => r.OpeningBalance)), FmtCurr(totalDebit), FmtCurr(totalCredit), FmtCurr(totalDifference) },
                         IsLandscape = true
@@ -85,16 +85,17 @@ public partial class ScheduledReportService
                         ? await _glReporting.GetProfitLossAsync(periodId)
                         : new List<PnLRow>();
 
-                    var revenue = accounts.Where(a => a.IsRevenue).Sum(a => a.CurrentTotal);
-                    var costOfSales = accounts.Where(a => a.IsCostOfSales).Sum(a => a.CurrentTotal);
-                    var expenses = accounts.Where(a => a.IsExpense).Sum(a => a.CurrentTotal);
+                    var revenue = accounts.Where(a => a.CategoryName == "Revenue").Sum(a => a.CategoryTotalCurrent);
+                    // The statement rows carry credit minus debit, so costs are negated to count as positive.
+                    var costOfSales = -accounts.Where(a => a.CategoryName == "Cost of Sales").Sum(a => a.CategoryTotalCurrent);
+                    var expenses = -accounts.Where(a => a.CategoryName != "Revenue" && a.CategoryName != "Cost of Sales").Sum(a => a.CategoryTotalCurrent);
                     // Net profit is revenue minus cost of sales minus expenses, using each row's
                     // current total according to its flags. For example, 100,000 - 40,000 - 35,000
                     // = 25,000.
                     var netProfit = revenue - costOfSales - expenses;
-                    // This sums PreviousTotal across every row. It feeds the prior-period column
+                    // This sums CategoryTotalPrevious across every row. It feeds the prior-period column
                     // and the variance in the summary row.
-                    var priorNetProfit = accounts.Sum(a => a.PreviousTotal);
+                    var priorNetProfit = accounts.Sum(a => a.CategoryTotalPrevious);
 
                     var rows = new List<string[]>();
                     foreach (var category in accounts)
@@ -138,9 +139,10 @@ public partial class ScheduledReportService
             case "BALANCE_SHEET":
                 {
                     var trial = await _glReporting.GetBalanceSheetAsync(periodIds);
-                    var assets = trial.Where(t => t.IsAsset).Sum(t => t.Balance);
-                    var equity = trial.Where(t => t.IsEquity).Sum(t => t.Balance);
-                    var liabilities = trial.Where(t => t.IsLiability).Sum(t => t.Balance);
+                    // Balances are debit minus credit, so equity and liabilities are negated to show as positive.
+                    var assets = trial.Where(t => t.CategoryId is AccountCategory.NonCurrentAsset or AccountCategory.CurrentAsset).Sum(t => t.YtdBalance);
+                    var equity = -trial.Where(t => t.CategoryId == AccountCategory.Equity).Sum(t => t.YtdBalance);
+                    var liabilities = -trial.Where(t => t.CategoryId is AccountCategory.NonCurrentLiability or AccountCategory.CurrentLiability).Sum(t => t.YtdBalance);
 
                     return new GeneratedReportPayload
                     {
@@ -163,10 +165,10 @@ public partial class ScheduledReportService
                             t.AccountNumber,
                             t.AccountName,
                             FmtCurr(t.OpeningBalance),
-                            FmtCurr(t.Balance),
-                            FmtCurr(t.PriorBalance)
+                            FmtCurr(t.YtdBalance),
+                            FmtCurr(t.PriorYearBalance)
                         }).ToList(),
-                        SummaryRow = new[] { "NET BALANCE CHECK", "", "", FmtCurr(trial.Sum(t => t.OpeningBalance)), FmtCurr(trial.Sum(t => t.Balance)), FmtCurr(trial.Sum(t => t.PriorBalance)) }
+                        SummaryRow = new[] { "NET BALANCE CHECK", "", "", FmtCurr(trial.Sum(t => t.OpeningBalance)), FmtCurr(trial.Sum(t => t.YtdBalance)), FmtCurr(trial.Sum(t => t.PriorYearBalance)) }
                     };
                 }
 
@@ -251,8 +253,8 @@ public partial class ScheduledReportService
 
                     // These totals come from the category rows, not from the filtered account
                     // lines listed above.
-                    var ytdA = rows.Sum(r => r.ActualYtd);
-                    var ytdB = rows.Sum(r => r.BudgetYtd);
+                    var ytdA = rows.Sum(r => r.TotalActualYtd);
+                    var ytdB = rows.Sum(r => r.TotalBudgetYtd);
 
                     return new GeneratedReportPayload
                     {
@@ -262,8 +264,8 @@ public partial class ScheduledReportService
                         Category = "Financial Statements",
                         Kpis = new List<ReportKpiItem>
                         {
-                            new ReportKpiItem { Label = "Current Period Actual", Value = FmtCurr(rows.Sum(r => r.ActualCurrent)), Tone = "info" },
-                            new ReportKpiItem { Label = "Current Period Budget", Value = FmtCurr(rows.Sum(r => r.BudgetCurrent)), Tone = "neutral" },
+                            new ReportKpiItem { Label = "Current Period Actual", Value = FmtCurr(rows.Sum(r => r.TotalActualCurrent)), Tone = "info" },
+                            new ReportKpiItem { Label = "Current Period Budget", Value = FmtCurr(rows.Sum(r => r.TotalBudgetCurrent)), Tone = "neutral" },
                             new ReportKpiItem { Label = "YTD Actual", Value = FmtCurr(ytdA), Tone = "info" },
                             new ReportKpiItem { Label = "YTD Budget", Value = FmtCurr(ytdB), Tone = "neutral" }
                         },
@@ -284,7 +286,7 @@ public partial class ScheduledReportService
                     var days60 = ageReport.Rows.Sum(r => r.Days60);
                     var days90 = ageReport.Rows.Sum(r => r.Days90);
                     var days120 = ageReport.Rows.Sum(r => r.Days120Plus);
-                    var total = ageReport.Rows.Sum(r => r.TotalBalance);
+                    var total = ageReport.Rows.Sum(r => r.Total);
 
                     return new GeneratedReportPayload
                     {
@@ -301,16 +303,16 @@ public partial class ScheduledReportService
                         },
                         Columns = new List<string> { "Customer Name", "Group", "120+ Days", "90 Days", "60 Days", "30 Days", "Current", "Total Due" },
                         RightAlignColumns = new List<bool> { false, false, true, true, true, true, true, true },
-                        Rows = ageReport.Rows.OrderByDescending(r => r.TotalBalance).Select(r => new[]
+                        Rows = ageReport.Rows.OrderByDescending(r => r.Total).Select(r => new[]
                         {
-                            r.CustomerName,
-                            r.CustomerGroup,
+                            r.AccountName,
+                            r.GroupName,
                             FmtCurr(r.Days120Plus),
                             FmtCurr(r.Days90),
                             FmtCurr(r.Days60),
                             FmtCurr(r.Days30),
                             FmtCurr(r.Current),
-                            FmtCurr(r.TotalBalance)
+                            FmtCurr(r.Total)
                         }).ToList(),
                         SummaryRow = new[] { "GRAND TOTAL", $"{ageReport.Rows.Count} Customers", FmtCurr(days120), FmtCurr(days90), FmtCurr(days60), FmtCurr(days30), FmtCurr(current), FmtCurr(total) },
                         IsLandscape = true
@@ -326,7 +328,7 @@ public partial class ScheduledReportService
                     var days60 = ageReport.Rows.Sum(r => r.Days60);
                     var days90 = ageReport.Rows.Sum(r => r.Days90);
                     var days120 = ageReport.Rows.Sum(r => r.Days120Plus);
-                    var total = ageReport.Rows.Sum(r => r.TotalBalance);
+                    var total = ageReport.Rows.Sum(r => r.Total);
 
                     return new GeneratedReportPayload
                     {
@@ -343,16 +345,16 @@ public partial class ScheduledReportService
                         },
                         Columns = new List<string> { "Supplier Name", "Group", "120+ Days", "90 Days", "60 Days", "30 Days", "Current", "Total Payable" },
                         RightAlignColumns = new List<bool> { false, false, true, true, true, true, true, true },
-                        Rows = ageReport.Rows.OrderByDescending(r => r.TotalBalance).Select(r => new[]
+                        Rows = ageReport.Rows.OrderByDescending(r => r.Total).Select(r => new[]
                         {
-                            r.SupplierName,
-                            r.SupplierGroup,
+                            r.AccountName,
+                            r.GroupName,
                             FmtCurr(r.Days120Plus),
                             FmtCurr(r.Days90),
                             FmtCurr(r.Days60),
                             FmtCurr(r.Days30),
                             FmtCurr(r.Current),
-                            FmtCurr(r.TotalBalance)
+                            FmtCurr(r.Total)
                         }).ToList(),
                         SummaryRow = new[] { "GRAND TOTAL", $"{ageReport.Rows.Count} Suppliers", FmtCurr(days120), FmtCurr(days90), FmtCurr(days60), FmtCurr(days30), FmtCurr(current), FmtCurr(total) },
                         IsLandscape = true
@@ -383,12 +385,12 @@ public partial class ScheduledReportService
                         },
                         Columns = new List<string> { isDebtor ? "Customer Name" : "Supplier Name", "Currency", "Foreign Balance", "Base Balance (ZAR)" },
                         RightAlignColumns = new List<bool> { false, false, true, true },
-                        Rows = recn.Details.OrderByDescending(r => r.BaseBalance).Select(r => new[]
+                        Rows = recn.Details.OrderByDescending(r => r.Balance).Select(r => new[]
                         {
-                            r.ClientName,
+                            r.Name,
                             r.CurrencyCode,
                             FmtCurr(r.ForeignBalance),
-                            FmtCurr(r.BaseBalance)
+                            FmtCurr(r.Balance)
                         }).ToList(),
                         SummaryRow = new[] { "SUB-LEDGER TOTAL", "ZAR", "", FmtCurr(recn.SubLedgerTotal) }
                     };
@@ -400,7 +402,7 @@ public partial class ScheduledReportService
                     // name whatever its static type is. The names read below must match the names
                     // the serializer writes. With default options that is the member names
                     // unchanged.
-                    var ids = await _analytics.GetSuggestedPaymentsAsync();
+                    object ids = await _analytics.GetSuggestedPaymentsAsync();
                     var json = System.Text.Json.JsonSerializer.Serialize(ids);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
 
@@ -452,8 +454,8 @@ public partial class ScheduledReportService
 
             case "CREDIT_EXPOSURE_BAD_DEBT":
                 {
-                    var cre = await _analytics.GetCreditExposureAsync();
-                    var bdd = await _analytics.GetBadDebtProvisioningAsync();
+                    object cre = await _analytics.GetCreditExposureAsync();
+                    object bdd = await _analytics.GetBadDebtProvisioningAsync();
 
                     var creJson = System.Text.Json.JsonSerializer.Serialize(cre);
                     var bddJson = System.Text.Json.JsonSerializer.Serialize(bdd);
@@ -463,20 +465,20 @@ public partial class ScheduledReportService
 
                     // Each missing provision field reads as zero, so the KPIs show zero rather
                     // than failing.
-                    var prov90 = bddDoc.RootElement.TryGetProperty("Provision90Days", out var p90) ? p90.GetDecimal() : 0;
-                    var prov120 = bddDoc.RootElement.TryGetProperty("Provision120PlusDays", out var p120) ? p120.GetDecimal() : 0;
-                    var totalProv = bddDoc.RootElement.TryGetProperty("TotalSuggestedProvision", out var pTotal) ? pTotal.GetDecimal() : 0;
+                    var prov90 = bddDoc.RootElement.TryGetProperty("SpecificProvision", out var p90) ? p90.GetDecimal() : 0;
+                    var prov120 = bddDoc.RootElement.TryGetProperty("GeneralProvision", out var p120) ? p120.GetDecimal() : 0;
+                    var totalProv = bddDoc.RootElement.TryGetProperty("TotalRecommended", out var pTotal) ? pTotal.GetDecimal() : 0;
 
                     var rows = new List<string[]>();
                     // Rows come only from HighExposureCustomers. The KPI count further down is
                     // taken before the placeholder row is added, so it reads 0 when the list is
                     // empty.
-                    if (creDoc.RootElement.TryGetProperty("HighExposureCustomers", out var hec) && hec.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (creDoc.RootElement is { ValueKind: System.Text.Json.JsonValueKind.Array } hec)
                     {
                         foreach (var item in hec.EnumerateArray())
                         {
                             var name = item.TryGetProperty("CustomerName", out var f1) ? f1.GetString() ?? "" : "";
-                            var balance = item.TryGetProperty("Balance", out var f2) ? f2.GetDecimal() : 0;
+                            var balance = item.TryGetProperty("OutstandingBalance", out var f2) ? f2.GetDecimal() : 0;
                             var limit = item.TryGetProperty("CreditLimit", out var f3) ? f3.GetDecimal() : 0;
                             // Utilization is balance over limit as a percentage. For example,
                             // 9,000 against a 12,000 limit gives 75. A limit of zero or less gives
@@ -514,19 +516,19 @@ public partial class ScheduledReportService
 
             case "FY_CASH_FLOW_FORECAST":
                 {
-                    var data = await _analytics.GetFinancialYearCashFlowForecastAsync(ctx.FinYear?.FinancialYearId);
+                    object data = await _analytics.GetFinancialYearCashFlowAutofillAsync(ctx.FinYear?.FinancialYearId);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
                     // GetProperty throws KeyNotFoundException when a field is missing. The
                     // forecast and trend cases therefore fail outright on a missing field, unlike
                     // the payment and credit cases, which quietly default.
-                    var sum = root.GetProperty("Summary");
+                    var sum = root.GetProperty("Cards");
 
-                    var inflows = sum.GetProperty("FullYearForecastInflows").GetDecimal();
-                    var outflows = sum.GetProperty("FullYearForecastOutflows").GetDecimal();
-                    var net = sum.GetProperty("FullYearForecastNetCashFlow").GetDecimal();
-                    var closing = sum.GetProperty("ForecastClosingCashBalance").GetDecimal();
+                    var inflows = sum.GetProperty("FullYearInflows").GetDecimal();
+                    var outflows = sum.GetProperty("FullYearOutflows").GetDecimal();
+                    var net = sum.GetProperty("FullYearNetCashFlow").GetDecimal();
+                    var closing = sum.GetProperty("ClosingCash").GetDecimal();
 
                     var rows = new List<string[]>();
                     if (root.TryGetProperty("Periods", out var pArr) && pArr.ValueKind == System.Text.Json.JsonValueKind.Array)
@@ -550,7 +552,7 @@ public partial class ScheduledReportService
                     {
                         ReportKey = reportKey,
                         Title = "Financial Year Cash Flow Forecast",
-                        Subtitle = $"{root.GetProperty("YearName").GetString()} (12-Period Cash Trajectory)",
+                        Subtitle = $"{root.GetProperty("FyName").GetString()} (12-Period Cash Trajectory)",
                         Category = "Analytics, Cash & Forecasting",
                         Kpis = new List<ReportKpiItem>
                         {
@@ -562,23 +564,23 @@ public partial class ScheduledReportService
                         Columns = new List<string> { "Period", "Status", "Opening Cash", "Total Inflows", "Total Outflows", "Net Cash Flow", "Closing Cash" },
                         RightAlignColumns = new List<bool> { false, false, true, true, true, true, true },
                         Rows = rows,
-                        SummaryRow = new[] { "FULL YEAR TOTAL", "", FmtCurr(sum.GetProperty("OpeningCashBalance").GetDecimal()), FmtCurr(inflows), FmtCurr(outflows), FmtCurr(net), FmtCurr(closing) },
+                        SummaryRow = new[] { "FULL YEAR TOTAL", "", FmtCurr(sum.GetProperty("OpeningCash").GetDecimal()), FmtCurr(inflows), FmtCurr(outflows), FmtCurr(net), FmtCurr(closing) },
                         IsLandscape = true
                     };
                 }
 
             case "FY_FINANCIAL_FORECAST":
                 {
-                    var data = await _analytics.GetFinancialYearForecastReportAsync(ctx.FinYear?.FinancialYearId);
+                    object data = await _analytics.GetFinancialYearForecastReportAsync(ctx.FinYear?.FinancialYearId);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
                     var sum = root.GetProperty("Summary");
 
-                    var rev = sum.GetProperty("FullYearForecastRevenue").GetDecimal();
-                    var cos = sum.GetProperty("FullYearForecastCostOfSales").GetDecimal();
-                    var exp = sum.GetProperty("FullYearForecastOperatingExpenses").GetDecimal();
-                    var net = sum.GetProperty("FullYearForecastNetProfit").GetDecimal();
+                    var rev = sum.GetProperty("FullYearProjectedRevenue").GetDecimal();
+                    var cos = sum.GetProperty("CostOfSales").GetDecimal();
+                    var exp = sum.GetProperty("OperatingExpenses").GetDecimal();
+                    var net = sum.GetProperty("FullYearProjectedNetProfit").GetDecimal();
 
                     var rows = new List<string[]>();
                     if (root.TryGetProperty("Periods", out var pArr) && pArr.ValueKind == System.Text.Json.JsonValueKind.Array)
@@ -602,7 +604,7 @@ public partial class ScheduledReportService
                     {
                         ReportKey = reportKey,
                         Title = "Financial Year P&L Forecast",
-                        Subtitle = $"{root.GetProperty("YearName").GetString()} (P1 – P12 Revenue, Expenses & Profit)",
+                        Subtitle = $"{root.GetProperty("FinancialYearName").GetString()} (P1 – P12 Revenue, Expenses & Profit)",
                         Category = "Analytics, Cash & Forecasting",
                         Kpis = new List<ReportKpiItem>
                         {
@@ -614,55 +616,55 @@ public partial class ScheduledReportService
                         Columns = new List<string> { "Period", "Status", "Revenue", "Cost of Sales", "Operating Expenses", "Net Profit", "Net Margin" },
                         RightAlignColumns = new List<bool> { false, false, true, true, true, true, true },
                         Rows = rows,
-                        SummaryRow = new[] { "FULL YEAR FORECAST", "", FmtCurr(rev), FmtCurr(cos), FmtCurr(exp), FmtCurr(net), FmtPct(sum.GetProperty("ForecastNetMarginPct").GetDecimal()) },
+                        SummaryRow = new[] { "FULL YEAR FORECAST", "", FmtCurr(rev), FmtCurr(cos), FmtCurr(exp), FmtCurr(net), FmtPct(sum.GetProperty("NetProfitMarginPctForecast").GetDecimal()) },
                         IsLandscape = true
                     };
                 }
 
             case "MONTHLY_FORECAST":
                 {
-                    var data = await _analytics.GetPnlAnalyticsAsync(ctx.Period?.FinancialPeriodId, null);
+                    object data = await _analytics.GetPnlAnalyticsAsync(ctx.Period?.FinancialPeriodId, null);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
-                    var sum = root.GetProperty("Summary");
+                    var sum = root.GetProperty("kpi");
 
                     // Despite its name, this holds the month-to-date actual revenue.
-                    var revYtd = sum.GetProperty("ActualMtdRevenue").GetDecimal();
-                    var revFcst = sum.GetProperty("ForecastMonthEndRevenue").GetDecimal();
-                    var expFcst = sum.GetProperty("ForecastMonthEndExpenses").GetDecimal();
-                    var netFcst = sum.GetProperty("ForecastMonthEndNetProfit").GetDecimal();
+                    var revYtd = sum.GetProperty("revenueMtd").GetDecimal();
+                    var revFcst = sum.GetProperty("revenueMonthEnd").GetDecimal();
+                    var expFcst = sum.GetProperty("totalCostsMonthEnd").GetDecimal();
+                    var netFcst = sum.GetProperty("netProfitMonthEnd").GetDecimal();
 
                     var rows = new List<string[]>();
-                    if (root.TryGetProperty("RevenueBreakdown", out var revArr) && revArr.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (root.TryGetProperty("revenueItems", out var revArr) && revArr.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         foreach (var item in revArr.EnumerateArray())
                         {
                             rows.Add(new[]
                             {
                                 "Revenue",
-                                item.GetProperty("AccountNumber").GetString() + " - " + item.GetProperty("AccountName").GetString(),
-                                FmtCurr(item.GetProperty("ActualMtd").GetDecimal()),
-                                FmtCurr(item.GetProperty("ProjectedRemaining").GetDecimal()),
-                                FmtCurr(item.GetProperty("ForecastMonthEnd").GetDecimal()),
-                                item.GetProperty("ForecastDriver").GetString() ?? ""
+                                item.GetProperty("accountNumber").GetString() + " - " + item.GetProperty("accountName").GetString(),
+                                FmtCurr(item.GetProperty("mtdAmount").GetDecimal()),
+                                FmtCurr(item.GetProperty("remainingDaysEstimate").GetDecimal()),
+                                FmtCurr(item.GetProperty("projectedMonthEndFinal").GetDecimal()),
+                                item.GetProperty("projectionMethodology").GetString() ?? ""
                             });
                         }
                     }
                     // Expense rows are appended after revenue rows, so the table lists revenue
                     // first.
-                    if (root.TryGetProperty("ExpenseBreakdown", out var expArr) && expArr.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (root.TryGetProperty("expenseItems", out var expArr) && expArr.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         foreach (var item in expArr.EnumerateArray())
                         {
                             rows.Add(new[]
                             {
-                                item.GetProperty("ExpenseGroup").GetString() ?? "Expense",
-                                item.GetProperty("AccountNumber").GetString() + " - " + item.GetProperty("AccountName").GetString(),
-                                FmtCurr(item.GetProperty("ActualMtd").GetDecimal()),
-                                FmtCurr(item.GetProperty("ProjectedRemaining").GetDecimal()),
-                                FmtCurr(item.GetProperty("ForecastMonthEnd").GetDecimal()),
-                                item.GetProperty("ForecastDriver").GetString() ?? ""
+                                item.GetProperty("subCategory").GetString() ?? "Expense",
+                                item.GetProperty("accountNumber").GetString() + " - " + item.GetProperty("accountName").GetString(),
+                                FmtCurr(item.GetProperty("mtdAmount").GetDecimal()),
+                                FmtCurr(item.GetProperty("remainingDaysEstimate").GetDecimal()),
+                                FmtCurr(item.GetProperty("projectedMonthEndFinal").GetDecimal()),
+                                item.GetProperty("projectionMethodology").GetString() ?? ""
                             });
                         }
                     }
@@ -671,7 +673,7 @@ public partial class ScheduledReportService
                     {
                         ReportKey = reportKey,
                         Title = "Monthly P&L Forecast (Till Month-End)",
-                        Subtitle = $"{root.GetProperty("PeriodName").GetString()} — Day {root.GetProperty("ElapsedDays").GetInt32()} of {root.GetProperty("TotalDaysInMonth").GetInt32()}",
+                        Subtitle = $"{root.GetProperty("periodName").GetString()} — Day {root.GetProperty("cutoffDay").GetInt32()} of {root.GetProperty("totalDaysInMonth").GetInt32()}",
                         Category = "Analytics, Cash & Forecasting",
                         Kpis = new List<ReportKpiItem>
                         {
@@ -689,7 +691,7 @@ public partial class ScheduledReportService
 
             case "TWELVE_MONTH_TRENDS":
                 {
-                    var data = await _analytics.GetTwelveMonthTrendAsync(ctx.Period?.FinancialPeriodId, null);
+                    object data = await _analytics.GetTwelveMonthTrendAsync(ctx.Period?.FinancialPeriodId, null);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
@@ -697,8 +699,8 @@ public partial class ScheduledReportService
 
                     var rev = sum.GetProperty("TotalRevenue12M").GetDecimal();
                     var exp = sum.GetProperty("TotalExpenses12M").GetDecimal();
-                    var net = sum.GetProperty("TotalNetProfit12M").GetDecimal();
-                    var margin = sum.GetProperty("OverallNetMarginPct").GetDecimal();
+                    var net = sum.GetProperty("NetProfit12M").GetDecimal();
+                    var margin = sum.GetProperty("NetMarginPct").GetDecimal();
 
                     var rows = new List<string[]>();
                     if (root.TryGetProperty("Months", out var mArr) && mArr.ValueKind == System.Text.Json.JsonValueKind.Array)
@@ -721,7 +723,7 @@ public partial class ScheduledReportService
                     {
                         ReportKey = reportKey,
                         Title = "12-Month Revenue, Expenses & Profit Trends",
-                        Subtitle = root.GetProperty("WindowLabel").GetString() ?? "Rolling 12 Months",
+                        Subtitle = root.GetProperty("TrendRangeLabel").GetString() ?? "Rolling 12 Months",
                         Category = "Analytics, Cash & Forecasting",
                         Kpis = new List<ReportKpiItem>
                         {
@@ -733,7 +735,7 @@ public partial class ScheduledReportService
                         Columns = new List<string> { "Month", "Revenue", "Cost of Sales", "Operating Expenses", "Net Profit", "Net Margin %" },
                         RightAlignColumns = new List<bool> { false, true, true, true, true, true },
                         Rows = rows,
-                        SummaryRow = new[] { "12-MONTH TOTAL", FmtCurr(rev), FmtCurr(sum.GetProperty("TotalCostOfSales12M").GetDecimal()), FmtCurr(sum.GetProperty("TotalOperatingExpenses12M").GetDecimal()), FmtCurr(net), FmtPct(margin) }
+                        SummaryRow = new[] { "12-MONTH TOTAL", FmtCurr(rev), FmtCurr(sum.GetProperty("TotalCogs12M").GetDecimal()), FmtCurr(sum.GetProperty("TotalOperatingExpenses12M").GetDecimal()), FmtCurr(net), FmtPct(margin) }
                     };
                 }
 
@@ -741,7 +743,7 @@ public partial class ScheduledReportService
                 {
                     // This uses the same full-year cash flow forecast as FY_CASH_FLOW_FORECAST.
                     // Only its BankAccounts array is read here.
-                    var data = await _analytics.GetFinancialYearCashFlowForecastAsync(ctx.FinYear?.FinancialYearId);
+                    object data = await _analytics.GetFinancialYearCashFlowAutofillAsync(ctx.FinYear?.FinancialYearId);
                     var json = System.Text.Json.JsonSerializer.Serialize(data);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
                     var root = doc.RootElement;
@@ -751,7 +753,7 @@ public partial class ScheduledReportService
                     // summary row always covers exactly the accounts that are listed.
                     decimal totalOpen = 0, totalIn = 0, totalOut = 0, totalClose = 0, totalProj = 0;
 
-                    if (root.TryGetProperty("BankAccounts", out var bArr) && bArr.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (root.TryGetProperty("BankTrackBreakdown", out var bArr) && bArr.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         foreach (var b in bArr.EnumerateArray())
                         {
@@ -898,9 +900,9 @@ public partial class ScheduledReportService
                     var last = ctx.FinYear?.EndDate.Date ?? DateTime.Today;
 
                     var data = await _glReporting.GetSalesAnalysisAsync(first, last);
-                    var revTotal = data.Sum(r => r.Revenue);
-                    var costTotal = data.Sum(r => r.CostOfSales);
-                    var profitTotal = data.Sum(r => r.GrossProfit);
+                    var revTotal = data.Sum(r => r.TotalRevenue);
+                    var costTotal = data.Sum(r => r.TotalCost);
+                    var profitTotal = data.Sum(r => r.TotalRevenue - r.TotalCost);
                     // Overall margin is gross profit over revenue as a percentage. For example,
                     // 50,000 profit on 200,000 revenue gives 25. Zero revenue gives 0, which
                     // avoids dividing by zero.
@@ -923,14 +925,14 @@ public partial class ScheduledReportService
                         RightAlignColumns = new List<bool> { false, false, false, true, true, true, true, true },
                         Rows = data.Select(r => new[]
                         {
-                            r.Category,
-                            r.Code,
-                            r.Description,
+                            r.CategoryName,
+                            r.ItemCode,
+                            r.ItemName,
                             r.Quantity.ToString("N2"),
-                            FmtCurr(r.Revenue),
-                            FmtCurr(r.CostOfSales),
-                            FmtCurr(r.GrossProfit),
-                            FmtPct(r.MarginPct)
+                            FmtCurr(r.TotalRevenue),
+                            FmtCurr(r.TotalCost),
+                            FmtCurr(r.TotalRevenue - r.TotalCost),
+                            FmtPct(r.TotalRevenue != 0 ? (r.TotalRevenue - r.TotalCost) / r.TotalRevenue * 100m : 0)
                         }).ToList(),
                         SummaryRow = new[] { "TOTAL", "", $"{data.Count} Lines", data.Sum(r => r.Quantity).ToString("N2"), FmtCurr(revTotal), FmtCurr(costTotal), FmtCurr(profitTotal), FmtPct(avgMargin) },
                         IsLandscape = true
@@ -940,8 +942,8 @@ public partial class ScheduledReportService
             case "INVENTORY_RECONCILIATION":
                 {
                     var recon = await _inventoryRecon.GetReconciliationReportAsync();
-                    var glTotal = recon.Sum(r => r.GLBalance);
-                    var subTotal = recon.Sum(r => r.SubLedgerBalance);
+                    var glTotal = recon.Sum(r => r.GlBalance);
+                    var subTotal = recon.Sum(r => r.StockValue);
                     var varTotal = recon.Sum(r => r.Variance);
 
                     return new GeneratedReportPayload
@@ -962,8 +964,8 @@ public partial class ScheduledReportService
                         {
                             r.AccountNumber,
                             r.AccountName,
-                            FmtCurr(r.GLBalance),
-                            FmtCurr(r.SubLedgerBalance),
+                            FmtCurr(r.GlBalance),
+                            FmtCurr(r.StockValue),
                             FmtCurr(r.Variance)
                         }).ToList(),
                         SummaryRow = new[] { "TOTAL", $"{recon.Count} Accounts", FmtCurr(glTotal), FmtCurr(subTotal), FmtCurr(varTotal) }
@@ -972,7 +974,7 @@ public partial class ScheduledReportService
 
             case "PROJECT_PROFITABILITY":
                 {
-                    var projects = await _glReporting.GetProjectsProfitabilitySummaryAsync(periodIds);
+                    var projects = await _glReporting.GetProjectReportAsync(periodIds);
                     var revTotal = projects.Sum(p => p.Revenue);
                     var cosTotal = projects.Sum(p => p.CostOfSales);
                     var expTotal = projects.Sum(p => p.Expenses);
