@@ -126,6 +126,88 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/Overview/stats")).StatusCode);
     }
+
+    [Fact] // Job 54
+    public async Task CashForecast_StartsFromTheBank_AndTakesWhatIfInflows()
+    {
+        var plain = await ReportingApi.Get(Client, "/api/CashFlowForecasting/rolling-13-week");
+        Assert.Equal(690m, plain.Dec("openingCashPool"));
+        Assert.Equal(13, plain.GetProperty("weeks").GetArrayLength());
+        Assert.Equal(("1210", 690m), (plain.GetProperty("bankAccounts")[0].GetProperty("accountNumber").GetString(), plain.GetProperty("bankAccounts")[0].Dec("currentBalance")));
+
+        var loan = new { customInflows = new[] { new { date = books.Today.AddDays(7), amount = 5000m, section = "FinancingIn", description = "Loan" } } };
+        var withLoan = await ReportingApi.Post(Client, "/api/CashFlowForecasting/rolling-13-week", loan);
+        Assert.Equal(5000m, withLoan.Dec("net13WeekNonOperatingCashFlow"));
+        Assert.Equal(plain.Dec("endingCashBalance") + 5000m, withLoan.Dec("endingCashBalance"));
+
+        var pack = await ReportingApi.Get(Client, $"/api/CashFlowForecasting/directors-pack?periodId={books.PeriodId}");
+        Assert.Equal(690m, pack.GetProperty("actuals").Dec("netCashMovement"));
+        Assert.Equal(690m, pack.GetProperty("kpis").Dec("currentCash"));
+        await ReportingApi.Refused(await Client.GetAsync($"/api/CashFlowForecasting/directors-pack?periodId={Guid.NewGuid()}"), "Financial period not found", HttpStatusCode.NotFound);
+    }
+
+    [Fact] // Job 55
+    public async Task ScheduledReports_SendNowMailsTheReportPack()
+    {
+        Assert.Contains((await ReportingApi.Get(Client, "/api/ScheduledReports/catalog")).GetProperty("catalog").EnumerateArray(), c => c.GetProperty("key").GetString() == "TAX_COMPLIANCE_FORECAST");
+        var to = $"pack-{Guid.NewGuid():N}@test.example";
+        var sub = new { scheduleName = "Tax pack", frequency = "Weekly", recipientEmails = "", reportKeys = new[] { "TAX_COMPLIANCE_FORECAST" }, attachmentFormat = "Both" };
+        await ReportingApi.Refused(await Client.PostAsJsonAsync("/api/ScheduledReports", sub), "At least one valid recipient");
+
+        var id = (await ReportingApi.Post(Client, "/api/ScheduledReports", sub with { recipientEmails = to })).GetProperty("subscriptionId").GetString();
+        var sent = await ReportingApi.Post(Client, $"/api/ScheduledReports/{id}/send-now", new { });
+        Assert.True(sent.GetProperty("log").GetProperty("isSuccess").GetBoolean());
+        var csv = ReportMail.CsvAttachment(await ReportMail.WaitForAsync(to, TimeSpan.FromSeconds(20)));
+        Assert.Contains("YTD Taxable Income,600.00", csv);
+        Assert.Contains("Current Net VAT Liability,90.00", csv);
+
+        var logs = await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={id}");
+        Assert.True(logs[0].GetProperty("isManualTrigger").GetBoolean());
+        Assert.False((await ReportingApi.Ok(await Client.PatchAsync($"/api/ScheduledReports/{id}/toggle", null))).GetProperty("isActive").GetBoolean());
+    }
+
+    [Fact] // Job 56
+    public async Task ScheduledReportWorker_MailsDueSubscriptions_NotPausedOnes()
+    {
+        var at = DateTime.Now.AddMinutes(1).ToString("HH:mm");
+        var to = $"due-{Guid.NewGuid():N}@test.example";
+        object Sub(string name) => new { scheduleName = name, frequency = "Daily", timeOfDay = at, recipientEmails = to, reportKeys = new[] { "TAX_COMPLIANCE_FORECAST" }, attachmentFormat = "CSV" };
+        var due = (await ReportingApi.Post(Client, "/api/ScheduledReports", Sub("Due pack"))).GetProperty("subscriptionId").GetString();
+        var paused = (await ReportingApi.Post(Client, "/api/ScheduledReports", Sub("Paused pack"))).GetProperty("subscriptionId").GetString();
+        await ReportingApi.Ok(await Client.PatchAsync($"/api/ScheduledReports/{paused}/toggle", null));
+
+        var mail = await ReportMail.WaitForAsync(to, TimeSpan.FromSeconds(200));
+        Assert.Contains("Due pack", mail);
+        Assert.Contains("YTD Taxable Income,600.00", ReportMail.CsvAttachment(mail));
+        var log = (await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={due}"))[0];
+        Assert.False(log.GetProperty("isManualTrigger").GetBoolean());
+        Assert.Equal(0, (await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={paused}")).GetArrayLength());
+    }
+}
+
+/// <summary>Reads the messages the SMTP sink keeps as files.</summary>
+internal static class ReportMail
+{
+    public static async Task<string> WaitForAsync(string recipient, TimeSpan timeout)
+    {
+        var dir = Path.Combine(AppServer.RunDirectory, "maildir", "new");
+        for (var end = DateTime.UtcNow + timeout; DateTime.UtcNow < end; await Task.Delay(1000))
+        {
+            foreach (var file in Directory.Exists(dir) ? Directory.GetFiles(dir) : [])
+            {
+                var text = await File.ReadAllTextAsync(file);
+                if (text.Contains("X-RcptTo: " + recipient)) return text;
+            }
+        }
+        throw new TimeoutException("No mail to " + recipient);
+    }
+
+    /// <summary>The first CSV attachment, decoded from base64.</summary>
+    public static string CsvAttachment(string mail)
+    {
+        int start = mail.IndexOf("\n\n", mail.IndexOf(".csv", StringComparison.Ordinal), StringComparison.Ordinal) + 2;
+        return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(mail[start..mail.IndexOf("\n--", start, StringComparison.Ordinal)]));
+    }
 }
 
 // Job 48: the VAT register stamps the lines it submits, so it runs on books of its own.
