@@ -32,6 +32,14 @@ internal partial class Program
 
         builder.Services.AddScoped<PublicHolidayService>();
         // area registrations
+        // pay: VIP payroll, employee and leave imports (system tools)
+        builder.Services.AddScoped<VipPayrollPdfImportService>();
+        builder.Services.AddScoped<VipEmployeeExcelImportService>();
+        builder.Services.AddScoped<VipLeavePdfImportService>();
+        // logi: logistics import (MariaDB source), its timer worker, legacy Firebird import
+        builder.Services.AddScoped<Talnomex.Backend.Services.Logistics.LogisticsImportService>();
+        builder.Services.AddHostedService<Talnomex.Backend.Services.Logistics.LogisticsImportWorker>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.LegacyFirebirdImportService>();
         // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
         builder.Services.AddScoped<StatutoryCalculatorService>();
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
@@ -49,6 +57,13 @@ internal partial class Program
         builder.Services.AddScoped<BankPdfImportService>();
         builder.Services.AddScoped<BankReconciliationService>();
         builder.Services.AddScoped<CsvImportService>();
+        // master data: fixed assets
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.FixedAssetService>();
+        // sales: sales, purchases, inventory, recurring invoices, invoice scanning
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SalesService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.PurchaseService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.RecurringInvoiceService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.InvoiceOcrService>();
         // rep2: cost-centre reports, VAT submissions, tax forecast, dashboard, analytics, cash forecast, scheduled reports
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.TaxForecastingService>();
 

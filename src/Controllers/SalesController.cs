@@ -270,8 +270,8 @@ namespace Talnomex.Backend.Controllers {
                           || t.DocumentType == SalesDocumentType.DebitNote
                           || (t.DocumentType == SalesDocumentType.Receipt && t.TotalGross < decimal.Zero))
                          && (t.Status == SalesDocumentStatus.Posted
-                          || t.Status == SalesDocumentStatus.PartiallySettled
-                          || t.Status == SalesDocumentStatus.ConvertedToReceipt))
+                          || t.Status == SalesDocumentStatus.PartiallyPaid
+                          || t.Status == SalesDocumentStatus.Paid))
                 .OrderBy(t => t.DocumentDate)
                 .ToListAsync();
 
@@ -344,7 +344,7 @@ namespace Talnomex.Backend.Controllers {
                     .Where(l => l.AccountId == debtorsAccount.AccountId
                         && l.CustomerAccountId == customerAccountId
                         && l.Debit > decimal.Zero
-                        && !l.IsFxAdjustment
+                        && !l.IsFxAdjustment && l.AllocatedAmount < l.Debit
                         && !legacyOpeningExclusions.Contains(l.JournalId))
                     .OrderBy(l => l.Journal.JournalDate)
                     .ToListAsync();
@@ -399,8 +399,8 @@ namespace Talnomex.Backend.Controllers {
                          && (t.DocumentType == SalesDocumentType.CreditNote
                           || t.DocumentType == SalesDocumentType.Receipt)
                          && (t.Status == SalesDocumentStatus.Posted
-                          || t.Status == SalesDocumentStatus.PartiallySettled
-                          || t.Status == SalesDocumentStatus.ConvertedToReceipt)
+                          || t.Status == SalesDocumentStatus.PartiallyPaid
+                          || t.Status == SalesDocumentStatus.Paid)
                          && t.PostedJournalId.HasValue)
                 .OrderBy(t => t.DocumentDate)
                 .ToListAsync();
@@ -453,7 +453,7 @@ namespace Talnomex.Backend.Controllers {
                 .Where(l => l.AccountId == debtorsAccount.AccountId
                     && l.CustomerAccountId == customerAccountId
                     && l.Credit > decimal.Zero
-                    && !l.IsFxAdjustment
+                    && !l.IsFxAdjustment && l.AllocatedAmount < l.Credit
                     && !seenLineIds.Contains(l.JournalLineId))
                 .OrderBy(l => l.Journal.JournalDate)
                 .ToListAsync();

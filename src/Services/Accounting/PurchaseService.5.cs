@@ -12,7 +12,7 @@ namespace Talnomex.Backend.Services.Accounting;
 public partial class PurchaseService
 {
     /// <summary>
-    /// Posts one supplier document and returns false when it is missing or already posted.
+    /// Posts one supplier document and returns false when it is missing, already posted or voided.
     /// Quotations, orders and GRNs are only marked Open, with no journal. Other types build one
     /// journal, move stock and average cost for invoices and stock returns, adjust the supplier
     /// balance, save, and then run allocations. The allocations run after the save because they
@@ -31,7 +31,7 @@ public partial class PurchaseService
             .Include(d => d.Currency)
             .FirstOrDefaultAsync(d => d.DocumentId == documentId);
 
-        if (doc == null || doc.Status == PurchaseDocumentStatus.Posted)
+        if (doc == null || doc.Status == PurchaseDocumentStatus.Posted || doc.Status == PurchaseDocumentStatus.Void)
             return false;
 
         await ValidatePeriodOpenAsync(doc.FinancialPeriodId);
@@ -48,7 +48,7 @@ public partial class PurchaseService
             var hold = await GetActiveRemittanceHoldAsync(doc.SourceDocumentId.Value);
             if (hold.HasValue)
                 throw new Exception(
-                    $"Cannot post {doc.DocumentNumber} because linked invoice {hold.Value.InvoiceNo} is currently on hold in Payment Remittance {hold.Value.RemittanceNo}. Remove the invoice from the remittance before posting credits or debits.");
+                    $"Cannot post {doc.DocumentNumber} because linked invoice {hold.Value.DocumentNumber} is currently on hold in Payment Remittance {hold.Value.RemittanceNumber}. Remove the invoice from the remittance before posting credits or debits.");
         }
 
         foreach (var line in doc.Lines)
@@ -354,7 +354,7 @@ public partial class PurchaseService
         {
             // Stock moves only for invoices and for returns flagged ReturnStock, and only for item
             // lines on non-service items. Debit notes and payments never touch stock.
-            foreach (var line in doc.Lines.Where(l => l.Type == SalesLineType.Item && l.ItemId.HasValue))
+            foreach (var line in doc.Lines.Where(l => l.Type == SalesLineType.Inventory && l.ItemId.HasValue))
             {
                 var item = await _context.InventoryItems.FindAsync(line.ItemId!.Value);
                 if (item != null && !item.IsService)
