@@ -68,7 +68,7 @@ internal static class ReportingApi
 
     public static async Task<JsonElement> Get(HttpClient client, string url) => await Ok(await client.GetAsync(url));
     public static async Task<JsonElement> Post(HttpClient client, string url, object body) => await Ok(await client.PostAsJsonAsync(url, body));
-    public static decimal Dec(this JsonElement e, string name) => e.GetProperty(name).GetDecimal();
+    public static decimal Money(this JsonElement e, string name) => e.GetProperty(name).GetDecimal();
 }
 
 // Jobs 47 (cost-centre reports), 49 (tax forecast) and 50 (dashboard) over the same books.
@@ -82,21 +82,21 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         var cc = books.CostCenterId;
         var summary = await ReportingApi.Get(Client, $"/api/Reports/cost-centers/summary?periodIds={books.PeriodId}");
         var row = summary.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("costCenter").GetProperty("costCenterId").GetString() == cc);
-        Assert.Equal(1000m, row.GetProperty("actual").Dec("revenue"));
-        Assert.Equal(400m, row.GetProperty("actual").Dec("operatingExpenses"));
-        Assert.Equal(600m, row.GetProperty("actual").Dec("netProfit"));
-        Assert.Equal(500m, row.GetProperty("budget").Dec("operatingExpenses"));
-        Assert.Equal(1100m, row.Dec("netProfitVariance"));
-        Assert.Equal(0m, summary.Dec("reconciliationDifference"));
+        Assert.Equal(1000m, row.GetProperty("actual").Money("revenue"));
+        Assert.Equal(400m, row.GetProperty("actual").Money("operatingExpenses"));
+        Assert.Equal(600m, row.GetProperty("actual").Money("netProfit"));
+        Assert.Equal(500m, row.GetProperty("budget").Money("operatingExpenses"));
+        Assert.Equal(1100m, row.Money("netProfitVariance"));
+        Assert.Equal(0m, summary.Money("reconciliationDifference"));
 
         var pnl = await ReportingApi.Get(Client, $"/api/Reports/cost-centers/{cc}/pnl?periodIds={books.PeriodId}");
         var rent = pnl.GetProperty("sections").EnumerateArray().Single(s => s.GetProperty("sectionName").GetString() == "Operating Expenses").GetProperty("lines")[0];
-        Assert.Equal(("6200", 400m, 500m, 100m), (rent.GetProperty("accountNumber").GetString(), rent.Dec("actual"), rent.Dec("budget"), rent.Dec("variance")));
+        Assert.Equal(("6200", 400m, 500m, 100m), (rent.GetProperty("accountNumber").GetString(), rent.Money("actual"), rent.Money("budget"), rent.Money("variance")));
 
         var budget = (await ReportingApi.Get(Client, $"/api/Reports/cost-centers/budget-vs-actual?periodIds={books.PeriodId}")).GetProperty("rows")
             .EnumerateArray().Single(r => r.GetProperty("costCenter").GetProperty("costCenterId").GetString() == cc);
         Assert.Equal("On Track", budget.GetProperty("status").GetString());
-        Assert.Equal(600m, (await ReportingApi.Get(Client, $"/api/Reports/cost-centers/comparative?periodIds={books.PeriodId}")).GetProperty("grandTotals").Dec(cc));
+        Assert.Equal(600m, (await ReportingApi.Get(Client, $"/api/Reports/cost-centers/comparative?periodIds={books.PeriodId}")).GetProperty("grandTotals").Money(cc));
 
         await ReportingApi.Refused(await Client.GetAsync($"/api/Reports/cost-centers/{Guid.NewGuid()}/pnl"), "Cost centre not found", HttpStatusCode.NotFound);
     }
@@ -106,9 +106,9 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
     {
         var f = await ReportingApi.Get(Client, "/api/TaxForecasting/summary");
         Assert.Equal("FY Test", f.GetProperty("yearName").GetString());
-        Assert.Equal((1000m, 400m, 600m), (f.Dec("ytdRevenue"), f.Dec("ytdExpenses"), f.Dec("ytdTaxableIncome")));
-        Assert.Equal(Math.Round(f.Dec("projectedAnnualTaxableIncome") * 0.27m, 2), f.Dec("estimatedCITFlatRate"));
-        Assert.Equal((150m, 60m, 90m), (f.Dec("unsubmittedOutputVat"), f.Dec("unsubmittedInputVat"), f.Dec("currentVatLiability")));
+        Assert.Equal((1000m, 400m, 600m), (f.Money("ytdRevenue"), f.Money("ytdExpenses"), f.Money("ytdTaxableIncome")));
+        Assert.Equal(Math.Round(f.Money("projectedAnnualTaxableIncome") * 0.27m, 2), f.Money("estimatedCITFlatRate"));
+        Assert.Equal((150m, 60m, 90m), (f.Money("unsubmittedOutputVat"), f.Money("unsubmittedInputVat"), f.Money("currentVatLiability")));
         Assert.Contains(f.GetProperty("complianceEvents").EnumerateArray(), e => e.GetProperty("title").GetString() == "VAT201 Bi-Monthly Return");
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/TaxForecasting/summary")).StatusCode);
@@ -118,10 +118,10 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
     public async Task Dashboard_ShowsBankProfitAndCreditors()
     {
         var s = await ReportingApi.Get(Client, "/api/Overview/stats");
-        Assert.Equal(690m, s.Dec("totalBank"));
-        Assert.Equal((1000m, 400m, 600m), (s.Dec("salesThisMonth"), s.Dec("expensesThisMonth"), s.Dec("netProfitThisMonth")));
+        Assert.Equal(690m, s.Money("totalBank"));
+        Assert.Equal((1000m, 400m, 600m), (s.Money("salesThisMonth"), s.Money("expensesThisMonth"), s.Money("netProfitThisMonth")));
         // "VAT Payable" counts as a creditor by its name: 150 - 60.
-        Assert.Equal(90m, s.Dec("totalCreditors"));
+        Assert.Equal(90m, s.Money("totalCreditors"));
         Assert.Equal("No items pending warehouse arrival", s.GetProperty("alertTexts")[0].GetString());
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/Overview/stats")).StatusCode);
@@ -131,18 +131,18 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
     public async Task CashForecast_StartsFromTheBank_AndTakesWhatIfInflows()
     {
         var plain = await ReportingApi.Get(Client, "/api/CashFlowForecasting/rolling-13-week");
-        Assert.Equal(690m, plain.Dec("openingCashPool"));
+        Assert.Equal(690m, plain.Money("openingCashPool"));
         Assert.Equal(13, plain.GetProperty("weeks").GetArrayLength());
-        Assert.Equal(("1210", 690m), (plain.GetProperty("bankAccounts")[0].GetProperty("accountNumber").GetString(), plain.GetProperty("bankAccounts")[0].Dec("currentBalance")));
+        Assert.Equal(("1210", 690m), (plain.GetProperty("bankAccounts")[0].GetProperty("accountNumber").GetString(), plain.GetProperty("bankAccounts")[0].Money("currentBalance")));
 
         var loan = new { customInflows = new[] { new { date = books.Today.AddDays(7), amount = 5000m, section = "FinancingIn", description = "Loan" } } };
         var withLoan = await ReportingApi.Post(Client, "/api/CashFlowForecasting/rolling-13-week", loan);
-        Assert.Equal(5000m, withLoan.Dec("net13WeekNonOperatingCashFlow"));
-        Assert.Equal(plain.Dec("endingCashBalance") + 5000m, withLoan.Dec("endingCashBalance"));
+        Assert.Equal(5000m, withLoan.Money("net13WeekNonOperatingCashFlow"));
+        Assert.Equal(plain.Money("endingCashBalance") + 5000m, withLoan.Money("endingCashBalance"));
 
         var pack = await ReportingApi.Get(Client, $"/api/CashFlowForecasting/directors-pack?periodId={books.PeriodId}");
-        Assert.Equal(690m, pack.GetProperty("actuals").Dec("netCashMovement"));
-        Assert.Equal(690m, pack.GetProperty("kpis").Dec("currentCash"));
+        Assert.Equal(690m, pack.GetProperty("actuals").Money("netCashMovement"));
+        Assert.Equal(690m, pack.GetProperty("kpis").Money("currentCash"));
         await ReportingApi.Refused(await Client.GetAsync($"/api/CashFlowForecasting/directors-pack?periodId={Guid.NewGuid()}"), "Financial period not found", HttpStatusCode.NotFound);
     }
 
@@ -219,15 +219,15 @@ public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingB
         var client = books.Client;
         var range = $"start={books.MonthStart:yyyy-MM-dd}&end={books.Today:yyyy-MM-dd}";
         var open = await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range);
-        Assert.Equal((150m, 60m, 2), (open.Dec("totalOutputVat"), open.Dec("totalInputVat"), open.GetProperty("transactionCount").GetInt32()));
+        Assert.Equal((150m, 60m, 2), (open.Money("totalOutputVat"), open.Money("totalInputVat"), open.GetProperty("transactionCount").GetInt32()));
 
         var body = new { submissionName = "Current period", startDate = books.MonthStart, endDate = books.Today };
         var sub = await ReportingApi.Post(client, "/api/VatSubmissions", body);
-        Assert.Equal((150m, 60m), (sub.Dec("totalOutputVat"), sub.Dec("totalInputVat")));
+        Assert.Equal((150m, 60m), (sub.Money("totalOutputVat"), sub.Money("totalInputVat")));
         await ReportingApi.Refused(await client.PostAsJsonAsync("/api/VatSubmissions", body), "No VAT transactions found");
 
         Assert.Equal(0, (await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range)).GetProperty("transactionCount").GetInt32());
         Assert.Equal("Current period", (await ReportingApi.Get(client, "/api/VatSubmissions"))[0].GetProperty("submissionName").GetString());
-        Assert.Equal(0m, (await ReportingApi.Get(client, "/api/TaxForecasting/summary")).Dec("currentVatLiability"));
+        Assert.Equal(0m, (await ReportingApi.Get(client, "/api/TaxForecasting/summary")).Money("currentVatLiability"));
     }
 }
