@@ -9,7 +9,7 @@ namespace Talnomex.Backend.Tests;
 /// today, a cost centre with a budget, and two posted journals in the current period
 /// (a cash sale of 1000 + 150 VAT on the cost centre, rent of 400 + 60 VAT paid from the bank).
 /// </summary>
-public sealed class ReportingBooks : IAsyncLifetime
+public class ReportingBooks : IAsyncLifetime
 {
     public AppServer App { get; } = new();
     public HttpClient Client { get; private set; } = null!;
@@ -37,7 +37,10 @@ public sealed class ReportingBooks : IAsyncLifetime
         await JournalAsync(Today, "Cash sale", ("1210", 1150m, 0m, 0m, null), ("4100", 0m, 1000m, 150m, CostCenterId), ("2600", 0m, 150m, 0m, null));
         await JournalAsync(MonthStart, "Office rent", ("6200", 400m, 0m, 60m, CostCenterId), ("2600", 60m, 0m, 0m, null), ("1210", 0m, 460m, 0m, null));
         await ReportingApi.Ok(await Client.PostAsJsonAsync("/api/Budgets/save-batch", new[] { new { accountId = Accounts["6200"], financialPeriodId = PeriodId, costCenterId = CostCenterId, budgetAmount = 500m } }));
+        await MoreAsync();
     }
+
+    protected virtual Task MoreAsync() => Task.CompletedTask;
 
     public async Task<JsonElement> JournalAsync(DateTime date, string description, params (string Account, decimal Debit, decimal Credit, decimal Vat, string? CostCenter)[] lines) =>
         await ReportingApi.Post(Client, "/api/Journals", new
@@ -49,6 +52,36 @@ public sealed class ReportingBooks : IAsyncLifetime
         });
 
     public Task DisposeAsync() => App.DisposeAsync();
+}
+
+/// <summary>
+/// The same books plus trade: a posted sales invoice (4 x 250 excl. VAT) to one customer and a
+/// draft one to another; a purchase order from the start of the month received today.
+/// </summary>
+public class TradeBooks : ReportingBooks
+{
+    private const string Vat15 = "00000000-0000-0000-0000-000000000002";
+    public string SupplierName { get; } = "Parts Inc";
+
+    protected override async Task MoreAsync()
+    {
+        foreach (var (no, name) in new[] { ("2100", "Creditors Control"), ("2151", "VAT Input") })
+            await ReportingApi.Post(Client, "/api/GLAccounts", new { accountNumber = no, accountName = name, categoryId = 310 });
+        object Line(string account, decimal qty, decimal price) => new[] { new { type = "GLAccount", glAccountId = Accounts[account], description = "Work", quantity = qty, unitPrice = price, vatRateId = Vat15 } };
+        async Task<string> Doc(string route, object body) => (await ReportingApi.Post(Client, route, body)).GetProperty("documentId").GetString()!;
+
+        foreach (var (name, post) in new[] { ("Acme Ltd", true), ("Draft Co", false) })
+        {
+            var customer = (await ReportingApi.Post(Client, "/api/CustomerAccounts", new { customerName = name, terms = 30 })).GetProperty("customerAccountId").GetString();
+            var invoice = await Doc("/api/Sales", new { documentType = "Invoice", customerAccountId = customer, documentDate = Today, financialPeriodId = PeriodId, lines = Line("4100", 4, 250) });
+            if (post) await ReportingApi.Post(Client, $"/api/Sales/{invoice}/post", new { });
+        }
+
+        var supplier = (await ReportingApi.Post(Client, "/api/SupplierAccounts", new { supplierName = SupplierName, terms = 30 })).GetProperty("supplierAccountId").GetString();
+        var po = await Doc("/api/Purchase", new { documentType = "PurchaseOrder", supplierAccountId = supplier, documentDate = MonthStart, lines = Line("6200", 2, 100) });
+        var grn = await Doc($"/api/Purchase/{po}/convert", new { targetDocumentType = "SupplierGRN", documentDate = Today, autoPost = true });
+        await ReportingApi.Post(Client, $"/api/Purchase/{grn}/post", new { });
+    }
 }
 
 internal static class ReportingApi
@@ -125,6 +158,22 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         Assert.Equal("No items pending warehouse arrival", s.GetProperty("alertTexts")[0].GetString());
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/Overview/stats")).StatusCode);
+    }
+
+    [Fact] // Job 53
+    public async Task TrendsAndForecasts_FollowThePostedJournals()
+    {
+        var trend = (await ReportingApi.Get(Client, "/api/Analytics/Trends12Month")).GetProperty("summary");
+        Assert.Equal((1000m, 400m, 600m), (trend.Money("totalRevenue12M"), trend.Money("totalExpenses12M"), trend.Money("netProfit12M")));
+
+        var month = await ReportingApi.Get(Client, $"/api/Analytics/MonthlyForecast?periodId={books.PeriodId}&asOfDay={books.Today.Day}");
+        Assert.Equal((1000m, 400m), (month.GetProperty("kpi").Money("revenueMtd"), month.GetProperty("kpi").Money("expensesMtd")));
+        // An unknown period falls back to the one containing today.
+        Assert.Equal(books.PeriodId, (await ReportingApi.Get(Client, $"/api/Analytics/MonthlyForecast?periodId={Guid.NewGuid()}")).GetProperty("periodId").GetString());
+
+        var year = (await ReportingApi.Get(Client, $"/api/Analytics/FinancialForecast?financialYearId={books.YearId}")).GetProperty("summary");
+        Assert.Equal((1000m, 400m), (year.Money("ytdActualRevenue"), year.Money("ytdActualExpenses")));
+        Assert.Equal(12, (await ReportingApi.Get(Client, $"/api/Analytics/CashFlowForecast?financialYearId={books.YearId}")).GetProperty("monthly").GetArrayLength());
     }
 
     [Fact] // Job 54
@@ -229,5 +278,30 @@ public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingB
         Assert.Equal(0, (await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range)).GetProperty("transactionCount").GetInt32());
         Assert.Equal("Current period", (await ReportingApi.Get(client, "/api/VatSubmissions"))[0].GetProperty("submissionName").GetString());
         Assert.Equal(0m, (await ReportingApi.Get(client, "/api/TaxForecasting/summary")).Money("currentVatLiability"));
+    }
+}
+
+// Jobs 51 and 52: customer and supplier analytics over sales and purchase documents.
+public class TradeAnalyticsTests(TradeBooks books) : IClassFixture<TradeBooks>
+{
+    [Fact] // Job 51
+    public async Task ArAnalytics_RankPostedInvoicesByCustomer()
+    {
+        var top = await ReportingApi.Get(books.Client, "/api/Analytics/AR/TopCustomers");
+        Assert.Equal(("Acme Ltd", 1000m), (top.EnumerateArray().Single().GetProperty("customerName").GetString(), top[0].Money("totalRevenue")));
+        var profit = (await ReportingApi.Get(books.Client, "/api/Analytics/AR/CustomerProfitability"))[0];
+        Assert.Equal((1000m, 100m), (profit.Money("grossProfit"), profit.Money("grossMarginPercentage")));
+        var people = (await ReportingApi.Get(books.Client, "/api/Analytics/AR/SalesBySalesperson")).EnumerateArray().Single();
+        Assert.Equal(("Direct Sales", 50m), (people.GetProperty("salespersonName").GetString(), people.Money("commission")));
+        Assert.Equal(0m, (await ReportingApi.Get(books.Client, "/api/Analytics/AR/BadDebtProvisioning")).Money("totalRecommended"));
+    }
+
+    [Fact] // Job 52
+    public async Task ApAnalytics_MeasureSupplierLeadTimes()
+    {
+        var vendor = (await ReportingApi.Get(books.Client, "/api/Analytics/AP/VendorPerformance")).EnumerateArray().Single();
+        Assert.Equal(books.SupplierName, vendor.GetProperty("supplierName").GetString());
+        Assert.Equal((decimal)(books.Today - books.MonthStart).Days, vendor.Money("averageLeadTimeDays"));
+        Assert.Equal(1, vendor.GetProperty("totalTrackedDeliveries").GetInt32());
     }
 }
