@@ -56,7 +56,8 @@ public class ReportingBooks : IAsyncLifetime
 
 /// <summary>
 /// The same books plus trade: a posted sales invoice (4 x 250 excl. VAT) to one customer and a
-/// draft one to another; a purchase order from the start of the month received today.
+/// draft one to another; two purchase orders from the start of the month, one received today
+/// (its GRN posted) and one with a draft GRN.
 /// </summary>
 public class TradeBooks : ReportingBooks
 {
@@ -78,9 +79,11 @@ public class TradeBooks : ReportingBooks
         }
 
         var supplier = (await ReportingApi.Post(Client, "/api/SupplierAccounts", new { supplierName = SupplierName, terms = 30 })).GetProperty("supplierAccountId").GetString();
-        var po = await Doc("/api/Purchase", new { documentType = "PurchaseOrder", supplierAccountId = supplier, documentDate = MonthStart, lines = Line("6200", 2, 100) });
-        var grn = await Doc($"/api/Purchase/{po}/convert", new { targetDocumentType = "SupplierGRN", documentDate = Today, autoPost = true });
-        await ReportingApi.Post(Client, $"/api/Purchase/{grn}/post", new { });
+        foreach (var received in new[] { true, false })
+        {
+            var po = await Doc("/api/Purchase", new { documentType = "PurchaseOrder", supplierAccountId = supplier, documentDate = MonthStart, lines = Line("6200", 2, 100) });
+            await Doc($"/api/Purchase/{po}/convert", new { targetDocumentType = "SupplierGRN", documentDate = Today, autoPost = received });
+        }
     }
 }
 
@@ -288,11 +291,11 @@ public class TradeAnalyticsTests(TradeBooks books) : IClassFixture<TradeBooks>
     public async Task ArAnalytics_RankPostedInvoicesByCustomer()
     {
         var top = await ReportingApi.Get(books.Client, "/api/Analytics/AR/TopCustomers");
-        Assert.Equal(("Acme Ltd", 1000m), (top.EnumerateArray().Single().GetProperty("customerName").GetString(), top[0].Money("totalRevenue")));
+        Assert.Equal(("Acme Ltd", 1150m), (top.EnumerateArray().Single().GetProperty("customerName").GetString(), top[0].Money("totalRevenue")));
         var profit = (await ReportingApi.Get(books.Client, "/api/Analytics/AR/CustomerProfitability"))[0];
-        Assert.Equal((1000m, 100m), (profit.Money("grossProfit"), profit.Money("grossMarginPercentage")));
+        Assert.Equal((1150m, 100m), (profit.Money("grossProfit"), profit.Money("grossMarginPercentage")));
         var people = (await ReportingApi.Get(books.Client, "/api/Analytics/AR/SalesBySalesperson")).EnumerateArray().Single();
-        Assert.Equal(("Direct Sales", 50m), (people.GetProperty("salespersonName").GetString(), people.Money("commission")));
+        Assert.Equal(("Direct Sales", 57.50m), (people.GetProperty("salespersonName").GetString(), people.Money("commission")));
         Assert.Equal(0m, (await ReportingApi.Get(books.Client, "/api/Analytics/AR/BadDebtProvisioning")).Money("totalRecommended"));
     }
 

@@ -252,7 +252,8 @@ namespace Talnomex.Backend.Services.Reporting
 
         public async Task<object> GetVendorPerformanceAsync()
         {
-            var grns = await _context.SupplierTransactions.Include(t => t.Supplier).Where(t => t.DocumentType == PurchaseDocumentType.SupplierGRN && t.SourceDocumentId != null && t.Status == PurchaseDocumentStatus.Posted).ToListAsync();
+            // A received GRN is Open (posting a GRN opens it) and Converted once invoiced; GRNs are never Posted.
+            var grns = await _context.SupplierTransactions.Include(t => t.Supplier).Where(t => t.DocumentType == PurchaseDocumentType.SupplierGRN && t.SourceDocumentId != null && (t.Status == PurchaseDocumentStatus.Open || t.Status == PurchaseDocumentStatus.Converted)).ToListAsync();
             var poIds = grns.Select(g => g.SourceDocumentId!.Value).Distinct().ToList();
             var pos = await _context.SupplierTransactions.Where(t => poIds.Contains(t.DocumentId)).ToDictionaryAsync(t => t.DocumentId, t => t.DocumentDate);
             // Lead time is whole days from the PO date to the GRN date. GRNs whose source document
