@@ -73,6 +73,12 @@ internal partial class Program
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.InvoiceOcrService>();
         // rep2: cost-centre reports, VAT submissions, tax forecast, dashboard, analytics, cash forecast, scheduled reports
         builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.TaxForecastingService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.CashKpiService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.DirectCashFlowService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.CashFlowForecastingService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Reporting.AnalyticsService>();
+        builder.Services.AddScoped<Talnomex.Backend.Services.Reporting.ScheduledReportService>();
+        builder.Services.AddHostedService<Talnomex.Backend.Services.Reporting.ScheduledReportWorker>();
 
         var app = builder.Build();
 

@@ -254,11 +254,20 @@ internal static class ReportMail
         throw new TimeoutException("No mail to " + recipient);
     }
 
-    /// <summary>The first CSV attachment, decoded from base64.</summary>
+    /// <summary>The first CSV attachment, decoded from quoted-printable or base64.</summary>
     public static string CsvAttachment(string mail)
     {
-        int start = mail.IndexOf("\n\n", mail.IndexOf(".csv", StringComparison.Ordinal), StringComparison.Ordinal) + 2;
-        return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(mail[start..mail.IndexOf("\n--", start, StringComparison.Ordinal)]));
+        int part = mail.IndexOf("Content-Type: text/csv", StringComparison.Ordinal), start = mail.IndexOf("\n\n", part, StringComparison.Ordinal) + 2;
+        var body = mail[start..mail.IndexOf("\n--", start, StringComparison.Ordinal)];
+        if (!mail[part..start].Contains("quoted-printable")) return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body));
+        var bytes = new List<byte>();
+        body = body.Replace("=\n", "");
+        for (int i = 0; i < body.Length; i++)
+        {
+            if (body[i] != '=') bytes.Add((byte)body[i]);
+            else { bytes.Add(Convert.ToByte(body.Substring(i + 1, 2), 16)); i += 2; }
+        }
+        return System.Text.Encoding.UTF8.GetString(bytes.ToArray());
     }
 }
 
