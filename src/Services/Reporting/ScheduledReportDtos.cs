@@ -13,6 +13,15 @@ public class ReportCatalogItemDto
 /// </summary>
 public class GeneratedReportPayload
 {
+    public GeneratedReportPayload() { }
+
+    /// <summary>The four file outputs of GenerateReportAsync; the PDF is null for reports without one.</summary>
+    public GeneratedReportPayload(byte[] pdf, byte[] word, byte[] excel, byte[] csv) => (Pdf, Word, Excel, Csv) = (pdf, word, excel, csv);
+
+    public byte[] Pdf { get; set; }
+    public byte[] Word { get; set; }
+    public byte[] Excel { get; set; }
+    public byte[] Csv { get; set; }
     public string ReportKey { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
     public string Subtitle { get; set; } = string.Empty;

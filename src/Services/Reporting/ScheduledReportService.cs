@@ -22,6 +22,8 @@ public partial class ScheduledReportService
     private readonly TaxForecastingService _taxForecasting;
     private readonly AnalyticsService _analytics;
     private readonly IEmailService _emailService;
+    private readonly DirectCashFlowService _cashflow;
+    private readonly CashFlowForecastingService _cashFlowForecasting;
 
     public ScheduledReportService(
         CompanyDbContext context,
@@ -31,7 +33,9 @@ public partial class ScheduledReportService
         InventoryReconciliationService inventoryRecon,
         TaxForecastingService taxForecasting,
         AnalyticsService analytics,
-        IEmailService emailService)
+        IEmailService emailService,
+        DirectCashFlowService cashflow,
+        CashFlowForecastingService cashFlowForecasting)
     {
         _context = context;
         _glReporting = glReporting;
@@ -41,6 +45,8 @@ public partial class ScheduledReportService
         _taxForecasting = taxForecasting;
         _analytics = analytics;
         _emailService = emailService;
+        _cashflow = cashflow;
+        _cashFlowForecasting = cashFlowForecasting;
 
         // QuestPDF requires a license type to be set before any document is generated. Setting it
         // here is a process-wide static assignment.
