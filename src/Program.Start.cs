@@ -2,10 +2,13 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
 using Talnomex.Backend.Data;
+using Talnomex.Backend.Services;
 using Talnomex.Backend.Services.Accounting;
 using Talnomex.Backend.Services.Billing;
 using Talnomex.Backend.Services.BankIntegration;
+using Talnomex.Backend.Services.Logistics;
 using Talnomex.Backend.Services.Payroll;
+using Talnomex.Backend.Services.Reporting;
 using Talnomex.Backend.Services.Security;
 
 // The start of the program: registers the services, creates the schema and sets up the pipeline
@@ -31,29 +34,28 @@ internal partial class Program
         builder.Services.AddScoped<IBankConnector>(CreateBankConnector);
 
         builder.Services.AddScoped<PublicHolidayService>();
-        // area registrations
-        // rep1: GL, customer and supplier reports (ReportsController, MonthEndStatementsController)
+        // GL, customer and supplier reports, month-end statements
         builder.Services.AddScoped<GlReportingService>();
         builder.Services.AddScoped<CustomerReportingService>();
         builder.Services.AddScoped<SupplierReportingService>();
         builder.Services.AddScoped<VatComplianceService>();
         builder.Services.AddScoped<InventoryReconciliationService>();
         builder.Services.AddScoped<DebtServiceReportingService>();
-        // pay: VIP payroll, employee and leave imports (system tools)
+        // VIP payroll, employee and leave imports (system tools)
         builder.Services.AddScoped<VipPayrollPdfImportService>();
         builder.Services.AddScoped<VipEmployeeExcelImportService>();
         builder.Services.AddScoped<VipLeavePdfImportService>();
-        // logi: logistics import (MariaDB source), its timer worker, legacy Firebird import
-        builder.Services.AddScoped<Talnomex.Backend.Services.Logistics.LogisticsImportService>();
-        builder.Services.AddHostedService<Talnomex.Backend.Services.Logistics.LogisticsImportWorker>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.LegacyFirebirdImportService>();
-        // pdf: document PDFs, mail, and the statutory calculator the payslip PDFs use
+        // Logistics import (MariaDB source), its timer worker, legacy Firebird import
+        builder.Services.AddScoped<LogisticsImportService>();
+        builder.Services.AddHostedService<LogisticsImportWorker>();
+        builder.Services.AddScoped<LegacyFirebirdImportService>();
+        // Document PDFs, mail, and the statutory calculator the payslip PDFs use
         builder.Services.AddScoped<StatutoryCalculatorService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.IPdfService, Talnomex.Backend.Services.Accounting.PdfService>();
-        builder.Services.AddScoped<IEmailService, Talnomex.Backend.Services.EmailService>();
-        // setup: company, settings, currencies, periods, year end, chart of accounts
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.YearEndService>();
-        // gl: general ledger, cash book and bank
+        builder.Services.AddScoped<IPdfService, PdfService>();
+        builder.Services.AddScoped<IEmailService, EmailService>();
+        // Year end
+        builder.Services.AddScoped<YearEndService>();
+        // General ledger, cash book and bank
         builder.Services.AddScoped<ForexService>();
         builder.Services.AddScoped<SubLedgerAllocationService>();
         builder.Services.AddScoped<IBankConnector, FnbBankConnector>();
@@ -64,21 +66,21 @@ internal partial class Program
         builder.Services.AddScoped<BankPdfImportService>();
         builder.Services.AddScoped<BankReconciliationService>();
         builder.Services.AddScoped<CsvImportService>();
-        // master data: fixed assets
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.FixedAssetService>();
-        // sales: sales, purchases, inventory, recurring invoices, invoice scanning
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.SalesService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.PurchaseService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.RecurringInvoiceService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.InvoiceOcrService>();
-        // rep2: cost-centre reports, VAT submissions, tax forecast, dashboard, analytics, cash forecast, scheduled reports
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.TaxForecastingService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.CashKpiService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.DirectCashFlowService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Accounting.CashFlowForecastingService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Reporting.AnalyticsService>();
-        builder.Services.AddScoped<Talnomex.Backend.Services.Reporting.ScheduledReportService>();
-        builder.Services.AddHostedService<Talnomex.Backend.Services.Reporting.ScheduledReportWorker>();
+        // Fixed assets
+        builder.Services.AddScoped<FixedAssetService>();
+        // Sales, purchases, inventory, recurring invoices, invoice scanning
+        builder.Services.AddScoped<SalesService>();
+        builder.Services.AddScoped<PurchaseService>();
+        builder.Services.AddScoped<RecurringInvoiceService>();
+        builder.Services.AddScoped<InvoiceOcrService>();
+        // Tax forecast, analytics, cash forecast, scheduled reports
+        builder.Services.AddScoped<TaxForecastingService>();
+        builder.Services.AddScoped<CashKpiService>();
+        builder.Services.AddScoped<DirectCashFlowService>();
+        builder.Services.AddScoped<CashFlowForecastingService>();
+        builder.Services.AddScoped<AnalyticsService>();
+        builder.Services.AddScoped<ScheduledReportService>();
+        builder.Services.AddHostedService<ScheduledReportWorker>();
 
         var app = builder.Build();
 
