@@ -127,8 +127,7 @@ namespace Talnomex.Backend.Controllers
                         AccountNumber = "3999",
                         AccountName = "Opening Balance Equity",
                         CategoryId = 200, // Equity category
-                        IsGroup = false,
-                        IsActive = true
+                        IsGroup = false
                     };
                     _context.ChartOfAccounts.Add(equityAccount);
                     // This save commits the equity account and the new account added above
@@ -320,27 +319,27 @@ namespace Talnomex.Backend.Controllers
                 }
             }
 
-            var assetGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "1000") ?? new ChartOfAccount { AccountNumber = "1000", AccountName = "Assets", CategoryId = AccountCategory.NonCurrentAsset, IsActive = true, IsGroup = true };
+            var assetGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "1000") ?? new ChartOfAccount { AccountNumber = "1000", AccountName = "Assets", CategoryId = AccountCategory.NonCurrentAsset, IsGroup = true };
             AddGroup(assetGroup);
 
             // Non-current assets is not captured, so nothing below is parented to it.
-            AddGroup(new ChartOfAccount { AccountNumber = "1100", AccountName = "Non-Current Assets", ParentAccount = assetGroup, CategoryId = AccountCategory.NonCurrentAsset, IsActive = true, IsGroup = true });
-            var currentAssets = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "1200") ?? new ChartOfAccount { AccountNumber = "1200", AccountName = "Current Assets", ParentAccount = assetGroup, CategoryId = AccountCategory.CurrentAsset, IsActive = true, IsGroup = true };
+            AddGroup(new ChartOfAccount { AccountNumber = "1100", AccountName = "Non-Current Assets", ParentAccount = assetGroup, CategoryId = AccountCategory.NonCurrentAsset, IsGroup = true });
+            var currentAssets = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "1200") ?? new ChartOfAccount { AccountNumber = "1200", AccountName = "Current Assets", ParentAccount = assetGroup, CategoryId = AccountCategory.CurrentAsset, IsGroup = true };
             AddGroup(currentAssets);
 
-            var liabilityGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "2000") ?? new ChartOfAccount { AccountNumber = "2000", AccountName = "Liabilities", CategoryId = AccountCategory.CurrentLiability, IsActive = true, IsGroup = true };
+            var liabilityGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "2000") ?? new ChartOfAccount { AccountNumber = "2000", AccountName = "Liabilities", CategoryId = AccountCategory.CurrentLiability, IsGroup = true };
             AddGroup(liabilityGroup);
 
-            var equityGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "3000") ?? new ChartOfAccount { AccountNumber = "3000", AccountName = "Equity", CategoryId = AccountCategory.Equity, IsActive = true, IsGroup = true };
+            var equityGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "3000") ?? new ChartOfAccount { AccountNumber = "3000", AccountName = "Equity", CategoryId = AccountCategory.Equity, IsGroup = true };
             AddGroup(equityGroup);
 
-            var revenueGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "4000") ?? new ChartOfAccount { AccountNumber = "4000", AccountName = "Revenue", CategoryId = AccountCategory.Revenue, IsActive = true, IsGroup = true };
+            var revenueGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "4000") ?? new ChartOfAccount { AccountNumber = "4000", AccountName = "Revenue", CategoryId = AccountCategory.Revenue, IsGroup = true };
             AddGroup(revenueGroup);
 
-            var costGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "5000") ?? new ChartOfAccount { AccountNumber = "5000", AccountName = "Cost of Sales", CategoryId = AccountCategory.CostOfSales, IsActive = true, IsGroup = true };
+            var costGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "5000") ?? new ChartOfAccount { AccountNumber = "5000", AccountName = "Cost of Sales", CategoryId = AccountCategory.CostOfSales, IsGroup = true };
             AddGroup(costGroup);
 
-            var expenseGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "6000") ?? new ChartOfAccount { AccountNumber = "6000", AccountName = "Operating Expenses", CategoryId = AccountCategory.Expense, IsActive = true, IsGroup = true };
+            var expenseGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "6000") ?? new ChartOfAccount { AccountNumber = "6000", AccountName = "Operating Expenses", CategoryId = AccountCategory.Expense, IsGroup = true };
             AddGroup(expenseGroup);
 
             // Groups must be saved first so their generated ids are available as ParentAccountId
@@ -354,19 +353,19 @@ namespace Talnomex.Backend.Controllers
             // 2. Create Common Subgroups
             var subGroups = new List<ChartOfAccount>
             {
-                new ChartOfAccount { AccountNumber = "1210", AccountName = "Bank Account", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset, IsActive = true, IsBankAccount = true },
-                new ChartOfAccount { AccountNumber = "1220", AccountName = "Petty Cash", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset, IsActive = true },
-                new ChartOfAccount { AccountNumber = "1230", AccountName = "Accounts Receivable", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset, IsActive = true },
-                new ChartOfAccount { AccountNumber = "1250", AccountName = "Inventory on Hand", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset, IsActive = true },
-                new ChartOfAccount { AccountNumber = "2500", AccountName = "Accounts Payable", ParentAccountId = liabilityGroup.AccountId, CategoryId = AccountCategory.CurrentLiability, IsActive = true },
-                new ChartOfAccount { AccountNumber = "2600", AccountName = "VAT Payable", ParentAccountId = liabilityGroup.AccountId, CategoryId = AccountCategory.CurrentLiability, IsActive = true, RequiresTaxCode = true },
-                new ChartOfAccount { AccountNumber = "3100", AccountName = "Share Capital", ParentAccountId = equityGroup.AccountId, CategoryId = AccountCategory.Equity, IsActive = true },
-                new ChartOfAccount { AccountNumber = "3900", AccountName = "Retained Earnings", ParentAccountId = equityGroup.AccountId, CategoryId = AccountCategory.Equity, IsActive = true },
-                new ChartOfAccount { AccountNumber = "4100", AccountName = "Sales", ParentAccountId = revenueGroup.AccountId, CategoryId = AccountCategory.Revenue, IsActive = true, RequiresTaxCode = true },
-                new ChartOfAccount { AccountNumber = "6100", AccountName = "Salaries and Wages", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense, IsActive = true },
-                new ChartOfAccount { AccountNumber = "6200", AccountName = "Rent Expense", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense, IsActive = true },
-                new ChartOfAccount { AccountNumber = "6300", AccountName = "Electricity and Water", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense, IsActive = true },
-                new ChartOfAccount { AccountNumber = "6400", AccountName = "Bank Charges", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense, IsActive = true }
+                new ChartOfAccount { AccountNumber = "1210", AccountName = "Bank Account", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset, IsBankAccount = true },
+                new ChartOfAccount { AccountNumber = "1220", AccountName = "Petty Cash", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset },
+                new ChartOfAccount { AccountNumber = "1230", AccountName = "Accounts Receivable", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset },
+                new ChartOfAccount { AccountNumber = "1250", AccountName = "Inventory on Hand", ParentAccountId = currentAssets.AccountId, CategoryId = AccountCategory.CurrentAsset },
+                new ChartOfAccount { AccountNumber = "2500", AccountName = "Accounts Payable", ParentAccountId = liabilityGroup.AccountId, CategoryId = AccountCategory.CurrentLiability },
+                new ChartOfAccount { AccountNumber = "2600", AccountName = "VAT Payable", ParentAccountId = liabilityGroup.AccountId, CategoryId = AccountCategory.CurrentLiability, RequiresTaxCode = true },
+                new ChartOfAccount { AccountNumber = "3100", AccountName = "Share Capital", ParentAccountId = equityGroup.AccountId, CategoryId = AccountCategory.Equity },
+                new ChartOfAccount { AccountNumber = "3900", AccountName = "Retained Earnings", ParentAccountId = equityGroup.AccountId, CategoryId = AccountCategory.Equity },
+                new ChartOfAccount { AccountNumber = "4100", AccountName = "Sales", ParentAccountId = revenueGroup.AccountId, CategoryId = AccountCategory.Revenue, RequiresTaxCode = true },
+                new ChartOfAccount { AccountNumber = "6100", AccountName = "Salaries and Wages", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense },
+                new ChartOfAccount { AccountNumber = "6200", AccountName = "Rent Expense", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense },
+                new ChartOfAccount { AccountNumber = "6300", AccountName = "Electricity and Water", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense },
+                new ChartOfAccount { AccountNumber = "6400", AccountName = "Bank Charges", ParentAccountId = expenseGroup.AccountId, CategoryId = AccountCategory.Expense }
             };
 
             // Only missing numbers are added, so running this again creates no duplicates and does

@@ -78,16 +78,6 @@ public class CustomerTransaction
     [Column(TypeName = "numeric(18,2)")]
     public decimal ForeignTotalVat { get; set; }
 
-    /// <summary>
-    /// Further foreign-currency parts of the document total, next to net and VAT; nothing in this
-    /// program writes them, so they stay zero unless set elsewhere.
-    /// </summary>
-    [Column(TypeName = "numeric(18,2)")]
-    public decimal ForeignTotalCharges { get; set; }
-
-    [Column(TypeName = "numeric(18,2)")]
-    public decimal ForeignTotalAddSubs { get; set; }
-
     public bool IsExchangeRateLocked { get; set; }
 
     public bool ReturnStock { get; set; }

@@ -17,9 +17,4 @@ public class LogisticsDepotFuelPrice
     public Guid FuelTypeId { get; set; }
     [ForeignKey("FuelTypeId")]
     public LogisticsFuelType FuelType { get; set; } = null!;
-
-    public int PriceTier { get; set; }
-
-    [Column(TypeName = "decimal(18,4)")]
-    public decimal UnitPrice { get; set; }
 }

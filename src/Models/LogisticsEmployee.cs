@@ -10,14 +10,6 @@ public class LogisticsEmployee
     [Key]
     public Guid LogisticsEmployeeId { get; set; }
 
-    [Required]
-    [MaxLength(100)]
-    public string FirstName { get; set; } = string.Empty;
-
-    [Required]
-    [MaxLength(100)]
-    public string LastName { get; set; } = string.Empty;
-
     public Guid? PayrollEmployeeId { get; set; }
     [ForeignKey("PayrollEmployeeId")]
     public PayrollEmployee? PayrollEmployee { get; set; }

@@ -9,8 +9,4 @@ public class LogisticsFuelType
 {
     [Key]
     public Guid FuelTypeId { get; set; }
-
-    [Required]
-    [MaxLength(100)]
-    public string Name { get; set; } = string.Empty;
 }

@@ -9,8 +9,4 @@ public class LogisticsMaintenanceDepot
 {
     [Key]
     public Guid MaintenanceDepotId { get; set; }
-
-    [Required]
-    [MaxLength(100)]
-    public string Name { get; set; } = string.Empty;
 }

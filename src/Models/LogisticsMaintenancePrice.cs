@@ -17,9 +17,4 @@ public class LogisticsMaintenancePrice
     public Guid MaintenanceTypeId { get; set; }
     [ForeignKey("MaintenanceTypeId")]
     public LogisticsMaintenanceType MaintenanceType { get; set; } = null!;
-
-    public int PriceTier { get; set; }
-
-    [Column(TypeName = "decimal(18,4)")]
-    public decimal UnitPrice { get; set; }
 }

@@ -9,8 +9,4 @@ public class LogisticsMaintenanceType
 {
     [Key]
     public Guid MaintenanceTypeId { get; set; }
-
-    [Required]
-    [MaxLength(100)]
-    public string Name { get; set; } = string.Empty;
 }

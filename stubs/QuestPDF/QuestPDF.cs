@@ -70,7 +70,6 @@ namespace QuestPDF.Infrastructure
         public TextStyle SemiBold() => this;
         public TextStyle Bold() => this;
         public TextStyle Italic() => this;
-        public TextStyle LineHeight(float value) => this;
     }
 }
 
@@ -109,11 +108,8 @@ namespace QuestPDF.Helpers
             public static readonly Color Medium = "#9E9E9E", Lighten1 = "#BDBDBD", Lighten2 = "#E0E0E0", Lighten3 = "#EEEEEE",
                 Lighten4 = "#F5F5F5", Lighten5 = "#FAFAFA", Darken1 = "#757575", Darken2 = "#616161", Darken3 = "#424242", Darken4 = "#212121";
         }
-        public static class Indigo { public static readonly Color Medium = "#3F51B5"; }
         public static class Orange { public static readonly Color Medium = "#FF9800", Darken2 = "#F57C00"; }
-        public static class Purple { public static readonly Color Darken2 = "#7B1FA2"; }
         public static class Red { public static readonly Color Medium = "#F44336", Darken2 = "#D32F2F"; }
-        public static class Yellow { public static readonly Color Lighten4 = "#FFF9C4"; }
     }
 }
 
@@ -150,13 +146,8 @@ namespace QuestPDF.Fluent
         internal PageDescriptor(DocumentText text) => this.text = text;
         public void Size(PageSize size) => text.SetLandscape(size.IsLandscape);
         public void Margin(float value, Unit unit = Unit.Point) { }
-        public void MarginTop(float value, Unit unit) { }
-        public void MarginBottom(float value, Unit unit) { }
-        public void MarginLeft(float value, Unit unit) { }
-        public void MarginRight(float value, Unit unit) { }
         public void PageColor(Color color) { }
         public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) { }
-        public void ContentFromRightToLeft() { }
         public IContainer Header() { text.NewLine(); return new Container(text); }
         public IContainer Content() { text.NewLine(); return new Container(text); }
         public IContainer Footer() { text.NewLine(); return new Container(text); }
@@ -178,7 +169,6 @@ namespace QuestPDF.Fluent
         public IContainer RelativeItem(float size = 1) => Item();
         public IContainer ConstantItem(float size, Unit unit = Unit.Point) => Item();
         public IContainer ConstantColumn(float size) => Item();
-        public IContainer AutoItem() => Item();
         private IContainer Item() { text.Gap(); return new Container(text); }
     }
 
@@ -237,7 +227,6 @@ namespace QuestPDF.Fluent
         public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) { }
         public TextSpanDescriptor Span(string? value) { text.Append(value); return new TextSpanDescriptor(); }
         public TextSpanDescriptor Line(string? value) { text.Append(value); text.EndLine(); return new TextSpanDescriptor(); }
-        public TextSpanDescriptor EmptyLine() { text.EndLine(); return new TextSpanDescriptor(); }
         public TextPageNumberDescriptor CurrentPageNumber() { text.Append(DocumentText.PageNumber.ToString()); return new TextPageNumberDescriptor(); }
         public TextPageNumberDescriptor TotalPages() { text.Append(DocumentText.TotalPages.ToString()); return new TextPageNumberDescriptor(); }
     }
@@ -295,13 +284,7 @@ namespace QuestPDF.Fluent
         public static IContainer AlignLeft(this IContainer container) => container;
         public static IContainer AlignCenter(this IContainer container) => container;
         public static IContainer AlignRight(this IContainer container) => container;
-        public static IContainer AlignMiddle(this IContainer container) => container;
-        public static IContainer AlignBottom(this IContainer container) => container;
-        public static IContainer AlignStart(this IContainer container) => container;
-        public static IContainer Height(this IContainer container, float value, Unit unit = Unit.Point) => container;
         public static IContainer Width(this IContainer container, float value, Unit unit = Unit.Point) => container;
-        public static IContainer MaxHeight(this IContainer container, float value) => container;
-        public static IContainer AspectRatio(this IContainer container, float ratio) => container;
         public static IContainer Scale(this IContainer container, float factor) => container;
         public static IContainer ShowEntire(this IContainer container) => container;
         public static IContainer DefaultTextStyle(this IContainer container, Func<TextStyle, TextStyle> handler) => container;
