@@ -19,10 +19,12 @@ if need postgresql mariadb-server mariadb-client firebird3.0-server firebird3.0-
     firebird3.0-server firebird3.0-utils python3-aiosmtpd poppler-utils
 fi
 
-# PostgreSQL: role talnomex (may create databases; the tests make one each).
+# PostgreSQL: role talnomex (may create databases; the tests make one each and drop it WITH (FORCE),
+# which on PostgreSQL 15 must also be allowed to stop an autovacuum worker there: pg_signal_backend).
 port_up 5432 || service postgresql start
 wait_port 5432
 su postgres -c "psql -qc \"DO \\\$\\\$BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname='talnomex') THEN CREATE ROLE talnomex LOGIN CREATEDB PASSWORD 'talnomex'; END IF; END\\\$\\\$;\""
+su postgres -c "psql -qc 'GRANT pg_signal_backend TO talnomex'"
 
 # MariaDB: user talnomex over TCP (root logs in by socket only).
 port_up 3306 || service mariadb start

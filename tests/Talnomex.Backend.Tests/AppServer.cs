@@ -88,7 +88,11 @@ public sealed class AppServer : IAsyncLifetime
         await using var conn = new NpgsqlConnection(ConnectionString("postgres"));
         await conn.OpenAsync();
         await using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Database}\" WITH (FORCE)", conn);
-        await cmd.ExecuteNonQueryAsync();
+        for (int attempt = 1; ; attempt++)
+        {
+            try { await cmd.ExecuteNonQueryAsync(); return; }
+            catch (PostgresException) when (attempt < 5) { await Task.Delay(1000); }
+        }
     }
 
     public HttpClient Anonymous() => new() { BaseAddress = new Uri(BaseUrl) };
