@@ -126,14 +126,18 @@ public partial class LegacyFirebirdImportService
             // Rows are ordered by period, date and number, so the first occurrence of a repeated
             // number is the one imported.
             var debRows = data.DebtorTrans
-                .Where(d => d.Period >= startPeriod && d.Period <= endPeriod)
+                .Where(d => d.Period >= startPeriod && d.Period <= endPeriod &&
+                            !string.Equals(d.TranType, "DQ", StringComparison.OrdinalIgnoreCase) &&
+                            !string.Equals(d.TranType, "DO", StringComparison.OrdinalIgnoreCase))
                 .OrderBy(t => t.Period)
                 .ThenBy(t => t.TranDate)
                 .ThenBy(t => t.TranNo)
                 .ToList();
 
             var creRows = data.CreditorTrans
-                .Where(c => c.Period >= startPeriod && c.Period <= endPeriod)
+                .Where(c => c.Period >= startPeriod && c.Period <= endPeriod &&
+                            !string.Equals(c.TranType, "DI", StringComparison.OrdinalIgnoreCase) &&
+                            !string.Equals(c.TranType, "CO", StringComparison.OrdinalIgnoreCase))
                 .OrderBy(t => t.Period)
                 .ThenBy(t => t.TranDate)
                 .ThenBy(t => t.TranNo)

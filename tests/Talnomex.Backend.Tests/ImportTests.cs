@@ -71,6 +71,18 @@ public class LogisticsImportTests(AppServer app) : IClassFixture<AppServer>
         await app.ScalarAsync("UPDATE \"CustomerAccounts\" SET \"CurrentBalance\" = 0");
         Assert.Contains("recalculated", await Ledger.PostMessageAsync(c, "/api/Logistics/recalculate-balances"));
         Assert.Equal(42.5m, (await Ledger.BalancesAsync(c))["Acme Haulage (C001)"]);
+
+        // A credit note and then a receipt on one invoice: the receipt gets what the credit note left open.
+        await src.ExecuteAsync("""
+            INSERT INTO audittrans (SYSTEMTYPE,TRANTYPE,TRANNO,ACCOUNT,TRANDATE,TRANPERIOD,DEBITAMOUNT,CREDITAMOUNT,SUBTOTAL,VATAMOUNT,FINCODE,LINKEDINVNO) VALUES
+            (1,'DI','INV110','C001','2026-03-14',202603,920,0,800,120,NULL,NULL),
+            (1,'DC','CN610','C001','2026-03-15',202603,0,115,100,15,NULL,'INV110'),
+            (1,'DE','REC310-INV110','C001','2026-03-16',202603,0,920,920,0,'BANK',NULL);
+            INSERT INTO loadcons VALUES ('S01',800,NULL,'INV110',NULL);
+            """);
+        Assert.Contains("completed", await Ledger.PostMessageAsync(c, "/api/Logistics/import"));
+        Assert.Equal(920m, await app.ScalarAsync("SELECT sum(a.\"Amount\") FROM \"SubLedgerAllocations\" a JOIN \"JournalLines\" l ON l.\"JournalLineId\" = a.\"TargetLineId\" " +
+            "JOIN \"JournalEntries\" j ON j.\"JournalId\" = l.\"JournalId\" WHERE j.\"Reference\" = 'INV110'"));
     }
 }
 
@@ -123,7 +135,8 @@ public class LegacyImportTests(AppServer app) : IClassFixture<AppServer>
             Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
             Assert.Contains("masters database not found", await missing.Content.ReadAsStringAsync());
 
-            // The quotation (DQ) before the range is left out of the opening balance.
+            // Quotations (DQ) and supplier orders (CO) are left out: the quotation before the range
+            // from the opening balance, the ones in the range from the documents.
             var preview = await Ledger.PostAsync(c, "/api/system-tools/legacy-firebird/preview", request);
             Assert.Equal("500 1 1150 1 600 1 575 1 100 1 1 1050", Ledger.Values(preview, "preImportCustomerTotalNet", "customerInvoicesCount",
                 "customerInvoicesTotal", "customerReceiptsCount", "customerReceiptsTotal", "supplierInvoicesCount", "supplierInvoicesTotal",
@@ -307,7 +320,9 @@ internal static class Legacy
             INSERT INTO DEBTCURR VALUES ('INV-OLD','DI','2026-02-10','D001',500,0,0,500,202602,0,NULL);
             INSERT INTO DEBTCURR VALUES ('INV-10','DI','2026-03-10','D001',1150,0,150,550,202603,0,'PO-77');
             INSERT INTO DEBTCURR VALUES ('REC-10','DR','2026-03-20','D001',0,600,0,0,202603,202603,NULL);
+            INSERT INTO DEBTCURR VALUES ('Q-2','DQ','2026-04-01','D001',230,0,30,230,202604,0,NULL);
             INSERT INTO CRETCURR VALUES ('SUP-20','CI','2026-04-05','S001',0,575,75,575,202604,0,NULL);
+            INSERT INTO CRETCURR VALUES ('PO-21','CO','2026-04-06','S001',0,345,45,345,202604,0,NULL);
             INSERT INTO DEBDETL VALUES (1,'INV-10','SALECNTRL','Haulage','March loads',2,500,1000,150,1150);
             INSERT INTO DEBOI VALUES ('REC-10','DR',202603,'INV-10','DI',202603,'D001',0,600,'2026-03-20');
             INSERT INTO GENTCURR VALUES (1,'DEBCNTRL','DI','INV-10','Invoice INV-10',202603,'2026-03-10',1150,0,'D001',NULL,NULL,NULL);

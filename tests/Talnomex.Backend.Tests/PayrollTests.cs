@@ -160,6 +160,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         await ImportVipAsync(await ToolsUserAsync(app), "E581", "LERATO NKOSI");
         var emp = await EmployeeByCodeAsync(admin, "E581");
         var id = emp.Id("payrollEmployeeId");
+        await PostAsync(admin, $"/api/PayrollEmployees/{id}/add-loan", new { loanReference = "Staff Loan", principalAmount = 5000, monthlyRepayment = 500, dateGranted = "2026-01-01", isActive = true });
 
         var slips = (await GetAsync(admin, "/api/PayrollEmployees/payslips/all")).EnumerateArray()
             .Where(p => p.Id("payrollEmployeeId") == id).ToList();
@@ -169,7 +170,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(slips[0].Id("payslipId"), slipId);
 
         var text = await PdfTextAsync(await admin.GetAsync($"/api/PayrollEmployees/payslips/{slipId}/pdf"));
-        Assert.All(new[] { "Basic Amount 20,000.00", "Travel Allowance 2,000.00", "Total Earnings 22,000.00", "NETT PAY 18,322.88" }, s => Assert.Contains(s, text));
+        Assert.All(new[] { "Basic Amount 20,000.00", "Travel Allowance 2,000.00", "Total Earnings 22,000.00", "Staff Loan Repayment 5,500.00 500.00", "NETT PAY 18,322.88" }, s => Assert.Contains(s, text));
 
         // No address yet: refused. Then the address is captured and the payslip goes out.
         Assert.Equal("Employee email address is not configured.", await TextAsync(admin.PostAsync($"/api/PayrollEmployees/payslips/{slipId}/email", null)));

@@ -21,11 +21,13 @@ namespace Talnomex.Backend.Services.Accounting
         /// </summary>
         public async Task<byte[]> GeneratePayslipPdfAsync(Guid payslipId)
         {
-            // Employee, benefits, period and lines are loaded together because every section below
-            // reads them. Loans are read later through PayrollEmployee but are not included here.
+            // Employee, benefits, loans, period and lines are loaded together because every section
+            // below reads them.
             var payslip = await _context.Payslips
                 .Include(p => p.PayrollEmployee)
                     .ThenInclude(e => e.Benefits)
+                .Include(p => p.PayrollEmployee)
+                    .ThenInclude(e => e.Loans)
                 .Include(p => p.Period)
                 .Include(p => p.Lines)
                 .FirstOrDefaultAsync(p => p.PayslipId == payslipId);

@@ -551,7 +551,7 @@ public partial class LogisticsImportService
     /// </summary>
     private async Task<JournalLine?> FindTargetInvoiceControlLineAsync(string linkedInvNo, bool isCustomer, Guid partyAccountId, Guid controlGlAccountId, CancellationToken cancellationToken)
     {
-        var query = _context.JournalLines.AsNoTracking()
+        var query = _context.JournalLines
             .Include(l => l.Journal)
             .Where(l => l.Journal != null && l.Journal.Reference == linkedInvNo && l.AccountId == controlGlAccountId);
 
