@@ -202,8 +202,8 @@ namespace Talnomex.Backend.Controllers
         [HttpDelete("{id}")]
         public async Task<IActionResult> VoidJournal(Guid id)
         {
-            // Lines are not loaded here. Their removal depends on how the relationship is
-            // configured for deletes.
+            // Lines are not loaded here; the database deletes them with the journal. Attachments
+            // have no delete rule, so they are removed below.
             var journal = await _context.JournalEntries.FindAsync(id);
             if (journal == null) return NotFound();
 
@@ -214,6 +214,7 @@ namespace Talnomex.Backend.Controllers
                 return BadRequest("Cannot delete/void a posted journal.");
             }
 
+            _context.TransactionAttachments.RemoveRange(await _context.TransactionAttachments.Where(a => a.JournalEntryId == id).ToListAsync());
             _context.JournalEntries.Remove(journal);
             await _context.SaveChangesAsync();
 

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
+using System.Linq.Expressions;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -14,6 +15,14 @@ namespace Talnomex.Backend.Controllers;
 public class VatSubmissionsController : ControllerBase
 {
     private readonly CompanyDbContext _context;
+
+    // The lines VatComplianceService.GetUnsubmittedVatLinesAsync takes: posted, not yet submitted,
+    // with VAT or on a VAT account.
+    private static readonly Expression<Func<JournalLine, bool>> UnsubmittedVatLine = l =>
+        l.Journal!.IsPosted && l.VatSubmissionId == null && (l.VatAmount != 0 || (l.Account != null &&
+            (l.Account.AccountNumber == "2150" || l.Account.AccountNumber == "2151" ||
+             l.Account.AccountName.Contains("VAT Output") || l.Account.AccountName.Contains("VAT Input") ||
+             l.Account.AccountName.Contains("Output Tax") || l.Account.AccountName.Contains("Input Tax"))));
 
     public VatSubmissionsController(CompanyDbContext context)
     {
@@ -32,15 +41,14 @@ public class VatSubmissionsController : ControllerBase
     [HttpGet("unsubmitted")]
     public async Task<ActionResult> GetUnsubmittedSummary([FromQuery] DateTime start, [FromQuery] DateTime end)
     {
-        // Only lines not yet linked to a submission and with nonzero VAT count; both range bounds
-        // are inclusive.
+        // Only posted lines not yet linked to a submission, with VAT or on a VAT account, count;
+        // both range bounds are inclusive.
         var transactions = await _context.JournalLines
             .Include(l => l.Journal)
             .Include(l => l.Account).ThenInclude(a => a!.Category)
             .Include(l => l.VatRate)
-            .Where(l => l.VatSubmissionId == null && 
-                        l.VatAmount != 0 &&
-                        l.Journal!.JournalDate >= start && 
+            .Where(UnsubmittedVatLine)
+            .Where(l => l.Journal!.JournalDate >= start && 
                         l.Journal.JournalDate <= end)
             .ToListAsync();
 
@@ -69,9 +77,8 @@ public class VatSubmissionsController : ControllerBase
         var transactions = await _context.JournalLines
             .Include(l => l.Journal)
             .Include(l => l.Account).ThenInclude(a => a.Category)
-            .Where(l => l.VatSubmissionId == null && 
-                        l.VatAmount != 0 &&
-                        l.Journal!.JournalDate >= dto.StartDate && 
+            .Where(UnsubmittedVatLine)
+            .Where(l => l.Journal!.JournalDate >= dto.StartDate && 
                         l.Journal.JournalDate <= dto.EndDate)
             .ToListAsync();
 

@@ -278,9 +278,15 @@ public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingB
     public async Task VatSubmission_TotalsAndStampsTheUnsubmittedLines()
     {
         var client = books.Client;
+        // Lines on the VAT accounts 2150 and 2151 are submitted too; a draft's VAT of 75 is not.
+        foreach (var (no, name) in new[] { ("2150", "VAT Output"), ("2151", "VAT Input") })
+            books.Accounts[no] = (await ReportingApi.Post(client, "/api/GLAccounts", new { accountNumber = no, accountName = name, categoryId = 310 })).GetProperty("accountId").GetString()!;
+        await books.JournalAsync(books.Today, "VAT accounts", ("2150", 0m, 30m, 0m, null), ("2151", 20m, 0m, 0m, null), ("1210", 10m, 0m, 0m, null));
+        await ReportingApi.Post(client, "/api/Journals", new { journalDate = books.Today.ToString("yyyy-MM-dd"), description = "Draft", isPosted = false, lines = new[] {
+            new { accountId = books.Accounts["6200"], debit = 500m, credit = 0m, vatAmount = 75m }, new { accountId = books.Accounts["1210"], debit = 0m, credit = 500m, vatAmount = 0m } } });
         var range = $"start={books.MonthStart:yyyy-MM-dd}&end={books.Today:yyyy-MM-dd}";
         var open = await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range);
-        Assert.Equal((150m, 60m, 2), (open.Money("totalOutputVat"), open.Money("totalInputVat"), open.GetProperty("transactionCount").GetInt32()));
+        Assert.Equal((150m, 60m, 4), (open.Money("totalOutputVat"), open.Money("totalInputVat"), open.GetProperty("transactionCount").GetInt32()));
 
         var body = new { submissionName = "Current period", startDate = books.MonthStart, endDate = books.Today };
         var sub = await ReportingApi.Post(client, "/api/VatSubmissions", body);
@@ -290,6 +296,7 @@ public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingB
         Assert.Equal(0, (await ReportingApi.Get(client, "/api/VatSubmissions/unsubmitted?" + range)).GetProperty("transactionCount").GetInt32());
         Assert.Equal("Current period", (await ReportingApi.Get(client, "/api/VatSubmissions"))[0].GetProperty("submissionName").GetString());
         Assert.Equal(0m, (await ReportingApi.Get(client, "/api/TaxForecasting/summary")).Money("currentVatLiability"));
+        Assert.Empty((await ReportingApi.Get(client, $"/api/Reports/vat/unsubmitted?upTo={books.Today:yyyy-MM-dd}")).EnumerateArray());
     }
 }
 

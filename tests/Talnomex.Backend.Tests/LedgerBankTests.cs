@@ -41,8 +41,10 @@ public class LedgerBankTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(575m, await BalanceAsync(c, "Customer", customer));
 
         string draft = Str(await Post(c, "/api/Journals", Journal("2025-03-20", "JNL-2", 5m, 5m)), "journalId");
+        await Ok(await c.PostAsync($"/api/Attachments/upload?journalId={draft}", Form("file", "draft.pdf", "%PDF-1.4"u8.ToArray())));
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/Journals/{draft}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/api/Journals/{draft}")).StatusCode);
+        Assert.Empty((await Get(c, $"/api/Attachments/transaction/Journal/{draft}")).EnumerateArray());
+        Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync($"/api/Journals/{draft}")).StatusCode);
     }
 
     [Fact]

@@ -156,6 +156,14 @@ public class MasterDataTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(9000m, await NetAsync("6500", byRef, $"DEP-{no}-%"));
         Assert.Equal(-9000m, await NetAsync("1510", byRef, $"DEP-{no}-%"));
 
+        // Financed: 100000 at 1% a month over 12 months plus a fee of 50; saving what GET returns keeps the schedule.
+        await Ok(await c.PutAsJsonAsync($"/api/FixedAssets/{id}", new Dictionary<string, object>(truck) { ["assetId"] = id, ["residualValue"] = 10000m, ["depositAmount"] = 15000m,
+            ["liabilityAccountId"] = acc["2300"], ["financePeriodMonths"] = 12, ["interestRate"] = 12m, ["monthlyServiceFee"] = 50m, ["firstPaymentDate"] = FyStart.AddDays(44) }));
+        var saved = (await c.GetFromJsonAsync<Dictionary<string, object>>($"/api/FixedAssets/{id}"))!;
+        saved["location"] = "Yard 2";
+        await Ok(await c.PutAsJsonAsync($"/api/FixedAssets/{id}", saved));
+        Assert.Equal((1000m, 8934.88m, 92115.12m), Row((await ScheduleAsync(c, id))[0]));
+
         // Bought a year before the financial year: twelve prior months go into the opening journal.
         var van = await Ok(await c.PostAsJsonAsync("/api/FixedAssets", new
         {

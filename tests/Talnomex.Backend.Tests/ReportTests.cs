@@ -170,8 +170,13 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         var detail = await Get(c, $"/api/Reports/gl-detail?accountId={b.Accounts["1210"]}&startDate=2025-04-01&endDate=2025-05-31");
         Assert.Equal(("Opening Balance", 100000m), (S(detail[0], "description"), D(detail[0], "balance")));
         Assert.Equal(99740m, D(detail[detail.GetArrayLength() - 1], "balance"));
+        // A draft of 999 on the bank and salaries is left out of the general ledger, and then deleted.
+        var draft = await Post(c, "/api/Journals", new { journalDate = "2025-04-28", description = "Draft", reference = "DRAFT1", isPosted = false, lines = new[] {
+            new { accountId = b.Accounts["6100"], debit = 999m, credit = 0m }, new { accountId = b.Accounts["1210"], debit = 0m, credit = 999m } } });
         var ledger = Find(await Get(c, "/api/Reports/general-ledger?startDate=2025-04-01&endDate=2025-04-30"), "accountNumber", "1210");
         Assert.Equal((100000m, 3000m, 97000m), (D(ledger, "openingBalance"), D(ledger, "periodCredit"), D(ledger, "closingBalance")));
+        Assert.Equal(97000m, D(Find(await Get(c, "/api/Reports/general-ledger?startDate=2025-05-01&endDate=2025-05-01"), "accountNumber", "1210"), "openingBalance"));
+        await Ok(await c.DeleteAsync($"/api/Journals/{S(draft, "journalId")}"));
         var cash = await Get(c, "/api/Reports/cash-balance");
         Assert.Equal((100000m, 0m), (cash.EnumerateArray().Where(l => S(l, "reference") == "CAP1").Sum(l => D(l, "debit")), D(cash[cash.GetArrayLength() - 1], "balance")));
 

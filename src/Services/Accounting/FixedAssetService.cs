@@ -1156,9 +1156,10 @@ namespace Talnomex.Backend.Services.Accounting
             decimal fixedM = 0m;
             double actualM = (double)monthlyInterestRate;
 
-            if (asset.MonthlyRepaymentAmount > 0)
+            if (asset.MonthlyRepaymentAmount > monthlyServiceFee)
             {
-                fixedM = asset.MonthlyRepaymentAmount;
+                // The stored repayment includes the service fee, which is added back below.
+                fixedM = asset.MonthlyRepaymentAmount - monthlyServiceFee;
                 // Solve for interest rate using binary search
                 double low = 0.0000001, high = 1.0;
                 for (int i = 0; i < 200; i++)

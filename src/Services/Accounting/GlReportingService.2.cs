@@ -48,7 +48,7 @@ public partial class GlReportingService
 
     /// <summary>
     /// Builds the general ledger for the date range. Each account gets an opening balance from all
-    /// lines dated before start, its period lines in date order with a running balance, and a
+    /// posted lines before start, its period lines in date order with a running balance, and a
     /// closing balance. Balances are signed debit minus credit. Both ends of the range are
     /// inclusive.
     /// </summary>
@@ -56,7 +56,7 @@ public partial class GlReportingService
     {
         // 1. Opening Balances: Sum of all lines BEFORE the start date
         var openingLines = _context.JournalLines
-            .Where(l => l.Journal.JournalDate < start);
+            .Where(l => l.Journal.IsPosted && l.Journal.JournalDate < start);
             
         // The opening totals are grouped and summed in the database, so only one row per account
         // is loaded rather than every historical line.
@@ -77,7 +77,7 @@ public partial class GlReportingService
         var periodLines = await _context.JournalLines
             .Include(l => l.Account)
             .Include(l => l.Journal)
-            .Where(l => l.Journal.JournalDate >= start && l.Journal.JournalDate <= end)
+            .Where(l => l.Journal.IsPosted && l.Journal.JournalDate >= start && l.Journal.JournalDate <= end)
             .OrderBy(l => l.Journal.JournalDate)
             .ThenBy(l => l.JournalId)
             .ToListAsync();
