@@ -45,7 +45,7 @@ public class AnalyticsController : ControllerBase
     {
         // DSO is wrapped in an object with a "data" property, unlike most routes here; clients
         // reading DSO must unwrap it.
-        return Ok(new { data = await _analyticsService.GetDsoAsync() });
+        return Ok(new { data = await _analyticsService.GetCurrentDsoAsync() });
     }
 
     /// <summary>
@@ -117,7 +117,7 @@ public class AnalyticsController : ControllerBase
     [HttpGet("AP/SupplierSpend")]
     public async Task<IActionResult> GetSupplierSpendAnalysis()
     {
-        return Ok(await _analyticsService.GetSupplierSpendAnalysisAsync());
+        return Ok(await _analyticsService.GetTopSpendersByTransactionsAsync());
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ public class AnalyticsController : ControllerBase
     {
         // Same "data" wrapper as DSO, so DSO and DPO responses share a shape that differs from the
         // other AP routes.
-        return Ok(new { data = await _analyticsService.GetDpoAsync() });
+        return Ok(new { data = await _analyticsService.CalculateDPOAsync() });
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ public class AnalyticsController : ControllerBase
     [HttpGet("AP/WithholdingTax")]
     public async Task<IActionResult> GetWithholdingTaxReport()
     {
-        return Ok(await _analyticsService.GetWithholdingTaxReportAsync());
+        return Ok(await _analyticsService.GetWithholdingTaxExposureAsync());
     }
 
     /// <summary>
@@ -196,6 +196,6 @@ public class AnalyticsController : ControllerBase
     {
         // Shares the optional financialYearId contract with the forecast route above, so both
         // should be changed together.
-        return Ok(await _analyticsService.GetFinancialYearCashFlowForecastAsync(financialYearId));
+        return Ok(await _analyticsService.GetFinancialYearCashFlowAutofillAsync(financialYearId));
     }
 }

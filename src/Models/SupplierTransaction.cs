@@ -115,20 +115,11 @@ public class SupplierTransaction
     public JournalEntry? PostedJournal { get; set; }
 
     /// <summary>
-    /// Open amount and order quantities read by the purchase analytics; nothing in this model
-    /// derives them from Lines or the allocations.
+    /// Open amount read by the unrouted supplier spend analysis; nothing in this model derives it
+    /// from Lines or the allocations.
     /// </summary>
     [Column(TypeName = "decimal(18,2)")]
     public decimal AmountDue { get; set; }
-
-    [Column(TypeName = "decimal(18,4)")]
-    public decimal QuantityOrdered { get; set; }
-
-    [Column(TypeName = "decimal(18,4)")]
-    public decimal QuantityFulfilled { get; set; }
-
-    [Column(TypeName = "decimal(18,4)")]
-    public decimal QuantityOutstanding { get; set; }
 
     /// <summary>
     /// Allocated total and last payment of the document, cleared by the logistics import when it

@@ -57,7 +57,8 @@ public class ReportingBooks : IAsyncLifetime
 /// <summary>
 /// The same books plus trade: a posted sales invoice (4 x 250 excl. VAT) to one customer and a
 /// draft one to another; two purchase orders from the start of the month, one received today
-/// (its GRN posted) and one with a draft GRN.
+/// (its GRN posted) and one with a draft GRN; a posted supplier invoice (4 x 250 on cost of sales,
+/// supplier withholding 10 %) paid 400 of 1150.
 /// </summary>
 public class TradeBooks : ReportingBooks
 {
@@ -66,8 +67,8 @@ public class TradeBooks : ReportingBooks
 
     protected override async Task MoreAsync()
     {
-        foreach (var (no, name) in new[] { ("2100", "Creditors Control"), ("2151", "VAT Input") })
-            await ReportingApi.Post(Client, "/api/GLAccounts", new { accountNumber = no, accountName = name, categoryId = 310 });
+        foreach (var (no, name, category) in new[] { ("2100", "Creditors Control", 310), ("2151", "VAT Input", 310), ("5100", "Cost of Goods Sold", 500) })
+            Accounts[no] = (await ReportingApi.Post(Client, "/api/GLAccounts", new { accountNumber = no, accountName = name, categoryId = category })).GetProperty("accountId").GetString()!;
         object Line(string account, decimal qty, decimal price) => new[] { new { type = "GLAccount", glAccountId = Accounts[account], description = "Work", quantity = qty, unitPrice = price, vatRateId = Vat15 } };
         async Task<string> Doc(string route, object body) => (await ReportingApi.Post(Client, route, body)).GetProperty("documentId").GetString()!;
 
@@ -78,7 +79,10 @@ public class TradeBooks : ReportingBooks
             if (post) await ReportingApi.Post(Client, $"/api/Sales/{invoice}/post", new { });
         }
 
-        var supplier = (await ReportingApi.Post(Client, "/api/SupplierAccounts", new { supplierName = SupplierName, terms = 30 })).GetProperty("supplierAccountId").GetString();
+        var supplier = (await ReportingApi.Post(Client, "/api/SupplierAccounts", new { supplierName = SupplierName, terms = 30, subjectToWithholdingTax = true, withholdingTaxRate = 10m })).GetProperty("supplierAccountId").GetString();
+        var bill = await Doc("/api/Purchase", new { documentType = "SupplierInvoice", supplierAccountId = supplier, documentDate = Today, financialPeriodId = PeriodId, reference = "BILL-1", lines = Line("5100", 4, 250) });
+        await ReportingApi.Post(Client, $"/api/Purchase/{bill}/post", new { });
+        await ReportingApi.Post(Client, "/api/Purchase/process-payment", new { supplierAccountId = supplier, documentDate = Today, financialPeriodId = PeriodId, bankAccountId = Accounts["1210"], totalAmount = 400m, allocations = new[] { new { invoiceId = bill, amount = 400m } } });
         foreach (var received in new[] { true, false })
         {
             var po = await Doc("/api/Purchase", new { documentType = "PurchaseOrder", supplierAccountId = supplier, documentDate = MonthStart, lines = Line("6200", 2, 100) });
@@ -176,7 +180,8 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
 
         var year = (await ReportingApi.Get(Client, $"/api/Analytics/FinancialForecast?financialYearId={books.YearId}")).GetProperty("summary");
         Assert.Equal((1000m, 400m), (year.Money("ytdActualRevenue"), year.Money("ytdActualExpenses")));
-        Assert.Equal(12, (await ReportingApi.Get(Client, $"/api/Analytics/CashFlowForecast?financialYearId={books.YearId}")).GetProperty("monthly").GetArrayLength());
+        var cash = await ReportingApi.Get(Client, $"/api/Analytics/CashFlowForecast?financialYearId={books.YearId}");
+        Assert.Equal((12, 690m), (cash.GetProperty("periods").GetArrayLength(), cash.GetProperty("cards").Money("endingCash")));
     }
 
     [Fact] // Job 54
@@ -306,6 +311,12 @@ public class TradeAnalyticsTests(TradeBooks books) : IClassFixture<TradeBooks>
         var people = (await ReportingApi.Get(books.Client, "/api/Analytics/AR/SalesBySalesperson")).EnumerateArray().Single();
         Assert.Equal(("Direct Sales", 57.50m), (people.GetProperty("salespersonName").GetString(), people.Money("commission")));
         Assert.Equal(0m, (await ReportingApi.Get(books.Client, "/api/Analytics/AR/BadDebtProvisioning")).Money("totalRecommended"));
+        // Acme owes 1150, all of it invoiced in the last 90 days; the forecast starts at period 1 (March).
+        Assert.Equal(90m, (await ReportingApi.Get(books.Client, "/api/Analytics/AR/DSO")).Money("data"));
+        var exposure = (await ReportingApi.Get(books.Client, "/api/Analytics/AR/CreditExposure")).EnumerateArray().Single();
+        Assert.Equal(("Acme Ltd", 1150m), (exposure.GetProperty("customerName").GetString(), exposure.Money("outstandingBalance")));
+        var forecast = await ReportingApi.Get(books.Client, "/api/Analytics/AR/CashFlowForecast");
+        Assert.Equal(books.Today.Month == 3 ? 1150m : 95.83m, Math.Round(forecast.GetProperty("forecasted")[0].GetDecimal(), 2));
     }
 
     [Fact] // Job 52
@@ -315,5 +326,11 @@ public class TradeAnalyticsTests(TradeBooks books) : IClassFixture<TradeBooks>
         Assert.Equal(books.SupplierName, vendor.GetProperty("supplierName").GetString());
         Assert.Equal((decimal)(books.Today - books.MonthStart).Days, vendor.Money("averageLeadTimeDays"));
         Assert.Equal(1, vendor.GetProperty("totalTrackedDeliveries").GetInt32());
+        // BILL-1: 1000 + 150 VAT on cost of sales, 400 paid; the order with the draft GRN is still open.
+        Assert.Equal(750m, (await ReportingApi.Get(books.Client, "/api/Analytics/AP/SuggestedPayments")).EnumerateArray().Single().Money("amount"));
+        Assert.Equal(230m, (await ReportingApi.Get(books.Client, "/api/Analytics/AP/OpenPoCommitments")).EnumerateArray().Single().Money("outstandingAmount"));
+        Assert.Equal(1000m, (await ReportingApi.Get(books.Client, "/api/Analytics/AP/SupplierSpend"))[0].Money("totalSpend"));
+        Assert.Equal(273.75m, (await ReportingApi.Get(books.Client, "/api/Analytics/AP/DPO")).Money("data")); // 750 / 1000 * 365
+        Assert.Equal(100m, (await ReportingApi.Get(books.Client, "/api/Analytics/AP/WithholdingTax"))[0].Money("estimatedWithholding"));
     }
 }

@@ -83,8 +83,7 @@ namespace Talnomex.Backend.Services.Reporting
             // With no periods, six zeros are returned for each series so callers always get six
             // slots.
             if (!periods.Any()) return new { Actual = new decimal[] { 0, 0, 0, 0, 0, 0 }, Forecasted = new decimal[] { 0, 0, 0, 0, 0, 0 } };
-            var arAccounts = await _context.CustomerAccounts.Include(c => c.GLAccount).Where(c => c.GLAccount != null).Select(c => c.GLAccountId).ToListAsync();
-            var arlines = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId.Value) && arAccounts.Contains(l.AccountId)).ToListAsync();
+            var arlines = await _context.JournalLines.Include(l => l.Journal).Where(l => l.Journal != null && l.Journal.IsPosted && periods.Select(p => p.FinancialPeriodId).Contains(l.Journal.FinancialPeriodId.Value) && l.CustomerAccountId != null).ToListAsync();
             var allocMap = await GetSubLedgerAllocationsByLineAsync(arlines.Select(l => l.JournalLineId));
             decimal totalOut = arlines.Sum(l => GetRemainingLineAmount(l, allocMap, true));
             // When nothing is outstanding, a fixed monthly average of 5000 is used instead.
@@ -148,20 +147,19 @@ namespace Talnomex.Backend.Services.Reporting
         {
             // One fixed credit limit of 500000 applies to every customer.
             int limit = 500000;
-            var allCustomers = await _context.CustomerAccounts.Where(c => c.GLAccountId != null).ToListAsync();
-            var arAccounts = allCustomers.Select(c => c.GLAccountId!.Value).ToList();
+            var allCustomers = await _context.CustomerAccounts.ToListAsync();
 
             var journalGroups = await _context.JournalLines
                 .Include(l => l.Journal)
-                .Where(l => l.Journal != null && l.Journal.IsPosted && arAccounts.Contains(l.AccountId))
-                .GroupBy(l => l.AccountId)
-                .Select(g => new { GLAccountId = g.Key, Balance = g.Sum(x => x.Debit) - g.Sum(x => x.Credit) })
+                .Where(l => l.Journal != null && l.Journal.IsPosted && l.CustomerAccountId != null)
+                .GroupBy(l => l.CustomerAccountId)
+                .Select(g => new { CustomerAccountId = g.Key, Balance = g.Sum(x => x.Debit) - g.Sum(x => x.Credit) })
                 .ToListAsync();
 
             var data = new List<dynamic>();
             foreach (var customer in allCustomers)
             {
-                var match = journalGroups.FirstOrDefault(g => g.GLAccountId == customer.GLAccountId);
+                var match = journalGroups.FirstOrDefault(g => g.CustomerAccountId == customer.CustomerAccountId);
                 decimal balance = match?.Balance ?? 0m;
                 // Only customers with a debit balance are listed. Customers with nil or credit
                 // balances are skipped.
@@ -216,13 +214,19 @@ namespace Talnomex.Backend.Services.Reporting
         public async Task<dynamic> GetSuggestedPaymentsAsync()
         {
             var bills = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.Lines)
-                .Where(t => t.DocumentType == PurchaseDocumentType.SupplierInvoice && t.Status == PurchaseDocumentStatus.Posted && t.AmountDue > 0)
+                .Where(t => t.DocumentType == PurchaseDocumentType.SupplierInvoice && t.Status == PurchaseDocumentStatus.Posted)
                 .OrderBy(t => t.DueDate).ToListAsync();
-            return bills.Select(t => new {
+            // The open amount is the invoice's posted creditors line (the only one carrying the
+            // supplier) less its allocations.
+            var journalIds = bills.Where(t => t.PostedJournalId != null).Select(t => t.PostedJournalId!.Value).ToList();
+            var creditorLines = await _context.JournalLines.Where(l => journalIds.Contains(l.JournalId) && l.SupplierAccountId != null).ToListAsync();
+            var allocMap = await GetSubLedgerAllocationsByLineAsync(creditorLines.Select(l => l.JournalLineId));
+            var amountDue = bills.ToDictionary(t => t.DocumentId, t => creditorLines.Where(l => l.JournalId == t.PostedJournalId).Sum(l => GetRemainingLineAmount(l, allocMap, false)));
+            return bills.Where(t => amountDue[t.DocumentId] > 0).Select(t => new {
                 SupplierName = t.Supplier?.SupplierName ?? "Consolidated",
                 BillNumber = t.Reference,
                 DueDate = t.DueDate,
-                Amount = t.AmountDue,
+                Amount = amountDue[t.DocumentId],
                 Priority = t.DueDate < DateTime.UtcNow ? "High" : t.DueDate < DateTime.UtcNow.AddDays(14) ? "Medium" : "Low"
             }).ToList();
         }
@@ -230,12 +234,16 @@ namespace Talnomex.Backend.Services.Reporting
         public async Task<dynamic> GetOpenPoCommitmentsAsync()
         {
             var pos = await _context.SupplierTransactions.Include(t => t.Supplier).Include(t => t.Lines)
-                .Where(t => t.DocumentType == PurchaseDocumentType.PurchaseOrder && t.Status != PurchaseDocumentStatus.Cancelled && t.QuantityOutstanding > 0).ToListAsync();
-            var result = pos.Select(po => new {
+                .Where(t => t.DocumentType == PurchaseDocumentType.PurchaseOrder && t.Status != PurchaseDocumentStatus.Cancelled).ToListAsync();
+            // Fulfilment is the quantity on the received GRNs (Open, or Converted once invoiced)
+            // made from the order; fully received orders are left out.
+            var grns = await _context.SupplierTransactions.Include(t => t.Lines).Where(t => t.DocumentType == PurchaseDocumentType.SupplierGRN && t.SourceDocumentId != null && (t.Status == PurchaseDocumentStatus.Open || t.Status == PurchaseDocumentStatus.Converted)).ToListAsync();
+            var fulfilled = pos.ToDictionary(po => po.DocumentId, po => grns.Where(g => g.SourceDocumentId == po.DocumentId).Sum(g => g.Lines.Sum(l => l.Quantity)));
+            var result = pos.Where(po => po.Lines.Sum(l => l.Quantity) > fulfilled[po.DocumentId]).Select(po => new {
                 PoNumber = po.Reference,
                 Supplier = po.Supplier?.SupplierName ?? "Consolidated",
                 OutstandingAmount = po.Lines.Sum(l => l.LineTotal),
-                PercentageFulfilled = po.QuantityOrdered > 0 ? Math.Round((po.QuantityFulfilled / po.QuantityOrdered) * 100, 1) : 0m
+                PercentageFulfilled = po.Lines.Sum(l => l.Quantity) > 0 ? Math.Round((fulfilled[po.DocumentId] / po.Lines.Sum(l => l.Quantity)) * 100, 1) : 0m
             }).OrderByDescending(x => x.OutstandingAmount).ToList();
             return result;
         }
