@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
-using System.Linq.Expressions;
+using Talnomex.Backend.Services.Accounting;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -15,14 +15,6 @@ namespace Talnomex.Backend.Controllers;
 public class VatSubmissionsController : ControllerBase
 {
     private readonly CompanyDbContext _context;
-
-    // The lines VatComplianceService.GetUnsubmittedVatLinesAsync takes: posted, not yet submitted,
-    // with VAT or on a VAT account.
-    private static readonly Expression<Func<JournalLine, bool>> UnsubmittedVatLine = l =>
-        l.Journal!.IsPosted && l.VatSubmissionId == null && (l.VatAmount != 0 || (l.Account != null &&
-            (l.Account.AccountNumber == "2150" || l.Account.AccountNumber == "2151" ||
-             l.Account.AccountName.Contains("VAT Output") || l.Account.AccountName.Contains("VAT Input") ||
-             l.Account.AccountName.Contains("Output Tax") || l.Account.AccountName.Contains("Input Tax"))));
 
     public VatSubmissionsController(CompanyDbContext context)
     {
@@ -47,7 +39,7 @@ public class VatSubmissionsController : ControllerBase
             .Include(l => l.Journal)
             .Include(l => l.Account).ThenInclude(a => a!.Category)
             .Include(l => l.VatRate)
-            .Where(UnsubmittedVatLine)
+            .Where(VatComplianceService.UnsubmittedVatLine)
             .Where(l => l.Journal!.JournalDate >= start && 
                         l.Journal.JournalDate <= end)
             .ToListAsync();
@@ -77,7 +69,7 @@ public class VatSubmissionsController : ControllerBase
         var transactions = await _context.JournalLines
             .Include(l => l.Journal)
             .Include(l => l.Account).ThenInclude(a => a.Category)
-            .Where(UnsubmittedVatLine)
+            .Where(VatComplianceService.UnsubmittedVatLine)
             .Where(l => l.Journal!.JournalDate >= dto.StartDate && 
                         l.Journal.JournalDate <= dto.EndDate)
             .ToListAsync();

@@ -1,6 +1,7 @@
 using Talnomex.Backend.Data;
 using Talnomex.Backend.Models;
 using Microsoft.EntityFrameworkCore;
+using System.Linq.Expressions;
 using System.Text.Json;
 
 namespace Talnomex.Backend.Services.Accounting
@@ -8,6 +9,15 @@ namespace Talnomex.Backend.Services.Accounting
     public class VatComplianceService
     {
         private readonly CompanyDbContext _context;
+
+        /// <summary>
+        /// Posted lines not yet tied to a submission, with VAT or on a VAT account.
+        /// </summary>
+        public static readonly Expression<Func<JournalLine, bool>> UnsubmittedVatLine = l =>
+            l.Journal.IsPosted && l.VatSubmissionId == null && (l.VatAmount != 0 || (l.Account != null &&
+                (l.Account.AccountNumber == "2150" || l.Account.AccountNumber == "2151" ||
+                 l.Account.AccountName.Contains("VAT Output") || l.Account.AccountName.Contains("VAT Input") ||
+                 l.Account.AccountName.Contains("Output Tax") || l.Account.AccountName.Contains("Input Tax"))));
 
         public VatComplianceService(CompanyDbContext context)
         {
@@ -24,11 +34,8 @@ namespace Talnomex.Backend.Services.Accounting
                 .Include(l => l.Journal)
                 .Include(l => l.Account)
                 .ThenInclude(a => a.Category)
-                .Where(l => l.Journal.IsPosted && l.VatSubmissionId == null && (l.VatAmount != 0 || (l.Account != null && 
-                         (l.Account.AccountNumber == "2150" || l.Account.AccountNumber == "2151" || 
-                          l.Account.AccountName.Contains("VAT Output") || l.Account.AccountName.Contains("VAT Input") ||
-                          l.Account.AccountName.Contains("Output Tax") || l.Account.AccountName.Contains("Input Tax")))) &&
-                         (l.Journal.FinancialPeriod != null ? l.Journal.FinancialPeriod.EndDate <= upToDate : l.Journal.JournalDate <= upToDate))
+                .Where(UnsubmittedVatLine)
+                .Where(l => l.Journal.FinancialPeriod != null ? l.Journal.FinancialPeriod.EndDate <= upToDate : l.Journal.JournalDate <= upToDate)
                 .OrderBy(l => l.Journal.JournalDate)
                 .ToListAsync();
             return lines;
