@@ -335,14 +335,14 @@ namespace Talnomex.Backend.Controllers
                 .ThenByDescending(r => r.CreatedAt)
                 .FirstOrDefaultAsync();
 
-            bool isSpecific = false;
+            bool isSpecific = true;
             if (rate == null)
             {
                 rate = await _context.ExchangeRates
                     .Where(r => r.CurrencyId == currencyId)
                     .OrderBy(r => r.EffectiveDate)
                     .FirstOrDefaultAsync();
-                isSpecific = rate == null;
+                isSpecific = false;
             }
 
             return Ok(new
