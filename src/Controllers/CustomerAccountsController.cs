@@ -332,7 +332,7 @@ namespace Talnomex.Backend.Controllers
                 {
                     // With no opening date given, the journal is dated with local server time.
                     var obDate = dto.OpeningBalanceDate ?? DateTime.Now;
-                    var selectedPeriod = await _context.FinancialPeriods.FirstOrDefaultAsync(p => obDate >= p.StartDate && obDate <= p.EndDate);
+                    var selectedPeriod = await _context.FinancialPeriods.FirstOrDefaultAsync(p => obDate >= p.StartDate && obDate.Date <= p.EndDate);
                     if (selectedPeriod == null)
                     {
                         selectedPeriod = await _context.FinancialPeriods.FirstOrDefaultAsync(p => !p.IsClosed);

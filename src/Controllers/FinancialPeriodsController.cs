@@ -52,7 +52,7 @@ namespace Talnomex.Backend.Controllers
             // compared directly against the stored UTC period bounds.
             var utcDate = DateTime.SpecifyKind(date, DateTimeKind.Utc);
             var activePeriod = await _context.FinancialPeriods
-                .FirstOrDefaultAsync(p => p.StartDate <= utcDate && p.EndDate >= utcDate);
+                .FirstOrDefaultAsync(p => p.StartDate <= utcDate && p.EndDate >= utcDate.Date);
 
             if (activePeriod == null)
             {
@@ -112,8 +112,8 @@ namespace Talnomex.Backend.Controllers
                 // Months are added to the year start rather than chained from the previous period,
                 // so the periods stay contiguous and always begin on the first of a month.
                 var periodStart = trueStart.AddMonths(i - 1);
-                // Period ends are midnight of the last day, so a timestamp later that day falls
-                // outside the period; e.g. the period from 1 Feb 2024 ends on 29 Feb 2024.
+                // Period ends are midnight of the last day, and the active lookup compares ends by
+                // date so later times that day still match; e.g. the period from 1 Feb 2024 ends on 29 Feb 2024.
                 var periodEnd = periodStart.AddMonths(1).AddDays(-1);
 
                 financialYear.Periods.Add(new FinancialPeriod

@@ -139,7 +139,7 @@ namespace Talnomex.Backend.Controllers
                 var obDate = dto.OpeningBalanceDate ?? DateTime.Now;
                 // The period containing the opening date wins; if none matches, any open period is
                 // used, and if there is none the journal is saved without a period.
-                var period = await _context.FinancialPeriods.FirstOrDefaultAsync(p => p.StartDate <= obDate && p.EndDate >= obDate)
+                var period = await _context.FinancialPeriods.FirstOrDefaultAsync(p => p.StartDate <= obDate && p.EndDate >= obDate.Date)
                             ?? await _context.FinancialPeriods.FirstOrDefaultAsync(p => !p.IsClosed);
                 
                 var journal = new JournalEntry

@@ -351,7 +351,7 @@ namespace Talnomex.Backend.Controllers
                     // Without a date, the journal is dated now. If no period contains that date,
                     // the first open period is used, and the period stays null if none is open.
                     var obDate = dto.OpeningBalanceDate ?? DateTime.Now;
-                    var period = await _context.FinancialPeriods.FirstOrDefaultAsync(p => obDate >= p.StartDate && obDate <= p.EndDate);
+                    var period = await _context.FinancialPeriods.FirstOrDefaultAsync(p => obDate >= p.StartDate && obDate.Date <= p.EndDate);
                     if (period == null)
                         period = await _context.FinancialPeriods.FirstOrDefaultAsync(p => !p.IsClosed);
 
