@@ -161,7 +161,7 @@ namespace Talnomex.Backend.Controllers
         }
 
         /// <summary>Download PDF statement for a single customer.</summary>
-        [AllowAnonymous]
+        [Authorize]
         [HttpGet("customer/{customerId}/pdf")]
         public async Task<IActionResult> DownloadStatementPdf(
             Guid customerId,
@@ -183,7 +183,7 @@ namespace Talnomex.Backend.Controllers
         }
 
         /// <summary>Download combined PDF statement for all customers.</summary>
-        [AllowAnonymous]
+        [Authorize]
         [HttpGet("customer/pdf")]
         public async Task<IActionResult> DownloadAllStatementsPdf(
             [FromQuery] DateTime start,
@@ -204,7 +204,7 @@ namespace Talnomex.Backend.Controllers
         }
 
         /// <summary>Download PDF remittance advice for a single supplier.</summary>
-        [AllowAnonymous]
+        [Authorize]
         [HttpGet("supplier/{supplierId}/pdf")]
         public async Task<IActionResult> DownloadRemittancePdf(
             Guid supplierId,
@@ -226,7 +226,7 @@ namespace Talnomex.Backend.Controllers
         }
 
         /// <summary>Download combined PDF remittance advice for all suppliers.</summary>
-        [AllowAnonymous]
+        [Authorize]
         [HttpGet("supplier/pdf")]
         public async Task<IActionResult> DownloadAllRemittancesPdf(
             [FromQuery] DateTime start,
