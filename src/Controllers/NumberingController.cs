@@ -125,7 +125,8 @@ namespace Talnomex.Backend.Controllers
 	        [HttpPost("next/{key}")]
 	        public async Task<ActionResult<string>> GetNext(string key)
 	        {
-	            var numbers = await _context.NumberingSequences.FirstOrDefaultAsync(s => s.ModuleKey == key);
+	            using var transaction = await _context.Database.BeginTransactionAsync();
+	            var numbers = await _context.NumberingSequences.FromSqlInterpolated($"SELECT * FROM \"NumberingSequences\" WHERE \"ModuleKey\" = {key} FOR UPDATE").FirstOrDefaultAsync();
 	            
 	            if (numbers == null) 
 	            {
@@ -156,15 +157,16 @@ namespace Talnomex.Backend.Controllers
 		                }
 		            }
 
-	            // The increment and the save run as one read-modify-write with no lock or retry,
-	            // so two calls for the same key can read the same LastNumber and issue the same
-	            // reference.
+	            // The row is read with a lock held until the commit, so two calls for the same key
+	            // run one after the other and cannot both commit the same LastNumber and issue the
+	            // same reference.
 	            numbers.LastNumber++;
 	            // Padding is a minimum width: with Prefix "INV", LastNumber 42 and Padding 6 this
 	            // gives "INV000042", while a number longer than Padding is kept whole, not cut.
 	            var refStr = $"{numbers.Prefix}{numbers.LastNumber.ToString().PadLeft(numbers.Padding, '0')}";
 
 	            await _context.SaveChangesAsync();
+	            await transaction.CommitAsync();
 
 	            return Ok(new { Reference = refStr });
 	        }
