@@ -82,9 +82,9 @@ public class VatSubmissionsController : ControllerBase
         var outputVat = transactions.Where(l => l.Account?.Category?.CategoryName == "Revenue" || l.Account?.AccountNumber.StartsWith("4") == true)
                                     .Sum(l => Math.Abs(l.VatAmount));
 
-        // Unlike the summary, "Cost of Sales" is matched only through account numbers starting
-        // with 5 or 6, so these totals can differ from the preview for the same range.
-        var inputVat = transactions.Where(l => l.Account?.Category?.CategoryName == "Operating Expenses" || l.Account?.AccountNumber.StartsWith("5") == true || l.Account?.AccountNumber.StartsWith("6") == true)
+        // As in the summary, "Cost of Sales" is matched by category as well as through account
+        // numbers starting with 5 or 6, so these totals match the preview for the same range.
+        var inputVat = transactions.Where(l => l.Account?.Category?.CategoryName == "Operating Expenses" || l.Account?.Category?.CategoryName == "Cost of Sales" || l.Account?.AccountNumber.StartsWith("5") == true || l.Account?.AccountNumber.StartsWith("6") == true)
                                    .Sum(l => Math.Abs(l.VatAmount));
 
         // 3. Create Submission Record
