@@ -170,6 +170,7 @@ namespace Talnomex.Backend.Data
             // This list is filled before anything is saved. If the suspended-account check or the
             // first save throws, none of these rows reach the database.
             var auditLogs = new List<AuditLog>();
+            var addedAuditEntries = new List<(AuditLog Log, Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry Entry)>();
 
             foreach (var entry in entries)
             {
@@ -187,8 +188,8 @@ namespace Talnomex.Backend.Data
                 var pks = new Dictionary<string, object>();
                 // RecordId is the primary key serialised as JSON, which also handles composite
                 // keys. UserPermission, for example, gives {"UserId":...,"PermissionId":...}. For
-                // keys the store generates on insert, CurrentValue is read before the save, so it
-                // holds whatever value is assigned at that point.
+                // keys the store generates on insert, RecordId is set again from the saved key
+                // after the first save.
                 var keyMetadata = entry.Metadata.FindPrimaryKey();
                 if (keyMetadata != null)
                 {
@@ -264,6 +265,10 @@ namespace Talnomex.Backend.Data
                 };
 
                 auditLogs.Add(audit);
+                if (entry.State == EntityState.Added)
+                {
+                    addedAuditEntries.Add((audit, entry));
+                }
             }
 
             // Only newly added lines are checked. Editing or deleting existing lines on a
@@ -334,6 +339,20 @@ namespace Talnomex.Backend.Data
             // The return value counts only the business rows. Audit rows saved below are not
             // included.
             var result = await base.SaveChangesAsync(cancellationToken);
+
+            foreach (var (addedLog, addedEntry) in addedAuditEntries)
+            {
+                var savedKeys = new Dictionary<string, object>();
+                var savedKeyMetadata = addedEntry.Metadata.FindPrimaryKey();
+                if (savedKeyMetadata != null)
+                {
+                    foreach (var property in savedKeyMetadata.Properties)
+                    {
+                        savedKeys[property.Name] = addedEntry.Property(property.Name).CurrentValue;
+                    }
+                }
+                addedLog.RecordId = JsonSerializer.Serialize(savedKeys);
+            }
 
             // Write the actual audit log entries to DB AFTER successful save
             if (auditLogs.Any())
