@@ -58,14 +58,14 @@ namespace Talnomex.Backend.Migrations
                 name: "IX_WashbayParkingSlots_CompanyId_ReservationExpiresAt",
                 table: "WashbayParkingSlots",
                 columns: new[] { "CompanyId", "ReservationExpiresAt" },
-                filter: "[ReservationExpiresAt] IS NOT NULL");
+                filter: "\"ReservationExpiresAt\" IS NOT NULL");
 
             migrationBuilder.CreateIndex(
                 name: "IX_WashbayParkingSlots_OrderId",
                 table: "WashbayParkingSlots",
                 column: "OrderId",
                 unique: true,
-                filter: "[OrderId] IS NOT NULL");
+                filter: "\"OrderId\" IS NOT NULL");
         }
     }
 }
