@@ -258,8 +258,8 @@ namespace Talnomex.Backend.Models
         [MaxLength(50)]
         public string? EmployeeCode { get; set; } // Numeric PIN or biometric ID
 
-        // Companies Act 2008: Annual leave is based on a 5-day working week (21 working days/year)
-        public int AnnualLeaveEntitlement { get; set; } = 21;
+        // Companies Act 2008: Annual leave is based on a 5-day working week (15 working days/year)
+        public int AnnualLeaveEntitlement { get; set; } = 15;
 
         /// <summary>
         /// Four decimals so fractional accrued days carried over keep their precision.
