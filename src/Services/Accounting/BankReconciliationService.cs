@@ -159,6 +159,10 @@ namespace Talnomex.Backend.Services.Accounting
             var bankLines = await _context.CashBankTransactions
                 .Where(t => t.BankAccountId == recon.BankAccountId && t.IsPosted)
                 .ToListAsync();
+            // A bank line whose own journal is among these items is cleared through that journal only.
+            var itemLineIds = items.Select(i => i.JournalLineId).ToList();
+            var itemJournalIds = await _context.JournalLines.Where(jl => itemLineIds.Contains(jl.JournalLineId)).Select(jl => jl.JournalId).ToListAsync();
+            var availableBankLines = bankLines.Where(bl => bl.LinkedJournalId == null || !itemJournalIds.Contains(bl.LinkedJournalId.Value)).ToList();
 
             // Only items not yet cleared are tried, so lines already cleared by hand are neither
             // recounted nor changed.
@@ -173,9 +177,11 @@ namespace Talnomex.Backend.Services.Accounting
                 {
                     // Amounts are compared as absolute values, so the sign is ignored. The date
                     // window is 3 days either side of the journal date.
-                    debitCreditMatch = bankLines.Any(bl => 
+                    var bankMatch = availableBankLines.FirstOrDefault(bl => 
                         Math.Abs(bl.TotalAmount) == Math.Abs(item.Amount) && 
                         Math.Abs((bl.TransactionDate - item.Date).TotalDays) <= 3);
+                    debitCreditMatch = bankMatch != null;
+                    if (debitCreditMatch) availableBankLines.Remove(bankMatch);
                 }
 
                 if (match || debitCreditMatch)
