@@ -711,14 +711,21 @@ public class CashBankTransactionsController : ControllerBase
         input = filtered.ToString();
 
         // International Mixed Separator Normalization:
-        // If there are both commas and dots, drop the commas; a lone comma is treated as the decimal point
+        // If there are both commas and dots, the last one is the decimal point; a lone comma is the decimal point
+        // unless it repeats or is followed by three digits
         if (input.Contains(",") && input.Contains("."))
         {
-            input = input.Replace(",", "");
+            if (input.LastIndexOf(',') > input.LastIndexOf('.'))
+                input = input.Replace(".", "").Replace(",", ".");
+            else
+                input = input.Replace(",", "");
         }
         else if (input.Contains(",") && !input.Contains("."))
         {
-            input = input.Replace(",", ".");
+            if (input.Count(ch => ch == ',') > 1 || input.Length - input.LastIndexOf(',') - 1 == 3)
+                input = input.Replace(",", "");
+            else
+                input = input.Replace(",", ".");
         }
 
         if (decimal.TryParse(input, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out parsedAmount))

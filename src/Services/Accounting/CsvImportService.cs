@@ -281,7 +281,7 @@ namespace Talnomex.Backend.Services.Accounting
                         mappings.SupplierColumn = i;
                     else if (h.Contains("ref") || h.Contains("reference"))
                         mappings.ReferenceColumn = i;
-                    else if (h.Contains("gross") || h.Contains("total") || h.Contains("amount") || h == "total gross" || h == "gross amount")
+                    else if ((h.Contains("gross") || h.Contains("total") || h.Contains("amount") || h == "total gross" || h == "gross amount") && (h.Contains("incl") || !h.Contains("vat") && !h.Contains("tax")))
                         mappings.TotalGrossColumn = i;
                     else if (h.Contains("vat") || h.Contains("tax") || h.Contains("vat amount"))
                         mappings.TotalVatColumn = i;
@@ -343,9 +343,8 @@ namespace Talnomex.Backend.Services.Accounting
 
                     if (mappings.TransactionDateColumn.HasValue && mappings.TransactionDateColumn.Value < fields.Length)
                     {
-                        // The out argument is always assigned, so an unparseable date replaces the
-                        // Today default with DateTime.MinValue.
-                        TryParseDate(fields[mappings.TransactionDateColumn.Value], mappings.DateFormat, out txDate);
+                        // An unparseable date keeps the Today default.
+                        if (TryParseDate(fields[mappings.TransactionDateColumn.Value], mappings.DateFormat, out var parsedTxDate)) txDate = parsedTxDate;
                     }
 
                     if (mappings.AmountColumn.HasValue && mappings.AmountColumn.Value < fields.Length)
@@ -443,7 +442,7 @@ namespace Talnomex.Backend.Services.Accounting
 
                     if (mappings.InvoiceDateColumn.HasValue && mappings.InvoiceDateColumn.Value < fields.Length)
                     {
-                        TryParseDate(fields[mappings.InvoiceDateColumn.Value], mappings.DateFormat, out invoiceDate);
+                        if (TryParseDate(fields[mappings.InvoiceDateColumn.Value], mappings.DateFormat, out var parsedInvoiceDate)) invoiceDate = parsedInvoiceDate;
                     }
 
                     if (mappings.SupplierColumn.HasValue && mappings.SupplierColumn.Value < fields.Length)
@@ -647,11 +646,17 @@ namespace Talnomex.Backend.Services.Accounting
             // Remove thousands separators
             if (input.Contains(",") && input.Contains("."))
             {
-                input = input.Replace(",", "");
+                if (input.LastIndexOf(',') > input.LastIndexOf('.'))
+                    input = input.Replace(".", "").Replace(",", ".");
+                else
+                    input = input.Replace(",", "");
             }
             else if (input.Contains(",") && !input.Contains("."))
             {
-                input = input.Replace(",", ".");
+                if (input.Count(ch => ch == ',') > 1 || input.Length - input.LastIndexOf(',') - 1 == 3)
+                    input = input.Replace(",", "");
+                else
+                    input = input.Replace(",", ".");
             }
 
             if (decimal.TryParse(input, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out parsedAmount))
