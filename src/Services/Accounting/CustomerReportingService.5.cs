@@ -186,7 +186,7 @@ namespace Talnomex.Backend.Services.Accounting
                 else if (!l.IsFxAdjustment && allocationsBySourceLine.TryGetValue(l.JournalLineId, out var sourceAllocations) && sourceAllocations.Any())
                 {
                     // If this opening credit was drawn down during the reporting period
-                    if (sourceAllocations.Any(a => a.DateAllocated <= end))
+                    if (sourceAllocations.Any(a => a.DateAllocated >= start && a.DateAllocated <= end))
                     {
                         includedLineIds.Add(l.JournalLineId);
                     }
