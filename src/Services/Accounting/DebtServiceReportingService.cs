@@ -50,16 +50,17 @@ namespace Talnomex.Backend.Services.Accounting
                 var catName = row.CategoryName.ToLowerInvariant();
                 var catAmt = row.CategoryTotalCurrent;
 
-                // Order matters: revenue keywords are tested first, so a category containing both
-                // "sales" and "cost of sale" counts as revenue, not cost of sales. Revenue keeps
+                // Categories naming a cost or tax are kept out of revenue, so "cost of sales"
+                // counts as cost of sales. Revenue keeps
                 // its sign, while the other buckets take Math.Abs.
-                if (catName.Contains("revenue") || catName.Contains("income") ||
-                    catName.Contains("sales") || catName.Contains("turnover"))
+                if ((catName.Contains("revenue") || catName.Contains("income") ||
+                     catName.Contains("sales") || catName.Contains("turnover")) &&
+                    !catName.Contains("cost") && !catName.Contains("tax"))
                 {
                     totalRevenue += catAmt;
                 }
                 else if (catName.Contains("cost of sale") || catName.Contains("cost of good") ||
-                         catName.Contains("cos") || catName.Contains("direct cost"))
+                         catName.Split(' ').Contains("cos") || catName.Contains("direct cost"))
                 {
                     // Math.Abs makes each expense category count as a deduction whatever sign the
                     // P&L row uses, so a credit balance in an expense category still lowers
@@ -427,8 +428,9 @@ namespace Talnomex.Backend.Services.Accounting
                 }
 
                 var pPnl = await _glReportingService.GetProfitLossAsync(p.FinancialPeriodId);
-                var pRev = pPnl.Where(c => c.CategoryName.ToLower().Contains("revenue") || c.CategoryName.ToLower().Contains("income") ||
-                                           c.CategoryName.ToLower().Contains("sales") || c.CategoryName.ToLower().Contains("turnover"))
+                var pRev = pPnl.Where(c => (c.CategoryName.ToLower().Contains("revenue") || c.CategoryName.ToLower().Contains("income") ||
+                                           c.CategoryName.ToLower().Contains("sales") || c.CategoryName.ToLower().Contains("turnover")) &&
+                                           !c.CategoryName.ToLower().Contains("cost"))
                               .Sum(c => c.CategoryTotalCurrent);
                 
                 // Prior periods match any category containing "cost", wider than the current
@@ -439,7 +441,7 @@ namespace Talnomex.Backend.Services.Accounting
                 
                 // Categories counted as cost of sales are left out of this sum, so each category
                 // lands in only one bucket. A category naming both revenue and cost (e.g. "Cost of
-                // Revenue") is summed as revenue and also as cost.
+                // Revenue") is summed as cost only.
                 var pOpExOther = pPnl.Where(c => !c.CategoryName.ToLower().Contains("revenue") && !c.CategoryName.ToLower().Contains("income") &&
                                                  !c.CategoryName.ToLower().Contains("sales") && !c.CategoryName.ToLower().Contains("turnover") &&
                                                  !c.CategoryName.ToLower().Contains("cost") && !c.CategoryName.ToLower().Contains("cos"))
