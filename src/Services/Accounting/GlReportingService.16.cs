@@ -283,7 +283,7 @@ public partial class GlReportingService
             else
             {
                 cashQuery = cashQuery.Where(b => b.TransactionDate >= period.StartDate && 
-                                                 b.TransactionDate <= period.EndDate);
+                                                 b.TransactionDate <= end);
             }
         }
         else
