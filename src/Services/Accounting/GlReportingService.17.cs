@@ -4,7 +4,7 @@ using Talnomex.Backend.Models.Dtos;
 
 namespace Talnomex.Backend.Services.Accounting;
 
-public class GlReportingService(ApplicationDbContext context)
+public partial class GlReportingService(ApplicationDbContext context)
 {
     public async Task<List<TrialBalanceRow>> GetTrialBalanceAsync(Guid[] periodIds, bool suppressZero)
     {
