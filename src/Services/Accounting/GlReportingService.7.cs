@@ -16,9 +16,9 @@ public partial class GlReportingService
     {
         var accounts = await _context.ChartOfAccounts.Where(a => !a.IsGroup).OrderBy(a => a.AccountNumber).ToListAsync();
         // A line counts only if it is posted, its journal date falls in [start, end], and its
-        // financial period also starts in that range. Journals without a period are left out.
+        // financial period starts no later than end. Journals without a period are left out.
         var txns = await _context.JournalLines.Include(l => l.Journal).ThenInclude(j => j.FinancialPeriod)
-            .Where(l => l.Journal.IsPosted && l.Journal.FinancialPeriod != null && l.Journal.FinancialPeriod.StartDate >= start && l.Journal.FinancialPeriod.StartDate <= end && l.Journal.JournalDate >= start && l.Journal.JournalDate <= end)
+            .Where(l => l.Journal.IsPosted && l.Journal.FinancialPeriod != null && l.Journal.FinancialPeriod.StartDate <= end && l.Journal.JournalDate >= start && l.Journal.JournalDate <= end)
             .OrderBy(l => l.Journal.JournalDate).ThenBy(l => l.Journal.CreatedAt).ToListAsync();
 
         // The opening balance uses the same rules with both dates before start, summed as debit
@@ -58,11 +58,13 @@ public partial class GlReportingService
             {
                 var journalIds = accountTxns.Select(l => l.JournalId).Distinct().ToList();
                 // Builds a map from linked journal to bank text for this account's journals.
-                // ToDictionaryAsync throws if two bank transactions link to the same journal.
-                var bankDescs = await _context.CashBankTransactions
+                // When several bank transactions link to the same journal, the first one's text is used.
+                var bankDescs = (await _context.CashBankTransactions
                     .Where(t => t.LinkedJournalId != null && journalIds.Contains(t.LinkedJournalId.Value) &&
                                 !string.IsNullOrEmpty(t.BankDescription) && t.BankDescription != "CSV-IMPORT")
-                    .ToDictionaryAsync(t => t.LinkedJournalId!.Value, t => t.BankDescription!);
+                    .ToListAsync())
+                    .GroupBy(t => t.LinkedJournalId!.Value)
+                    .ToDictionary(g => g.Key, g => g.First().BankDescription!);
 
                 foreach (var txn in accountTxns)
                 {
@@ -123,7 +125,7 @@ public partial class GlReportingService
         var query = _context.JournalLines
             .Include(l => l.Journal)
             .ThenInclude(j => j.FinancialPeriod)
-            .Where(l => l.Journal.IsPosted && l.Journal.FinancialPeriod != null && l.Journal.FinancialPeriod.StartDate >= start && l.Journal.FinancialPeriod.StartDate <= end && l.Journal.JournalDate >= start && l.Journal.JournalDate <= end);
+            .Where(l => l.Journal.IsPosted && l.Journal.FinancialPeriod != null && l.Journal.FinancialPeriod.StartDate <= end && l.Journal.JournalDate >= start && l.Journal.JournalDate <= end);
 
         if (accountId.HasValue)
         {
@@ -147,9 +149,11 @@ public partial class GlReportingService
         }
 
         var journalIds = lines.Select(l => l.JournalId).Distinct().ToList();
-        var bankTxns = await _context.CashBankTransactions
+        var bankTxns = (await _context.CashBankTransactions
             .Where(t => t.LinkedJournalId != null && journalIds.Contains(t.LinkedJournalId.Value) && !string.IsNullOrEmpty(t.BankDescription) && t.BankDescription != "CSV-IMPORT")
-            .ToDictionaryAsync(t => t.LinkedJournalId!.Value, t => t.BankDescription!);
+            .ToListAsync())
+            .GroupBy(t => t.LinkedJournalId!.Value)
+            .ToDictionary(g => g.Key, g => g.First().BankDescription!);
 
         var detailedLines = new List<GlDetailLine>();
         foreach (var l in lines)
