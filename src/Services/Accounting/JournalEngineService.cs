@@ -131,19 +131,19 @@ namespace Talnomex.Backend.Services.Accounting
             if (!tx.IsForeignCurrency)
             {
                 if (tx.TotalNet > 0)
-                    header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = tx.TotalNet, Credit = 0, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(tx.ProductCode) ? tx.ProductCode : "Product")} {tx.Reference}" });
+                    header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = 0, Credit = tx.TotalNet, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(tx.ProductCode) ? tx.ProductCode : "Product")} {tx.Reference}" });
                 else if (tx.TotalNet < 0)
-                    header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = 0, Credit = Math.Abs(tx.TotalNet), Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(tx.ProductCode) ? tx.ProductCode : "Product")} Reversal {tx.Reference}" });
+                    header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = Math.Abs(tx.TotalNet), Credit = 0, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(tx.ProductCode) ? tx.ProductCode : "Product")} Reversal {tx.Reference}" });
 
                 if (tx.TotalVat > 0)
                     header.Lines.Add(new JournalEntry { AccountCode = "2200", Debit = 0, Credit = tx.TotalVat, Status = TransactionStatus.Allocated, Description = $"Output VAT {tx.Reference}" });
                 else if (tx.TotalVat < 0)
                     header.Lines.Add(new JournalEntry { AccountCode = "2200", Debit = Math.Abs(tx.TotalVat), Credit = 0, Status = TransactionStatus.Allocated, Description = $"Output VAT Reversal {tx.Reference}" });
 
-                // A non-zero GrossAnomalyAmount replaces the receivable gross line. The anomaly
+                // A non-zero GrossAnomalyAmount adds to the receivable gross line. The anomaly
                 // amount goes to 1100 as Matched and is offset to 8300 (shortfall) or 8400
-                // (surplus). The full-gross Open line is then not written, so only one of the two
-                // receivable forms appears.
+                // (surplus). The full-gross Open line is still written, so both receivable forms
+                // can appear.
                 var anomalyAmt = tx.GrossAnomalyAmount;
                 if (anomalyAmt > 0)
                 {
@@ -155,22 +155,21 @@ namespace Talnomex.Backend.Services.Accounting
                     header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = Math.Abs(anomalyAmt), Credit = 0, Status = TransactionStatus.Matched, Description = $"{acDescPrefix} Credit/Adjustment Ref {tx.Reference}" });
                     header.Lines.Add(new JournalEntry { AccountCode = "8400", Debit = 0, Credit = Math.Abs(anomalyAmt), Status = TransactionStatus.Allocated, Description = "GST Surplus" });
                 }
-                else
                 {
-                    // With no anomaly the receivable carries the full gross as Open, so later
+                    // The receivable always carries the full gross as Open, so later
                     // allocation can match it.
                     if (tx.TotalGross > 0)
-                        header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = 0, Credit = tx.TotalGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} {tx.Reference}" });
+                        header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = tx.TotalGross, Credit = 0, Status = TransactionStatus.Open, Description = $"{acDescPrefix} {tx.Reference}" });
                     else if (tx.TotalGross < 0)
-                        header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = Math.Abs(tx.TotalGross), Credit = 0, Status = TransactionStatus.Open, Description = $"{acDescPrefix} Credit/Adjustment {tx.Reference}" });
+                        header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = 0, Credit = Math.Abs(tx.TotalGross), Status = TransactionStatus.Open, Description = $"{acDescPrefix} Credit/Adjustment {tx.Reference}" });
                 }
             }
             else
             {
                 // In foreign currency each line's net and VAT is converted and rounded to 2 places
-                // on its own. The receivable uses the header gross, converted once. The sum of
-                // each line's rounding gap is collected in totalAdjustmentGroup and posted to
-                // 5201.
+                // on its own. The receivable uses the header gross, converted once. The gap
+                // between that and the summed converted net and VAT is collected in
+                // totalAdjustmentGroup and posted to 5201.
                 decimal totalForeignGross = tx.TotalGross;
                 decimal totalAdjustmentGroup = 0;
                 decimal baseGrossBalance = Math.Round(tx.TotalGross * tx.ExchangeRate, 2);
@@ -185,17 +184,16 @@ namespace Talnomex.Backend.Services.Accounting
                         // 0.01 becomes 0.005 and rounds to 0.00, VAT 0.01 gives 0.00, gross 0.02
                         // gives 0.01. That leaves 0.01 for the adjustment.
                         decimal lineBaseGross = Math.Round(line.GrossAmount * tx.ExchangeRate, 2);
-                        // The gap is measured per line (converted gross minus converted net plus
-                        // VAT), not against the header gross. If the header gross differs from the
-                        // sum of the line grosses, that difference is not caught here.
-                        totalAdjustmentGroup += (lineBaseGross - (lineBaseNet + lineBaseVat));
+                        // Each line's converted net plus VAT is taken off here; the converted
+                        // header gross is added after the loop.
+                        totalAdjustmentGroup -= (lineBaseNet + lineBaseVat);
 
                         // ForeignAmount keeps the signed document-currency amount, while Debit and
                         // Credit hold the absolute converted amount.
                         if (line.NetAmount > 0)
-                            header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = lineBaseNet, Credit = 0, ForeignAmount = line.NetAmount, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(line.ProductCode) ? line.ProductCode : "Product")} {tx.Reference}" });
+                            header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = 0, Credit = lineBaseNet, ForeignAmount = line.NetAmount, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(line.ProductCode) ? line.ProductCode : "Product")} {tx.Reference}" });
                         else if (line.NetAmount < 0)
-                            header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = 0, Credit = Math.Abs(lineBaseNet), ForeignAmount = line.NetAmount, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(line.ProductCode) ? line.ProductCode : "Product")} Reversal {tx.Reference}" });
+                            header.Lines.Add(new JournalEntry { AccountCode = "4000", Debit = Math.Abs(lineBaseNet), Credit = 0, ForeignAmount = line.NetAmount, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(line.ProductCode) ? line.ProductCode : "Product")} Reversal {tx.Reference}" });
 
                         if (line.VatAmount > 0)
                             header.Lines.Add(new JournalEntry { AccountCode = "2200", Debit = 0, Credit = lineBaseVat, ForeignAmount = line.VatAmount, Status = TransactionStatus.Allocated, Description = $"Output VAT {tx.Reference}" });
@@ -204,17 +202,19 @@ namespace Talnomex.Backend.Services.Accounting
                     }
                 }
 
+                totalAdjustmentGroup += baseGrossBalance;
+
                 if (totalForeignGross > 0)
-                    header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = 0, Credit = baseGrossBalance, ForeignAmount = totalForeignGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} {tx.Reference}" });
+                    header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = baseGrossBalance, Credit = 0, ForeignAmount = totalForeignGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} {tx.Reference}" });
                 else if (totalForeignGross < 0)
-                    header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = Math.Abs(baseGrossBalance), Credit = 0, ForeignAmount = totalForeignGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} Credit/Adjustment {tx.Reference}" });
+                    header.Lines.Add(new JournalEntry { AccountCode = "1100", Debit = 0, Credit = Math.Abs(baseGrossBalance), ForeignAmount = totalForeignGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} Credit/Adjustment {tx.Reference}" });
 
                 // The adjustment line has ForeignAmount 0 because it exists only in the home
                 // currency.
                 if (totalAdjustmentGroup > 0)
-                    header.Lines.Add(new JournalEntry { AccountCode = "5201", Debit = totalAdjustmentGroup, Credit = 0, ForeignAmount = 0, Status = TransactionStatus.Allocated, Description = $"Rounding/Forex Adjustment {tx.Reference}" });
+                    header.Lines.Add(new JournalEntry { AccountCode = "5201", Debit = 0, Credit = totalAdjustmentGroup, ForeignAmount = 0, Status = TransactionStatus.Allocated, Description = $"Rounding/Forex Adjustment {tx.Reference}" });
                 else if (totalAdjustmentGroup < 0)
-                    header.Lines.Add(new JournalEntry { AccountCode = "5201", Debit = 0, Credit = Math.Abs(totalAdjustmentGroup), ForeignAmount = 0, Status = TransactionStatus.Allocated, Description = $"Rounding/Forex Adjustment {tx.Reference}" });
+                    header.Lines.Add(new JournalEntry { AccountCode = "5201", Debit = Math.Abs(totalAdjustmentGroup), Credit = 0, ForeignAmount = 0, Status = TransactionStatus.Allocated, Description = $"Rounding/Forex Adjustment {tx.Reference}" });
             }
 
             // The journal is stored before VAT is accounted for. If the VAT step throws, the
@@ -307,7 +307,7 @@ namespace Talnomex.Backend.Services.Accounting
                     header.Lines.Add(new JournalEntry { AccountCode = "1400", Debit = 0, Credit = Math.Abs(tx.TotalVat), Status = TransactionStatus.Allocated, Description = $"Input VAT Reversal {tx.Reference}" });
 
                 // A non-zero GrossAnomalyAmount posts to the payable as Matched with an 8300 or
-                // 8400 offset, instead of the full-gross Open payable line.
+                // 8400 offset, in addition to the full-gross Open payable line.
                 var anomalyAmt = tx.GrossAnomalyAmount;
                 if (anomalyAmt > 0)
                 {
@@ -319,7 +319,6 @@ namespace Talnomex.Backend.Services.Accounting
                     header.Lines.Add(new JournalEntry { AccountCode = "2000", Debit = Math.Abs(anomalyAmt), Credit = 0, Status = TransactionStatus.Matched, Description = $"{acDescPrefix} Credit/Adjustment Ref {tx.Reference}" });
                     header.Lines.Add(new JournalEntry { AccountCode = "8400", Debit = 0, Credit = Math.Abs(anomalyAmt), Status = TransactionStatus.Allocated, Description = "GST Surplus" });
                 }
-                else
                 {
                     if (tx.TotalGross > 0)
                         header.Lines.Add(new JournalEntry { AccountCode = "2000", Debit = 0, Credit = tx.TotalGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} {tx.Reference}" });
@@ -342,7 +341,7 @@ namespace Talnomex.Backend.Services.Accounting
                         decimal lineBaseNet = Math.Round(line.NetAmount * tx.ExchangeRate, 2);
                         decimal lineBaseVat = Math.Round(line.VatAmount * tx.ExchangeRate, 2);
                         decimal lineBaseGross = Math.Round(line.GrossAmount * tx.ExchangeRate, 2);
-                        totalAdjustmentGroup += (lineBaseGross - (lineBaseNet + lineBaseVat));
+                        totalAdjustmentGroup -= (lineBaseNet + lineBaseVat);
 
                         if (line.NetAmount > 0)
                             header.Lines.Add(new JournalEntry { AccountCode = "5000", Debit = lineBaseNet, Credit = 0, ForeignAmount = line.NetAmount, Status = TransactionStatus.Allocated, Description = $"{(!string.IsNullOrWhiteSpace(line.ProductCode) ? line.ProductCode : "Product")} {tx.Reference}" });
@@ -355,6 +354,8 @@ namespace Talnomex.Backend.Services.Accounting
                             header.Lines.Add(new JournalEntry { AccountCode = "1400", Debit = 0, Credit = Math.Abs(lineBaseVat), ForeignAmount = line.VatAmount, Status = TransactionStatus.Allocated, Description = $"Input VAT Reversal {tx.Reference}" });
                     }
                 }
+
+                totalAdjustmentGroup += baseGrossBalance;
 
                 if (totalForeignGross > 0)
                     header.Lines.Add(new JournalEntry { AccountCode = "2000", Debit = 0, Credit = baseGrossBalance, ForeignAmount = totalForeignGross, Status = TransactionStatus.Open, Description = $"{acDescPrefix} {tx.Reference}" });
