@@ -160,7 +160,7 @@ public partial class PdfService : IPdfService
                         // no stored billing HTML.
                         html = string.Empty;
                     }
-                    else if (isInvoice && (ecFromStore - 0.15m >= -ecEps || ecFromStore >= -ecEps))
+                    else if (isInvoice && doc.IsEcTransaction && (ecFromStore - 0.15m >= -ecEps || ecFromStore >= -ecEps))
                     {
                         // The percentage base is the EC amount plus each line's local amount net
                         // of discount. Lines whose net is zero or negative are left out.
@@ -258,7 +258,7 @@ public partial class PdfService : IPdfService
                                 // the narrower width.
                                 if (vat) columns.RelativeColumn(vat && zeroVat ? 1.6f : 2); // VAT Rate
                                 columns.RelativeColumn(1.6f);            // Qty/Hrs (compact heading
-                                columns.RelativeColumn(1.7f);            //  "Delivered Openings")
+                                                                         //  "Delivered Openings")
                                 columns.RelativeColumn(2);               // Amount (single money column)
                             }
                             else
@@ -390,10 +390,8 @@ public partial class PdfService : IPdfService
                             var spanCols = (isReceipt ? 0 : (showBin ? 1 : 0)) + 1
                                 + (isReceipt ? 0 : (disc ? 1 : 0))
                                 + (vat ? 1 : 0)
-                                + (isReceipt ? 2 : 3) + (!isReceipt && labour ? 1 : 0)
-                                - (isReceipt ? 1 : 0);
-                            // ColumnSpan takes a uint. The sum above is never negative because the
-                            // receipt branch adds 2 before subtracting 1.
+                                + (isReceipt ? 2 : 3) + (!isReceipt && labour ? 1 : 0);
+                            // ColumnSpan takes a uint. The sum above is never negative.
                             table.Cell().ColumnSpan((uint)spanCols).Element(SpacerCell)
                                 .BorderTop(0.8f).BorderColor(Colors.Grey.Darken1);
                         }
@@ -429,9 +427,9 @@ public partial class PdfService : IPdfService
                             // Foreign.
                             var extraCols = (showBin ? 1 : 0) + (disc ? 1 : 0)
                                 + (vat ? 1 : 0)
-                                + (isReceipt ? 1 : 2) + (!isReceipt && labour ? 1 : 0);
+                                + 1 + (!isReceipt && labour ? 1 : 0);
                             // On receipts this recomputed value replaces the general sum.
-                            if (isReceipt) extraCols = (vat ? 2 : 1) + 1; // vat col + qty col
+                            if (isReceipt) extraCols = (vat ? 2 : 1); // description col + vat col
                             if (extraCols > 0)
                                 table.Cell().ColumnSpan((uint)extraCols).Element(TotalCell).Text("");
                         }
@@ -516,8 +514,8 @@ public partial class PdfService : IPdfService
                             }
                             else if (ec2025Label is not null)
                             {
-                                // This span is the fixed number 7, not the computed column count.
-                                table.Cell().ColumnSpan(7).Element(TotalCell).Text(ec2025Label)
+                                // This span is the computed column count, so the label covers the full width.
+                                table.Cell().ColumnSpan((uint)((showBin ? 1 : 0) + (disc ? 1 : 0) + (vat ? 1 : 0) + (labour ? 1 : 0) + 4)).Element(TotalCell).Text(ec2025Label)
                                     .FontColor(Colors.Grey.Darken1).Italic().FontSize(8);
                             }
                             else
@@ -576,10 +574,10 @@ public partial class PdfService : IPdfService
                             var totalCellFn = isReceipt ? TotalCell : TotalCellBold;
                             var totalValueFn = isReceipt ? TotalValueCell : TotalValueCellBold;
                             var spanCols = isReceipt
-                                ? (vat ? 2 : 1) + 1
+                                ? (vat ? 2 : 1)
                                 : ((showBin ? 1 : 0) + (disc ? 1 : 0)
                                     + (vat ? 1 : 0)
-                                    + 2 + (labour ? 1 : 0));
+                                    + 1 + (labour ? 1 : 0));
                             if (spanCols > 0)
                                 table.Cell().ColumnSpan((uint)spanCols)
                                     .Element(totalCellFn).Text("");
@@ -922,9 +920,10 @@ public partial class PdfService : IPdfService
                             rowIdx++;
                         }
 
-                        // The spacer spans Description plus the optional Disc% and VAT columns,
-                        // leaving Local and Foreign for the totals.
-                        table.Cell().ColumnSpan((uint)((disc ? 1 : 0) + (vat ? 1 : 0)) + 1).Element(c => c.BorderTop(0.8f).BorderColor(Colors.Grey.Darken1).Background(Colors.Grey.Lighten5).PaddingVertical(4).PaddingHorizontal(6)).Text("");
+                        // The spacer spans one column per optional Disc% and VAT column, leaving
+                        // the last three columns for the label, Local and Foreign.
+                        if (disc || vat)
+                            table.Cell().ColumnSpan((uint)((disc ? 1 : 0) + (vat ? 1 : 0))).Element(c => c.BorderTop(0.8f).BorderColor(Colors.Grey.Darken1).Background(Colors.Grey.Lighten5).PaddingVertical(4).PaddingHorizontal(6)).Text("");
 
                         static IContainer TotalLabelCell(IContainer c) =>
                             c.Background(Colors.Grey.Lighten5).PaddingVertical(4).PaddingLeft(6).PaddingRight(1).AlignRight();
@@ -942,7 +941,8 @@ public partial class PdfService : IPdfService
 
                         // This filler uses the same span as the spacer, so the Total label and
                         // values sit in the same columns as Sub-Total and VAT.
-                        table.Cell().ColumnSpan((uint)((disc ? 1 : 0) + (vat ? 1 : 0)) + 1).Element(c => c.Background(Colors.Grey.Lighten3).PaddingVertical(5).PaddingHorizontal(6)).Text("");
+                        if (disc || vat)
+                            table.Cell().ColumnSpan((uint)((disc ? 1 : 0) + (vat ? 1 : 0))).Element(c => c.Background(Colors.Grey.Lighten3).PaddingVertical(5).PaddingHorizontal(6)).Text("");
 
                         table.Cell().Element(c => c.Background(Colors.Grey.Lighten3).PaddingVertical(5).PaddingLeft(6).PaddingRight(1).AlignRight()).Text("Total:").SemiBold();
                         // Missing totals print as 0.00, not blank.
