@@ -131,10 +131,10 @@ namespace Talnomex.Backend.Services.Accounting
                     // the current slip. It is then the instalment minus that amount, and can be
                     // negative if the instalment is smaller.
                     var totalFuturePending = holiday > 0 ? (instalment - holiday) : 0m; 
-                    // Closing balance is the ledger total plus the stored outstanding amount,
-                    // never more than the principal. With a principal of 5,000, 1,200 repaid and
-                    // 3,800 outstanding, the result is 5,000.
-                    var closingBalance = Math.Min(loan.LoanAmount, totalRepaidLedger + loan.AmountOutstanding);
+                    // Closing balance is the stored outstanding amount, never more than the
+                    // principal. With a principal of 5,000, 1,200 repaid and 3,800 outstanding,
+                    // the result is 3,800.
+                    var closingBalance = Math.Min(loan.LoanAmount, loan.AmountOutstanding);
 
                     var repayComments = new List<string>();
                     // The parts are joined with "; " into one comment string.
@@ -270,15 +270,15 @@ namespace Talnomex.Backend.Services.Accounting
 
             var empIds = employees.Select(e => e.PayrollEmployeeId).ToList();
             // Slips are chosen by period end date within the year, so a period that starts before
-            // 1 March but ends inside the year is included. EndDate holds a time part, so a time
-            // after midnight on the last day is excluded.
+            // 1 March but ends inside the year is included. EndDate holds a time part, so the
+            // upper bound is the start of the day after the last day.
             var allSlips = await _db.Payslips
                 .AsNoTracking()
                 .Include(p => p.Lines)
                 .Include(p => p.PayrollPeriod).ThenInclude(pp => pp.PayrollBatch)
                 .Where(p => empIds.Contains(p.PayrollEmployeeId) &&
                              p.PayrollPeriod.EndDate >= taxYearStart &&
-                             p.PayrollPeriod.EndDate <= taxYearEnd)
+                             p.PayrollPeriod.EndDate < taxYearEnd.AddDays(1))
                 .ToListAsync();
 
             // The PDF is written into this stream and copied out with ToArray before the stream is
@@ -299,7 +299,7 @@ namespace Talnomex.Backend.Services.Accounting
                         {
                             row.RelativeItem().Column(col =>
                             {
-                                col.Item().Text(company.CompanyName).FontSize(12).SemiBold();
+                                col.Item().Text(company?.CompanyName ?? "Company Name").FontSize(12).SemiBold();
                                 col.Item().Text("YEAR TO DATE DETAIL REPORT").FontSize(9).FontColor(Colors.Blue.Medium).SemiBold();
                             });
 
@@ -378,7 +378,6 @@ namespace Talnomex.Backend.Services.Accounting
                                         table.Cell().Element(RowStyle).AlignRight().Text($"{GetLineValue(slip, "407"):N2}");
                                         table.Cell().Element(RowStyle).AlignRight().Text($"{GetLineValue(slip, "408"):N2}");
                                         table.Cell().Element(RowStyle).AlignRight().Text($"{GetLineValue(slip, "409"):N2}");
-                                        table.Cell().Element(RowStyle).AlignRight().Text($"{GetLineValue(slip, "410"):N2}");
 
                                         // Calculate Other Deductions as Total - (standard deduction columns)
                                         var totalDed = slip.TotalDeductions;
@@ -390,7 +389,7 @@ namespace Talnomex.Backend.Services.Accounting
                                             GetLineValue(slip, "407") +
                                             GetLineValue(slip, "408") +
                                             GetLineValue(slip, "409") +
-                                            GetLineValue(slip, "410"));
+                                            GetLineValue(slip, "800"));
 
                                         // Results below one cent, including negatives, are shown
                                         // as zero so rounding noise does not appear.
@@ -411,7 +410,6 @@ namespace Talnomex.Backend.Services.Accounting
                                     table.Cell().Element(FooterStyle).AlignRight().Text($"{empSlips.Sum(s => GetLineValue(s, "407")):N2}").SemiBold();
                                     table.Cell().Element(FooterStyle).AlignRight().Text($"{empSlips.Sum(s => GetLineValue(s, "408")):N2}").SemiBold();
                                     table.Cell().Element(FooterStyle).AlignRight().Text($"{empSlips.Sum(s => GetLineValue(s, "409")):N2}").SemiBold();
-                                    table.Cell().Element(FooterStyle).AlignRight().Text($"{empSlips.Sum(s => GetLineValue(s, "410")):N2}").SemiBold();
 
                                     // The yearly figure is worked out from the summed totals, not
                                     // from the clamped per-slip values. It can differ from adding
@@ -419,7 +417,7 @@ namespace Talnomex.Backend.Services.Accounting
                                     var ytdOtherDed = empSlips.Sum(s => s.TotalDeductions) - empSlips.Sum(s =>
                                         GetLineValue(s, "403") + GetLineValue(s, "404") +
                                         GetLineValue(s, "407") + GetLineValue(s, "408") +
-                                        GetLineValue(s, "409") + GetLineValue(s, "410"));
+                                        GetLineValue(s, "409") + GetLineValue(s, "800"));
                                     if (ytdOtherDed < 0.01m) ytdOtherDed = 0;
 
                                     table.Cell().Element(FooterStyle).AlignRight().Text($"{empSlips.Sum(s => GetLineValue(s, "800")):N2}").SemiBold();
