@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
@@ -89,10 +90,9 @@ namespace Talnomex.Backend.Services.Accounting
 
                                 // Metrics Header
                                 table.Cell().Element(HeaderStyle).Text("Metric Category");
-                                // The labels are fixed to a March start, while the cells use
-                                // taxYearStart.AddMonths(i), so the labels only line up when the
-                                // financial year starts in March.
-                                string[] fyMonths = { "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec", "Jan", "Feb" };
+                                // The labels follow taxYearStart.AddMonths(i), the same months
+                                // the cells use, so they line up for any start month.
+                                string[] fyMonths = Enumerable.Range(0, 12).Select(i => taxYearStart.AddMonths(i).ToString("MMM", CultureInfo.InvariantCulture)).ToArray();
                                 foreach (var m in fyMonths) table.Cell().Element(HeaderStyle).AlignRight().Text(m);
                                 table.Cell().Element(HeaderStyle).AlignRight().Text("YTD Total");
 
@@ -206,9 +206,9 @@ namespace Talnomex.Backend.Services.Accounting
 
                                 // Data Header
                                 table.Cell().Element(ColHeaderStyle).Text("Data Category");
-                                // Same fixed March-to-February labels as the other report, so the
+                                // Same start-month-based labels as the other report, so the
                                 // same alignment rule holds.
-                                string[] fyMonths = { "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec", "Jan", "Feb" };
+                                string[] fyMonths = Enumerable.Range(0, 12).Select(i => taxYearStart.AddMonths(i).ToString("MMM", CultureInfo.InvariantCulture)).ToArray();
                                 foreach (var m in fyMonths) table.Cell().Element(ColHeaderStyle).AlignRight().Text(m);
                                 table.Cell().Element(ColHeaderStyle).AlignRight().Text("YTD Total");
 
