@@ -139,10 +139,10 @@ namespace Talnomex.Backend.Services.Accounting
             // divisions below never divide by zero. Example: a stored rate of 0 gives 1.0000, so
             // foreign amounts are shown unchanged.
             decimal exRate = doc.ExchangeRate <= 0.0001m ? 1.0000m : doc.ExchangeRate;
-            // Home documents show GrossAmount, and foreign documents show Amount. This one value
-            // feeds the receipt table, the footer totals and the amount in words, so changing it
-            // changes all three.
-            decimal displayGross = isHome ? doc.GrossAmount : doc.Amount;
+            // Home documents show GrossAmount, and foreign documents show Amount divided by the
+            // rate. This one value feeds the receipt table, the footer totals and the amount in
+            // words, so changing it changes all three.
+            decimal displayGross = isHome ? doc.GrossAmount : doc.Amount / exRate;
 
             // Fetch allocations clean from the database
             var receiptSettlements = new List<(string InvoiceNo, DateTime InvoiceDate, decimal Applied, decimal Rate)>();
@@ -182,7 +182,7 @@ namespace Talnomex.Backend.Services.Accounting
                         FacNumber = doc.Fac,
                         GrossAmount = isHome ? doc.GrossAmount : doc.Amount,
                         Amount = isHome ? doc.Amount : doc.Amount,  // In legacy backend configurations, Amount is always written in Home Currency (ZMW/ZAR)
-                        AllocatedAmount = isHome ? doc.Amount : doc.ForeignAmount
+                        AllocatedAmount = isHome ? doc.Amount : doc.Amount
                     });
                 }
 
@@ -440,9 +440,9 @@ namespace Talnomex.Backend.Services.Accounting
                                 if (lines.Count == 0)
                                 {
                                     // Home documents split the summary into Amount plus Tax.
-                                    // Foreign documents fold Tax into the net figure and show zero
-                                    // VAT, so the row total equals Amount plus Tax in both cases.
-                                    var displayNet = isHome ? doc.Amount : (doc.Amount + doc.Tax);
+                                    // Foreign documents show displayGross as the net figure and
+                                    // zero VAT, matching the footer totals.
+                                    var displayNet = isHome ? doc.Amount : displayGross;
                                     var displayTax = isHome ? doc.Tax : 0m;
 
                                     table.Cell().Element(RStyle).Text("-");
@@ -538,10 +538,10 @@ namespace Talnomex.Backend.Services.Accounting
                                     }
                                     else
                                     {
-                                        // This must match the summary row above. Foreign documents
-                                        // show Amount plus Tax as the sub-total and zero VAT,
-                                        // while the grand total is always displayGross.
-                                        var displayNetTotal = isHome ? doc.Amount : (doc.Amount + doc.Tax);
+                                        // Foreign documents show the grand total as the sub-total
+                                        // and zero VAT, while the grand total is always
+                                        // displayGross.
+                                        var displayNetTotal = isHome ? doc.Amount : displayGross;
                                         var displayTaxAmount = isHome ? doc.Tax : 0.0m;
 
                                         taxCol.Item().Row(r =>
