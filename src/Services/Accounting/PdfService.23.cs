@@ -116,12 +116,12 @@ namespace Talnomex.Backend.Services.Accounting
             if (string.IsNullOrWhiteSpace(docCode)) docCode = "ZAR";
 
             // Quantized foreign currency totals
-            decimal displayGross = QuantizeCurrency(isHome ? doc.TotalGross : (doc.TotalGross * exRate));
+            decimal displayGross = QuantizeCurrency(isHome ? doc.TotalGross : (doc.TotalGross / exRate));
             // The material/labour and discount columns are only ever shown on foreign-currency
             // documents. A rand document with split prices still gets the single PRICE column.
             bool showMaterialLabour = !isHome && ((doc.Lines?.Any(l => l.ForeignMaterialPrice > 0m || l.ForeignLabourPrice > 0m || l.MaterialPrice > 0m || l.LabourPrice > 0m)) ?? false);
             bool hasDiscounts = !isHome && ((doc.Lines?.Any(l => l.DiscountPercent > 0m || l.ForeignDiscountAmount > 0m)) ?? false);
-            decimal displayNet = QuantizeCurrency(isHome ? doc.TotalNet : (doc.TotalNet * exRate));
+            decimal displayNet = QuantizeCurrency(isHome ? doc.TotalNet : (doc.TotalNet / exRate));
 
             // Normalise the VAT rate
             decimal vatRateDecimal = vatRatePercentage > 1m ? (vatRatePercentage / 100m) : vatRatePercentage;
