@@ -794,7 +794,7 @@ namespace Talnomex.Backend.Services.Accounting
                                 }
 
                                 // Only lines that are not fully allocated become rows. Fully
-                                // allocated source lines are left out of the table.
+                                // allocated source lines appear only as nested rows under targets.
                                 var rootLines = consolidatedLines.Values
                                     .Where(l => !l.IsNestedChild)
                                     .ToList();
@@ -970,6 +970,10 @@ namespace Talnomex.Backend.Services.Accounting
                                     foreach (var parentLine in rootLines)
                                     {
                                         RenderReconcilableLine(parentLine, false, "Invoice");
+                                        foreach (var childLine in parentLine.AllocatedChildren)
+                                        {
+                                            RenderReconcilableLine(childLine, true, parentLine.Line.Reference);
+                                        }
                                     }
 
                                     void BodyCell(IContainer c) => c.Padding(4);
