@@ -264,10 +264,11 @@ namespace Talnomex.Backend.Services.Accounting
                         // Using the dedicated AGING SUMMARY Ledger Box UI
                         bottomCol.Item().Border(0.5f).BorderColor(Color.FromHex("E2E8F0")).Table(agingTable =>
                         {
-                            // Six equal columns: the first holds the row label, so the five age
+                            // Seven equal columns: the first holds the row label, so the five age
                             // bands plus the total fill the other six header cells.
                             agingTable.ColumnsDefinition(c =>
                             {
+                                c.RelativeColumn(); // Label
                                 c.RelativeColumn(); // Current
                                 c.RelativeColumn(); // 30 Days
                                 c.RelativeColumn(); // 60 Days
@@ -280,8 +281,7 @@ namespace Talnomex.Backend.Services.Accounting
                             agingTable.Header(header =>
                             {
                                 // The heading sits above the label column, so the header row has
-                                // seven cells for the six columns and the last one wraps onto a
-                                // second row.
+                                // seven cells, one for each of the seven columns.
                                 header.Cell().Element(HeadCellStyleLeft).Text($"AGING SUMMARY ({stmtCode})");
                                 header.Cell().Element(HeadCellStyleRight).Text("CURRENT");
                                 header.Cell().Element(HeadCellStyleRight).Text("30 DAYS");
