@@ -14,12 +14,12 @@ public partial class PdfService : IPdfService
         var period = await _context.PayrollPeriods.FirstOrDefaultAsync(p => p.PeriodId == periodId);
         if (period == null) throw new Exception("Period not found");
 
-        // The year is taken as 1 March to the last day of February. A payment date in January or
-        // February belongs to the year that began the previous March. For example, 15 Feb 2025
-        // gives a start of 1 Mar 2024.
-        var taxYearStart = period.PaymentDate.Month >= 3 ? new DateTime(period.PaymentDate.Year, 3, 1) : new DateTime(period.PaymentDate.Year - 1, 3, 1);
-        // Subtracting one day from the next 1 March lands on 28 or 29 February, so leap years need
-        // no special case. For example, a start of 1 Mar 2024 gives an end of 28 Feb 2025.
+        // The year is taken as 6 April to 5 April. A payment date before 6 April belongs to the
+        // year that began the previous April. For example, 15 Feb 2025 gives a start of
+        // 6 Apr 2024.
+        var taxYearStart = period.PaymentDate.Date >= new DateTime(period.PaymentDate.Year, 4, 6) ? new DateTime(period.PaymentDate.Year, 4, 6) : new DateTime(period.PaymentDate.Year - 1, 4, 6);
+        // Subtracting one day from the next 6 April lands on 5 April. For example, a start of
+        // 6 Apr 2024 gives an end of 5 Apr 2025.
         var taxYearEnd = taxYearStart.AddYears(1).AddDays(-1);
         
         // Slips are loaded for every employee in the year, not only the chosen period, so one
