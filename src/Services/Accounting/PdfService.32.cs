@@ -142,7 +142,7 @@ namespace Talnomex.Backend.Services.Accounting
                 {
                     page.Margin(50);
                     page.PageColor(Colors.White);
-                    page.ContentFromRightToLeft();
+                    page.ContentFromLeftToRight();
                     page.DefaultTextStyle(x => x.FontSize(10).FontColor(Colors.Grey.Darken3));
                     page.Header().PaddingBottom(15).Row(row =>
                     {
