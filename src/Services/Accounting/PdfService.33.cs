@@ -176,7 +176,7 @@ namespace Talnomex.Backend.Services.Accounting
 
                                 headerCol.Spacing(3);
 
-                                headerCol.Item().Text("TAX INVOICE").FontSize(18).ExtraBold().FontColor(SummaBrand.DarkBlue).AlignCenter();
+                                headerCol.Item().Text(doc.DocumentType == SalesDocumentType.Receipt ? "RECEIPT" : doc.DocumentType == SalesDocumentType.DeliveryNote ? "DELIVERY NOTE" : "TAX INVOICE").FontSize(18).ExtraBold().FontColor(SummaBrand.DarkBlue).AlignCenter();
                                 headerCol.Item().Text($"#: {doc.DocumentNumber}").FontSize(12).Bold().AlignCenter();
                                 headerCol.Item().Text($"DATE: {doc.DocumentDate:dd MMM yyyy}").FontSize(10).AlignCenter();
 
@@ -228,7 +228,7 @@ namespace Talnomex.Backend.Services.Accounting
 
                                     c.Item().Text(text =>
                                     {
-                                        var label = text.Span(line);
+                                        var label = text.Span(line.StartsWith("Doc#:") ? "Doc#:" : line);
 
                                         // BILL TO + company name bold; "Doc#:" bold; value after is not bold
                                         if (line == leftColumn[0] || line == leftColumn[3])
@@ -343,12 +343,12 @@ namespace Talnomex.Backend.Services.Accounting
 
                             // A line stored with no net but with a cost or labour price gets its
                             // net rebuilt from those prices. For example, cost 10.00 plus labour
-                            // 5.00 at quantity 2 gives 30.00. Foreign lines scale the result by
-                            // the line's own rate, not the header rate.
+                            // 5.00 at quantity 2 gives 30.00. Foreign lines keep the result in the
+                            // document currency.
                             if (lineTot == 0m && (lineCost > 0m || lineLabour > 0m))
                             {
                                 decimal calculatedNet = Math.Round((lineCost + lineLabour) * line.Quantity, 2, MidpointRounding.AwayFromZero);
-                                lineTot = isHome ? calculatedNet : Math.Round(calculatedNet * line.LineExRate, decimals, MidpointRounding.AwayFromZero);
+                                lineTot = isHome ? calculatedNet : Math.Round(calculatedNet, decimals, MidpointRounding.AwayFromZero);
 
                                 // The discount amount is added back before the rate is applied, so
                                 // VAT is charged on the pre-discount value. For example, net 90.00
@@ -414,9 +414,9 @@ namespace Talnomex.Backend.Services.Accounting
                                     {
                                         row.RelativeItem(3).PaddingRight(2).Text($"Zar equivalent exc. @ {exRate:F2} exc.");
                                         row.RelativeItem(1).AlignRight().Text(SummaFormatter.Quantity(line.Quantity));
-                                        row.RelativeItem(1).PaddingLeft(8).AlignRight().Text((Math.Round(line.CostPrice * exRate, 2, MidpointRounding.AwayFromZero)).ToString("N2", zarNfi)).FontFamily(Fonts.Consolas).FontSize(9);
+                                        row.RelativeItem(1).PaddingLeft(8).AlignRight().Text((Math.Round(line.ForeignCostPrice * exRate, 2, MidpointRounding.AwayFromZero)).ToString("N2", zarNfi)).FontFamily(Fonts.Consolas).FontSize(9);
                                         if (showMaterialLabour)
-                                            row.RelativeItem(1).AlignRight().Text((Math.Round(line.LabourPrice * exRate, 2, MidpointRounding.AwayFromZero)).ToString("N2", zarNfi)).FontFamily(Fonts.Consolas).FontSize(9);
+                                            row.RelativeItem(1).AlignRight().Text((Math.Round(line.ForeignLabourPrice * exRate, 2, MidpointRounding.AwayFromZero)).ToString("N2", zarNfi)).FontFamily(Fonts.Consolas).FontSize(9);
                                         row.RelativeItem(1).AlignRight().Text(impliedNet.ToString("N2", zarNfi)).FontFamily(Fonts.Consolas).FontSize(9);
                                         if (hasDiscounts)
                                         {
