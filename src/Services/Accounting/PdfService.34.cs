@@ -227,7 +227,6 @@ public partial class PdfService : IPdfService
                     foreach (var row in paidRows)
                     {
                         var items = new List<string>();
-                        items.Add(row.grid.Count >= 14 ? row.grid[13] : "-");
                         foreach (var cell in row.grid) items.Add(cell);
                         items.Add($"{row.normalHrs:#0.0}");
                         items.Add($"{row.ot15:#0.0}");
@@ -342,7 +341,7 @@ public partial class PdfService : IPdfService
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalBasic:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalOt:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalTravel:#,0.00}").Bold().AlignCenter();
-                        tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{(totalBasic + totalOt + totalTravel):#,0.00}").Bold().AlignCenter();
+                        tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalGross:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalGross:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalUif:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalNet:#,0.00}").Bold().AlignCenter();
@@ -502,7 +501,6 @@ public partial class PdfService : IPdfService
                     foreach (var row in paidRows)
                     {
                         var items = new List<string>();
-                        items.Add(row.grid.Count >= 14 ? row.grid[13] : "-");
                         foreach (var cell in row.grid) items.Add(cell);
                         items.Add($"{row.normalHrs:#0.0}");
                         items.Add($"{row.ot15:#0.0}");
@@ -594,7 +592,7 @@ public partial class PdfService : IPdfService
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalBasic:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalOt:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalTravel:#,0.00}").Bold().AlignCenter();
-                        tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{(totalBasic + totalOt + totalTravel):#,0.00}").Bold().AlignCenter();
+                        tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalGross:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalGross:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalUif:#,0.00}").Bold().AlignCenter();
                         tbl.Cell().Element(CellStyleTotals).Border(1).Text($"{totalNet:#,0.00}").Bold().AlignCenter();
