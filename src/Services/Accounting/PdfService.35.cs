@@ -41,8 +41,7 @@ public partial class PdfService : IPdfService
             .Where(ps => ps.Period.PaymentDate >= taxYearStart && ps.Period.PaymentDate <= taxYearEnd)
             .ToListAsync();
 
-        // If no company row exists, a fixed name is used so the header and the Basic filter still
-        // have a value.
+        // If no company row exists, a fixed name is used so the header still has a value.
         var company = await _context.CompanyInformation.FirstOrDefaultAsync()
             ?? new CompanyInformation { CompanyName = "TalnoMex Solutions" };
 
@@ -119,8 +118,8 @@ public partial class PdfService : IPdfService
                             var lines = slip.Lines;
                             // Label is nullable, so "== true" turns a null match into false
                             // instead of null.
-                            totalBasic += lines.Where(l => l.DrCr == company.CompanyName
-                                && l.Label?.Contains("Basic", StringComparison.OrdinalIgnoreCase) == true)
+                            totalBasic += lines.Where(l =>
+                                l.Label?.Contains("Basic", StringComparison.OrdinalIgnoreCase) == true)
                                 .Sum(l => l.Amount);
                             // Gross is the sum of lines whose Category is exactly "*".
                             totalGross += lines.Where(l => l.Category == "*")
