@@ -95,9 +95,9 @@ namespace Talnomex.Backend.Services.Accounting
             var ytdTaxPaid = priorPayslips.Sum(p => p.PAYE) + (pastPeriodsReflectOpening ? 0 : payslip.PayrollEmployee.OpeningBalanceTaxPaid);
             var ytdUif = priorPayslips.Sum(p => p.UIF) + (pastPeriodsReflectOpening ? 0 : payslip.PayrollEmployee.OpeningBalanceUIF);
             var ytdSdl = priorPayslips.Sum(p => p.SDL) + (pastPeriodsReflectOpening ? 0 : payslip.PayrollEmployee.OpeningBalanceSDL);
-            // Medical credits and fringe benefits always add their opening balances, whatever
-            // pastPeriodsReflectOpening says.
-            var ytdMedicalCredits = priorPayslips.Sum(p => p.MedicalTaxCredit) + payslip.PayrollEmployee.OpeningBalanceMedicalCredits;
+            // Medical credits follow the same rule; fringe benefits always add their opening
+            // balance, whatever pastPeriodsReflectOpening says.
+            var ytdMedicalCredits = priorPayslips.Sum(p => p.MedicalTaxCredit) + (pastPeriodsReflectOpening ? 0 : payslip.PayrollEmployee.OpeningBalanceMedicalCredits);
             // These are the same SARS codes the current-period sections treat as employer shares,
             // so they are left out here, the same way the fringe benefits table below leaves them
             // out.

@@ -135,7 +135,7 @@ public partial class PdfService : IPdfService
         );
 
         decimal prevPayePaid = previousPayslips.Sum(p => p.PAYE) + (obDuplicated ? 0 : employee.OpeningBalanceTaxPaid);
-        decimal prevMedicalCredits = previousPayslips.Sum(p => p.MedicalTaxCredit) + employee.OpeningBalanceMedicalCredits;
+        decimal prevMedicalCredits = previousPayslips.Sum(p => p.MedicalTaxCredit) + (obDuplicated ? 0 : employee.OpeningBalanceMedicalCredits);
         decimal prevUIF = previousPayslips.Sum(p => p.UIF) + (obDuplicated ? 0 : employee.OpeningBalanceUIF);
         decimal prevSDL = previousPayslips.Sum(p => p.SDL) + (obDuplicated ? 0 : employee.OpeningBalanceSDL);
 
@@ -309,15 +309,15 @@ public partial class PdfService : IPdfService
                                     var med = fixedDeductions.FirstOrDefault(d => d.Type == DeductionType.MedicalAid);
                                     if (med != null) { t.Cell().Element(ItemCellStyle).Text(med.DeductionName); t.Cell().Element(ItemCellStyle).AlignRight().Text(""); t.Cell().Element(ItemCellStyle).AlignRight().Text($"{eeMedContribution:N2}"); }
                                 }
-                                // This list includes the pension, provident and RA deductions at
-                                // their stored Amount. If a deduction is a percentage, that stored
-                                // value is a rate, not the amount used in totalDeductions.
+                                // This list includes the pension, provident and RA deductions. When
+                                // one of these is a percentage, the row shows the amount worked out
+                                // from taxableGross, as used in totalDeductions.
                                 var otherDeds = fixedDeductions.Where(d => d.Type != DeductionType.MedicalAid).ToList();
                                 foreach (var acc in otherDeds)
                                 {
                                     t.Cell().Element(ItemCellStyle).Text(acc.DeductionName);
                                     t.Cell().Element(ItemCellStyle).AlignRight().Text("");
-                                    t.Cell().Element(ItemCellStyle).AlignRight().Text($"{acc.Amount:N2}");
+                                    t.Cell().Element(ItemCellStyle).AlignRight().Text($"{(acc.IsPercentage && (acc == pensionDed || acc == provDed || acc == raDed) ? taxableGross * (acc.Amount / 100m) : acc.Amount):N2}");
                                 }
                                 var loans = employee.Loans ?? new List<StaffLoan>();
                                 foreach (var l in loans.Where(l => l.IsActive && l.CurrentBalance > 0))
