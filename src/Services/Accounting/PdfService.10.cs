@@ -24,14 +24,14 @@ namespace Talnomex.Backend.Services.Accounting
 
             var taxYear = $"{taxYearStart.Year}/{taxYearStart.AddYears(1).Year}";
 
-            // Slips are included from the start of the tax year up to the target period's end
+            // Slips are included from the start of the tax year up to the target period's payment
             // date, inclusive. Period, employee and lines are eager-loaded because every section
             // reads them in memory.
             var ytdSlips = await _context.Payslips
                 .Include(ps => ps.Period)
                 .Include(ps => ps.PayrollEmployee)
                 .Include(ps => ps.Lines)
-                .Where(ps => ps.Period.PaymentDate >= taxYearStart && ps.Period.PaymentDate <= targetPeriod.EndDate)
+                .Where(ps => ps.Period.PaymentDate >= taxYearStart && ps.Period.PaymentDate <= targetPeriod.PaymentDate)
                 .ToListAsync();
 
             // These running totals are added to inside the Section 1 table and read again by its

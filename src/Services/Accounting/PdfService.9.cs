@@ -44,7 +44,7 @@ public partial class PdfService : IPdfService
         // 2. Get ALL Payslips for the YTD period (Tax Year up to target period date)
         var ytdSlips = await _context.Payslips
             .Include(ps => ps.Period)
-            .Where(ps => ps.Period.PaymentDate >= taxYearStart && ps.Period.PaymentDate <= targetPeriod.EndDate)
+            .Where(ps => ps.Period.PaymentDate >= taxYearStart && ps.Period.PaymentDate <= targetPeriod.PaymentDate)
             .ToListAsync();
 
         // Fetch Company Info
