@@ -49,12 +49,13 @@ namespace Talnomex.Backend.Services.Accounting
                 
                 // Return the credit note transaction when it is found
                 var cnTx = await _context.SupplierTransactions.Include(d => d.Supplier).Include(d => d.Currency).Include(d => d.Lines).FirstOrDefaultAsync(d => d.DocumentId == request.CreditNoteApplications[0].CreditSourceId);
-                // When the credit note document cannot be found, execution falls through and a
-                // payment document with zero totals is still created.
+                // When the credit note document cannot be found, no payment document is created
+                // and null is returned.
                 if (cnTx != null)
                 {
                     return await MapToDtoAsync(cnTx);
                 }
+                return null;
             }
 
             var docNumber = await GenerateDocumentNumberAsync(PurchaseDocumentType.SupplierPayment);
@@ -147,13 +148,14 @@ namespace Talnomex.Backend.Services.Accounting
             // otherwise the charge is netted from the bank amount.
             decimal paymentBankAmount = request.AddBankChargeToWithdrawal
                 ? baseGross
-                : (baseGross >= 0 ? Math.Max(0, Math.Round(baseGross - baseBankFee, 2)) : Math.Round(baseGross + baseBankFee, 2));
+                : (baseGross >= 0 ? Math.Round(baseGross - baseBankFee, 2) : Math.Round(baseGross + baseBankFee, 2));
             // Same netting rule as the home amount, so both the foreign and home totals describe
-            // one withdrawal. For a positive payment the net is floored at zero; for a negative
-            // one the fee moves the amount towards zero.
+            // one withdrawal. For a positive payment the net is not floored, so a fee above the
+            // payment keeps the journal balanced; for a negative one the fee moves the amount
+            // towards zero.
             decimal paymentForeignBankAmount = request.AddBankChargeToWithdrawal
                 ? foreignGross
-                : (foreignGross >= 0 ? Math.Max(0, Math.Round(foreignGross - foreignBankFee, dec)) : Math.Round(foreignGross + foreignBankFee, dec));
+                : (foreignGross >= 0 ? Math.Round(foreignGross - foreignBankFee, dec) : Math.Round(foreignGross + foreignBankFee, dec));
 
             // When the charge is added to the withdrawal, the supplier is credited with gross plus
             // fee. Example: gross 1,000.00 and fee 25.00 settles 1,025.00 against the supplier
