@@ -46,7 +46,7 @@ namespace Talnomex.Backend.Services.Accounting
                 throw new Exception($"Cannot edit a {doc.DocumentType} that has already been converted/linked.");
 
             // Duplicate DocumentNumber Guard on edit
-            if (!string.IsNullOrWhiteSpace(request.DocumentNumber) && request.DocumentNumber != doc.DocumentNumber)
+            if (!string.IsNullOrWhiteSpace(request.DocumentNumber) && (request.DocumentNumber != doc.DocumentNumber || request.SupplierAccountId != doc.SupplierAccountId))
             {
                 // Compared trimmed and capped at 50 characters, case-insensitively, so the stored
                 // form and the duplicate check always agree.
@@ -67,7 +67,7 @@ namespace Talnomex.Backend.Services.Accounting
             }
 
             // Duplicate Reference Guard on edit (for documents where Reference is the Supplier Invoice/Credit Note ref)
-            if (!string.IsNullOrWhiteSpace(request.Reference) && request.Reference != doc.Reference &&
+            if (!string.IsNullOrWhiteSpace(request.Reference) && (request.Reference != doc.Reference || request.SupplierAccountId != doc.SupplierAccountId) &&
                 doc.DocumentType != PurchaseDocumentType.SupplierQuotation && doc.DocumentType != PurchaseDocumentType.PurchaseOrder)
             {
                 // Same rule as the number guard, with a 100 character cap; quotations and purchase
