@@ -359,12 +359,10 @@ public partial class PurchaseService
                 var item = await _context.InventoryItems.FindAsync(line.ItemId!.Value);
                 if (item != null && !item.IsService)
                 {
-                    // The line's warehouse is tried first, then any stock row for the item. A
-                    // return can therefore reduce stock in a different warehouse from the one on
-                    // the line.
+                    // The line's warehouse is used when set; otherwise any stock row for the item
+                    // is used.
                     var stock = line.WarehouseId != null
                         ? await _context.InventoryStocks.FirstOrDefaultAsync(s => s.InventoryItemId == item.ItemId && s.WarehouseId == line.WarehouseId.Value)
-                          ?? await _context.InventoryStocks.FirstOrDefaultAsync(s => s.InventoryItemId == item.ItemId)
                         : await _context.InventoryStocks.FirstOrDefaultAsync(s => s.InventoryItemId == item.ItemId);
 
                     if (stock == null)
@@ -487,14 +485,14 @@ public partial class PurchaseService
                     ForeignAmount = a.ForeignAmount.HasValue
                         ? Math.Abs(a.ForeignAmount.Value)
                         : (isHome ? (decimal?)null : Math.Abs(a.Amount)),
-                    CrossCurrencyExchangeRate = rate > 1m ? rate : null,
+                    CrossCurrencyExchangeRate = !isHome ? rate : null,
                     Notes = "Payment " + doc.DocumentNumber
                 })
                 .ToList();
 
             // Allocation lines with a zero base amount and a zero or missing foreign amount are
             // dropped. If nothing is left, the allocation call is skipped. The cross-currency rate
-            // is passed only when the rate is above 1.
+            // is passed only for documents not in the home currency.
             if (subAllocations.Count > 0)
             {
                 await _allocationService.AllocateSupplierTransactionsAsync(
