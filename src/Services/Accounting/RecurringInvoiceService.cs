@@ -125,9 +125,10 @@ public class RecurringInvoiceService
             generated.IsEditable = false;
             results.Add(generated);
 
-            // LastRunDate is saved once for the whole batch after the loop; if a later template
-            // throws, earlier invoices are already created but their LastRunDate is not stored.
+            // LastRunDate is saved as soon as each invoice is posted, so a later template that
+            // throws cannot leave an earlier posted invoice without its LastRunDate.
             template.LastRunDate = docDate;
+            await _context.SaveChangesAsync();
         }
 
         await _context.SaveChangesAsync();
@@ -153,12 +154,15 @@ public class RecurringInvoiceService
         // Step 1 — update ForeignUnitPrice and UnitPrice on each line
         foreach (var line in linesToUpdate)
         {
-            var template = await _context.RecurringInvoices.FindAsync(line.RecurringInvoiceId);
+            var template = await _context.RecurringInvoices
+                .Include(t => t.Customer)
+                .FirstOrDefaultAsync(t => t.RecurringInvoiceId == line.RecurringInvoiceId);
 
-            // A null template or null CurrencyId counts as home currency here, unlike the batch,
-            // which falls back to the customer's default currency.
-            bool isFxDoc = template?.CurrencyId.HasValue == true
-                        && template.CurrencyId.Value != homeCurrency.CurrencyId;
+            // The currency resolves as in the batch: template, then the customer's default;
+            // with neither, it counts as home currency.
+            var docCurrencyId = template?.CurrencyId ?? template?.Customer?.DefaultCurrencyId;
+            bool isFxDoc = docCurrencyId.HasValue
+                        && docCurrencyId.Value != homeCurrency.CurrencyId;
 
             if (isFxDoc)
             {
@@ -176,7 +180,7 @@ public class RecurringInvoiceService
                     // The spot rate is taken for today, not for any document date, because
                     // templates are repriced ahead of their next run.
                     rate = await _forexService.GetCurrentRateAsync(
-                        template.CurrencyId, DateTime.Today);
+                        docCurrencyId, DateTime.Today);
                     // A non-positive rate falls back to 1, which keeps the division below from
                     // failing or flipping sign.
                     if (rate <= 0) rate = 1m;
