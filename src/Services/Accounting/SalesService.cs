@@ -490,6 +490,7 @@ namespace Talnomex.Backend.Services.Accounting
                     .FirstOrDefaultAsync(d => d.DocumentId == request.CreditNoteApplications[0].CreditSourceId);
 
                 if (existing != null) return await MapToDtoAsync(existing);
+                return null;
             }
 
             string docNumber = await GenerateDocumentNumberAsync(SalesDocumentType.Receipt);
@@ -571,15 +572,15 @@ namespace Talnomex.Backend.Services.Accounting
                 }
             }
 
-            // Deducting the fee gives the net deposit booked to the bank line. For a positive
-            // receipt it is floored at zero, so a fee larger than the payment cannot turn the
-            // deposit negative. Negative (refund) receipts are not floored.
+            // Deducting the fee gives the net deposit booked to the bank line. It is not floored,
+            // so a fee larger than the payment gives a negative deposit that is posted as a bank
+            // credit, keeping the journal balanced.
             decimal foreignNet = request.DeductBankChargeFromDeposit
-                ? (foreignGross >= 0 ? Math.Max(0, Math.Round(foreignGross - foreignBankFee, dec)) : Math.Round(foreignGross - foreignBankFee, dec))
+                ? Math.Round(foreignGross - foreignBankFee, dec)
                 : foreignGross;
 
             decimal baseNet = request.DeductBankChargeFromDeposit
-                ? (baseGross >= 0 ? Math.Max(0, Math.Round(baseGross - baseBankFee, 2)) : Math.Round(baseGross - baseBankFee, 2))
+                ? Math.Round(baseGross - baseBankFee, 2)
                 : baseGross;
 
             var document = new CustomerTransaction
@@ -1300,7 +1301,7 @@ namespace Talnomex.Backend.Services.Accounting
                         TargetLineId = a.InvoiceId,
                         Amount = Math.Abs(a.Amount),
                         ForeignAmount = a.ForeignAmount.HasValue ? Math.Abs(a.ForeignAmount.Value) : (isHome ? (decimal?)null : Math.Abs(a.Amount)),
-                        CrossCurrencyExchangeRate = rate > 1.0m ? rate : (decimal?)null,
+                        CrossCurrencyExchangeRate = !isHome ? rate : (decimal?)null,
                         Notes = "Receipt " + doc.DocumentNumber
                     }).ToList();
 
