@@ -680,7 +680,7 @@ public class SubLedgerAllocationService
             // If the two are equal, Amount is treated as the foreign figure repeated and base is
             // derived at spot. For example, 100/100 at 18.00 gives 1,800.00.
             decimal requestedZar = match.Amount > 0 && (match.ForeignAmount == null || match.ForeignAmount <= 0 || Math.Abs(match.Amount - match.ForeignAmount.Value) > 0.01M) 
-                                ? match.Amount 
+                                ? (maxCleared < requestedForeign ? Math.Round(match.Amount * maxCleared / requestedForeign, 2) : match.Amount) 
                                 : Math.Round(maxCleared * spotRate, 2);
 
             // This uses a 0.02 tolerance, wider than the 0.01 used elsewhere, because requestedZar
@@ -718,7 +718,7 @@ public class SubLedgerAllocationService
                 if (maxCleared_Zar <= 0) return null;
 
                 decimal maxForeignCleared = match.ForeignAmount is > 0
-                    ? Math.Min(srcOpenForeign, match.ForeignAmount.Value)
+                    ? Math.Min(srcOpenForeign, maxCleared_Zar < requestedZar ? Math.Round(match.ForeignAmount.Value * maxCleared_Zar / requestedZar, 2) : match.ForeignAmount.Value)
                     : Math.Min(srcOpenForeign, Math.Round(maxCleared_Zar / spotRate, 2));
 
                 bool isFullSource = Math.Abs(maxForeignCleared - srcOpenForeign) <= 0.01M;
