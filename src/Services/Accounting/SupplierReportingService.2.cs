@@ -113,7 +113,7 @@ namespace Talnomex.Backend.Services.Accounting
                 // Always return signed net balance: positive = credit credited,
                 // negative = debit. Age Analysis is a balance sheet report.
                 var amount = useAccountCurrency && l.IsFxAdjustment == false && l.FxCurrencyId == cur.CurrencyId // specific account FX (e.g. USD), use foreign amounts
-                    ? Math.Abs(l.ForeignOriginalAmount!.Value) * (l.Credit > decimal.Zero ? decimal.One : decimal.MinusOne)  // foreign amount (positive = credit, negative = debit)
+                    ? Math.Abs(l.ForeignOriginalAmount!.Value) * (l.Credit > decimal.Zero ? decimal.One : decimal.MinusOne) * (cur.ExchangeRateToBase == 0 ? 1 : cur.ExchangeRateToBase)  // foreign amount in base terms, divided back to foreign below (positive = credit, negative = debit)
                     : (l.Credit - l.Debit);
                 return amount;
                 }
@@ -159,11 +159,10 @@ namespace Talnomex.Backend.Services.Accounting
 
                 foreach (var tx in transactions)
                     {
-                    // Stops at the first sub-ledger line whose own balance equals the running
-                    // total carried across all buckets. totalBalance is never reset between
-                    // buckets, so this can end a later bucket early.
-                    if (tx.IsGLLine == false && totalBalance == tx.Balance)
-                        break;
+                    // Skips sub-ledger lines whose own balance is zero; they add nothing to the
+                    // bucket, and the remaining lines are still aged.
+                    if (tx.IsGLLine == false && tx.Balance == 0)
+                        continue;
 
                     var ageInDays = (int)(referenceDate.Date - tx.JournalDate.Date).TotalDays;
                     // Transactions are sorted oldest first, so age only decreases along the list.
@@ -187,7 +186,7 @@ namespace Talnomex.Backend.Services.Accounting
                     else
                         {
                         // Subtract the allocated amount unless it exceeds the line balance
-                        var allocatedAmount = tx.Allocations.Sum(a => a.Amount);
+                        var allocatedAmount = tx.Allocations.Where(a => a.IsLinkedToSource).Sum(a => a.Amount);
                         lineBalance = tx.Balance;
                         // Allocations are netted only when their total does not exceed the line in
                         // magnitude. Balance 100 with allocations 40 gives 60. Allocations of 150
