@@ -94,12 +94,12 @@ namespace Talnomex.Backend.Services.Accounting
                 // Credit lines carry a negative balance, so applied amounts are added to move them
                 // toward zero. Debit 100 with 40 applied leaves 60, and credit 100 with 40 applied
                 // leaves -60.
-                decimal remainingBalance = originalBalance >= 0 ? originalBalance - applied : originalBalance + applied;
+                decimal remainingBalance = originalBalance >= 0 ? Math.Max(0m, originalBalance - applied) : Math.Min(0m, originalBalance + applied);
 
                 // Compute original vs remaining in foreign terms if it is a foreign line
                 decimal originalForeign = isForeign ? l.ForeignAmount : Math.Abs(originalBalance);
                 // Foreign remaining is floored at zero, so over-allocation never shows a negative
-                // foreign balance, while the home remaining amount can still overshoot.
+                // foreign balance.
                 decimal remainingForeign = Math.Max(0m, originalForeign - foreignApplied);
                 decimal bookSign = originalBalance >= 0m ? 1m : -1m;
 

@@ -98,7 +98,7 @@ namespace Talnomex.Backend.Services.Accounting
                 var netHome = line.Debit - line.Credit;
                 // Allocations move the net toward zero from either side. A net of -500 with 200
                 // allocated leaves -300, and a net of +500 leaves +300.
-                var remainingHome = netHome >= 0 ? netHome - allocated : netHome + allocated;
+                var remainingHome = netHome >= 0 ? Math.Max(0, netHome - allocated) : Math.Min(0, netHome + allocated);
 
                 var homeFaceAmount = isForeign ? line.ForeignAmount : Math.Abs(netHome);
                 // Clamped at zero, so an over-allocated line yields no foreign remainder and is
