@@ -36,8 +36,8 @@ public partial class LegacyFirebirdImportService
     /// </summary>
     public static string BuildAspNetCoreIdentityPasswordHash(string password)
     {
-        // An empty or whitespace password is replaced by a fixed default before hashing.
-        if (string.IsNullOrWhiteSpace(password)) password = "Change@1234";
+        // An empty or whitespace password is replaced by a random value before hashing.
+        if (string.IsNullOrWhiteSpace(password)) password = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         return PasswordHashing.HashPassword(password);
     }
     /// <summary>
@@ -135,12 +135,12 @@ public partial class LegacyFirebirdImportService
             }
 
             // OrderNumber is never set when rows are read, so this order is the read order, and
-            // the closing value is the last row's balance.
+            // the closing value is the total of the rows' balances.
             var sorted = group.OrderBy(r => r.OrderNumber).ToList();
             decimal closing = 0m;
             for (int i = 0; i < sorted.Count; i++)
             {
-                closing = sorted[i].OpenBal;
+                closing += sorted[i].OpenBal;
             }
 
             if (Math.Abs(closing) <= 0.001m)
@@ -195,13 +195,16 @@ public partial class LegacyFirebirdImportService
             int batchImported = sorted.Count;
             try
             {
-                // A save failure becomes a warning, but the entry stays tracked in the context, so
-                // a later SaveChanges retries it.
+                // A save failure becomes a warning, and the entry is detached from the context so
+                // later saves are unaffected.
                 await _db.SaveChangesAsync();
             }
             catch (Exception ex)
             {
                 Warnings.Add($"Failed to save dummy YE journal for {normalized}: {ex.Message}");
+                foreach (var line in entry.Lines) _db.Entry(line).State = EntityState.Detached;
+                _db.Entry(entry).State = EntityState.Detached;
+                batchImported = 0;
             }
             RowsImported += batchImported;
         }
