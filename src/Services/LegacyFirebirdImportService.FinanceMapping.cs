@@ -462,9 +462,9 @@ public partial class LegacyFirebirdImportService
                     StatementNarration = $"Import difference batch {i / 250 + 1}: live receipt bank lines",
                 });
 
-                // The statement closing balance is the sum of the unsigned line amounts; the
-                // difference line adds nothing to it.
-                rec.StatementClosingBalance = rec.Lines.Sum(l => l.StatementAmount);
+                // The statement closing balance is the sum of the signed line movements, matching
+                // the bank closing balance below; the difference line adds nothing to it.
+                rec.StatementClosingBalance = batch.Sum(a => a.Debit - a.Credit);
 
                 db.Set<BankReconciliation>().Add(rec);
                 // Saved first so the reconciliation exists before its bank closing balance is
