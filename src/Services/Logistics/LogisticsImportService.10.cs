@@ -290,6 +290,28 @@ namespace Talnomex.Backend.Services.Logistics
                             controlLine = isCustomer
                                 ? consolidatedJournal.Lines.First(l => l.CustomerAccountId == entityId && l.Credit > 0)
                                 : consolidatedJournal.Lines.First(l => l.SupplierAccountId == entityId && l.Debit > 0);
+                            var existingBankLine = isCustomer
+                                ? consolidatedJournal.Lines.FirstOrDefault(l => l.AccountId == cashOrBankAccountId.Value && l.Debit > 0)
+                                : consolidatedJournal.Lines.FirstOrDefault(l => l.AccountId == cashOrBankAccountId.Value && l.Credit > 0);
+                            if (existingBankLine == null)
+                            {
+                                existingBankLine = new JournalLine
+                                {
+                                    AccountId = cashOrBankAccountId.Value,
+                                    Narration = isCustomer ? $"Customer Payment Receipt {baseTranNo}" : $"Payment via Bank ({baseTranNo})"
+                                };
+                                consolidatedJournal.Lines.Add(existingBankLine);
+                            }
+                            if (isCustomer)
+                            {
+                                existingBankLine.Debit += totalSplitAmount;
+                                controlLine.Credit += totalSplitAmount;
+                            }
+                            else
+                            {
+                                existingBankLine.Credit += totalSplitAmount;
+                                controlLine.Debit += totalSplitAmount;
+                            }
                         }
 
                         // 4. Create sub-ledger allocations for each company/subsystem payment split
@@ -473,9 +495,17 @@ namespace Talnomex.Backend.Services.Logistics
                     catch (Exception ex)
                     {
                         // The catch rolls back the voucher, the allocations and the deletes.
-                        // Tracked entities stay changed in the context and may be written by a
-                        // later group's save.
+                        // Tracked entities from this group are then detached or reset so that a
+                        // later group's save does not write them.
                         await trans.RollbackAsync(cancellationToken);
+                        var kept = new HashSet<object>(journalsToImport.Cast<object>().Concat(journalsToImport.SelectMany(j => j.Lines)));
+                        foreach (var entry in _context.ChangeTracker.Entries().ToList())
+                        {
+                            if (!kept.Contains(entry.Entity))
+                                entry.State = EntityState.Detached;
+                            else if (entry.State != EntityState.Detached)
+                                entry.State = EntityState.Unchanged;
+                        }
                         _logger.LogError(ex, "Failed to consolidate split entries for {BaseTranNo}.", baseTranNo);
                     }
                 }
