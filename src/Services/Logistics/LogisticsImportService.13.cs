@@ -45,12 +45,12 @@ namespace Talnomex.Backend.Services.Logistics
             foreach (var grp in groups)
             {
                 var first = grp.First();
+                int customerCount = customers.Count, supplierCount = suppliers.Count;
                 // A blank TranNo still needs a reference, because the duplicate check below looks
-                // journals up by reference. The reference is built from the linked invoice when
-                // there is one, otherwise from AutoNo. For example, invoice "INV7" gives
-                // "AUTO-INV7" and AutoNo 42 gives "AUTO-42".
+                // journals up by reference. The reference is built from AutoNo, so each such row
+                // keeps a reference of its own. For example, AutoNo 42 gives "AUTO-42".
                 string groupTranNo = string.IsNullOrWhiteSpace(first.TranNo?.Trim())
-                    ? (!string.IsNullOrWhiteSpace(first.LinkedInvNo?.Trim()) ? "AUTO-" + first.LinkedInvNo!.Trim() : $"AUTO-{first.AutoNo}")
+                    ? $"AUTO-{first.AutoNo}"
                     : first.TranNo!.Trim();
 
                 // Type, date, period and account are taken from the first row. FinCode and Reason
@@ -568,6 +568,23 @@ namespace Talnomex.Backend.Services.Logistics
                         // The rollback undoes only the Postgres work. Status updates already sent
                         // to MySQL are not reversed by it.
                         await transaction.RollbackAsync(cancellationToken);
+
+                        // Tracked entities are brought back to the stored state, so later groups
+                        // do not build on this group's unsaved or rolled-back changes.
+                        foreach (var entry in _context.ChangeTracker.Entries().ToList())
+                        {
+                            if (entry.State == EntityState.Added)
+                            {
+                                entry.State = EntityState.Detached;
+                            }
+                            else
+                            {
+                                await entry.ReloadAsync(cancellationToken);
+                            }
+                        }
+                        customers.RemoveRange(customerCount, customers.Count - customerCount);
+                        suppliers.RemoveRange(supplierCount, suppliers.Count - supplierCount);
+
                         _logger.LogError(ex, "Failed to import payment/receipt group {TranNo}.", group.TranNo);
 
                         // The message is cut to 95 characters before it is stored in the MySQL
