@@ -119,9 +119,9 @@ namespace Talnomex.Backend.Services.Logistics
 
             var allFinancialPeriods = await _context.FinancialPeriods.ToListAsync(cancellationToken);
             // Each period is keyed by its start year and month, for example a period starting 1
-            // March 2024 gives 2024*100+3 = 202403. ToDictionary throws if two periods start in
-            // the same month, which aborts the whole import before MySQL is touched.
-            var periodLookup = allFinancialPeriods.ToDictionary(p => p.StartDate.Year * 100 + p.StartDate.Month, p => p);
+            // March 2024 gives 2024*100+3 = 202403. When two periods start in the same month, the
+            // first one listed is used.
+            var periodLookup = allFinancialPeriods.GroupBy(p => p.StartDate.Year * 100 + p.StartDate.Month).ToDictionary(g => g.Key, g => g.First());
 
             FinancialPeriod? FindBestPeriod(int tranPeriod)
             {
@@ -208,6 +208,7 @@ namespace Talnomex.Backend.Services.Logistics
                 // already posted.
                 using var pgTx = await _context.Database.BeginTransactionAsync(cancellationToken);
                 List<string> newlyCreatedAccCodes = new List<string>();
+                int customerCount = customers.Count, supplierCount = suppliers.Count;
 
                 try
                 {
@@ -588,6 +589,14 @@ namespace Talnomex.Backend.Services.Logistics
                     // accounts that were never stored.
                     await pgTx.RollbackAsync(cancellationToken);
                     _logger.LogError(ex, "Failed to import transaction {TranNo}.", row.TranNo);
+
+                    foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added).ToList())
+                    {
+                        entry.State = EntityState.Detached;
+                    }
+
+                    customers.RemoveRange(customerCount, customers.Count - customerCount);
+                    suppliers.RemoveRange(supplierCount, suppliers.Count - supplierCount);
 
                     foreach (var code in newlyCreatedAccCodes)
                     {

@@ -69,6 +69,7 @@ public partial class LogisticsImportService
             // dropped if it rolls back. Otherwise the cache would point at accounts that were
             // never saved.
             var newlyCreatedAccCodes = new List<string>();
+            int customerCount = customers.Count, supplierCount = suppliers.Count;
             try
             {
                 // The reference check makes the import idempotent. A credit note already
@@ -520,6 +521,14 @@ public partial class LogisticsImportService
             {
                 await pgTx.RollbackAsync(cancellationToken);
                 _logger.LogError(ex, "Failed to import credit note group {TranNo}.", tranNo);
+
+                foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added).ToList())
+                {
+                    entry.State = EntityState.Detached;
+                }
+
+                customers.RemoveRange(customerCount, customers.Count - customerCount);
+                suppliers.RemoveRange(supplierCount, suppliers.Count - supplierCount);
 
                 foreach (var code in newlyCreatedAccCodes)
                 {
