@@ -51,9 +51,9 @@ namespace Talnomex.Backend.Services.Logistics
 
                 var allPeriods = await _context.FinancialPeriods.ToListAsync(cancellationToken);
                 // The key is year*100+month of the period start, e.g. a period starting March 2024
-                // gives 202403, the same form as the fleet TRANPERIOD. Two periods starting in the
-                // same month make ToDictionary throw, which ends up in the catch below.
-                var periodLookupByYearMonth = allPeriods.ToDictionary(p => (p.StartDate.Year * 100) + p.StartDate.Month);
+                // gives 202403, the same form as the fleet TRANPERIOD. When two periods start in the
+                // same month, the first one listed is used.
+                var periodLookupByYearMonth = allPeriods.GroupBy(p => (p.StartDate.Year * 100) + p.StartDate.Month).ToDictionary(g => g.Key, g => g.First());
 
                 FinancialPeriod? selectedPeriod = null;
                 int? targetTranPeriod = null;
@@ -210,7 +210,7 @@ namespace Talnomex.Backend.Services.Logistics
                 {
                     // Only journals whose reference was found in audittrans are touched; all
                     // others are left unchanged and unlogged.
-                    if (!string.IsNullOrWhiteSpace(journal.Reference) && mysqlFleetMap.TryGetValue(journal.Reference, out var fleetInfo))
+                    if (!string.IsNullOrWhiteSpace(journal.Reference) && mysqlFleetMap.TryGetValue(journal.Reference.Trim(), out var fleetInfo))
                     {
                         int tranPeriod = fleetInfo.tranPeriod;
                         DateTime tranDate = fleetInfo.tranDate;
@@ -440,19 +440,13 @@ namespace Talnomex.Backend.Services.Logistics
             // leftover brackets or words would survive, and the result would differ.
             s = s.Replace("(pty) ltd", " ")
                  .Replace("(pty) limited", " ")
-                 .Replace("pty ltd", " ")
                  .Replace("(pty)", " ")
-                 .Replace("pty", " ")
                  .Replace("(ltd)", " ")
-                 .Replace("ltd", " ")
                  .Replace("(limited)", " ")
-                 .Replace("limited", " ")
                  .Replace("(cc)", " ")
-                 .Replace("cc", " ")
                  .Replace("(sa)", " ")
-                 .Replace("sa", " ")
-                 .Replace("(inc)", " ")
-                 .Replace("inc", " ");
+                 .Replace("(inc)", " ");
+            s = Regex.Replace(s, @"\b(pty ltd|pty|ltd|limited|cc|sa|inc)\b", " ");
 
             // Every character that is not a letter, digit or whitespace becomes a space. Splitting
             // and rejoining then collapses runs of spaces. For example, "Bolt Movers (Pty) Ltd
