@@ -14,9 +14,9 @@ public partial class LogisticsImportService
 {
 
     /// <summary>
-    /// Returns an empty list for a blank connection string or transaction number, and also on any
-    /// database error, which is logged rather than thrown. Callers cannot tell "no rows" from
-    /// "fetch failed".
+    /// Returns an empty list for a blank connection string or transaction number, and also when the
+    /// connection cannot be opened, which is logged rather than thrown. Errors after the connection
+    /// is open, and cancellation, are thrown. Callers cannot tell "no rows" from "connect failed".
     /// </summary>
     protected virtual async Task<List<AuditTransRow>> FetchPaymentRowsFromMySqlAsync(string connStr, string tranNo, string tranType, string? accountCode, CancellationToken cancellationToken)
     {
@@ -24,10 +24,12 @@ public partial class LogisticsImportService
         if (string.IsNullOrWhiteSpace(connStr) || string.IsNullOrWhiteSpace(tranNo))
             return results;
 
+        var opened = false;
         try
         {
             await using var conn = new MySqlConnector.MySqlConnection(connStr);
             await conn.OpenAsync(cancellationToken);
+            opened = true;
             string baseQuery = @"
                     SELECT AUTONO, SYSTEMTYPE, TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD,
                            DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, REASON, FINCODE, LINKEDINVNO
@@ -112,7 +114,7 @@ public partial class LogisticsImportService
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!opened && ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Could not fetch payment/receipt rows from MySQL for {TranNo}.", tranNo);
         }
