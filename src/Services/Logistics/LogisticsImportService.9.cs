@@ -73,8 +73,8 @@ public partial class LogisticsImportService
         var custPartyIds = _db.CustomerAccounts.Select(c => c.CustomerAccountId).ToHashSet();
         var suppPartyIds = _db.SupplierAccounts.Select(s => s.SupplierAccountId).ToHashSet();
 
-        var periodLookup = await _db.FinancialPeriods.AsNoTracking()
-            .ToDictionaryAsync(p => (p.StartDate.Year * 100) + p.StartDate.Month, cancellationToken);
+        var periodLookup = (await _db.FinancialPeriods.AsNoTracking().ToListAsync(cancellationToken))
+            .GroupBy(p => (p.StartDate.Year * 100) + p.StartDate.Month).ToDictionary(g => g.Key, g => g.First());
 
         var existingEntries = await _db.JournalEntries.AsNoTracking()
             .Select(j => new { j.Reference, j.Description })
@@ -287,6 +287,9 @@ public partial class LogisticsImportService
                     });
                 }
             }
+
+            // An entry whose lines do not balance is saved unposted.
+            entry.IsPosted = entry.Lines.Sum(l => l.Debit) == entry.Lines.Sum(l => l.Credit);
 
             // An entry with no lines is not saved, so an older entry under the same reference is
             // left untouched.
