@@ -25,6 +25,8 @@ namespace Talnomex.Backend.Services.Payroll
             // Section is trimmed and lower-cased so the comparisons below match "netsalaries" and
             // "statutory" regardless of input casing; null or empty means a full posting.
             section = section?.Trim().ToLower();
+            if (!string.IsNullOrEmpty(section) && section != "netsalaries" && section != "statutory")
+                throw new Exception($"Unknown payroll journal section '{section}'.");
             // An explicit posting date wins over the payroll period's payment date, and it also
             // drives the fallback financial-period lookup.
             var targetDate = postingDate ?? payrollPeriod.PaymentDate;
@@ -60,9 +62,9 @@ namespace Talnomex.Backend.Services.Payroll
             // later split posting of either section is rejected too.
             if (section == "statutory" && payrollPeriod.IsTaxJournalPosted)
                 throw new Exception("Statutory Contributions section has already been posted for this period.");
-            // The full-posting guard only checks the combined flag, which is set only when both
-            // split flags are true.
-            if (string.IsNullOrEmpty(section) && payrollPeriod.IsJournalPosted)
+            // The full-posting guard rejects the request if either section, or the whole journal,
+            // has already been posted.
+            if (string.IsNullOrEmpty(section) && (payrollPeriod.IsJournalPosted || payrollPeriod.IsNetJournalPosted || payrollPeriod.IsTaxJournalPosted))
                 throw new Exception("Payroll journal has already been posted for this period.");
 
             // 4. Fetch Data
