@@ -228,8 +228,8 @@ namespace Talnomex.Backend.Services.Payroll
                         ? (resolvedFrequency == PayFrequency.Fortnightly ? Math.Round(item.HoursPerPeriod * 26m / 12m, 2) : (resolvedFrequency == PayFrequency.Weekly ? Math.Round(item.HoursPerPeriod * 52m / 12m, 2) : item.HoursPerPeriod))
                         : 173.33m; // Fallback to standard monthly hours if unknown
                     
-                    // The preview already defaults daily hours to 8, so this guard matters only if
-                    // an item arrives with zero or negative hours.
+                    // The preview leaves daily hours at 0 when the sheet has none, so this guard
+                    // supplies the default of 8 for new employees.
                     payrollEmp.StandardDailyHours = item.StandardDailyHours > 0 ? item.StandardDailyHours : 8m;
                     payrollEmp.PaysSDL = true;
                     payrollEmp.IsActive = item.IsActive;
@@ -522,7 +522,8 @@ namespace Talnomex.Backend.Services.Payroll
             string knownAs = GetField(row, headerMap, "known as", "knownas", "preferred name", "nickname");
             string saId = GetField(row, headerMap, "id number co no", "id number", "id no", "sa id", "identity number");
             string normSaId = NormalizeSaId(saId);
-            string passport = GetField(row, headerMap, "passport no", "passport number", "passport");
+            string passport = GetField(row, headerMap, "passport no", "passport number");
+            if (string.IsNullOrWhiteSpace(passport)) passport = GetExactField(row, headerMap, "passport");
             // The national passport column is preferred; the alternate passport columns are read
             // only when it is empty.
             if (string.IsNullOrWhiteSpace(passport))
@@ -564,13 +565,15 @@ namespace Talnomex.Backend.Services.Payroll
             string paypoint = GetField(row, headerMap, "paypoint", "pay point", "cost centre", "cost center");
 
             decimal hoursPerPeriod = ParseDecimal(GetField(row, headerMap, "hrs per period", "hours per period", "period hours")) ?? 0m;
-            // A missing daily-hours cell defaults to 8. A present but unparsable one also gets 8,
-            // because ParseDecimal returns null.
-            decimal standardDailyHours = ParseDecimal(GetField(row, headerMap, "hours per day", "hrs per day", "daily hours")) ?? 8m;
+            // A missing daily-hours cell gives 0, which keeps stored hours; new employees get 8 on
+            // commit. A present but unparsable one also gives 0, because ParseDecimal returns null.
+            decimal standardDailyHours = ParseDecimal(GetField(row, headerMap, "hours per day", "hrs per day", "daily hours")) ?? 0m;
             
-            // A missing entitlement defaults to 21. An explicit zero or a value that rounds below
-            // 1 becomes 15 further down, so the two defaults differ.
-            decimal annualLeaveEntitlement = ParseDecimal(GetField(row, headerMap, "annual leave", "leave entitlement", "annual leave days")) ?? 21m;
+            // A missing entitlement defaults to 15 for a new employee and to 0 for a matched one,
+            // which keeps the stored value. An explicit zero or a value that rounds below
+            // 1 also becomes 15 further down.
+            decimal? annualLeaveParsed = ParseDecimal(GetField(row, headerMap, "annual leave", "leave entitlement", "annual leave days"));
+            decimal annualLeaveEntitlement = annualLeaveParsed ?? 15m;
             int normAnnualLeave = (int)Math.Round(annualLeaveEntitlement, MidpointRounding.AwayFromZero);
 
             string payMethodRaw = GetField(row, headerMap, "pay method", "payment method");
@@ -586,10 +589,12 @@ namespace Talnomex.Backend.Services.Payroll
             string accNo = GetField(row, headerMap, "bank acc no", "account number", "account no", "acc no");
             string normAccNo = NormalizeAccountNumber(accNo);
             
-            string bankNameRaw = GetField(row, headerMap, "bank name", "bank");
+            string bankNameRaw = GetField(row, headerMap, "bank name");
+            if (string.IsNullOrWhiteSpace(bankNameRaw)) bankNameRaw = GetExactField(row, headerMap, "bank");
             string bankName = NormalizeBankName(bankNameRaw, normBranchCode);
             
-            string branchName = GetField(row, headerMap, "branch name", "branch");
+            string branchName = GetField(row, headerMap, "branch name");
+            if (string.IsNullOrWhiteSpace(branchName)) branchName = GetExactField(row, headerMap, "branch");
             string accountHolderName = GetField(row, headerMap, "acc holder", "account holder", "account holder name");
             string accountRelationship = StripVipCodePrefix(GetField(row, headerMap, "acc relationship", "account relationship", "relationship"));
 
@@ -674,7 +679,7 @@ namespace Talnomex.Backend.Services.Payroll
                 PassportNumber = string.IsNullOrWhiteSpace(passport) ? null : passport,
                 PassportCountry = string.IsNullOrWhiteSpace(passportCountry) ? null : passportCountry,
                 TaxNumber = normTax,
-                TaxStatus = normTaxStatus,
+                TaxStatus = string.IsNullOrEmpty(normTaxStatus) && match == null ? "Standard" : normTaxStatus,
                 DirectivePercentage = directivePercent,
 
                 BirthDate = birthDate,
@@ -690,10 +695,10 @@ namespace Talnomex.Backend.Services.Payroll
 
                 PayFrequency = effectivePeriod.ToString(),
                 HoursPerPeriod = hoursPerPeriod,
-                StandardDailyHours = standardDailyHours > 0 ? standardDailyHours : 8m,
-                AnnualLeaveEntitlement = normAnnualLeave > 0 ? normAnnualLeave : 15,
+                StandardDailyHours = standardDailyHours > 0 ? standardDailyHours : 0m,
+                AnnualLeaveEntitlement = !annualLeaveParsed.HasValue && match != null ? 0 : (normAnnualLeave > 0 ? normAnnualLeave : 15),
 
-                PaymentMethod = paymentMethod,
+                PaymentMethod = string.IsNullOrEmpty(paymentMethod) && match == null ? "EFT" : paymentMethod,
                 BankName = string.IsNullOrWhiteSpace(bankName) ? null : bankName,
                 BranchName = string.IsNullOrWhiteSpace(branchName) ? null : branchName,
                 BranchCode = string.IsNullOrWhiteSpace(normBranchCode) ? null : normBranchCode,
@@ -1137,6 +1142,16 @@ namespace Talnomex.Backend.Services.Payroll
             return string.Empty;
         }
 
+        private static string GetExactField(string[] row, Dictionary<string, List<int>> headerMap, string header)
+        {
+            if (!headerMap.TryGetValue(NormalizeHeaderKey(header), out var indices)) return string.Empty;
+            foreach (var idx in indices)
+            {
+                if (idx >= 0 && idx < row.Length && !string.IsNullOrWhiteSpace(row[idx])) return row[idx].Trim();
+            }
+            return string.Empty;
+        }
+
         private static string NormalizeSaId(string? raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return string.Empty;
@@ -1247,7 +1262,7 @@ namespace Talnomex.Backend.Services.Payroll
         private static string NormalizeTaxStatus(string? raw)
         {
             var cleaned = StripVipCodePrefix(raw);
-            if (string.IsNullOrWhiteSpace(cleaned)) return "Standard";
+            if (string.IsNullOrWhiteSpace(cleaned)) return string.Empty;
             if (cleaned.Contains("Directive", StringComparison.OrdinalIgnoreCase))
             {
                 return "Directive";
@@ -1262,7 +1277,7 @@ namespace Talnomex.Backend.Services.Payroll
         private static string NormalizePaymentMethod(string? raw)
         {
             var cleaned = StripVipCodePrefix(raw);
-            if (string.IsNullOrWhiteSpace(cleaned)) return "EFT";
+            if (string.IsNullOrWhiteSpace(cleaned)) return string.Empty;
             if (cleaned.Contains("Cash", StringComparison.OrdinalIgnoreCase)) return "Cash";
             if (cleaned.Contains("Cheque", StringComparison.OrdinalIgnoreCase)) return "Cheque";
             return "EFT";
@@ -1403,9 +1418,9 @@ namespace Talnomex.Backend.Services.Payroll
                 return PayFrequency.Monthly;
             }
 
-            // With no hours, the file name is checked. "WEEK" is tested before "BIWEEK", so a name
-            // containing "BIWEEK" resolves to Weekly.
-            if (fileName.Contains("WEEK", StringComparison.OrdinalIgnoreCase)) return PayFrequency.Weekly;
+            // With no hours, the file name is checked. "WEEK" counts as Weekly only when the name
+            // does not contain "BIWEEK", which resolves to Fortnightly.
+            if (fileName.Contains("WEEK", StringComparison.OrdinalIgnoreCase) && !fileName.Contains("BIWEEK", StringComparison.OrdinalIgnoreCase)) return PayFrequency.Weekly;
             if (fileName.Contains("FORT", StringComparison.OrdinalIgnoreCase) || fileName.Contains("BIWEEK", StringComparison.OrdinalIgnoreCase)) return PayFrequency.Fortnightly;
             return PayFrequency.Monthly;
         }
