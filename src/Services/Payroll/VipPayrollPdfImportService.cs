@@ -537,6 +537,7 @@ namespace Talnomex.Backend.Services.Payroll
                 if (empSlips.Any())
                 {
                     var dupGroups = empSlips
+                        .Where(p => p.Period.Frequency != PayFrequency.Weekly && p.Period.Frequency != PayFrequency.Fortnightly)
                         .GroupBy(p => new { p.Period.StartDate.Year, p.Period.StartDate.Month })
                         .Where(g => g.Count() > 1)
                         .ToList();
@@ -883,7 +884,7 @@ namespace Talnomex.Backend.Services.Payroll
 
             // Stops at index 1, so the first token is always kept as the label even when it is
             // numeric, and a line made only of numbers still yields a row.
-            while (idx >= 1 && TryParseVipDecimal(tokens[idx], out var numVal))
+            while (idx >= 1 && !(idx == 1 && tokens[0].Equals("Hours", StringComparison.OrdinalIgnoreCase)) && TryParseVipDecimal(tokens[idx], out var numVal))
             {
                 decimalsFound.Add(numVal);
                 idx--;
@@ -1291,8 +1292,8 @@ namespace Talnomex.Backend.Services.Payroll
                 if (recurringVal <= 0) continue;
 
                 // An existing benefit is found by its exact name or by a 3713 name containing the
-                // label. New ones are always named "Other Allowances (Taxable)", so later runs
-                // find them only through that Contains test.
+                // label. New ones are named after the label, so later runs find them by that
+                // exact name.
                 var existingBenefit = employee.Benefits.FirstOrDefault(b =>
                     string.Equals(b.BenefitName, label, StringComparison.OrdinalIgnoreCase) ||
                     (b.SarsCode == "3713" && b.BenefitName.Contains(label, StringComparison.OrdinalIgnoreCase)));
@@ -1307,7 +1308,7 @@ namespace Talnomex.Backend.Services.Payroll
                     {
                         BenefitId = Guid.NewGuid(),
                         PayrollEmployeeId = employee.PayrollEmployeeId,
-                        BenefitName = "Other Allowances (Taxable)",
+                        BenefitName = label,
                         SarsCode = "3713",
                         Type = BenefitType.Allowance,
                         Amount = recurringVal,
