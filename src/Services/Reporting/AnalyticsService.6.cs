@@ -189,7 +189,7 @@ public partial class AnalyticsService
             var endDate = fyPeriods[idx].EndDate;
 
             // A period that has not ended yet is left out of the pool, unless it is the only month with data.
-            if (endDate.Date >= DateTime.Today && fyCompletedKeys.Count > 1)
+            if (endDate.Date >= DateTime.Today && (fyCompletedKeys.Count > 1 || linesOutsideFy.Count > 0))
             {
                 continue;
             }
