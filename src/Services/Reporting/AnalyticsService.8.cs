@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
@@ -134,10 +135,11 @@ public partial class AnalyticsService
             .Select(l => new {
                 Line = l,
                 Key = l.Journal.FinancialPeriodId.HasValue
-                        ? l.Journal.FinancialPeriodId.Value.ToString()
-                        : $"{l.Journal.JournalDate.Year}-{l.Journal.JournalDate.Month:D2}"
+                        ? priorPeriodsWindow.First(p => p.FinancialPeriodId == l.Journal.FinancialPeriodId.Value).StartDate.ToString("yyyy-MM", CultureInfo.InvariantCulture)
+                        : l.Journal.JournalDate.ToString("yyyy-MM", CultureInfo.InvariantCulture)
             })
             .GroupBy(x => x.Key)
+            .OrderByDescending(g => g.Key)
             .Take(3)
             .ToList();
 
