@@ -50,7 +50,8 @@ namespace Talnomex.Backend.Services.Reporting
                 .Where(
                     t =>
                     t.Status == SalesDocumentStatus.Posted && 
-                    t.DocumentType == SalesDocumentType.Invoice)
+                    t.DocumentType == SalesDocumentType.Invoice &&
+                    t.DocumentDate.Year == year && t.DocumentDate.Month == month)
                 .GroupBy(t => t.Customer.SalespersonId) // Group by Employee ID
                 .Select(g => new 
                 {
