@@ -107,11 +107,11 @@ public partial class ScheduledReportService
 
                             if (isRight)
                             {
-                                cell.AlignRight().Text(payload.Columns[c]).FontSize(8).SemiBold().FontColor(Colors.White);
+                                cell.AlignRight().Text(c < payload.Columns.Count ? payload.Columns[c] : "").FontSize(8).SemiBold().FontColor(Colors.White);
                             }
                             else
                             {
-                                cell.Text(payload.Columns[c]).FontSize(8).SemiBold().FontColor(Colors.White);
+                                cell.Text(c < payload.Columns.Count ? payload.Columns[c] : "").FontSize(8).SemiBold().FontColor(Colors.White);
                             }
                         }
                     });
