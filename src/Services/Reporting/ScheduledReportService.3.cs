@@ -43,23 +43,23 @@ namespace Talnomex.Backend.Services.Reporting
                         var (f, p, _) = await ResolveDueReportingWindowAsync();
                         var rows = (await _glReporting.GetProfitLossAsync(p.FinancialPeriodId)).ToList();
                         // Accounts are sorted into income-statement groups by category name alone.
-                        // A name containing "Revenue" or "Income" anywhere counts as revenue and
-                        // is summed with its sign.
-                        var revenue = rows.Where(r => r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase)).Sum(r => r.CategoryTotalCurrent);
+                        // A name containing "Revenue" or "Income" anywhere, but not "Expense",
+                        // counts as revenue and is summed with its sign.
+                        var revenue = rows.Where(r => (r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase)) && !r.CategoryName.Contains("Expense", StringComparison.OrdinalIgnoreCase)).Sum(r => r.CategoryTotalCurrent);
                         // Cost of sales is taken as an absolute value, so a debit stored as -400
                         // still reduces profit by 400.
                         var cos = rows.Where(r => r.CategoryName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase)).Sum(r => Math.Abs(r.CategoryTotalCurrent));
                         // Expenses are every row not caught by the two filters above, also taken
                         // as absolute values. With revenue 1000, cost of sales -400 and expenses
                         // 250, net profit is 1000 - 400 - 250 = 350.
-                        var expenses = rows.Where(r => !r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) && !r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase) && !r.CategoryName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase)).Sum(r => Math.Abs(r.CategoryTotalCurrent));
+                        var expenses = rows.Where(r => (r.CategoryName.Contains("Expense", StringComparison.OrdinalIgnoreCase) || (!r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) && !r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase))) && !r.CategoryName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase)).Sum(r => Math.Abs(r.CategoryTotalCurrent));
                         var netProfit = revenue - cos - expenses;
                         // The prior-period figures repeat the current-period rules on
                         // CategoryTotalPrevious. Any change to the category filters above must be
                         // made here too, or the two columns stop being comparable.
-                        var prevRevenue = rows.Where(r => r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase)).Sum(r => r.CategoryTotalPrevious);
+                        var prevRevenue = rows.Where(r => (r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase)) && !r.CategoryName.Contains("Expense", StringComparison.OrdinalIgnoreCase)).Sum(r => r.CategoryTotalPrevious);
                         var prevCos = rows.Where(r => r.CategoryName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase)).Sum(r => Math.Abs(r.CategoryTotalPrevious));
-                        var prevExpenses = rows.Where(r => !r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) && !r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase) && !r.CategoryName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase)).Sum(r => Math.Abs(r.CategoryTotalPrevious));
+                        var prevExpenses = rows.Where(r => (r.CategoryName.Contains("Expense", StringComparison.OrdinalIgnoreCase) || (!r.CategoryName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) && !r.CategoryName.Contains("Income", StringComparison.OrdinalIgnoreCase))) && !r.CategoryName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase)).Sum(r => Math.Abs(r.CategoryTotalPrevious));
                         var prevNetProfit = prevRevenue - prevCos - prevExpenses;
                         var pdfBytes = GenerateIncomeStatementPdf(rows, p, f, now, revenue, cos, expenses, netProfit, prevRevenue, prevCos, prevExpenses, prevNetProfit);
                         var excelRows = rows.SelectMany(r => r.Accounts.Select(a => new[] {
