@@ -58,11 +58,11 @@ namespace Talnomex.Backend.Services.Reporting
                 activePeriod = periods.LastOrDefault();
             }
 
-            // The year is filled from the period only when the year lookup found nothing, so the
-            // two can belong to different years.
-            if (activePeriod != null && activeYear == null)
+            // The year follows the active period's year whenever that year is found, so the
+            // two stay in step.
+            if (activePeriod != null)
             {
-                activeYear = years.FirstOrDefault(y => y.FinancialYearId == activePeriod.FinancialYearId);
+                activeYear = years.FirstOrDefault(y => y.FinancialYearId == activePeriod.FinancialYearId) ?? activeYear;
             }
 
             // 4. Resolve Audit Trail period range (Year-to-Date through active period end date)
