@@ -19,7 +19,7 @@ namespace Talnomex.Backend.Services.Security
             var configKey = configuration["Encryption:Key"];
             if (string.IsNullOrEmpty(configKey))
             {
-                _key = Encoding.UTF8.GetBytes("PLACEHOLDER_DEFAULT_KEY_32_BYTES");
+                throw new InvalidOperationException("Encryption:Key is not configured.");
             }
             else
             {
