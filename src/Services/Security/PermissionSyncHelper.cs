@@ -273,8 +273,9 @@ namespace Talnomex.Backend.Services.Security
                     string newName = dto.NewName;
 
                     // Grants are copied only when both the old and the new name exist as
-                    // permissions. The old permission and its grants are not touched here.
-                    if (permMap.TryGetValue(oldName, out var sourcePerm) && permMap.TryGetValue(newName, out var targetPerm))
+                    // permissions and the old name is no longer a current screen. The old
+                    // permission and its grants are not touched here.
+                    if (!screens.Contains(oldName) && permMap.TryGetValue(oldName, out var sourcePerm) && permMap.TryGetValue(newName, out var targetPerm))
                     {
                         // Find all user mappings to sourcePerm
                         var userIds = allUserPermissions.Where(up => up.PermissionId == sourcePerm.PermissionId).Select(up => up.UserId).Distinct().ToList();
