@@ -85,6 +85,9 @@ public class SetupTests(AppServer app) : IClassFixture<AppServer>
 
         Assert.Equal("SINV000001", await Next("PURCHASE_SUPPLIERINVOICE"));
         Assert.Equal("SINV000002", await Next("PURCHASE_SUPPLIERINVOICE"));
+        // Calls for one key at the same time each get their own number.
+        var parallel = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Next("PURCHASE_SUPPLIERINVOICE")));
+        Assert.Equal(8, parallel.Distinct().Count());
         await Refused(await client.PostAsync("/api/Numbering/next/STOCK_ADJ", null), "not found", HttpStatusCode.NotFound);
 
         var created = await Post(client, "/api/Numbering", new { moduleKey = "STOCK_ADJ", prefix = "SA-", lastNumber = 41, padding = 4 });
