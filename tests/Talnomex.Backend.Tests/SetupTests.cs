@@ -137,6 +137,7 @@ public class SetupTests(AppServer app) : IClassFixture<AppServer>
         var eurInfo = await Get(client, $"/api/Currencies/rate-info/{eur}");
         Assert.Equal(20m, eurInfo.GetProperty("rate").GetDecimal());
         Assert.Equal("Live Market (ER-API)", eurInfo.GetProperty("source").GetString());
+        Assert.True(eurInfo.GetProperty("isSpecific").GetBoolean());
         Assert.Equal("Unconfigured (1:1 Fallback)", (await Get(client, $"/api/Currencies/rate-info/{xts}")).GetProperty("source").GetString());
 
         var home = (await Get(client, "/api/Currencies")).EnumerateArray().First(c => c.GetProperty("isHome").GetBoolean());
