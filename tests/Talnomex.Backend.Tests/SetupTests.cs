@@ -177,6 +177,7 @@ public class SetupTests(AppServer app) : IClassFixture<AppServer>
 
         var june = await Get(client, "/api/FinancialPeriods/Active?date=2021-06-15");
         Assert.Equal(4, june.GetProperty("periodNumber").GetInt32());
+        Assert.Equal(4, (await Get(client, "/api/FinancialPeriods/Active?date=2021-06-30T15:00:00")).GetProperty("periodNumber").GetInt32());
         var id = Id(june, "financialPeriodId");
         await Refused(await client.PutAsync($"/api/FinancialPeriods/periods/{id}/toggle-close?system=VAT", null), "All systems must be closed");
         await Refused(await client.PutAsync($"/api/FinancialPeriods/years/{Id(year, "financialYearId")}/toggle-close", null), "must be closed");
