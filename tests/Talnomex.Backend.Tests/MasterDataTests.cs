@@ -121,6 +121,7 @@ public class MasterDataTests(AppServer app) : IClassFixture<AppServer>
         using var c = await app.AdminAsync();
         var acc = await LedgerAsync(c);
         int category = await CategoryAsync(c, acc, "Vehicles");
+        Assert.Equal(1L, await app.ScalarAsync($"SELECT count(*) FROM \"AuditLogs\" WHERE \"Action\" = 'CREATE' AND \"RecordId\" = '{{\"AssetCategoryId\":{category}}}'"));
         await Fails(await c.PutAsJsonAsync($"/api/FixedAssets/categories/{category}", new { assetCategoryId = category + 100, name = "X" }));
 
         var truck = new Dictionary<string, object>
