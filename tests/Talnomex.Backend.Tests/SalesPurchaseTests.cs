@@ -156,6 +156,42 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(130m, await Balance(c, kind, party));
     }
 
+    [Theory] // Jobs 30 and 34: a bank charge above the amount still gives a balanced journal
+    [InlineData("Sales", "Customer", "receipt", "1210:0.00/50.00 1230:0.00/100.00 6400:150.00/0.00")]
+    [InlineData("Purchase", "Supplier", "payment", "1210:0.00/100.00 2100:0.00/50.00 6400:150.00/0.00")]
+    public async Task Settlements_BankChargeAboveTheAmount_BalanceTheJournal(string route, string kind, string what, string journal)
+    {
+        using var c = await app.AdminAsync();
+        var l = await LedgerAsync();
+        var pay = await Post(c, $"/api/{route}/process-{what}", new Dictionary<string, object>
+        {
+            [$"{kind.ToLower()}AccountId"] = await Party(c, kind), ["documentDate"] = Day(Today), ["financialPeriodId"] = l.Period,
+            ["bankAccountId"] = l.Gl["1210"], ["totalAmount"] = 100m, ["bankChargeAmount"] = 150m, ["bankChargeAccountId"] = l.Gl["6400"],
+            ["deductBankChargeFromDeposit"] = true, ["addBankChargeToWithdrawal"] = false // the fee is taken from the amount on both routes
+        });
+        Assert.Equal(journal, await Journal(S(pay, "documentNumber")));
+    }
+
+    [Theory] // Jobs 30 and 34: a zero settlement only applies the credit, once
+    [InlineData("Sales", "Customer", "Invoice", "CreditNote", "receipt", "remaining")]
+    [InlineData("Purchase", "Supplier", "SupplierInvoice", "ReturnToSupplier", "payment", "rand_Balance")]
+    public async Task Settlements_ZeroAmountWithACredit_AppliesItOnce(string route, string kind, string type, string credit, string what, string open)
+    {
+        using var c = await app.AdminAsync();
+        var l = await LedgerAsync();
+        var party = await Party(c, kind);
+        var invoice = await Post(c, $"/api/{route}", Doc(l, party, type, 2, 100));
+        await Post(c, $"/api/{route}/{Id(invoice)}/post");
+        await Post(c, $"/api/{route}/{Id(await Post(c, $"/api/{route}", Doc(l, party, credit, 1, 100)))}/post");
+        var creditLine = S((await Get(c, $"/api/{route}/open-credits/{party}")).EnumerateArray().Single(), "journalLineId");
+        await Ok(await c.PostAsJsonAsync($"/api/{route}/process-{what}", new Dictionary<string, object>
+        {
+            [$"{kind.ToLower()}AccountId"] = party, ["documentDate"] = Day(Today), ["financialPeriodId"] = l.Period, ["bankAccountId"] = l.Gl["1210"],
+            ["totalAmount"] = 0m, ["creditNoteApplications"] = new[] { new { creditSourceId = creditLine, targetInvoiceId = Id(invoice), amount = 50m } }
+        }));
+        Assert.Equal(new[] { 180m }, (await Get(c, $"/api/{route}/linkable-invoices/{party}?onlyOutstanding=true")).EnumerateArray().Select(x => M(x, open)));
+    }
+
     [Theory] // Jobs 31 and 35
     [InlineData("Sales", "Customer", "Invoice", "customerName")]
     [InlineData("Purchase", "Supplier", "SupplierInvoice", "supplierName")]
