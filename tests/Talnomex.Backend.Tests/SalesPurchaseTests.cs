@@ -372,5 +372,11 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         await Ok(await c.PutAsJsonAsync($"/api/InventoryItems/{itemId}", new { itemId, itemCode = code, description = "Steel bracket", categoryId = S(item, "categoryId"), salesPrice = 50m, averageCostPrice = 30m, isActive = true }));
         var synced = await Get(c, $"/api/RecurringInvoice/{S(template, "recurringInvoiceId")}");
         Assert.Equal((150m, 22.5m, 172.5m), (M(synced, "totalNet"), M(synced, "totalVat"), M(synced, "totalGross")));
+
+        var store = S(await Post(c, "/api/Warehouses", new { warehouseName = Unique("Store "), isActive = false }), "warehouseId"); // a second store holding none yet
+        var toStore = new[] { new { type = "Inventory", itemId, warehouseId = store, glAccountId = l.Gl["1250"], description = "Brackets", quantity = 5m, unitPrice = 30m, vatRateId = Vat15 } };
+        await Post(c, $"/api/Purchase/{Id(await Post(c, "/api/Purchase", Doc(l, sup, "SupplierInvoice", 0, 0, ("lines", toStore))))}/post");
+        var stocks = (await Get(c, $"/api/InventoryItems/{itemId}")).GetProperty("stocks").EnumerateArray().ToDictionary(x => S(x, "warehouseId"), x => M(x, "quantityOnhand"));
+        Assert.Equal((16m, 5m), (stocks[l.Warehouse], stocks[store]));
     }
 }
