@@ -250,6 +250,8 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(("Posted", "GRN"), (S(invoice, "status"), S(invoice, "sourceDocumentNumber")[..3]));
         Assert.Equal("2100:0.00/575.00 2151:75.00/0.00 6200:500.00/0.00", await Journal(S(invoice, "documentNumber")));
         await Refused(await c.PostAsJsonAsync("/api/Purchase", Doc(l, sup, "SupplierInvoice", 1, 1, ("reference", "bs-1"))), "Duplicate Transaction");
+        var moved = await Post(c, "/api/Purchase", Doc(l, await Party(c, "Supplier"), "SupplierInvoice", 1, 1, ("reference", "BS-1")));
+        await Refused(await c.PutAsJsonAsync($"/api/Purchase/{Id(moved)}", Doc(l, sup, "SupplierInvoice", 1, 1, ("reference", "BS-1"))), "Duplicate Transaction");
         await Refused(await c.DeleteAsync($"/api/Purchase/{Id(invoice)}"), "posted");
 
         var ret = await Post(c, "/api/Purchase", Doc(l, sup, "ReturnToSupplier", 1, 100, ("sourceDocumentId", Id(invoice))));
