@@ -106,10 +106,11 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(AcmeMail(app), acme.GetProperty("emails")[0].GetString());
 
         using var anonymous = app.Anonymous();
-        var statement = await PdfTextAsync(await anonymous.GetAsync($"/api/MonthEndStatements/customer/{b.Acme}/pdf?start=2025-04-01&end=2025-05-31"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"/api/MonthEndStatements/customer/{b.Acme}/pdf?start=2025-04-01&end=2025-05-31")).StatusCode);
+        var statement = await PdfTextAsync(await c.GetAsync($"/api/MonthEndStatements/customer/{b.Acme}/pdf?start=2025-04-01&end=2025-05-31"));
         Assert.Contains("Acme Ltd", statement);
         Assert.Contains("8,800.00", statement);
-        var remittance = await PdfTextAsync(await anonymous.GetAsync($"/api/MonthEndStatements/supplier/{b.Rentco}/pdf?start=2025-04-01&end=2025-05-31"));
+        var remittance = await PdfTextAsync(await c.GetAsync($"/api/MonthEndStatements/supplier/{b.Rentco}/pdf?start=2025-04-01&end=2025-05-31"));
         Assert.Contains("Rentco", remittance);
         Assert.Contains("1,300.00", remittance);
 
