@@ -185,6 +185,19 @@ public class LedgerBankTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
+    public async Task Reconciliation_ClearsEachBankLineOnce()
+    {
+        using var c = await app.AdminAsync();
+        var acc = await LedgerAsync(c);
+        string bank = await AccountAsync(c, "1218", "Matched bank", 110, bank: true);
+        await JournalAsync(c, "2025-03-19", bank, acc["4100"], 400m);
+        await Post(c, "/api/CashBankTransactions/bulk-post", new[] { await CashEntryAsync(c, bank, "SUPPLIES", -400m, new { mappingType = "GL_Account", targetId = acc["6200"], netAmount = 400m, totalAmount = 400m }) });
+        string march = Str((await Get(c, "/api/FinancialPeriods")).EnumerateArray().First(p => Str(p, "periodName") == "March 2025"), "financialPeriodId");
+        string id = Str(await Get(c, $"/api/BankReconciliations/init/{bank}/{march}"), "reconciliationId");
+        Assert.Equal(1, (await Post(c, $"/api/BankReconciliations/{id}/auto-match")).GetInt32());
+    }
+
+    [Fact]
     public async Task Forex_RevaluesAForeignBankAtTheMonthEndRate_OnlyInOpenPeriods()
     {
         using var c = await app.AdminAsync();
