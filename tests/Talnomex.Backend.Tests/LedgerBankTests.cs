@@ -254,7 +254,11 @@ public class LedgerBankTests(AppServer app) : IClassFixture<AppServer>
         var more = await Ok(await Send("import-with-template", file + "03/03/2025;BANK FEE;-5,00;1215,00\n", ("templateId", templateId), ("targetBankAccountId", bank)));
         Assert.Equal(1, more.GetProperty("count").GetInt32());
         Assert.Equal([-30m, -5m, 250m], await DraftAmountsAsync(c, bank));
+        await Ok(await Send("import-with-template", "Txn Date;Details;Value;Balance\n04/03/2025;SALARY;1.234,56;2449,56\n05/03/2025;DEPOSIT;1,000;3449,56\n", ("templateId", templateId), ("targetBankAccountId", bank)));
+        Assert.Equal([-30m, -5m, 250m, 1000m, 1234.56m], await DraftAmountsAsync(c, bank));
 
+        var guessedInvoice = (await Ok(await Send("preview", "Invoice Number,Invoice Date,Supplier,Reference,Total Gross,VAT Amount\nS-1,2025-03-14,X,Y,1150.00,150.00\n", ("importType", "SupplierInvoiceBatch"), ("delimiter", ",")))).GetProperty("suggestedMappings");
+        Assert.Equal((4, 5), (guessedInvoice.GetProperty("totalGrossColumn").GetInt32(), guessedInvoice.GetProperty("totalVatColumn").GetInt32()));
         var invoices = "Invoice Number,Invoice Date,Supplier,Reference,Total Gross,VAT\nS-100,2025-03-14,Csv Parts Co,PARTS,1150.00,150.00\nS-101,2025-03-15,csv parts co,MORE,230.00,30.00\n";
         var invoiceMappings = JsonSerializer.Serialize(new { InvoiceNumberColumn = 0, InvoiceDateColumn = 1, SupplierColumn = 2, ReferenceColumn = 3, TotalGrossColumn = 4, TotalVatColumn = 5 });
         var batch = await Ok(await Send("import", invoices, ("importType", "SupplierInvoiceBatch"), ("mappingsJson", invoiceMappings), ("delimiter", ","), ("headerRowIndex", "0"), ("saveAsNewTemplate", "false"), ("newTemplateName", "")));
