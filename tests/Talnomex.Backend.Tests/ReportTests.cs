@@ -202,6 +202,14 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         var dscr = await Get(c, $"/api/Reports/dscr/{b.P3}?trendPeriods=3");
         Assert.Equal((2000m, 400m, 1600m), (D(dscr, "revenue"), D(dscr, "operatingExpenses"), D(dscr, "ebitda")));
         Assert.Equal(3, dscr.GetProperty("periodTrends").GetArrayLength());
+        // December: a petty-cash sale of 1000 and goods of 400 on a Cost of Sales account.
+        var cos = S(await Post(c, "/api/GLAccounts", new { accountNumber = "5100", accountName = "Cost of Goods Sold", categoryId = 500 }), "accountId");
+        await Post(c, "/api/Journals", new { journalDate = "2025-12-10", description = "Goods sold", isPosted = true, lines = new[] {
+            new { accountId = b.Accounts["1220"], debit = 600m, credit = 0m }, new { accountId = cos, debit = 400m, credit = 0m }, new { accountId = b.Accounts["4100"], debit = 0m, credit = 1000m } } });
+        var periods = (await Get(c, "/api/FinancialPeriods")).EnumerateArray().ToDictionary(p => p.GetProperty("periodNumber").GetInt32(), p => S(p, "financialPeriodId"));
+        dscr = await Get(c, $"/api/Reports/dscr/{periods[10]}?trendPeriods=1");
+        Assert.Equal((1000m, 400m, 600m), (D(dscr, "revenue"), D(dscr, "costOfSales"), D(dscr, "grossProfit")));
+        Assert.Equal(1000m, D((await Get(c, $"/api/Reports/dscr/{periods[11]}?trendPeriods=2")).GetProperty("periodTrends")[0], "revenue"));
 
         var ops = await Get(c, $"/api/Reports/operational-cash-flow/{b.P2}");
         Assert.Equal((100000m, 97000m, 3000m), (D(ops, "openingCashBalance"), D(ops, "closingCashBalance"), D(ops, "totalDirectOperatingOutflows")));
