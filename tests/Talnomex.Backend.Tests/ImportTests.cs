@@ -83,6 +83,23 @@ public class LogisticsImportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains("completed", await Ledger.PostMessageAsync(c, "/api/Logistics/import"));
         Assert.Equal(920m, await app.ScalarAsync("SELECT sum(a.\"Amount\") FROM \"SubLedgerAllocations\" a JOIN \"JournalLines\" l ON l.\"JournalLineId\" = a.\"TargetLineId\" " +
             "JOIN \"JournalEntries\" j ON j.\"JournalId\" = l.\"JournalId\" WHERE j.\"Reference\" = 'INV110'"));
+
+        // A later split joins the REC300 voucher; two receipts without a number both post. With VAT
+        // output suspended INV130 fails, and the next row of its new customer still imports.
+        await app.ScalarAsync("UPDATE \"ChartOfAccounts\" SET \"IsSuspended\" = true WHERE \"AccountNumber\" = '2150'");
+        await src.ExecuteAsync("""
+            INSERT INTO audittrans (SYSTEMTYPE,TRANTYPE,TRANNO,ACCOUNT,TRANDATE,TRANPERIOD,DEBITAMOUNT,CREDITAMOUNT,SUBTOTAL,VATAMOUNT,FINCODE,LINKEDINVNO) VALUES
+            (1,'DE','REC300-INV110','C001','2026-03-17',202603,0,100,100,0,'BANK',NULL),
+            (1,'DE','','C001','2026-03-17',202603,0,60,60,0,'BANK','INV101'),
+            (1,'DE','','C001','2026-03-17',202603,0,40,40,0,'BANK','INV101'),
+            (1,'DI','INV130','C009','2026-03-18',202603,115,0,100,15,NULL,NULL),
+            (1,'DI','INV131','C009','2026-03-18',202603,100,0,100,0,NULL,NULL);
+            INSERT INTO loadcons VALUES ('S01',100,NULL,'INV130',NULL),('S01',100,NULL,'INV131',NULL);
+            """);
+        Assert.Contains("completed", await Ledger.PostMessageAsync(c, "/api/Logistics/import"));
+        Assert.Equal("1210 1380.00/0.00; 1230 0.00/1380.00", await Ledger.LinesAsync(app, "REC300"));
+        Assert.Equal("1210 100.00/0.00; 1230 0.00/100.00", await Ledger.LinesAsync(app, "AUTO"));
+        Assert.Equal("1230 100.00/0.00; 4100 0.00/100.00", await Ledger.LinesAsync(app, "INV131"));
     }
 }
 

@@ -415,7 +415,9 @@ public class FleetRepairTests(AppServer app) : IClassFixture<AppServer>
         await Ledger.PostAsync(tools, "/api/SystemTools/repair-fleet-credit-notes", march);
         Assert.Equal("1230 0.00/57.50; 2150 7.50/0.00; 4100 50.00/0.00", await Ledger.LinesAsync(app, "CN600"));
 
-        // The source moves INV100 into April: its journal follows, dated into the new period.
+        // The source moves INV100 into April: its journal follows, dated into the new period, also
+        // when a second year over the same months gives each month two periods.
+        await Ledger.PostAsync(admin, "/api/FinancialPeriods/years/generate", new { yearName = "FY2027 copy", startDate = "2026-03-01" });
         await src.ExecuteAsync("UPDATE audittrans SET TRANPERIOD = 202604, TRANDATE = '2026-04-02' WHERE TRANNO = 'INV100'");
         var realign = await Ledger.PostAsync(tools, "/api/SystemTools/realign-fleet-periods", new { adjustDatesToPeriod = true });
         Assert.Contains("Realigned INV100: Period updated from 'March 2026' to 'April 2026' (matches MySQL TRANPERIOD 202604).", realign.Logs());
