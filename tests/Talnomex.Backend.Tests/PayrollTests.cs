@@ -261,6 +261,13 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains(fix.Logs(), l => l!.Contains("[Fixed] E611 - MARY SMITH") && l.Contains("retained 2 processed payslip(s)"));
         var emp = await EmployeeByCodeAsync(admin, "E611");
         Assert.Equal((0m, 2), (emp.Dec("openingBalanceTaxableEarnings"), emp.Int("ytdPayslipCount")));
+
+        // Two weekly pay runs in one month are both kept by the repair.
+        await ToolAsync(tools, "import-vip-payroll-pdf", Upload("r534.pdf", R534("E612", "JOHN WEEK", "2026/11/30"), ("payFrequency", "Weekly"), ("createMonthlyPayslips", "True")));
+        await app.ScalarAsync("UPDATE \"PayrollPeriods\" SET \"StartDate\" = '2026-11-23', \"EndDate\" = '2026-11-29' WHERE \"PeriodName\" = 'October 2026 Weekly'");
+        await ToolAsync(tools, "fix-vip-ytd-balances");
+        var weekly = (await EmployeeByCodeAsync(admin, "E612")).Id("payrollEmployeeId");
+        Assert.Equal(2, (await GetAsync(admin, "/api/PayrollEmployees/payslips/all")).EnumerateArray().Count(p => p.Id("payrollEmployeeId") == weekly));
     }
 
     // Job 62
