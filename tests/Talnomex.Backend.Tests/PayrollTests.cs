@@ -308,6 +308,14 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         var emp = await EmployeeByCodeAsync(admin, "E621");
         Assert.Equal(("Pieter", "Botha", "8001015009087", "0123456789"), (emp.Str("firstName"), emp.Str("lastName"), emp.Str("sA_ID"), emp.Str("taxNumber")));
         Assert.Equal((18, "Mechanic", "62012345678", "2021-02-01T00:00:00"), (emp.Int("annualLeaveEntitlement"), emp.Str("jobTitle"), emp.Str("accountNumber"), emp.Str("employmentDate")));
+
+        // A later bi-weekly sheet without those columns keeps the stored values and creates fortnightly employees.
+        var body = JsonNode.Parse(emp.GetRawText())!;
+        (body["taxStatus"], body["directivePercentage"], body["standardDailyHours"], body["paymentMethod"]) = ("Directive", 25, 9, "Cash");
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"/api/PayrollEmployees/{emp.Id("payrollEmployeeId")}", body)).StatusCode);
+        await ToolAsync(tools, "import-vip-employee-excel", Upload("emps-biweekly.xlsx", Xlsx(["Pay No", "Surname", "First Name"], ["E621", "Botha", "Pieter"], ["E622", "Nel", "Anna"])));
+        emp = await EmployeeByCodeAsync(admin, "E621");
+        Assert.Equal((18, "Directive", 9m, "Cash", "Fortnightly"), (emp.Int("annualLeaveEntitlement"), emp.Str("taxStatus"), emp.Dec("standardDailyHours"), emp.Str("paymentMethod"), (await EmployeeByCodeAsync(admin, "E622")).Str("frequency")));
     }
 
     // Job 63
