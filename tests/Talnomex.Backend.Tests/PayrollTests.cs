@@ -75,11 +75,12 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     }
 
     /// <summary>A Sage VIP 12-month report (R534) for one employee with October and November figures.</summary>
-    private static byte[] R534(string code, string name, string forDate) => Pdf(
+    private static byte[] R534(string code, string name, string forDate, params string[] earnings) => Pdf([
         $"TALNOMEX TEST CO 12 MONTHS REPORT (R534) FOR {forDate}",
         $"{code} MRS {name} [N,2024/03/01 - 0000/00/00][HEAD OFFICE][M,1,N,AF,34]",
         "Salary 20000.00 20000.00 40000.00",
         "Travel Allow 2000.00 2000.00 4000.00",
+        .. earnings,
         "*TOT:EARN* 22000.00 22000.00 44000.00",
         "Tax 3000.00 3000.00 6000.00",
         "U.I.F. 177.12 177.12 354.24",
@@ -88,7 +89,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         "*TOT:NET* 18322.88 18322.88 36645.76",
         "SDL 220.00 220.00 440.00",
         "*TOT:CC* 397.12 397.12 794.24",
-        "*TAX:EARN* 20400.00 20400.00 40800.00");
+        "*TAX:EARN* 20400.00 20400.00 40800.00"]);
 
     private static async Task<string> PdfTextAsync(HttpResponseMessage response)
     {
@@ -268,6 +269,11 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         await ToolAsync(tools, "fix-vip-ytd-balances");
         var weekly = (await EmployeeByCodeAsync(admin, "E612")).Id("payrollEmployeeId");
         Assert.Equal(2, (await GetAsync(admin, "/api/PayrollEmployees/payslips/all")).EnumerateArray().Count(p => p.Id("payrollEmployeeId") == weekly));
+
+        // A recurring allowance is kept once, however often the report is imported.
+        for (int i = 0; i < 2; i++)
+            await ToolAsync(tools, "import-vip-payroll-pdf", Upload("r534.pdf", R534("E613", "ANN ALLOW", "2026/11/30", "Cell Allow 300.00 300.00 600.00"), ("payFrequency", "Monthly"), ("createMonthlyPayslips", "False")));
+        Assert.Equal(new[] { "Cell Allow", "Travel Allowance" }, (await EmployeeByCodeAsync(admin, "E613")).GetProperty("benefits").EnumerateArray().Select(b => b.Str("benefitName")).Order());
     }
 
     // Job 62
