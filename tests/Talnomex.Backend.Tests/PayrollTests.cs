@@ -190,6 +190,10 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
             benefits = new[] { new { benefitName = "Travel Allowance", amount = 3000, sarsCode = "3701", type = "Allowance", taxablePercentage = 80 } },
         }));
         Assert.True(text.Contains("DRAFT PAYSLIP") && text.Contains("Total Earnings 33,000.00"), text);
+
+        // Opening balances that the payslips already hold add no opening medical credits either.
+        text = await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new { payrollEmployeeId = id, firstName = "Lerato", basicSalary = 20000, openingBalanceUIF = 354.24, openingBalanceMedicalCredits = 728 }));
+        Assert.Contains("Medical Tax Credits 0.00", text);
     }
 
     // Job 59
