@@ -1,9 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-#nullable disable
-
-namespace Talnomex.Backend.Migrations
-{
-    public partial class AddTransactionTimestamp : Migration
-    {
-    }
-}

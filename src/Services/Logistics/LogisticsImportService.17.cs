@@ -1,5 +1,0 @@
-namespace Talnomex.Backend.Services.Logistics;
-
-public partial class LogisticsImportService
-{
-}
