@@ -280,12 +280,12 @@ namespace Talnomex.Backend.Services.Accounting
                 var supplierRef = !string.IsNullOrWhiteSpace(r.RemittanceNumber) ? r.RemittanceNumber.Trim() : $"SUP{detailCount:D4}";
 
                 fileContent.Append(
-                    $"{enm(accName, 30)}," +
+                    $"{CleanFnbCsvField(accName, 30)}," +
                     $"{beneficiaryAcc}," +
                     $"{branchCode}," +
                     $"{amount}," +
-                    $"{enm(reference, 20)}," +
-                    $"{enm(supplierRef, 20)}" +
+                    $"{CleanFnbCsvField(reference, 20)}," +
+                    $"{CleanFnbCsvField(supplierRef, 20)}" +
                     "\r\n"
                 );
             }
@@ -324,13 +324,13 @@ namespace Talnomex.Backend.Services.Accounting
                 var reference = !string.IsNullOrWhiteSpace(r.Reference) ? r.Reference.Trim() : (!string.IsNullOrWhiteSpace(uploadingUserName) ? uploadingUserName : batchName);
 
                 fileContent.Append(
-                    $"{enn(accName, 30)}," +
+                    $"{CleanCapitecCsvField(accName, 30)}," +
                     $"{beneficiaryAcc}," +
                     $"{branchCode}," +
-                    $"{enn(accountType, 15)}," +
+                    $"{CleanCapitecCsvField(accountType, 15)}," +
                     $"{amount}," +
-                    $"{enn(supplierRef, 20)}," +
-                    $"{enn(reference, 30)}" +
+                    $"{CleanCapitecCsvField(supplierRef, 20)}," +
+                    $"{CleanCapitecCsvField(reference, 30)}" +
                     "\r\n"
                 );
             }
@@ -382,16 +382,16 @@ namespace Talnomex.Backend.Services.Accounting
         /// unquoted CSV field; after cutting to maxLen the result is trimmed again, so it can be
         /// shorter than maxLen.
         /// </summary>
-        internal static string enm(string val, int maxLen = 30)
+        internal static string CleanFnbCsvField(string val, int maxLen = 30)
         {
             var normalized = (val ?? string.Empty).Replace(",", " ").Replace("\"", "").Replace("\r", " ").Replace("\n", " ").Trim();
             return normalized.Length > maxLen ? normalized.Substring(0, maxLen).Trim() : normalized;
         }
 
         /// <summary>
-        /// Does the same cleanup and cutting as enm.
+        /// Does the same cleanup and cutting as CleanFnbCsvField.
         /// </summary>
-        internal static string enn(string val, int maxLen = 30)
+        internal static string CleanCapitecCsvField(string val, int maxLen = 30)
         {
             var normalized = (val ?? string.Empty).Replace(",", " ").Replace("\"", "").Replace("\r", " ").Replace("\n", " ").Trim();
             return normalized.Length > maxLen ? normalized.Substring(0, maxLen).Trim() : normalized;
