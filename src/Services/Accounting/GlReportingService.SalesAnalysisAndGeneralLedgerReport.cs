@@ -181,7 +181,7 @@ public partial class GlReportingService
     /// side comes out positive. Every row is reported at a fixed 15% rate, whatever account or line
     /// it came from.
     /// </summary>
-    internal static VatDetailGroupDto GetOutputGrp(string code, string name, List<JournalLine> groupLines, bool isOutput)
+    internal static VatDetailGroupDto BuildVatDetailGroup(string code, string name, List<JournalLine> groupLines, bool isOutput)
     {
         var dto = new VatDetailGroupDto
         {

@@ -113,8 +113,8 @@ public partial class GlReportingService
                 l.VatAmount != 0).ToList();
         }
 
-        var outputGrp = GetOutputGrp("FIELD_1", "Output Tax - Standard Rate Sales & Income (Field 1)", outputVatLines, isOutput: true);
-        var inputGrp = GetOutputGrp("FIELD_15", "Input Tax - Standard Rate Purchases & Operating Expenses (Field 15)", inputVatLines, isOutput: false);
+        var outputGrp = BuildVatDetailGroup("FIELD_1", "Output Tax - Standard Rate Sales & Income (Field 1)", outputVatLines, isOutput: true);
+        var inputGrp = BuildVatDetailGroup("FIELD_15", "Input Tax - Standard Rate Purchases & Operating Expenses (Field 15)", inputVatLines, isOutput: false);
 
         // Empty groups are left out of the report, so GrandTotalExcl and GrandTotalVat sum only
         // the groups actually shown.
