@@ -82,12 +82,12 @@ namespace Talnomex.Backend.Services.Accounting
 
                             table.Header(header =>
                             {
-                                header.Cell().Element(HS).Text("Month");
-                                header.Cell().Element(HS).AlignRight().Text("PAYE");
-                                header.Cell().Element(HS).AlignRight().Text("SDL");
-                                header.Cell().Element(HS).AlignRight().Text("UIF (2%)");
-                                header.Cell().Element(HS).AlignRight().Text("ETI Claimed");
-                                header.Cell().Element(HS).AlignRight().Text("Net Payable");
+                                header.Cell().Element(TaxRecHeaderStyle).Text("Month");
+                                header.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("PAYE");
+                                header.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("SDL");
+                                header.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("UIF (2%)");
+                                header.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("ETI Claimed");
+                                header.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("Net Payable");
                             });
 
                             // Rows are keyed by the calendar month of the payment date, not by
@@ -110,22 +110,22 @@ namespace Talnomex.Backend.Services.Accounting
 
                                 yearPaye += mPaye; yearSdl += mSdl; yearUif += mUif; yearEti += mEti;
 
-                                table.Cell().Element(RS).Text($"{m.Key.Year}-{m.Key.Month:D2}");
-                                table.Cell().Element(RS).AlignRight().Text(mPaye.ToString("N2"));
-                                table.Cell().Element(RS).AlignRight().Text(mSdl.ToString("N2"));
-                                table.Cell().Element(RS).AlignRight().Text(mUif.ToString("N2"));
-                                table.Cell().Element(RS).AlignRight().Text(mEti.ToString("N2"));
-                                table.Cell().Element(RS).AlignRight().Text(t => t.Span(mTotal.ToString("N2")).SemiBold());
+                                table.Cell().Element(TaxRecRowStyle).Text($"{m.Key.Year}-{m.Key.Month:D2}");
+                                table.Cell().Element(TaxRecRowStyle).AlignRight().Text(mPaye.ToString("N2"));
+                                table.Cell().Element(TaxRecRowStyle).AlignRight().Text(mSdl.ToString("N2"));
+                                table.Cell().Element(TaxRecRowStyle).AlignRight().Text(mUif.ToString("N2"));
+                                table.Cell().Element(TaxRecRowStyle).AlignRight().Text(mEti.ToString("N2"));
+                                table.Cell().Element(TaxRecRowStyle).AlignRight().Text(t => t.Span(mTotal.ToString("N2")).SemiBold());
                             }
 
                             table.Footer(footer =>
                             {
-                                footer.Cell().Element(FS).Text("PERIOD TOTALS");
-                                footer.Cell().Element(FS).AlignRight().Text(yearPaye.ToString("N2"));
-                                footer.Cell().Element(FS).AlignRight().Text(yearSdl.ToString("N2"));
-                                footer.Cell().Element(FS).AlignRight().Text(yearUif.ToString("N2"));
-                                footer.Cell().Element(FS).AlignRight().Text(yearEti.ToString("N2"));
-                                footer.Cell().Element(FS).AlignRight().Text(t => t.Span((yearPaye + yearSdl + yearUif - yearEti).ToString("N2")).Underline());
+                                footer.Cell().Element(TaxRecFooterStyle).Text("PERIOD TOTALS");
+                                footer.Cell().Element(TaxRecFooterStyle).AlignRight().Text(yearPaye.ToString("N2"));
+                                footer.Cell().Element(TaxRecFooterStyle).AlignRight().Text(yearSdl.ToString("N2"));
+                                footer.Cell().Element(TaxRecFooterStyle).AlignRight().Text(yearUif.ToString("N2"));
+                                footer.Cell().Element(TaxRecFooterStyle).AlignRight().Text(yearEti.ToString("N2"));
+                                footer.Cell().Element(TaxRecFooterStyle).AlignRight().Text(t => t.Span((yearPaye + yearSdl + yearUif - yearEti).ToString("N2")).Underline());
                             });
                         });
 
@@ -152,8 +152,8 @@ namespace Talnomex.Backend.Services.Accounting
 
                             table.Header(header =>
                             {
-                                header.Cell().Element(HHS).Text("Employee Name");
-                                foreach(var code in allCodes) header.Cell().Element(HHS).AlignRight().Text(code);
+                                header.Cell().Element(TaxRecCompactHeaderStyle).Text("Employee Name");
+                                foreach(var code in allCodes) header.Cell().Element(TaxRecCompactHeaderStyle).AlignRight().Text(code);
                             });
 
                             // Slips are grouped by employee id and sorted by the last name taken
@@ -161,14 +161,14 @@ namespace Talnomex.Backend.Services.Accounting
                             foreach (var empGroup in ytdSlips.GroupBy(s => s.PayrollEmployeeId).OrderBy(g => g.First().PayrollEmployee.LastName))
                             {
                                 var e = empGroup.First().PayrollEmployee;
-                                table.Cell().Element(RRS).Text(e.FirstName + " " + e.LastName);
+                                table.Cell().Element(TaxRecCompactRowStyle).Text(e.FirstName + " " + e.LastName);
                                 
                                 foreach(var code in allCodes)
                                 {
                                     var val = empGroup.SelectMany(s => s.Lines).Where(l => l.SarsCode == code).Sum(l => l.Amount);
                                     // Totals that are zero or negative print as "-". Positive
                                     // totals are rounded to whole units by N0.
-                                    table.Cell().Element(RRS).AlignRight().Text(val > 0 ? val.ToString("N0") : "-");
+                                    table.Cell().Element(TaxRecCompactRowStyle).AlignRight().Text(val > 0 ? val.ToString("N0") : "-");
                                 }
                             }
                         });
@@ -187,10 +187,10 @@ namespace Talnomex.Backend.Services.Accounting
 
                             table.Header(h =>
                             {
-                                h.Cell().Element(HS).Text("Component");
-                                h.Cell().Element(HS).AlignRight().Text("EMP201 Declarations");
-                                h.Cell().Element(HS).AlignRight().Text("Certificate Totals");
-                                h.Cell().Element(HS).AlignRight().Text("Variance");
+                                h.Cell().Element(TaxRecHeaderStyle).Text("Component");
+                                h.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("EMP201 Declarations");
+                                h.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("Certificate Totals");
+                                h.Cell().Element(TaxRecHeaderStyle).AlignRight().Text("Variance");
                             });
 
                             // These totals come from the same ytdSlips as the Section 1 sums, with
@@ -235,12 +235,12 @@ namespace Talnomex.Backend.Services.Accounting
             return stream.ToArray();
         }
 
-        // Header, row and footer cells of the reconciliation tables; HHS/RRS are the compact ones
-        // of the wide SARS-code table.
-        static IContainer HS(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold());
-        static IContainer RS(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(3).PaddingHorizontal(2);
-        static IContainer FS(IContainer c) => c.BorderTop(1).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold());
-        static IContainer HHS(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).PaddingVertical(3).PaddingHorizontal(1).DefaultTextStyle(x => x.SemiBold().FontSize(6));
-        static IContainer RRS(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(2).PaddingHorizontal(1).DefaultTextStyle(x => x.FontSize(6));
+        // Header, row and footer cells of the reconciliation tables; the compact ones are
+        // for the wide SARS-code table.
+        static IContainer TaxRecHeaderStyle(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold());
+        static IContainer TaxRecRowStyle(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(3).PaddingHorizontal(2);
+        static IContainer TaxRecFooterStyle(IContainer c) => c.BorderTop(1).PaddingVertical(4).PaddingHorizontal(2).DefaultTextStyle(x => x.SemiBold());
+        static IContainer TaxRecCompactHeaderStyle(IContainer c) => c.Background(Colors.Grey.Lighten3).BorderBottom(1).PaddingVertical(3).PaddingHorizontal(1).DefaultTextStyle(x => x.SemiBold().FontSize(6));
+        static IContainer TaxRecCompactRowStyle(IContainer c) => c.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3).PaddingVertical(2).PaddingHorizontal(1).DefaultTextStyle(x => x.FontSize(6));
     }
 }
