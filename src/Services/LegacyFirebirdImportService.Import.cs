@@ -84,8 +84,8 @@ public partial class LegacyFirebirdImportService
                 inactiveAccount.IsActive = true;
             }
 
-            var custId2gl = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-            var supId2gl = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+            var customerAccountIdByCode = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+            var supplierAccountIdByCode = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
             var glAccountIdByCode = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
             var costCenterCodeToId = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
 
@@ -197,7 +197,7 @@ public partial class LegacyFirebirdImportService
                     createdCustomers++;
                 }
 
-                custId2gl[debtorCode] = customer.CustomerAccountId;
+                customerAccountIdByCode[debtorCode] = customer.CustomerAccountId;
             }
 
             // Map legacy suppliers
@@ -239,7 +239,7 @@ public partial class LegacyFirebirdImportService
                     createdSuppliers++;
                 }
 
-                supId2gl[creditorCode] = supplier.SupplierAccountId;
+                supplierAccountIdByCode[creditorCode] = supplier.SupplierAccountId;
             }
 
             // Map legacy GL accounts
@@ -296,7 +296,7 @@ public partial class LegacyFirebirdImportService
             // Saved here so that new masters and accounts have keys before journals refer to them.
             // It also runs inside the open transaction, so a later failure undoes them.
             await _db.SaveChangesAsync();
-            response.Logs.Add($"[Masters] Customers mapped: {custId2gl.Count} ({createdCustomers} auto-created). Suppliers mapped: {supId2gl.Count} ({createdSuppliers} auto-created). GL Accounts mapped: {glAccountIdByCode.Count} ({createdGlAccounts} auto-created).");
+            response.Logs.Add($"[Masters] Customers mapped: {customerAccountIdByCode.Count} ({createdCustomers} auto-created). Suppliers mapped: {supplierAccountIdByCode.Count} ({createdSuppliers} auto-created). GL Accounts mapped: {glAccountIdByCode.Count} ({createdGlAccounts} auto-created).");
 
             // 5.2 Identify mapped system control accounts
             var debtorsControlId = allAccounts.First(a => a.AccountNumber == "1230").AccountId;
@@ -415,7 +415,7 @@ public partial class LegacyFirebirdImportService
             {
                 foreach (var plan in preImportDebtorPlans)
                 {
-                    if (!custId2gl.TryGetValue(plan.Code, out var customerAccountId))
+                    if (!customerAccountIdByCode.TryGetValue(plan.Code, out var customerAccountId))
                         continue;
 
                     foreach (var line in plan.Lines)
@@ -478,7 +478,7 @@ public partial class LegacyFirebirdImportService
 
                 foreach (var plan in preImportCreditorPlans)
                 {
-                    if (!supId2gl.TryGetValue(plan.Code, out var supplierAccountId))
+                    if (!supplierAccountIdByCode.TryGetValue(plan.Code, out var supplierAccountId))
                         continue;
 
                     foreach (var line in plan.Lines)
@@ -626,7 +626,7 @@ public partial class LegacyFirebirdImportService
                     if (existingCustomerDocSet.Contains(tran_no)) continue;
                     if (existingDebtorJournalRefSet.Contains(tran_no)) continue;
 
-                    if (!custId2gl.TryGetValue(code, out var customerAccountId))
+                    if (!customerAccountIdByCode.TryGetValue(code, out var customerAccountId))
                         continue;
 
                     // Legacy transaction dates can fall outside their own period. The date is
@@ -866,7 +866,7 @@ public partial class LegacyFirebirdImportService
                     if (existingSupplierDocSet.Contains(tran_no)) continue;
                     if (existingCreditorJournalRefSet.Contains(tran_no)) continue;
 
-                    if (!supId2gl.TryGetValue(code, out var supplierAccountId))
+                    if (!supplierAccountIdByCode.TryGetValue(code, out var supplierAccountId))
                         continue;
 
                     var dtrans = ClampDateToPeriod(tran_date, period);
@@ -1110,13 +1110,13 @@ public partial class LegacyFirebirdImportService
                         Guid? custId = null;
                         // A line on a control account is tagged with its customer or supplier only
                         // when the reference account maps to one. Otherwise it posts untagged.
-                        if (acId == debtorsControlId && !string.IsNullOrWhiteSpace(gl.RefAccount) && custId2gl.TryGetValue(gl.RefAccount, out var cId))
+                        if (acId == debtorsControlId && !string.IsNullOrWhiteSpace(gl.RefAccount) && customerAccountIdByCode.TryGetValue(gl.RefAccount, out var cId))
                         {
                             custId = cId;
                         }
 
                         Guid? supId = null;
-                        if (acId == creditorsControlId && !string.IsNullOrWhiteSpace(gl.RefAccount) && supId2gl.TryGetValue(gl.RefAccount, out var sId))
+                        if (acId == creditorsControlId && !string.IsNullOrWhiteSpace(gl.RefAccount) && supplierAccountIdByCode.TryGetValue(gl.RefAccount, out var sId))
                         {
                             supId = sId;
                         }
