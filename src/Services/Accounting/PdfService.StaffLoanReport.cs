@@ -8,7 +8,7 @@ namespace Talnomex.Backend.Services.Accounting;
 
 public partial class PdfService : IPdfService
 {
-    public async Task<byte[]> GeneratePayslipPdfAsync(int periodId)
+    public async Task<byte[]> GenerateStaffLoanReportPdfAsync(int periodId)
     {
 
         // Both payslip includes are needed: the employee supplies the printed name and the lines
