@@ -182,26 +182,26 @@ public partial class PdfService : IPdfService
                                     c.RelativeColumn(2);
                                 });
 
-                                static IContainer AH(IContainer container) => container
+                                static IContainer SettledHeaderStyle(IContainer container) => container
                                     .Background(Colors.Blue.Medium)
                                     .Padding(6)
                                     .DefaultTextStyle(x => x.FontColor(Colors.White).Bold());
 
                                 allocTable.Header(h =>
                                 {
-                                    h.Cell().Element(AH).Text("INVOICE / REF NO");
-                                    h.Cell().Element(AH).Text("INVOICE DATE");
-                                    h.Cell().Element(AH).AlignRight().Text("SETTLED (" + docCode + ")");
+                                    h.Cell().Element(SettledHeaderStyle).Text("INVOICE / REF NO");
+                                    h.Cell().Element(SettledHeaderStyle).Text("INVOICE DATE");
+                                    h.Cell().Element(SettledHeaderStyle).AlignRight().Text("SETTLED (" + docCode + ")");
                                 });
 
-                                static IContainer AR(IContainer container) => container
+                                static IContainer SettledRowStyle(IContainer container) => container
                                     .BorderBottom(1).BorderColor(Colors.Grey.Lighten3)
                                     .PaddingVertical(6).PaddingHorizontal(5);
                                 foreach (var al in paymentSettlements)
                                 {
-                                    allocTable.Cell().Element(AR).Text(al.DocNo);
-                                    allocTable.Cell().Element(AR).Text($"{al.DocDate:dd/MM/yyyy}");
-                                    allocTable.Cell().Element(AR).AlignRight().Text(FormatAmount(al.Allocated));
+                                    allocTable.Cell().Element(SettledRowStyle).Text(al.DocNo);
+                                    allocTable.Cell().Element(SettledRowStyle).Text($"{al.DocDate:dd/MM/yyyy}");
+                                    allocTable.Cell().Element(SettledRowStyle).AlignRight().Text(FormatAmount(al.Allocated));
                                 }
                             });
                         }

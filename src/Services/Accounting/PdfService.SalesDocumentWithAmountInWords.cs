@@ -394,18 +394,18 @@ namespace Talnomex.Backend.Services.Accounting
 
                                 allocTable.Header(header =>
                                 {
-                                    header.Cell().Element(AH).Text("INVOICE NO");
-                                    header.Cell().Element(AH).Text("INVOICE DATE");
-                                    header.Cell().Element(AH).AlignRight().Text($"APPLIED ({docCode})");
+                                    header.Cell().Element(SettledHeaderStyle).Text("INVOICE NO");
+                                    header.Cell().Element(SettledHeaderStyle).Text("INVOICE DATE");
+                                    header.Cell().Element(SettledHeaderStyle).AlignRight().Text($"APPLIED ({docCode})");
                                 });
 
                                 // Applied amounts are already in document currency; they were
                                 // divided by the rate when the settlements list was built.
                                 foreach (var row in receiptSettlements)
                                 {
-                                    allocTable.Cell().Element(AR).Text(row.InvoiceNo);
-                                    allocTable.Cell().Element(AR).Text($"{row.InvoiceDate:dd/MM/yyyy}");
-                                    allocTable.Cell().Element(AR).AlignRight().Text($"{row.Applied:N2}");
+                                    allocTable.Cell().Element(SettledRowStyle).Text(row.InvoiceNo);
+                                    allocTable.Cell().Element(SettledRowStyle).Text($"{row.InvoiceDate:dd/MM/yyyy}");
+                                    allocTable.Cell().Element(SettledRowStyle).AlignRight().Text($"{row.Applied:N2}");
                                 }
                             });
                         }
@@ -606,7 +606,7 @@ namespace Talnomex.Backend.Services.Accounting
         /// Header style for the settled-invoices table, lighter than HStyle to mark it as secondary
         /// detail.
         /// </summary>
-        static IContainer AH(IContainer container) => container
+        static IContainer SettledHeaderStyle(IContainer container) => container
             .PaddingVertical(8)
             .PaddingHorizontal(4)
             .Background("F8FAFC")
@@ -617,7 +617,7 @@ namespace Talnomex.Backend.Services.Accounting
         /// <summary>
         /// Row style for settled invoices, with tighter padding than RStyle.
         /// </summary>
-        static IContainer AR(IContainer container) => container
+        static IContainer SettledRowStyle(IContainer container) => container
             .PaddingVertical(8)
             .PaddingHorizontal(4)
             .BorderBottom(0.5f)
