@@ -87,7 +87,7 @@ public partial class PurchaseService
             .Select(d => d.PostedJournalId!.Value).Distinct().ToList();
 
         var journalLinesDict = new Dictionary<(Guid JournalId, Guid SupplierId), JournalLine>();
-        var activeOpenBalancesByLineId = new Dictionary<Guid, (decimal NetBase, decimal GrossBase, Guid SummaId, decimal NetForeign, bool IsFxGain)>();
+        var activeOpenBalancesByLineId = new Dictionary<Guid, (decimal OpenBase, decimal OpenForeign, Guid CurrencyId, decimal ExchangeRate, bool IsForeign)>();
         // Without the creditors account or any posted journal, both maps stay empty and every
         // document reports its full gross as remaining.
         if (creditors is not null && postedJournalIds.Count > 0)
@@ -151,8 +151,8 @@ public partial class PurchaseService
                 journalLinesDict.TryGetValue((d.PostedJournalId.Value, d.SupplierAccountId), out var line) &&
                 activeOpenBalancesByLineId.TryGetValue(line.JournalLineId, out var openBal))
             {
-                remainingBase = openBal.NetBase;
-                remainingForeign = openBal.GrossBase;
+                remainingBase = openBal.OpenBase;
+                remainingForeign = openBal.OpenForeign;
                 // Allocated is whatever has left the open balance, rounded to 2 places and floored
                 // at zero. For example, a gross of 1150.00 with 400.00 still open gives 750.00
                 // allocated. An open balance above the total gives 0, not a negative amount.
