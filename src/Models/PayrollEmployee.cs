@@ -336,7 +336,7 @@ namespace Talnomex.Backend.Models
 
         // Employer-side pension / provident contributions (converted to an R-equivalent
         // passive benefit if they exceed the greater of 15% of the employee's remuneration
-        // or R350/month). Used by the IRP6 / Section 13 engine in Phase 3.3.
+        // or R350/month). Used by the IRP6 / Section 13 engine.
         [Column(TypeName = "decimal(18,2)")]
         public decimal PrivateRAContribution { get; set; }
 

@@ -4,7 +4,7 @@ using System.Net.Http.Json;
 
 namespace Talnomex.Backend.Tests;
 
-// Job 1 (first admin) and sign-in.
+// First admin and sign-in.
 public class AccessTests(AppServer app) : IClassFixture<AppServer>
 {
     [Fact]

@@ -167,7 +167,7 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         Assert.Equal(HttpStatusCode.Unauthorized, (await books.App.Anonymous().GetAsync("/api/Overview/stats")).StatusCode);
     }
 
-    [Fact] // Job 53
+    [Fact]
     public async Task TrendsAndForecasts_FollowThePostedJournals()
     {
         var trend = (await ReportingApi.Get(Client, "/api/Analytics/Trends12Month")).GetProperty("summary");
@@ -184,7 +184,7 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         Assert.Equal((12, 690m), (cash.GetProperty("periods").GetArrayLength(), cash.GetProperty("cards").Money("endingCash")));
     }
 
-    [Fact] // Job 54
+    [Fact]
     public async Task CashForecast_StartsFromTheBank_AndTakesWhatIfInflows()
     {
         var plain = await ReportingApi.Get(Client, "/api/CashFlowForecasting/rolling-13-week");
@@ -203,7 +203,7 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         await ReportingApi.Refused(await Client.GetAsync($"/api/CashFlowForecasting/directors-pack?periodId={Guid.NewGuid()}"), "Financial period not found", HttpStatusCode.NotFound);
     }
 
-    [Fact] // Job 55
+    [Fact]
     public async Task ScheduledReports_SendNowMailsTheReportPack()
     {
         Assert.Contains((await ReportingApi.Get(Client, "/api/ScheduledReports/catalog")).GetProperty("catalog").EnumerateArray(), c => c.GetProperty("key").GetString() == "TAX_COMPLIANCE_FORECAST");
@@ -223,7 +223,7 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         Assert.False((await ReportingApi.Ok(await Client.PatchAsync($"/api/ScheduledReports/{id}/toggle", null))).GetProperty("isActive").GetBoolean());
     }
 
-    [Fact] // Job 56
+    [Fact]
     public async Task ScheduledReportWorker_MailsDueSubscriptions_NotPausedOnes()
     {
         var at = DateTime.Now.AddMinutes(1).ToString("HH:mm");
@@ -276,7 +276,7 @@ internal static class ReportMail
     }
 }
 
-// Job 48: the VAT register stamps the lines it submits, so it runs on books of its own.
+// The VAT register stamps the lines it submits, so it runs on books of its own.
 public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingBooks>
 {
     [Fact]
@@ -308,7 +308,7 @@ public class VatSubmissionTests(ReportingBooks books) : IClassFixture<ReportingB
 // Jobs 51 and 52: customer and supplier analytics over sales and purchase documents.
 public class TradeAnalyticsTests(TradeBooks books) : IClassFixture<TradeBooks>
 {
-    [Fact] // Job 51
+    [Fact]
     public async Task ArAnalytics_RankPostedInvoicesByCustomer()
     {
         var top = await ReportingApi.Get(books.Client, "/api/Analytics/AR/TopCustomers");
@@ -326,7 +326,7 @@ public class TradeAnalyticsTests(TradeBooks books) : IClassFixture<TradeBooks>
         Assert.Equal(books.Today.Month == 3 ? 1150m : 95.83m, Math.Round(forecast.GetProperty("forecasted")[0].GetDecimal(), 2));
     }
 
-    [Fact] // Job 52
+    [Fact]
     public async Task ApAnalytics_MeasureSupplierLeadTimes()
     {
         var vendor = (await ReportingApi.Get(books.Client, "/api/Analytics/AP/VendorPerformance")).EnumerateArray().Single();

@@ -119,8 +119,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     private static async Task<JsonElement> EmployeeByCodeAsync(HttpClient client, string code) =>
         (await GetAsync(client, "/api/PayrollEmployees")).EnumerateArray().Single(e => e.TryGetProperty("employeeCode", out var c) && c.GetString() == code);
 
-    // Job 57
-
     [Fact]
     public async Task Employees_MasterData_HodSettings_BenefitsDeductionsAndLoans()
     {
@@ -151,8 +149,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         e = await GetAsync(admin, $"/api/PayrollEmployees/{emp}");
         Assert.Equal(("Driver", 2500m, 0, 1), (e.Str("jobTitle"), e.GetProperty("benefits")[0].Dec("amount"), e.GetProperty("deductions").GetArrayLength(), e.GetProperty("loans").GetArrayLength()));
     }
-
-    // Job 58
 
     [Fact]
     public async Task Payslips_FromVipImport_ListLatestPdfEmail_AndDraft()
@@ -196,8 +192,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains("Medical Tax Credits 0.00", text);
     }
 
-    // Job 59
-
     [Fact]
     public async Task Leave_WorkingDaysSkipHolidays_StatusHistoryAndReportPdfs()
     {
@@ -227,8 +221,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(0, (await GetAsync(admin, $"/api/Leave/employee/{emp}")).GetArrayLength());
     }
 
-    // Job 60
-
     [Fact]
     public async Task SarsCodes_ListTheIrp5Codes_ToSignedInUsersOnly()
     {
@@ -236,8 +228,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         var codes = (await GetAsync(await app.AdminAsync(), "/api/SarsCodes")).EnumerateArray().ToDictionary(c => c.Str("sarsCode")!);
         Assert.Equal(("Income (Taxable)", "Travel Allowance"), (codes["3601"].Str("description"), codes["3701"].Str("description")));
     }
-
-    // Job 61
 
     [Fact]
     public async Task VipPayrollPdf_PreviewImport_AndFixDoubledYtd()
@@ -279,8 +269,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
             await ToolAsync(tools, "import-vip-payroll-pdf", Upload("r534.pdf", R534("E613", "ANN ALLOW", "2026/11/30", "Cell Allow 300.00 300.00 600.00"), ("payFrequency", "Monthly"), ("createMonthlyPayslips", "False")));
         Assert.Equal(new[] { "Cell Allow", "Travel Allowance" }, (await EmployeeByCodeAsync(admin, "E613")).GetProperty("benefits").EnumerateArray().Select(b => b.Str("benefitName")).Order());
     }
-
-    // Job 62
 
     /// <summary>A minimal .xlsx: a zip holding one worksheet of inline strings.</summary>
     private static byte[] Xlsx(params string[][] rows)
@@ -328,8 +316,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal((18, "Directive", 9m, "Cash", "Fortnightly"), (emp.Int("annualLeaveEntitlement"), emp.Str("taxStatus"), emp.Dec("standardDailyHours"), emp.Str("paymentMethod"), (await EmployeeByCodeAsync(admin, "E622")).Str("frequency")));
     }
 
-    // Job 63
-
     [Fact]
     public async Task VipLeavePdf_PreviewAndImport_UpdatesOnlyKnownEmployees()
     {
@@ -360,8 +346,6 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         var records = (await GetAsync(admin, $"/api/Leave/employee/{emp}")).EnumerateArray().ToDictionary(r => r.Str("leaveType")!, r => r.Dec("daysTaken"));
         Assert.Equal(new Dictionary<string, decimal> { ["Annual"] = 5m, ["Sick"] = 3m }, records);
     }
-
-    // Job 68
 
     [Fact]
     public async Task LedgerRepairAndPurgeTools()
@@ -413,7 +397,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     }
 }
 
-// Job 66: the fleet repairs read the logistics source. A class of its own, so the purge tools
+// The fleet repairs read the logistics source. A class of its own, so the purge tools
 // above cannot reach its ledger.
 public class FleetRepairTests(AppServer app) : IClassFixture<AppServer>
 {

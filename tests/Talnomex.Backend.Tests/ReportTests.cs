@@ -97,7 +97,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job38_MonthEndStatements_PrintAndMailTheOpenItems()
+    public async Task MonthEndStatements_PrintAndMailTheOpenItems()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -131,7 +131,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job39_StatementTemplates_AreKeptAndRetired()
+    public async Task StatementTemplates_AreKeptAndRetired()
     {
         var c = (await BooksAsync()).Client;
         var standard = Find(await Get(c, "/api/MonthEndStatements/Templates"), "templateName", "Standard Month End Statement");
@@ -145,7 +145,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job40_StatementsAndLedgers_AddUpToTheJournals()
+    public async Task StatementsAndLedgers_AddUpToTheJournals()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -189,7 +189,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job41_CashFlowAndDebtService_FollowTheBank()
+    public async Task CashFlowAndDebtService_FollowTheBank()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -217,7 +217,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job42_Vat201AndFinalising_ClaimTheMayLines()
+    public async Task Vat201AndFinalising_ClaimTheMayLines()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -237,7 +237,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job43_ProjectReports_PutUntaggedLinesInTheUnassignedBucket()
+    public async Task ProjectReports_PutUntaggedLinesInTheUnassignedBucket()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -252,7 +252,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job44_CustomerReports_AgeAndMatchTheReceipt()
+    public async Task CustomerReports_AgeAndMatchTheReceipt()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -288,7 +288,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job45_SupplierReports_AgeAndMatchThePayment()
+    public async Task SupplierReports_AgeAndMatchThePayment()
     {
         var b = await BooksAsync();
         var c = b.Client;
@@ -319,7 +319,7 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
     }
 
     [Fact]
-    public async Task Job46_ControlAccounts_AgreeWithTheSubLedgers()
+    public async Task ControlAccounts_AgreeWithTheSubLedgers()
     {
         var b = await BooksAsync();
         var c = b.Client;

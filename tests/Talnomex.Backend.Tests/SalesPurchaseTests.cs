@@ -96,7 +96,7 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         return string.Join(" ", doc.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
     }
 
-    [Fact] // Job 29
+    [Fact]
     public async Task Sales_QuoteToPostedInvoice_CreditNoteReducesIt_PostsOnlyOnce()
     {
         using var c = await app.AdminAsync();
@@ -215,7 +215,7 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains($"filename={no}.pdf", mail);
     }
 
-    [Fact] // Job 32
+    [Fact]
     public async Task RecurringInvoices_RunOncePerMonth_OnTheClampedDay()
     {
         using var c = await app.AdminAsync();
@@ -236,7 +236,7 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(1150m, await Balance(c, "Customer", cust));
     }
 
-    [Fact] // Job 33
+    [Fact]
     public async Task Purchases_QuoteOrderGrnToInvoice_ReturnAndDebitNoteAdjustIt()
     {
         using var c = await app.AdminAsync();
@@ -264,7 +264,7 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(506m, await Balance(c, "Supplier", sup));
     }
 
-    [Fact] // Job 36
+    [Fact]
     public async Task InvoiceScanning_ReadsThePdf_CreatesDrafts_SkipsWhatExists()
     {
         using var c = await app.AdminAsync();
@@ -307,7 +307,7 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         return builder.Build();
     }
 
-    [Fact] // Job 37
+    [Fact]
     public async Task Remittances_HoldTheInvoice_ExportTheBankFile_ReleasePaysIt()
     {
         using var c = await app.AdminAsync();
@@ -341,7 +341,7 @@ public class SalesPurchaseTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal(0m, await Balance(c, "Supplier", sup));
     }
 
-    [Fact] // Job 17
+    [Fact]
     public async Task Inventory_PurchasesAverageTheCost_SalesTakeStockAndCost_PriceReachesTemplates()
     {
         using var c = await app.AdminAsync();

@@ -30,7 +30,7 @@ namespace Talnomex.Backend.Services.Accounting
         }
 
         // ----------------------------------------------------------------
-        // TASK 14.1: Aging Bucket Calculation using First-of-Month Heuristic
+        // Aging Bucket Calculation using First-of-Month Heuristic
         // ----------------------------------------------------------------
         private int GetAgingBucket(List<FinancialPeriod> periods, FinancialPeriod? referencePeriod, DateTime referenceDate, Guid? linePeriodId, DateTime docDate)
         {
@@ -62,7 +62,7 @@ namespace Talnomex.Backend.Services.Accounting
                 // failing drops through to the calendar month difference below.
                 if (currentIndex >= 0 && docIndex >= 0)
                 {
-                    // TASK 14.2: Handle future-period transactions (negative age) -> Force to 0
+                    // Handle future-period transactions (negative age) -> Force to 0
                     return Math.Max(0, currentIndex - docIndex);
                 }
             }
@@ -106,7 +106,7 @@ namespace Talnomex.Backend.Services.Accounting
             return line.ForeignAmount; // Original foreign currency amount is maintained in ForeignAmount
         }
 
-        // TASK 11.2 & 18: Helper to resolve purchase reversal settlement polarity for Suppliers
+        // Helper to resolve purchase reversal settlement polarity for Suppliers
         private static (Guid creditLineId, Guid debitLineId) ResolveSupplierAllocationPolarity(SubLedgerAllocation alloc)
         {
             // If SourceLine is a Credit (Debit Memo / Supplier Credit Note) and TargetLine is a Debit (Payment/Receipt),
@@ -120,7 +120,7 @@ namespace Talnomex.Backend.Services.Accounting
             return (alloc.SourceLineId, alloc.TargetLineId); // (CreditLineId, DebitLineId)
         }
 
-        // TASK 13: One-click allocation automation directly from computed UI state
+        // One-click allocation automation directly from computed UI state
         // Processes bulk allocation requests by creating real SubLedgerAllocation records
         public async Task AllocateTransactionsAsync(CreateAllocationRequest request)
         {
