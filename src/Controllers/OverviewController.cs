@@ -256,7 +256,7 @@ namespace Talnomex.Backend.Controllers
             var unlinkedPoIds = openIds.Except(grnPoIds).ToList();
             decimal pendingQuantity = await _context.SupplierTransactionLines
                 .Where(l => unlinkedPoIds.Contains(l.DocumentId)
-                          && (int)l.Type == (int)SalesLineType.Inventory
+                          && l.Type == SalesLineType.Inventory
                           && l.ItemId != null)
                 .SumAsync(l => l.Quantity);
 

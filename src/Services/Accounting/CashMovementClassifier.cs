@@ -57,7 +57,7 @@ public sealed class CashMovementClassifier
 
         // Income, costs and charges are movements in other buckets, even if
         // their names contain "bank".
-        if (a.CategoryId is (int)AccountCategory.Revenue or (int)AccountCategory.CostOfSales or (int)AccountCategory.Expense)
+        if (a.CategoryId is AccountCategory.Revenue or AccountCategory.CostOfSales or AccountCategory.Expense)
         {
             return false;
         }
@@ -82,7 +82,7 @@ public sealed class CashMovementClassifier
             return true;
         }
 
-        if (a.CategoryId is (int)AccountCategory.Equity or (int)AccountCategory.NonCurrentLiability or (int)AccountCategory.CurrentLiability)
+        if (a.CategoryId is AccountCategory.Equity or AccountCategory.NonCurrentLiability or AccountCategory.CurrentLiability)
         {
             return false;
         }
@@ -108,7 +108,7 @@ public sealed class CashMovementClassifier
         // The category pattern binds before the &&, so the name keywords apply only to
         // uncategorised, current-asset or non-current-asset accounts. Deposits paid and rental
         // deposits are excluded as the prepayment-style names.
-        return a.CategoryId is null or (int)AccountCategory.CurrentAsset or (int)AccountCategory.NonCurrentAsset
+        return a.CategoryId is null or AccountCategory.CurrentAsset or AccountCategory.NonCurrentAsset
                && (name.Contains("bank") || name.Contains("cash") || name.Contains("petty")
                    || name.Contains("call account") || name.Contains("notice")
                    || name.Contains("money market")
@@ -223,18 +223,18 @@ public sealed class CashMovementClassifier
 
         // 1) Finance / interest (income first — it is its own category).
         if (name.Contains("interest received") || name.Contains("interest income")
-            || (cat == (int)AccountCategory.Revenue && name.Contains("interest")))
+            || (cat == AccountCategory.Revenue && name.Contains("interest")))
         {
             return "Interest & Other Income";
         }
-        if (cat != (int)AccountCategory.Revenue && (name.Contains("interest")
+        if (cat != AccountCategory.Revenue && (name.Contains("interest")
             || name.Contains("finance charge") || name.Contains("finance cost")
             || name.Contains("bank charge") || name.Contains("bank fee")
             || name.Contains("service fee") || num == "6400"))
         {
             // A liability account matched by a fee or charge name is treated as debt movement. Any
             // account whose name mentions interest stays a finance cost.
-            return cat is not ((int)AccountCategory.NonCurrentLiability or (int)AccountCategory.CurrentLiability) || name.Contains("interest")
+            return cat is not (AccountCategory.NonCurrentLiability or AccountCategory.CurrentLiability) || name.Contains("interest")
                 ? "Finance Costs (Interest & Fees)"
                 : DebtOrFinancing(isInflow);
         }
@@ -268,7 +268,7 @@ public sealed class CashMovementClassifier
         }
 
         // 5) Debt / credit facilities / directors' loans.
-        if (_financedLiabilityIds.Contains(acct.AccountId) || cat == (int)AccountCategory.NonCurrentLiability
+        if (_financedLiabilityIds.Contains(acct.AccountId) || cat == AccountCategory.NonCurrentLiability
             || num.StartsWith("23") || name.Contains("loan") || name.Contains("hire purchase")
             || name.Contains("instalment") || name.Contains("installment") || name.Contains("wesbank")
             || name.Contains("mfc") || name.Contains("lease liability") || name.Contains("overdraft"))
@@ -277,30 +277,30 @@ public sealed class CashMovementClassifier
         }
 
         // 6) Drawings / dividends / share capital.
-        if (cat == (int)AccountCategory.Equity || name.Contains("drawing") || name.Contains("dividend")
-            || (cat != (int)AccountCategory.NonCurrentAsset && name.Contains("share capital")))
+        if (cat == AccountCategory.Equity || name.Contains("drawing") || name.Contains("dividend")
+            || (cat != AccountCategory.NonCurrentAsset && name.Contains("share capital")))
         {
             return isInflow ? "Financing & Capital Inflows" : "Dividends & Drawings";
         }
 
         // 7) Fixed assets / capex.
-        if (cat == (int)AccountCategory.NonCurrentAsset)
+        if (cat == AccountCategory.NonCurrentAsset)
         {
             return isInflow ? "Financing & Capital Inflows" : "CAPEX (Asset Purchases)";
         }
 
         // 8) Working capital by category.
-        if (cat == (int)AccountCategory.Revenue)
+        if (cat == AccountCategory.Revenue)
         {
             return "Customer Collections";
         }
-        if (cat == (int)AccountCategory.CostOfSales || num == "1250" || name.Contains("inventory")
+        if (cat == AccountCategory.CostOfSales || num == "1250" || name.Contains("inventory")
             || name.Contains("stock") || name.Contains("purchase") || name.Contains("fuel")
             || name.Contains("diesel"))
         {
             return "Suppliers & Direct Costs";
         }
-        if (cat == (int)AccountCategory.Expense)
+        if (cat == AccountCategory.Expense)
         {
             return "Overheads & Facilities";
         }
@@ -330,7 +330,7 @@ public sealed class CashMovementClassifier
 
         // Uncategorised current liabilities with no narration match are assumed to be supplier
         // balances.
-        return cat == (int)AccountCategory.CurrentLiability ? "Suppliers & Direct Costs" : "Overheads & Facilities";
+        return cat == AccountCategory.CurrentLiability ? "Suppliers & Direct Costs" : "Overheads & Facilities";
     }
 
     /// <summary>

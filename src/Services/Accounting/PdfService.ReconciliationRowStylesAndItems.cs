@@ -11,7 +11,7 @@ public partial class PdfService : IPdfService
     /// against 99.98 gives 0.02 and shows red.
     /// </summary>
     private static void AddRecEntry(string label, decimal declared, decimal certed, TableDescriptor table)
-    { ((IContainer)table.Cell()).PaddingVertical(3).Text(label); ((IContainer)table.Cell()).PaddingVertical(3).AlignRight().Text(declared.ToString("N2")); ((IContainer)table.Cell()).PaddingVertical(3).AlignRight().Text(certed.ToString("N2")); decimal variance = declared - certed; ((IContainer)table.Cell()).PaddingVertical(3).AlignRight().Text(txt => txt.Span(variance.ToString("N2")).SemiBold().FontColor(Math.Abs(variance) > 0.01m ? Colors.Red.Medium : Colors.Green.Medium)); }
+    { table.Cell().PaddingVertical(3).Text(label); table.Cell().PaddingVertical(3).AlignRight().Text(declared.ToString("N2")); table.Cell().PaddingVertical(3).AlignRight().Text(certed.ToString("N2")); decimal variance = declared - certed; table.Cell().PaddingVertical(3).AlignRight().Text(txt => txt.Span(variance.ToString("N2")).SemiBold().FontColor(Math.Abs(variance) > 0.01m ? Colors.Red.Medium : Colors.Green.Medium)); }
     /// <summary>
     /// Shared body-cell style that draws only a thin bottom border, so stacked rows read as
     /// separated lines.

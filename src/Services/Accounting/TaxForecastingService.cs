@@ -88,7 +88,7 @@ public class TaxForecastingService
                          || l.Account.Category?.CategoryName == "Revenue"
                          || l.Account.Category?.CategoryName == "Income"
                          || l.Account.AccountNumber.StartsWith("4")))
-            .Sum(l => (decimal)(l.Credit - l.Debit));
+            .Sum(l => l.Credit - l.Debit);
 
         // Calculate YTD Cost of Sales (Debit - Credit in Cost of Sales accounts)
         dto.YtdCostOfSales = journalLines
@@ -96,7 +96,7 @@ public class TaxForecastingService
                      && (l.Account.CategoryId == 500 // Cost of Sales
                          || l.Account.Category?.CategoryName == "Cost of Sales"
                          || l.Account.AccountNumber.StartsWith("5")))
-            .Sum(l => (decimal)(l.Debit - l.Credit));
+            .Sum(l => l.Debit - l.Credit);
 
         // Calculate YTD Expenses (Debit - Credit in Operating Expenses)
         dto.YtdExpenses = journalLines
@@ -111,7 +111,7 @@ public class TaxForecastingService
                      && !l.Account.Category.CategoryName.Contains("Cost of Sales")
                      && !l.Account.AccountNumber.StartsWith("4")
                      && !l.Account.AccountNumber.StartsWith("5"))
-            .Sum(l => (decimal)(l.Debit - l.Credit));
+            .Sum(l => l.Debit - l.Credit);
 
         // Accounting Net Profit (before adding depreciation back for tax purposes)
         dto.YtdNetAccountingProfit = dto.YtdRevenue - dto.YtdCostOfSales - dto.YtdExpenses;
@@ -276,7 +276,7 @@ public class TaxForecastingService
         // account. Otherwise the control-account balance, credit minus debit, is used on its own,
         // so the two sources are never added together.
         dto.UnsubmittedOutputVat = outputVatLines.Any() 
-            ? outputVatLines.Sum(l => (decimal)(l.Credit - l.Debit)) 
+            ? outputVatLines.Sum(l => l.Credit - l.Debit) 
             : unsubmittedJournalLines.Where(l => l.Account != null
                 && (l.Account.CategoryId == 400 // Revenue
                     || l.Account.CategoryId == 603 // Other Income
@@ -288,7 +288,7 @@ public class TaxForecastingService
         // Input VAT follows the same rule, debit minus credit on the input-VAT account. The
         // fallback leaves out account 1230 and accounts whose names contain Bank or Cash.
         dto.UnsubmittedInputVat = inputVatLines.Any()
-            ? inputVatLines.Sum(l => (decimal)(l.Debit - l.Credit))
+            ? inputVatLines.Sum(l => l.Debit - l.Credit)
             : unsubmittedJournalLines.Where(l => l.Account != null
                 && (l.Account.CategoryId == 600 // Expense
                     || l.Account.CategoryId == 110 // Non-Current Assets

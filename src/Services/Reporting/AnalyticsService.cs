@@ -197,7 +197,7 @@ namespace Talnomex.Backend.Services.Reporting
                 decimal marg = rev > 0 ? (prof / rev) * 100 : 0m; decimal comm = Math.Round(rev * 0.05m, 2);
                 var salesperson = g.First().Document!.Salesperson;
                 return new { SalespersonName = salesperson != null ? salesperson.FirstName + " " + salesperson.LastName : "Direct Sales", TotalRevenue = rev, TotalCost = cost, GrossProfit = prof, Commission = comm, GrossMarginPercentage = Math.Round(marg, 2) };
-            }).OrderByDescending(x => (decimal)x.TotalRevenue).ToList();
+            }).OrderByDescending(x => x.TotalRevenue).ToList();
             return groups;
         }
 
@@ -208,7 +208,7 @@ namespace Talnomex.Backend.Services.Reporting
             return invoices.Where(t => t.Customer != null).GroupBy(t => t.CustomerAccountId).Select(g => {
                 decimal val = g.Sum(t => t.Lines.Sum(l => l.LineTotal));
                 return new { CustomerName = g.First().Customer!.CustomerName, TotalRevenue = val };
-            }).OrderByDescending(x => (decimal)x.TotalRevenue).Take(10).ToList();
+            }).OrderByDescending(x => x.TotalRevenue).Take(10).ToList();
         }
 
         public async Task<dynamic> GetSuggestedPaymentsAsync()
@@ -255,7 +255,7 @@ namespace Talnomex.Backend.Services.Reporting
             return invoices.GroupBy(t => t.SupplierAccountId).Select(g => new {
                 SupplierName = g.First().Supplier?.SupplierName ?? "Consolidated",
                 TotalSpend = g.Sum(t => t.AmountDue)
-            }).OrderByDescending(x => (decimal)x.TotalSpend).ToList();
+            }).OrderByDescending(x => x.TotalSpend).ToList();
         }
 
         public async Task<object> GetVendorPerformanceAsync()
