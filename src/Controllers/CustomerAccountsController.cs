@@ -215,7 +215,7 @@ namespace Talnomex.Backend.Controllers
                 // journal lines below.
                 if (equityAccount == null)
                 {
-                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = 200, IsGroup = false };
+                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = AccountCategory.Equity, IsGroup = false };
                     _context.ChartOfAccounts.Add(equityAccount);
                     await _context.SaveChangesAsync();
                 }
@@ -323,7 +323,7 @@ namespace Talnomex.Backend.Controllers
                 var equityAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "3999");
                 if (equityAccount == null)
                 {
-                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = 200, IsGroup = false };
+                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = AccountCategory.Equity, IsGroup = false };
                     _context.ChartOfAccounts.Add(equityAccount);
                     await _context.SaveChangesAsync();
                 }
@@ -441,7 +441,7 @@ namespace Talnomex.Backend.Controllers
                 var equityAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "3999");
                 if (equityAccount == null)
                 {
-                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = 200, IsGroup = false };
+                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = AccountCategory.Equity, IsGroup = false };
                     _context.ChartOfAccounts.Add(equityAccount);
                     await _context.SaveChangesAsync();
                 }

@@ -126,7 +126,7 @@ namespace Talnomex.Backend.Controllers
                     {
                         AccountNumber = "3999",
                         AccountName = "Opening Balance Equity",
-                        CategoryId = 200, // Equity category
+                        CategoryId = AccountCategory.Equity,
                         IsGroup = false
                     };
                     _context.ChartOfAccounts.Add(equityAccount);

@@ -130,7 +130,7 @@ namespace Talnomex.Backend.Controllers
 
             // Sales = 4000/603/Revenue accounts — net credit balance
             decimal salesThisMonth = txnThisMonth
-                .Where(l => l.Account.CategoryId == 400 || l.Account.CategoryId == 603
+                .Where(l => l.Account.CategoryId == AccountCategory.Revenue || l.Account.CategoryId == 603
                          || l.Account.Category?.CategoryName == "Revenue"
                          || l.Account.Category?.CategoryName == "Income"
                          || l.Account.AccountNumber.StartsWith("4"))
@@ -139,7 +139,7 @@ namespace Talnomex.Backend.Controllers
             // Expenses = 5500/6600/7300 etc. — net debit balance
             decimal expensesThisMonth = txnThisMonth
                 .Where(l =>
-                         !(l.Account.CategoryId == 400 || l.Account.CategoryId == 603
+                         !(l.Account.CategoryId == AccountCategory.Revenue || l.Account.CategoryId == 603
                            || l.Account.Category?.CategoryName == "Revenue"
                            || l.Account.Category?.CategoryName == "Income"
                            || l.Account.AccountNumber.StartsWith("4"))

@@ -263,7 +263,7 @@ namespace Talnomex.Backend.Controllers
                 // Opening Balance Equity is created on first use.
                 if (equityAccount == null)
                 {
-                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = 200, IsGroup = false };
+                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = AccountCategory.Equity, IsGroup = false };
                     _context.ChartOfAccounts.Add(equityAccount);
                     // This save also inserts the supplier account added above, because the context
                     // saves all pending changes together. The account is therefore stored even if
@@ -342,7 +342,7 @@ namespace Talnomex.Backend.Controllers
                 var equityAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.AccountNumber == "3999");
                 if (equityAccount == null)
                 {
-                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = 200, IsGroup = false };
+                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = AccountCategory.Equity, IsGroup = false };
                     _context.ChartOfAccounts.Add(equityAccount);
                     await _context.SaveChangesAsync();
                 }
@@ -439,7 +439,7 @@ namespace Talnomex.Backend.Controllers
 
                 if (equityAccount == null)
                 {
-                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = 200, IsGroup = false };
+                    equityAccount = new ChartOfAccount { AccountNumber = "3999", AccountName = "Opening Balance Equity", CategoryId = AccountCategory.Equity, IsGroup = false };
                     _context.ChartOfAccounts.Add(equityAccount);
                     await _context.SaveChangesAsync();
                 }

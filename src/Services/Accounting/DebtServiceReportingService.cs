@@ -249,7 +249,7 @@ namespace Talnomex.Backend.Services.Accounting
 
             // B. Commercial Loan Facilities / Corporate Term Loans tracking
             var longTermLiabilities = await _context.ChartOfAccounts
-                .Where(a => (a.CategoryId == 300 || a.CategoryId == 310) && 
+                .Where(a => (a.CategoryId == AccountCategory.NonCurrentLiability || a.CategoryId == AccountCategory.CurrentLiability) && 
                             !a.IsGroup && 
                             (a.AccountName.Contains("Loan") || a.AccountName.Contains("Facility") ||
                              a.AccountName.Contains("WesBank") || a.AccountNumber.StartsWith("230") ||

@@ -838,7 +838,7 @@ namespace Talnomex.Backend.Services.Accounting
                     {
                         AccountNumber = "3999",
                         AccountName = "Opening Balance Equity",
-                        CategoryId = 200,
+                        CategoryId = AccountCategory.Equity,
                         IsGroup = false,
                         IsActive = true
                     };
@@ -1459,7 +1459,7 @@ namespace Talnomex.Backend.Services.Accounting
             // neither exists, no profit or loss line is added.
             if (profitAccount == null)
             {
-                profitAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.Category.CategoryId == 600);
+                profitAccount = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.Category.CategoryId == AccountCategory.Expense);
             }
 
             if (profitAccount != null)

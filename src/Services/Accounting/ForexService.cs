@@ -109,7 +109,7 @@ namespace Talnomex.Backend.Services.Accounting
             
             // If no category is found, a fixed category id is used, and the insert depends on that
             // id existing.
-            int catId = cat?.CategoryId ?? 600; // Fallback defaults
+            int catId = cat?.CategoryId ?? AccountCategory.Expense; // Fallback defaults
 
             // Locate parent group
             var parentGroup = await _context.ChartOfAccounts.FirstOrDefaultAsync(a => a.IsGroup && (a.AccountNumber == "6000" || a.AccountNumber == "7000"));

@@ -73,7 +73,7 @@ public partial class GlReportingService
                     .SumAsync(b => b.BudgetAmount);
 
                 // Normalise sign for categories 400 and 603
-                bool normalize = cat.CategoryId == 400 || cat.CategoryId == 603;
+                bool normalize = cat.CategoryId == AccountCategory.Revenue || cat.CategoryId == 603;
                 // Only these two category ids are treated as credit-signed; negating
                 // debit-minus-credit makes their normal credit balances show as positive amounts.
                 // Budgets are left unchanged, so they must already be stored positive for these
@@ -114,7 +114,7 @@ public partial class GlReportingService
 
             // Must match the per-account test so that total variances use the same direction as
             // the account variances.
-            bool catNormalize = cat.CategoryId == 400 || cat.CategoryId == 603;
+            bool catNormalize = cat.CategoryId == AccountCategory.Revenue || cat.CategoryId == 603;
             row.TotalVarianceCurrent = catNormalize
                 ? row.TotalActualCurrent - row.TotalBudgetCurrent
                 : row.TotalBudgetCurrent - row.TotalActualCurrent;

@@ -122,7 +122,7 @@ public partial class GlReportingService
                     var accLines = lines.Where(l => l.AccountId == acc.AccountId && l.ProjectId == col.ProjectId);
                     // Category 400 is summed credit minus debit and every other category debit
                     // minus credit, so both yield positive figures in their natural direction.
-                    var amount = cat.CategoryId == 400
+                    var amount = cat.CategoryId == AccountCategory.Revenue
                         ? accLines.Sum(l => l.Credit - l.Debit)
                         : accLines.Sum(l => l.Debit - l.Credit);
 
@@ -130,7 +130,7 @@ public partial class GlReportingService
                     // per column.
                     accRow.Values[col.ProjectId] = amount;
                     catRow.CategoryTotalCurrent[col.ProjectId] = catRow.CategoryTotalCurrent.GetValueOrDefault(col.ProjectId, 0m) + amount;
-                    if (cat.CategoryId == 400)
+                    if (cat.CategoryId == AccountCategory.Revenue)
                     {
                         // The net total adds category 400 amounts and subtracts all others, e.g.
                         // 1000 from 400 and 300 elsewhere gives 700.

@@ -107,7 +107,7 @@ public partial class GlReportingService
             // treated as cost (debit-positive). A revenue line with credit 1000 and debit 200
             // gives revenueAmt 800 and netProfitImpact 800; a cost line with debit 300 gives
             // costAmt 300 and netProfitImpact -300.
-            var categoryId = line.Account?.CategoryId ?? 600;
+            var categoryId = line.Account?.CategoryId ?? AccountCategory.Expense;
             var categoryName = line.Account?.Category?.CategoryName ?? "Operating Expenses";
             var revenueAmt = categoryId == 400 ? (line.Credit - line.Debit) : 0m;
             var costAmt = categoryId != 400 ? (line.Debit - line.Credit) : 0m;
@@ -297,7 +297,7 @@ public partial class GlReportingService
             .OrderBy(g => g.Key.CategoryId)
             .Select(catGroup =>
             {
-                var isRev = catGroup.Key.CategoryId == 400;
+                var isRev = catGroup.Key.CategoryId == AccountCategory.Revenue;
                 var accounts = catGroup
                     .GroupBy(l => new { l.Account!.AccountNumber, l.Account.AccountName })
                     .OrderBy(ag => ag.Key.AccountNumber)
@@ -382,10 +382,10 @@ public partial class GlReportingService
 
         // These totals use the same 400 revenue sign rule as the per-line amounts; category 500 is
         // reported as cost of sales and every other category falls into other expenses.
-        var totalRevenue = lines.Where(l => l.Account!.CategoryId.GetValueOrDefault() == 400).Sum(l => l.Credit - l.Debit);
-        var totalCostOfSales = lines.Where(l => l.Account!.CategoryId.GetValueOrDefault() == 500).Sum(l => l.Debit - l.Credit);
+        var totalRevenue = lines.Where(l => l.Account!.CategoryId.GetValueOrDefault() == AccountCategory.Revenue).Sum(l => l.Credit - l.Debit);
+        var totalCostOfSales = lines.Where(l => l.Account!.CategoryId.GetValueOrDefault() == AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit);
         var totalOtherExpenses = lines
-            .Where(l => l.Account!.CategoryId.GetValueOrDefault() != 400 && l.Account!.CategoryId.GetValueOrDefault() != 500)
+            .Where(l => l.Account!.CategoryId.GetValueOrDefault() != AccountCategory.Revenue && l.Account!.CategoryId.GetValueOrDefault() != AccountCategory.CostOfSales)
             .Sum(l => l.Debit - l.Credit);
 
         var projectSummary = new ProjectReportSummaryDto
@@ -434,9 +434,9 @@ public partial class GlReportingService
         {
             YearMonth = date.ToString("yyyy-MM"),
             PeriodLabel = date.ToString("MMMM yyyy"),
-            Revenue = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() == 400).Sum(l => l.Credit - l.Debit),
-            CostOfSales = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() == 500).Sum(l => l.Debit - l.Credit),
-            Expenses = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() != 400 && l.Account!.CategoryId.GetValueOrDefault() != 500).Sum(l => l.Debit - l.Credit)
+            Revenue = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() == AccountCategory.Revenue).Sum(l => l.Credit - l.Debit),
+            CostOfSales = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() == AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit),
+            Expenses = month.Where(l => l.Account!.CategoryId.GetValueOrDefault() != AccountCategory.Revenue && l.Account!.CategoryId.GetValueOrDefault() != AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit)
         };
         _runningNetProfit += trend.NetProfit;
         trend.CumulativeNetProfit = _runningNetProfit;

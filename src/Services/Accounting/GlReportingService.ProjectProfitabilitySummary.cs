@@ -44,10 +44,10 @@ namespace Talnomex.Backend.Services.Accounting
 					.ToListAsync();
 
 				// Revenue is credit minus debit; debits 30 and credits 100 give 70.
-				var revenues = lines.Where(l => l.CategoryId == 400).Sum(l => l.Credit - l.Debit);
-				var costOfSales = lines.Where(l => l.CategoryId == 500).Sum(l => l.Debit - l.Credit);
+				var revenues = lines.Where(l => l.CategoryId == AccountCategory.Revenue).Sum(l => l.Credit - l.Debit);
+				var costOfSales = lines.Where(l => l.CategoryId == AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit);
 				// Any income-statement category other than 400 or 500 counts as an expense.
-				var expenses = lines.Where(l => l.CategoryId != 400 && l.CategoryId != 500).Sum(l => l.Debit - l.Credit);
+				var expenses = lines.Where(l => l.CategoryId != AccountCategory.Revenue && l.CategoryId != AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit);
 
 				report.Add(new ProjectProfitabilitySummary
 				{

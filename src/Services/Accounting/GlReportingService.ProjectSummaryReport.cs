@@ -86,16 +86,16 @@ namespace Talnomex.Backend.Services.Accounting
             var committedQuery = _context.SupplierTransactionLines.AsNoTracking()
                 .Where(l => l.ProjectId != null && projectIds.Contains(l.ProjectId!.Value)
                             && l.Document != null
-                            && ((int)l.Document!.DocumentType == 0 || (int)l.Document.DocumentType == 1)
-                            && ((int)l.Document.Status == 1 || (int)l.Document.Status == 0))
+                            && (l.Document!.DocumentType == PurchaseDocumentType.PurchaseOrder || l.Document.DocumentType == PurchaseDocumentType.SupplierGRN)
+                            && (l.Document.Status == PurchaseDocumentStatus.Open || l.Document.Status == PurchaseDocumentStatus.Draft))
                 .Select(l => new { ProjectId = l.ProjectId!.Value, AmountExcl = l.LineTotal - l.VatAmount });
             var committedRows = await committedQuery.ToListAsync();
 
             var quotedPipelineQuery = _context.CustomerTransactionLines.AsNoTracking()
                 .Where(l => l.ProjectId != null && projectIds.Contains(l.ProjectId!.Value)
                             && l.Document != null
-                            && (((int)l.Document.DocumentType == 0) || ((int)l.Document.DocumentType == 1))
-                            && ((int)l.Document.Status == 1 || (int)l.Document.Status == 0))
+                            && ((l.Document.DocumentType == SalesDocumentType.Quotation) || (l.Document.DocumentType == SalesDocumentType.Order))
+                            && (l.Document.Status == SalesDocumentStatus.Open || l.Document.Status == SalesDocumentStatus.Draft))
                 .Select(l => new { ProjectId = l.ProjectId!.Value, AmountExcl = l.LineTotal - l.VatAmount });
             var quotedPipelineRows = await quotedPipelineQuery.ToListAsync();
 
@@ -120,12 +120,12 @@ namespace Talnomex.Backend.Services.Accounting
                     // Revenue is credit-normal and cost of sales debit-normal, so each is signed
                     // to come out positive, e.g. credit 1,000 and debit 200 on category 400 give
                     // revenue 800.
-                    revenue = jeForProject.Where(l => l.CategoryId == 400).Sum(l => l.Credit - l.Debit);
-                    costOfSales = jeForProject.Where(l => l.CategoryId == 500).Sum(l => l.Debit - l.Credit);
+                    revenue = jeForProject.Where(l => l.CategoryId == AccountCategory.Revenue).Sum(l => l.Credit - l.Debit);
+                    costOfSales = jeForProject.Where(l => l.CategoryId == AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit);
                     // Every income-statement line outside categories 400 and 500 counts as an
                     // expense, so a new non-balance-sheet category lands here unless it is added
                     // above.
-                    expenses = jeForProject.Where(l => l.CategoryId != 400 && l.CategoryId != 500).Sum(l => l.Debit - l.Credit);
+                    expenses = jeForProject.Where(l => l.CategoryId != AccountCategory.Revenue && l.CategoryId != AccountCategory.CostOfSales).Sum(l => l.Debit - l.Credit);
                     // This counts journal lines, not journals, so one journal posting two lines to
                     // the project counts twice.
                     transactionCount = jeForProject.Count;

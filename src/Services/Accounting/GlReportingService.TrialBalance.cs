@@ -171,7 +171,7 @@ namespace Talnomex.Backend.Services.Accounting
                     ClosingBalance = openingBalance + debit - credit,
                     YtdBalance = ytdBalance,
                     PriorYearBalance = priorYearBalance,
-                    CategoryId = isAccProfit ? 200 : (account.CategoryId ?? 0),
+                    CategoryId = isAccProfit ? AccountCategory.Equity : (account.CategoryId ?? 0),
                     CategoryName = isAccProfit ? "Equity" : (account.Category?.CategoryName ?? "Uncategorized"),
                     IsBalanceSheet = isOutsideFY
                 };
@@ -201,7 +201,7 @@ namespace Talnomex.Backend.Services.Accounting
                     ClosingBalance = accumulatedProfitOpening,
                     YtdBalance = accumulatedProfitOpening,
                     PriorYearBalance = 0,
-                    CategoryId = 200,
+                    CategoryId = AccountCategory.Equity,
                     CategoryName = "Equity",
                     IsBalanceSheet = true
                 });

@@ -91,7 +91,7 @@ public partial class GlReportingService
             // If none found with account filter, we look for income lines carrying VAT
             outputVatLines = allLines.Where(l => 
                 l.Account != null && 
-                (l.Account.CategoryId == 400 || l.Account.AccountNumber.StartsWith("4")) && 
+                (l.Account.CategoryId == AccountCategory.Revenue || l.Account.AccountNumber.StartsWith("4")) && 
                 l.VatAmount != 0).ToList();
         }
 
@@ -109,7 +109,7 @@ public partial class GlReportingService
             // If none found with account filter, we look for purchase and expense lines carrying VAT
             inputVatLines = allLines.Where(l => 
                 l.Account != null && 
-                (l.Account.CategoryId == 600 || l.Account.CategoryId == 500 || l.Account.AccountNumber.StartsWith("5") || l.Account.AccountNumber.StartsWith("6")) && 
+                (l.Account.CategoryId == AccountCategory.Expense || l.Account.CategoryId == AccountCategory.CostOfSales || l.Account.AccountNumber.StartsWith("5") || l.Account.AccountNumber.StartsWith("6")) && 
                 l.VatAmount != 0).ToList();
         }
 

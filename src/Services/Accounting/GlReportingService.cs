@@ -48,7 +48,7 @@ namespace Talnomex.Backend.Services.Accounting
                 ClosingBalance = -ytdNetProfit,
                 YtdBalance = -ytdNetProfit,
                 PriorYearBalance = -pyNetProfit,
-                CategoryId = 200, // Append to Equity logically
+                CategoryId = AccountCategory.Equity, // Append to Equity logically
                 CategoryName = "Equity",
                 IsBalanceSheet = true
             };
@@ -118,7 +118,7 @@ namespace Talnomex.Backend.Services.Accounting
             else
             {
                 // Fallback to old logic
-                var sales = lines.Where(l => l.Account != null && (l.Account.CategoryId == 400 || l.Account.AccountNumber.StartsWith("4")) && l.VatAmount != 0).ToList();
+                var sales = lines.Where(l => l.Account != null && (l.Account.CategoryId == AccountCategory.Revenue || l.Account.AccountNumber.StartsWith("4")) && l.VatAmount != 0).ToList();
                 // In the fallback, a line with any debit counts its VAT as negative and otherwise
                 // as positive, whatever the sign of VatAmount.
                 vat201.StandardRateVat = sales.Sum(l => (l.Debit > 0 ? -1 : 1) * Math.Abs(l.VatAmount));
@@ -126,7 +126,7 @@ namespace Talnomex.Backend.Services.Accounting
             }
 
             // 2. Zero Rated Sales
-            var zeroRatedSales = lines.Where(l => l.Account != null && (l.Account.CategoryId == 400 || l.Account.AccountNumber.StartsWith("4")) && l.VatRate?.Percentage == 0).ToList();
+            var zeroRatedSales = lines.Where(l => l.Account != null && (l.Account.CategoryId == AccountCategory.Revenue || l.Account.AccountNumber.StartsWith("4")) && l.VatRate?.Percentage == 0).ToList();
             vat201.ZeroRatedSales = zeroRatedSales.Sum(l => l.Debit > 0 ? -l.Debit : l.Credit);
             vat201.ExemptSales = 0; 
 
@@ -146,7 +146,7 @@ namespace Talnomex.Backend.Services.Accounting
             else
             {
                 // Fallback to old logic
-                var purchases = lines.Where(l => l.Account != null && (l.Account.CategoryId == 600 || (l.Account.CategoryId == 500 || l.Account.AccountNumber.StartsWith("5") || l.Account.AccountNumber.StartsWith("6"))) && l.VatAmount != 0).ToList();
+                var purchases = lines.Where(l => l.Account != null && (l.Account.CategoryId == AccountCategory.Expense || (l.Account.CategoryId == AccountCategory.CostOfSales || l.Account.AccountNumber.StartsWith("5") || l.Account.AccountNumber.StartsWith("6"))) && l.VatAmount != 0).ToList();
                 vat201.OtherGoodsVat = purchases.Sum(l => (l.Debit - l.Credit < 0 ? -1 : 1) * Math.Abs(l.VatAmount));
                 vat201.OtherGoodsPurchases = purchases.Sum(l => l.Debit - l.Credit);
             }

@@ -75,7 +75,7 @@ public partial class PurchaseService
         // is 0 or 1. If several such remittances exist, the last one read wins.
         var activeHolds = await _context.SupplierPaymentRemittanceLines.AsNoTracking()
             .Include(l => l.Remittance)
-            .Where(l => docIds.Contains(l.InvoiceDocumentId) && l.Remittance != null && ((int)l.Remittance.Status == 0 || (int)l.Remittance.Status == 1))
+            .Where(l => docIds.Contains(l.InvoiceDocumentId) && l.Remittance != null && (l.Remittance.Status == SupplierPaymentRemittanceStatus.Draft || l.Remittance.Status == SupplierPaymentRemittanceStatus.TransferredForPayment))
             .Select(l => new { l.InvoiceDocumentId, l.RemittanceId, RemittanceNumber = l.Remittance!.RemittanceNumber })
             .ToListAsync();
         foreach (var hold in activeHolds)

@@ -83,7 +83,7 @@ public class TaxForecastingService
         // Calculate YTD Revenue (Credit - Debit in Revenue accounts)
         dto.YtdRevenue = journalLines
             .Where(l => l.Account != null 
-                     && (l.Account.CategoryId == 400 // Revenue
+                     && (l.Account.CategoryId == AccountCategory.Revenue
                          || l.Account.CategoryId == 603 // Other Income
                          || l.Account.Category?.CategoryName == "Revenue"
                          || l.Account.Category?.CategoryName == "Income"
@@ -93,7 +93,7 @@ public class TaxForecastingService
         // Calculate YTD Cost of Sales (Debit - Credit in Cost of Sales accounts)
         dto.YtdCostOfSales = journalLines
             .Where(l => l.Account != null 
-                     && (l.Account.CategoryId == 500 // Cost of Sales
+                     && (l.Account.CategoryId == AccountCategory.CostOfSales
                          || l.Account.Category?.CategoryName == "Cost of Sales"
                          || l.Account.AccountNumber.StartsWith("5")))
             .Sum(l => l.Debit - l.Credit);
@@ -103,8 +103,8 @@ public class TaxForecastingService
             .Where(l => l.Account != null 
                      && l.Account.Category != null
                      && !l.Account.Category.IsBalanceSheet // Income Statement
-                     && l.Account.CategoryId != 400 
-                     && l.Account.CategoryId != 500 
+                     && l.Account.CategoryId != AccountCategory.Revenue 
+                     && l.Account.CategoryId != AccountCategory.CostOfSales 
                      && l.Account.CategoryId != 603 
                      && !l.Account.Category.CategoryName.Contains("Revenue")
                      && !l.Account.Category.CategoryName.Contains("Income")
@@ -278,7 +278,7 @@ public class TaxForecastingService
         dto.UnsubmittedOutputVat = outputVatLines.Any() 
             ? outputVatLines.Sum(l => l.Credit - l.Debit) 
             : unsubmittedJournalLines.Where(l => l.Account != null
-                && (l.Account.CategoryId == 400 // Revenue
+                && (l.Account.CategoryId == AccountCategory.Revenue
                     || l.Account.CategoryId == 603 // Other Income
                     || l.Account.Category?.CategoryName == "Revenue"
                     || l.Account.Category?.CategoryName == "Income"
@@ -290,12 +290,12 @@ public class TaxForecastingService
         dto.UnsubmittedInputVat = inputVatLines.Any()
             ? inputVatLines.Sum(l => l.Debit - l.Credit)
             : unsubmittedJournalLines.Where(l => l.Account != null
-                && (l.Account.CategoryId == 600 // Expense
-                    || l.Account.CategoryId == 110 // Non-Current Assets
+                && (l.Account.CategoryId == AccountCategory.Expense
+                    || l.Account.CategoryId == AccountCategory.CurrentAsset
                     || l.Account.CategoryId == 604 // Other Expenses
                     || l.Account.CategoryId == 601 // Finance Charges
-                    || l.Account.CategoryId == 500 // Cost of Sales
-                    || l.Account.CategoryId == 100 // Current Assets
+                    || l.Account.CategoryId == AccountCategory.CostOfSales
+                    || l.Account.CategoryId == AccountCategory.NonCurrentAsset
                     || l.Account.Category?.CategoryName == "Operating Expenses"
                     || l.Account.Category?.CategoryName == "Cost of Sales"
                     || l.Account.Category?.CategoryName == "Expenses"

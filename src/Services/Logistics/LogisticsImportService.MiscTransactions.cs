@@ -233,8 +233,8 @@ namespace Talnomex.Backend.Services.Logistics
 
             // 4. Auto-create if not found
             int categoryId = isRevenue
-                ? (await _context.AccountCategories.FirstOrDefaultAsync(c => c.CategoryName == "Revenue" || c.CategoryId == 400 || c.CategoryId == 603, cancellationToken))?.CategoryId ?? 400
-                : (await _context.AccountCategories.FirstOrDefaultAsync(c => c.CategoryName == "Operating Expenses" || c.CategoryName == "Expenses" || c.CategoryId == 600 || c.CategoryId == 604, cancellationToken))?.CategoryId ?? 600;
+                ? (await _context.AccountCategories.FirstOrDefaultAsync(c => c.CategoryName == "Revenue" || c.CategoryId == AccountCategory.Revenue || c.CategoryId == 603, cancellationToken))?.CategoryId ?? AccountCategory.Revenue
+                : (await _context.AccountCategories.FirstOrDefaultAsync(c => c.CategoryName == "Operating Expenses" || c.CategoryName == "Expenses" || c.CategoryId == AccountCategory.Expense || c.CategoryId == 604, cancellationToken))?.CategoryId ?? AccountCategory.Expense;
 
             // When no account 4000 or 6000 exists, the new account is created with no parent.
             Guid? parentId = isRevenue

@@ -37,7 +37,7 @@ public partial class AnalyticsService
         if (acc.Category != null)
         {
             // Category 500 counts on its own, whatever the category's name.
-            if (acc.Category.CategoryId == 500)
+            if (acc.Category.CategoryId == AccountCategory.CostOfSales)
                 return true;
 
             // CategoryName is read without a null check, so a category must always carry a name

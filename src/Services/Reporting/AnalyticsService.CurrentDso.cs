@@ -30,7 +30,7 @@ public partial class AnalyticsService
         // Sales accounts are non-group accounts numbered from 4 or in category 400; group accounts
         // are left out.
         var salesAccountIds = await _context.ChartOfAccounts
-            .Where(a => !a.IsGroup && (a.AccountNumber.StartsWith("4") || a.CategoryId == 400))
+            .Where(a => !a.IsGroup && (a.AccountNumber.StartsWith("4") || a.CategoryId == AccountCategory.Revenue))
             .Select(a => a.AccountId)
             .ToListAsync();
 

@@ -40,7 +40,7 @@ public partial class AnalyticsService
             .ToListAsync();
 
         var cogsAccountIds = await _context.ChartOfAccounts
-            .Where(a => !a.IsGroup && (a.AccountNumber.StartsWith("5") || a.CategoryId == 500))
+            .Where(a => !a.IsGroup && (a.AccountNumber.StartsWith("5") || a.CategoryId == AccountCategory.CostOfSales))
             .Select(a => a.AccountId)
             .ToListAsync();
 

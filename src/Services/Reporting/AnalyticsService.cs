@@ -120,7 +120,7 @@ namespace Talnomex.Backend.Services.Reporting
             // into zero.
             decimal arBalance = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && arAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Debit - l.Credit)) ?? 0m;
             var incomeAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
-                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 400 || a.Category.CategoryId == 500 || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
+                .Where(a => a.AccountNumber.StartsWith("4") || a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == AccountCategory.Revenue || a.Category.CategoryId == AccountCategory.CostOfSales || a.Category.CategoryName.Contains("Revenue")))).Select(a => a.AccountId).ToListAsync();
             decimal salesYtd = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && incomeAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Credit - l.Debit)) ?? 0m;
             // DSO = AR balance / year sales * 365. Example: 50000 owed against 365000 of sales
             // gives 50.0 days, which is "Healthy". Sales of zero or less gives 0.
@@ -276,7 +276,7 @@ namespace Talnomex.Backend.Services.Reporting
             var apAccounts = await _context.SupplierAccounts.Include(c => c.GLAccount).Where(c => c.GLAccount != null).Select(c => c.GLAccountId).ToListAsync();
             decimal apBalance = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && apAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Credit - l.Debit)) ?? 0m;
             var expenseAccounts = await _context.ChartOfAccounts.Include(c => c.Category)
-                .Where(a => a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == 500 || a.Category.CategoryId == 600))).Select(a => a.AccountId).ToListAsync();
+                .Where(a => a.AccountNumber.StartsWith("5") || a.AccountNumber.StartsWith("6") || a.AccountNumber.StartsWith("7") || (a.Category != null && (a.Category.CategoryId == AccountCategory.CostOfSales || a.Category.CategoryId == AccountCategory.Expense))).Select(a => a.AccountId).ToListAsync();
             decimal purchasesYtd = await _context.JournalLines.Where(l => l.Journal != null && l.Journal.IsPosted && l.Journal.FinancialPeriod!.FinancialYearId == lastFy && expenseAccounts.Contains(l.AccountId)).SumAsync(l => (decimal?)(l.Debit - l.Credit)) ?? 0m;
             // DPO = AP balance / year purchases * 365, with the same bands as DSO. Purchases of
             // zero or less gives 0.
@@ -317,7 +317,7 @@ namespace Talnomex.Backend.Services.Reporting
             if (acc.AccountNumber.StartsWith("5") || acc.AccountNumber.StartsWith("6") || acc.AccountNumber.StartsWith("7")) return false;
             if (acc.Category != null)
             {
-                if (acc.Category.CategoryId == 400 || acc.Category.CategoryId == 603) return true;
+                if (acc.Category.CategoryId == AccountCategory.Revenue || acc.Category.CategoryId == 603) return true;
                 string catName = acc.Category.CategoryName;
                 if (catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) ||
                     catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
@@ -337,7 +337,7 @@ namespace Talnomex.Backend.Services.Reporting
                 acc.AccountName.Contains("Cost of Goods", StringComparison.OrdinalIgnoreCase)) return true;
             if (acc.Category != null)
             {
-                if (acc.Category.CategoryId == 500) return true;
+                if (acc.Category.CategoryId == AccountCategory.CostOfSales) return true;
                 string catName = acc.Category.CategoryName;
                 if (catName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase) ||
                     catName.Contains("Cost of Good", StringComparison.OrdinalIgnoreCase) ||
@@ -361,7 +361,7 @@ namespace Talnomex.Backend.Services.Reporting
             if (acc.AccountNumber.StartsWith("5") || acc.AccountNumber.StartsWith("6") || acc.AccountNumber.StartsWith("7")) return false;
             if (acc.Category != null)
             {
-                if (acc.Category.CategoryId == 400 || acc.Category.CategoryId == 603) return true;
+                if (acc.Category.CategoryId == AccountCategory.Revenue || acc.Category.CategoryId == 603) return true;
                 string catName = acc.Category.CategoryName;
                 return catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) ||
                        catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||
@@ -380,7 +380,7 @@ namespace Talnomex.Backend.Services.Reporting
                 acc.AccountName.Contains("Cost of Goods", StringComparison.OrdinalIgnoreCase)) return true;
             if (acc.Category != null)
             {
-                if (acc.Category.CategoryId == 500) return true;
+                if (acc.Category.CategoryId == AccountCategory.CostOfSales) return true;
                 string catName = acc.Category.CategoryName;
                 return catName.Contains("Cost of Sale", StringComparison.OrdinalIgnoreCase) ||
                        catName.Contains("Cost of Good", StringComparison.OrdinalIgnoreCase) ||
@@ -395,7 +395,7 @@ namespace Talnomex.Backend.Services.Reporting
             if (acc.AccountNumber.StartsWith("5") || acc.AccountNumber.StartsWith("6") || acc.AccountNumber.StartsWith("7")) return false;
             if (acc.Category != null)
             {
-                if (acc.Category.CategoryId == 400 || acc.Category.CategoryId == 603) return true;
+                if (acc.Category.CategoryId == AccountCategory.Revenue || acc.Category.CategoryId == 603) return true;
                 string catName = acc.Category.CategoryName;
                 return catName.Contains("Revenue", StringComparison.OrdinalIgnoreCase) ||
                        catName.Contains("Income", StringComparison.OrdinalIgnoreCase) ||

@@ -78,12 +78,12 @@ namespace Talnomex.Backend.Services.Reporting
                         // A row counts as an asset if either its category id or its category name
                         // matches. The id and name tests are OR-ed, so renaming a category can
                         // still keep it in or out of a section through its id.
-                        var assets = rows.Where(r => r.CategoryId == 100 || r.CategoryId == 110 || r.CategoryName.Contains("Asset", StringComparison.OrdinalIgnoreCase)).Sum(r => r.YtdBalance);
+                        var assets = rows.Where(r => r.CategoryId == AccountCategory.NonCurrentAsset || r.CategoryId == AccountCategory.CurrentAsset || r.CategoryName.Contains("Asset", StringComparison.OrdinalIgnoreCase)).Sum(r => r.YtdBalance);
                         // Equity and liabilities are negated so that credit balances, held as
                         // negative YtdBalance values, show as positive totals. For example, -5000
                         // becomes 5000.
-                        var equity = rows.Where(r => r.CategoryId == 200 || r.CategoryName.Contains("Equity", StringComparison.OrdinalIgnoreCase)).Sum(r => (-r.YtdBalance));
-                        var liabs = rows.Where(r => r.CategoryId == 300 || r.CategoryId == 310 || r.CategoryName.Contains("Liabilit", StringComparison.OrdinalIgnoreCase)).Sum(r => (-r.YtdBalance));
+                        var equity = rows.Where(r => r.CategoryId == AccountCategory.Equity || r.CategoryName.Contains("Equity", StringComparison.OrdinalIgnoreCase)).Sum(r => (-r.YtdBalance));
+                        var liabs = rows.Where(r => r.CategoryId == AccountCategory.NonCurrentLiability || r.CategoryId == AccountCategory.CurrentLiability || r.CategoryName.Contains("Liabilit", StringComparison.OrdinalIgnoreCase)).Sum(r => (-r.YtdBalance));
                         var pdfBytes = GenerateBalanceSheetPdf(rows, p, f, now, assets, equity, liabs);
                         var excelRows = rows.Select(r => new[] {
                         r.CategoryName, r.AccountNumber, r.AccountName,
