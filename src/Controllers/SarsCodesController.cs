@@ -27,8 +27,7 @@ namespace Talnomex.Backend.Controllers
         {
             // Loads the whole table unfiltered and unpaged; an empty table returns an empty list
             // with 200.
-            var data = await _context.SarsIpr5CodeMaps.ToListAsync();
-            return data;
+            return await _context.SarsIpr5CodeMaps.ToListAsync();
         }
     }
 }

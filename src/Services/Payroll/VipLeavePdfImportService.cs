@@ -827,8 +827,7 @@ namespace Talnomex.Backend.Services.Payroll
                 // result is empty and accrual counts as zero.
                 var query = _context.Payslips.Include(p => p.Period).Where(p => p.Period != null && p.Period.IsProcessed).GroupBy(p => p.PayrollEmployeeId)
                     .Select(g => new { EmployeeId = g.Key, Count = g.Count() });
-                var result = await query.ToDictionaryAsync(x => x.EmployeeId, x => x.Count);
-                return result;
+                return await query.ToDictionaryAsync(x => x.EmployeeId, x => x.Count);
             }
             catch
             {
@@ -846,8 +845,7 @@ namespace Talnomex.Backend.Services.Payroll
                     .Where(r => r.LeaveType == leaveType && (r.Status == null || r.Status == "" || r.Status == "Approved"))
                     .GroupBy(r => r.PayrollEmployeeId)
                     .Select(g => new { EmployeeId = g.Key, Total = g.Sum(x => x.DaysTaken) });
-                var result = await query.ToDictionaryAsync(x => x.EmployeeId, x => x.Total);
-                return result;
+                return await query.ToDictionaryAsync(x => x.EmployeeId, x => x.Total);
             }
             catch
             {

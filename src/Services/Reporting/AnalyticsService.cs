@@ -266,8 +266,7 @@ namespace Talnomex.Backend.Services.Reporting
             var pos = await _context.SupplierTransactions.Where(t => poIds.Contains(t.DocumentId)).ToDictionaryAsync(t => t.DocumentId, t => t.DocumentDate);
             // Lead time is whole days from the PO date to the GRN date. GRNs whose source document
             // was not found are ignored. Suppliers are ordered from slowest to fastest.
-            var result = grns.Where(g => pos.ContainsKey(g.SourceDocumentId!.Value)).Select(g => new { SupplierId = g.SupplierAccountId, SupplierName = g.Supplier!.SupplierName, LeadTimeDays = (g.DocumentDate - pos[g.SourceDocumentId!.Value]).Days }).GroupBy(x => x.SupplierId).Select(g => new { SupplierName = g.First().SupplierName, AverageLeadTimeDays = Math.Round(g.Average(x => x.LeadTimeDays), 1), TotalTrackedDeliveries = g.Count() }).OrderByDescending(x => x.AverageLeadTimeDays).ToList();
-            return result;
+            return grns.Where(g => pos.ContainsKey(g.SourceDocumentId!.Value)).Select(g => new { SupplierId = g.SupplierAccountId, SupplierName = g.Supplier!.SupplierName, LeadTimeDays = (g.DocumentDate - pos[g.SourceDocumentId!.Value]).Days }).GroupBy(x => x.SupplierId).Select(g => new { SupplierName = g.First().SupplierName, AverageLeadTimeDays = Math.Round(g.Average(x => x.LeadTimeDays), 1), TotalTrackedDeliveries = g.Count() }).OrderByDescending(x => x.AverageLeadTimeDays).ToList();
         }
 
         public async Task<dynamic> GetDpoAsync()
