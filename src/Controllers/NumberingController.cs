@@ -134,7 +134,7 @@ namespace Talnomex.Backend.Controllers
 	                var defaults = new Dictionary<string, string> { 
 	                    { "GL_TRANS", "TRN" }, { "GL_JOURNAL", "JNL" }, { "SALES_QUOTATION", "QUO" },
 	                    { "SALES_ORDER", "ORD" }, { "SALES_INVOICE", "INV" }, { "SALES_CREDITNOTE", "CRN" },
-	                    { "SALES_DEBITNOTE", "DBN" }, { "SALES_RECEIPT", "REC" }, { "SALES_RECEIPTS", "REC" },
+	                    { "SALES_DEBITNOTE", "DBN" }, { "SALES_RECEIPT", "REC" }, { "SALES_RECEIPTS", "CBR" },
 	                    { "PURCHASE_SUPPLIERQUOTATION", "RFQ" }, { "PURCHASE_PURCHASEORDER", "PO" },
 	                    { "PURCHASE_SUPPLIERGRN", "GRN" }, { "PURCHASE_SUPPLIERINVOICE", "SINV" },
 	                    { "PURCHASE_RETURNTOSUPPLIER", "SCN" }, { "PURCHASE_SUPPLIERDEBITNOTE", "SDN" },

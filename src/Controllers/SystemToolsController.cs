@@ -17,18 +17,20 @@ namespace Talnomex.Backend.Controllers
     public class SystemToolsController : ControllerBase
     {
         private readonly CompanyDbContext _context;
+        private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
 
-        public SystemToolsController(CompanyDbContext context)
+        public SystemToolsController(CompanyDbContext context, Microsoft.Extensions.Configuration.IConfiguration configuration)
         {
             _context = context;
+            _configuration = configuration;
         }
 
-        private async Task<bool> CheckHasRepairPermissionAsync()
+        private async Task<bool> CheckHasRepairPermissionAsync(bool allowPayrollImport = false)
         {
-            // Special bypass for the program owner account
+            // Special bypass for the program owner account set in SystemTools:OwnerEmail, if any
             var email = User.FindFirst(System.Security.Claims.ClaimTypes.Email)?.Value ?? User.FindFirst("email")?.Value ?? User.FindFirst("unique_name")?.Value;
             if (!string.IsNullOrWhiteSpace(email) &&
-                (email.ToLower() == "owner@tools.example"))
+                string.Equals(email, _configuration["SystemTools:OwnerEmail"], StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -37,7 +39,7 @@ namespace Talnomex.Backend.Controllers
             if (!string.IsNullOrWhiteSpace(idClaim) && Guid.TryParse(idClaim, out var userId))
             {
                 var hasPerm = await _context.UserPermissions
-                    .AnyAsync(up => up.UserId == userId && (up.Permission.PermissionName == "Screen: System Tools - Subledger Balance Repair" || up.Permission.PermissionName == "Screen: System Tools - VIP Payroll Import (PDF & Excel)"));
+                    .AnyAsync(up => up.UserId == userId && (up.Permission.PermissionName == "Screen: System Tools - Subledger Balance Repair" || (allowPayrollImport && up.Permission.PermissionName == "Screen: System Tools - VIP Payroll Import (PDF & Excel)")));
                 return hasPerm;
             }
 
@@ -643,7 +645,7 @@ namespace Talnomex.Backend.Controllers
             [FromForm] bool createMonthlyPayslips = true,
             [FromServices] VipPayrollPdfImportService importService = null!)
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to preview VIP Payroll PDF import.");
 
@@ -700,7 +702,7 @@ namespace Talnomex.Backend.Controllers
             [FromForm] string? selectedEmployeeCodes = null,
             [FromServices] VipPayrollPdfImportService importService = null!)
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to run VIP Payroll PDF import.");
 
@@ -759,7 +761,7 @@ namespace Talnomex.Backend.Controllers
         [HttpPost("fix-vip-ytd-balances")]
         public async Task<IActionResult> FixVipYtdBalances()
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to repair VIP Payroll YTD balances.");
 
@@ -782,7 +784,7 @@ namespace Talnomex.Backend.Controllers
             [FromForm] bool createMissingEmployees = true,
             [FromServices] VipEmployeeExcelImportService importService = null!)
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to preview VIP Employee Excel import.");
 
@@ -834,7 +836,7 @@ namespace Talnomex.Backend.Controllers
             [FromForm] string? selectedEmployeeCodes = null,
             [FromServices] VipEmployeeExcelImportService importService = null!)
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to run VIP Employee Excel import.");
 
@@ -893,7 +895,7 @@ namespace Talnomex.Backend.Controllers
             [FromForm] bool includeAccumulatedLeave = false,
             [FromServices] Services.Payroll.VipLeavePdfImportService importService = null!)
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to preview VIP Leave PDF import.");
 
@@ -946,7 +948,7 @@ namespace Talnomex.Backend.Controllers
             [FromForm] string? selectedRowKeys = null,
             [FromServices] Services.Payroll.VipLeavePdfImportService importService = null!)
         {
-            var hasRepairPerm = await CheckHasRepairPermissionAsync();
+            var hasRepairPerm = await CheckHasRepairPermissionAsync(allowPayrollImport: true);
             if (!hasRepairPerm)
                 return StatusCode(403, "Access Denied: You do not have permission to run VIP Leave PDF update.");
 

@@ -20,8 +20,8 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
 {
     // Helpers
 
-    /// <summary>A user with the tools permission; with no user-management endpoint, written into the database.</summary>
-    internal static async Task<HttpClient> ToolsUserAsync(AppServer app)
+    /// <summary>A user with one tools permission; with no user-management endpoint, written into the database.</summary>
+    internal static async Task<HttpClient> ToolsUserAsync(AppServer app, string permission = "Screen: System Tools - VIP Payroll Import (PDF & Excel)")
     {
         await app.AdminAsync();
         string email = $"tools-{Guid.NewGuid():N}@test.example";
@@ -33,9 +33,10 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
                            VALUES (gen_random_uuid(), @email, 'Tools User', @hash, false) RETURNING "UserId")
                 INSERT INTO "UserPermissions" ("UserId", "PermissionId")
                 SELECT u."UserId", p."PermissionId" FROM u, "Permissions" p
-                WHERE p."PermissionName" = 'Screen: System Tools - VIP Payroll Import (PDF & Excel)'
+                WHERE p."PermissionName" = @permission
                 """, conn);
             cmd.Parameters.AddWithValue("email", email);
+            cmd.Parameters.AddWithValue("permission", permission);
             cmd.Parameters.AddWithValue("hash", BCrypt.Net.BCrypt.HashPassword("Tools#12345"));
             Assert.Equal(1, await cmd.ExecuteNonQueryAsync());
         }
@@ -101,9 +102,9 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
 
     private static async Task<string> TextAsync(Task<HttpResponseMessage> response) => await (await response).Content.ReadAsStringAsync();
 
-    /// <summary>The admin does not hold the tools permission and is refused.</summary>
-    private static async Task DeniedAsync(HttpClient admin, string tool, HttpContent? content = null) =>
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsync("/api/SystemTools/" + tool, content)).StatusCode);
+    /// <summary>A user without the tool's permission, such as the admin, is refused.</summary>
+    private static async Task DeniedAsync(HttpClient client, string tool, HttpContent? content = null) =>
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/SystemTools/" + tool, content)).StatusCode);
 
     private static MultipartFormDataContent Upload(string fileName, byte[] content, params (string Name, string Value)[] fields)
     {
@@ -351,8 +352,10 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
     public async Task LedgerRepairAndPurgeTools()
     {
         var admin = await app.AdminAsync();
-        var tools = await ToolsUserAsync(app);
+        var payroll = await ToolsUserAsync(app);
+        var tools = await ToolsUserAsync(app, "Screen: System Tools - Subledger Balance Repair");
         await DeniedAsync(admin, "clear-payroll-data");
+        await DeniedAsync(payroll, "clear-transactions");
 
         // Ledger data made through the program: periods, the default chart (without 2100 and 3999), a
         // customer whose opening balance was captured twice and a receipt of 150 into the bank.
@@ -378,7 +381,7 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains($"  -> [{june.Str("periodName")}] Reconciled 1 transaction(s) (1 newly cleared) | Statement & Book Balance: R 150.00 | Status: Closed", recon.Logs());
 
         // Payroll data made through the program: imported payslips and a leave record.
-        await ImportVipAsync(tools, "E681", "PURGE ME");
+        await ImportVipAsync(payroll, "E681", "PURGE ME");
         var emp = (await EmployeeByCodeAsync(admin, "E681")).Id("payrollEmployeeId");
         await PostAsync(admin, "/api/Leave", new { payrollEmployeeId = emp, startDate = "2026-11-02", endDate = "2026-11-02", leaveType = "Sick" }, HttpStatusCode.Created);
 
@@ -418,7 +421,7 @@ public class FleetRepairTests(AppServer app) : IClassFixture<AppServer>
         var march = new { financialPeriodId = (await admin.GetFromJsonAsync<JsonElement>("/api/FinancialPeriods/Active?date=2026-03-15")).Id("financialPeriodId") };
 
         Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsJsonAsync("/api/SystemTools/repair-fleet-credit-notes", march)).StatusCode);
-        var tools = await PayrollTests.ToolsUserAsync(app);
+        var tools = await PayrollTests.ToolsUserAsync(app, "Screen: System Tools - Subledger Balance Repair");
         // CN600 is marked exported in the source but has no journal: the repair imports it.
         Assert.IsType<DBNull>(await Ledger.LinesAsync(app, "CN600"));
         await Ledger.PostAsync(tools, "/api/SystemTools/repair-fleet-credit-notes", march);

@@ -88,6 +88,7 @@ public class SetupTests(AppServer app) : IClassFixture<AppServer>
         // Calls for one key at the same time each get their own number.
         var parallel = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Next("PURCHASE_SUPPLIERINVOICE")));
         Assert.Equal(8, parallel.Distinct().Count());
+        Assert.NotEqual(await Next("SALES_RECEIPT"), await Next("SALES_RECEIPTS"));
         await Refused(await client.PostAsync("/api/Numbering/next/STOCK_ADJ", null), "not found", HttpStatusCode.NotFound);
 
         var created = await Post(client, "/api/Numbering", new { moduleKey = "STOCK_ADJ", prefix = "SA-", lastNumber = 41, padding = 4 });
