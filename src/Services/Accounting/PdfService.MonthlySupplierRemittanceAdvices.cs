@@ -184,6 +184,11 @@ namespace Talnomex.Backend.Services.Accounting
                                 return val < 0 ? "(" + s + ")" : s;
                             };
 
+                            // Functional amounts are in the home currency, so they print with its
+                            // R symbol and ZAR format whatever the supplier's currency is.
+                            var homeNfi = new NumberFormatInfo { NumberGroupSeparator = " ", NumberDecimalSeparator = ",", NumberDecimalDigits = 2 };
+                            Func<decimal, string> fmtHome = val => val < 0 ? "(R " + Math.Abs(val).ToString("N", homeNfi) + ")" : "R " + val.ToString("N", homeNfi);
+
                             // Build dictionary of Line IDs to allocate children
                             var processedLines = new Dictionary<Guid, ProcessedStatementLine>();
                             // Lines are keyed by JournalLineId; if an id repeats, the later line
@@ -467,16 +472,16 @@ namespace Talnomex.Backend.Services.Accounting
                                                 var rows = new List<InAndOutHolder>
                                         {
                                             CreateRow("Foreign Invoices Total", fmt(remit.TotalForeignInvoiced)),
-                                            CreateRow("Functional Equiv (Allocation)", fmt(remit.TotalFunctionalInvoiced)),
+                                            CreateRow("Functional Equiv (Allocation)", fmtHome(remit.TotalFunctionalInvoiced)),
                                             CreateRow("Foreign Payments", fmt(-remit.TotalForeignPayments)),
-                                            CreateRow("Functional Recorded (Allocation)", fmt(-remit.TotalFunctionalPayments))
+                                            CreateRow("Functional Recorded (Allocation)", fmtHome(-remit.TotalFunctionalPayments))
                                         };
 
                                                 // The unrealized FX row is included only when it is
                                                 // non-zero.
                                                 if (remit.TotalUnrealizedFxAdjustment != 0)
                                                 {
-                                                    rows.Add(CreateRow("Unrealized FX Gains/Losses", fmt(remit.TotalUnrealizedFxAdjustment)));
+                                                    rows.Add(CreateRow("Unrealized FX Gains/Losses", fmtHome(remit.TotalUnrealizedFxAdjustment)));
                                                 }
 
                                                 // This entry has no label or amount; it acts as a
