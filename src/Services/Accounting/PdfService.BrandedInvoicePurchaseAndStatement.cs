@@ -980,13 +980,12 @@ namespace Talnomex.Backend.Services.Accounting
                                     table.Cell().ColumnSpan(3).Element(BodyCell).AlignRight().Text("Outstanding Balance").SemiBold().FontSize(9);
                                     // The closing balance is split by sign: a negative value
                                     // prints in the debit column and a positive one in the credit
-                                    // column. Both come from report-level totals, not from the
-                                    // individual statement.
-                                    var fallbackTailDebit = statementData.DetailedClosingBalance < 0 ? Math.Abs(statementData.DetailedClosingBalance) : 0m;
-                                    var fallbackTailCredit = statementData.DetailedClosingBalance > 0 ? statementData.DetailedClosingBalance : 0m;
+                                    // column. Both come from this customer's own statement total.
+                                    var fallbackTailDebit = stmt.TotalDue < 0 ? Math.Abs(stmt.TotalDue) : 0m;
+                                    var fallbackTailCredit = stmt.TotalDue > 0 ? stmt.TotalDue : 0m;
                                     table.Cell().Element(BodyCell).AlignRight().Text(FormatBackendAmount(fallbackTailDebit));
                                     table.Cell().Element(BodyCell).AlignRight().Text(FormatBackendAmount(fallbackTailCredit));
-                                    table.Cell().Element(BodyCell).AlignRight().Text(FormatBackendAmount(statementData.OutstandingBalance)).SemiBold();
+                                    table.Cell().Element(BodyCell).AlignRight().Text(FormatBackendAmount(stmt.TotalDue)).SemiBold();
                                 });
 
                                 col.Item().PaddingTop(15).ShowEntire().Column(summary =>
