@@ -36,7 +36,9 @@ namespace Talnomex.Backend.Services.BankIntegration
             }
 
             // The window ends now in UTC; a manual start date overrides the stored sync point,
-            // otherwise the last sync date plus one second, or 90 days back on a first sync.
+            // otherwise the start of the last synced line's day, so lines the bank adds to that
+            // day later are fetched too (the check below skips those already imported), or 90
+            // days back on a first sync.
             var toDate = DateTime.UtcNow;
             DateTime fromDate;
             if (manualFromDate.HasValue)
@@ -45,7 +47,7 @@ namespace Talnomex.Backend.Services.BankIntegration
             }
             else if (syncAccount.LastSyncDate.HasValue)
             {
-                fromDate = syncAccount.LastSyncDate.Value.AddSeconds(1);
+                fromDate = syncAccount.LastSyncDate.Value.Date;
             }
             else
             {
