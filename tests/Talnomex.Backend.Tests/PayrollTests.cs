@@ -191,6 +191,11 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         // Opening balances that the payslips already hold add no opening medical credits either.
         text = await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new { payrollEmployeeId = id, firstName = "Lerato", basicSalary = 20000, openingBalanceUIF = 354.24, openingBalanceMedicalCredits = 728 }));
         Assert.Contains("Medical Tax Credits 0.00", text);
+
+        // A weekly employee repays a monthly loan instalment of 520 at 120 a week.
+        text = await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new { firstName = "Week", basicSalary = 5000, frequency = "Weekly",
+            loans = new[] { new { loanReference = "CAR-1", currentBalance = 5000, monthlyRepayment = 520, isActive = true } } }));
+        Assert.Contains("Loan Repayment: CAR-1 5,000.00 120.00", text);
     }
 
     [Fact]

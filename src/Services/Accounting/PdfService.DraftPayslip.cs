@@ -176,9 +176,10 @@ public partial class PdfService : IPdfService
         // already counted in totalEeRetirement or eeMedContribution.
         decimal otherFixedDeductions = fixedDeductions.Where(d => d.Type != DeductionType.MedicalAid && d.Type != DeductionType.PensionFund && d.Type != DeductionType.ProvidentFund && d.SarsCode != "4006" && !d.DeductionName.ToLower().Contains("retirement annuity")).Sum(d => d.Amount);
         var loanRepayments = employee.Loans ?? new List<StaffLoan>();
-        // Each active loan repays the smaller of its balance and its instalment, so the last
-        // repayment never takes more than what is owed. Loans with a zero balance are skipped.
-        decimal totalLoansFortnightly = loanRepayments.Where(l => l.IsActive && l.CurrentBalance > 0).Sum(l => Math.Min(l.CurrentBalance, l.MonthlyRepayment));
+        // Each active loan repays the smaller of its balance and its instalment spread over the
+        // pay periods of a month (12 months over the periods in a year), so the last repayment
+        // never takes more than what is owed. Loans with a zero balance are skipped.
+        decimal totalLoansFortnightly = loanRepayments.Where(l => l.IsActive && l.CurrentBalance > 0).Sum(l => Math.Min(l.CurrentBalance, Math.Round(l.MonthlyRepayment * 12 / projectionFactor, 2)));
         decimal totalDeductions = otherFixedDeductions + totalEeRetirement + eeMedContribution + monthlyTax + uif + totalLoansFortnightly;
         // The net pay can be negative if deductions exceed grossEarnings. The SDL is not part of
         // the deductions.
@@ -326,7 +327,7 @@ public partial class PdfService : IPdfService
                                     t.Cell().Element(ItemCellStyle).AlignRight().Text($"{l.CurrentBalance:N2}");
                                     // This uses the same capped amount as totalLoansFortnightly,
                                     // so the rows add up to the loan part of the total.
-                                    t.Cell().Element(ItemCellStyle).AlignRight().Text($"{Math.Min(l.CurrentBalance, l.MonthlyRepayment):N2}");
+                                    t.Cell().Element(ItemCellStyle).AlignRight().Text($"{Math.Min(l.CurrentBalance, Math.Round(l.MonthlyRepayment * 12 / projectionFactor, 2)):N2}");
                                 }
                             });
                             rightCol.Item().Background(Colors.Grey.Lighten4).Padding(5).Row(r => {
