@@ -262,6 +262,14 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         Assert.Contains(fix.Logs(), l => l!.Contains("[Fixed] E611 - MARY SMITH") && l.Contains("retained 2 processed payslip(s)"));
         var emp = await EmployeeByCodeAsync(admin, "E611");
         Assert.Equal((0m, 2), (emp.Dec("openingBalanceTaxableEarnings"), emp.Int("ytdPayslipCount")));
+        // Opening balances of earlier months, which the payslips do not hold, are kept.
+        await ImportVipAsync(tools, "E614", "KATE OPEN");
+        var kept = await EmployeeByCodeAsync(admin, "E614");
+        var keptBody = JsonNode.Parse(kept.GetRawText())!;
+        keptBody["openingBalanceTaxableEarnings"] = 140000; keptBody["openingBalanceTaxPaid"] = 21000; keptBody["openingBalanceUIF"] = 1239.84;
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"/api/PayrollEmployees/{kept.Id("payrollEmployeeId")}", keptBody)).StatusCode);
+        await ToolAsync(tools, "fix-vip-ytd-balances");
+        Assert.Equal(140000m, (await EmployeeByCodeAsync(admin, "E614")).Dec("openingBalanceTaxableEarnings"));
 
         // Two weekly pay runs in one month are both kept by the repair.
         await ToolAsync(tools, "import-vip-payroll-pdf", Upload("r534.pdf", R534("E612", "JOHN WEEK", "2026/11/30"), ("payFrequency", "Weekly"), ("createMonthlyPayslips", "True")));

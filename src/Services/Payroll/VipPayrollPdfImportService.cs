@@ -561,9 +561,12 @@ namespace Talnomex.Backend.Services.Payroll
                                       emp.OpeningBalanceFringeBenefits != 0 ||
                                       emp.OpeningBalancePeriods != 0;
 
-                    // Any remaining processed payslip makes the opening balances redundant, so all
-                    // six of them are cleared together.
-                    if (hasOpening && empSlips.Count > 0)
+                    // The opening balances are redundant only when the remaining processed payslips
+                    // already hold them, that is when their PAYE or UIF sums match the opening
+                    // figures. Then all six of them are cleared together.
+                    bool slipsHoldOpening = (emp.OpeningBalanceTaxPaid > 0 && Math.Abs(empSlips.Sum(s => s.PAYE) - emp.OpeningBalanceTaxPaid) < 10m) ||
+                                            (emp.OpeningBalanceUIF > 0 && Math.Abs(empSlips.Sum(s => s.UIF) - emp.OpeningBalanceUIF) < 2m);
+                    if (hasOpening && empSlips.Count > 0 && slipsHoldOpening)
                     {
                         decimal oldTaxable = emp.OpeningBalanceTaxableEarnings;
                         decimal oldTaxPaid = emp.OpeningBalanceTaxPaid;
