@@ -26,6 +26,7 @@ public partial class PdfService : IPdfService
         // any letter case. A line that meets more than one of these tests is still returned once,
         // because the filter acts on single rows.
         var lines = await _context.PayslipLines
+            .Include(l => l.Payslip)
             .Join(_context.Payslips, l => l.PayslipId, p => p.PayslipId, (l, p) => new { l, p })
             .Join(_context.PayrollPeriods, x => x.p.PeriodId, pr => pr.PeriodId, (x, pr) => new { x.l, x.p, pr })
             .Where(x => x.pr.PaymentDate >= payPeriodStart && x.pr.PaymentDate <= payPeriodEnd)
