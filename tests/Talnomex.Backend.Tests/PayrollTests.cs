@@ -196,6 +196,12 @@ public class PayrollTests(AppServer app) : IClassFixture<AppServer>
         text = await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", new { firstName = "Week", basicSalary = 5000, frequency = "Weekly",
             loans = new[] { new { loanReference = "CAR-1", currentBalance = 5000, monthlyRepayment = 520, isActive = true } } }));
         Assert.Contains("Loan Repayment: CAR-1 5,000.00 120.00", text);
+
+        // A pending leave request is not taken yet, so the draft's leave balance stays as it was.
+        var draft = new { payrollEmployeeId = id, firstName = "Lerato", basicSalary = 20000 };
+        string leave = (await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", draft))).Split("Annual Leave ")[1].Split(' ')[0];
+        await PostAsync(admin, "/api/Leave", new { payrollEmployeeId = id, startDate = "2026-12-07", endDate = "2026-12-08", leaveType = "Annual", status = "Pending" }, HttpStatusCode.Created);
+        Assert.Contains("Annual Leave " + leave, await PdfTextAsync(await admin.PostAsJsonAsync("/api/PayrollEmployees/draft-payslip", draft)));
     }
 
     [Fact]

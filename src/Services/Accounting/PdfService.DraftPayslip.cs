@@ -18,7 +18,7 @@ public partial class PdfService : IPdfService
 
         // Leave Balance Logic (Annual)
         decimal annualLeaveTaken = await _context.EmployeeLeaveRecords
-            .Where(l => l.PayrollEmployeeId == employee.PayrollEmployeeId && l.LeaveType == "Annual")
+            .Where(l => l.PayrollEmployeeId == employee.PayrollEmployeeId && l.LeaveType == "Annual" && (l.Status == null || l.Status == "" || l.Status == "Approved"))
             .SumAsync(l => l.DaysTaken);
 
         // This counts every processed payslip for the employee, with no date filter. Adding 1
