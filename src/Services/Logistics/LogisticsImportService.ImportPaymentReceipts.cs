@@ -92,10 +92,18 @@ namespace Talnomex.Backend.Services.Logistics
 
                         // The journal reference is the duplicate check. A group whose reference is
                         // already posted does not get a second journal, even if it is fed in
-                        // again.
+                        // again. Only a journal of this group's own side and account counts: a
+                        // receipt's credit on debtors or a payment's debit on creditors, for the
+                        // party that the account code names as the account lookup matches it. A
+                        // payment of another account or type under the same number is not this one.
+                        bool isReceipt = group.TranType == "DE";
+                        Guid? controlAccId = isReceipt ? debtorsAcc?.AccountId : creditorsAcc?.AccountId;
+                        string code = group.AccountCode.ToUpper(), codeMark = "(" + code + ")";
                         var existingJournal = await _context.JournalEntries
                             .Include(j => j.Lines)
-                            .FirstOrDefaultAsync(j => j.Reference == tranRef, cancellationToken);
+                            .FirstOrDefaultAsync(j => j.Reference == tranRef && j.Lines.Any(l => l.AccountId == controlAccId && (isReceipt
+                                ? l.Credit > 0m && (l.Customer == null ? code == "" : l.Customer.CustomerName.ToUpper().Contains(codeMark) || l.Customer.CustomerName.Trim().ToUpper() == code || l.Customer.RegistrationNumber!.Trim().ToUpper() == code)
+                                : l.Debit > 0m && (l.Supplier == null ? code == "" : l.Supplier.SupplierName.ToUpper().Contains(codeMark) || l.Supplier.SupplierName.Trim().ToUpper() == code || l.Supplier.RegistrationNumber!.Trim().ToUpper() == code))), cancellationToken);
 
                         if (existingJournal != null)
                         {
