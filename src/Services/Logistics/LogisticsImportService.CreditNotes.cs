@@ -73,8 +73,17 @@ public partial class LogisticsImportService
             try
             {
                 // The reference check makes the import idempotent. A credit note already
-                // journalled is only re-marked in MySQL and never posted twice.
-                var existingEntry = await _context.JournalEntries.AnyAsync(j => j.Reference == tranNo, cancellationToken);
+                // journalled is only re-marked in MySQL and never posted twice. Only a journal of
+                // this group's own side and account counts: a customer note's credit on debtors or
+                // a supplier note's debit on creditors, for the party that the account code names
+                // as the account lookup matches it. Another account's note or an invoice under the
+                // same number is not this one.
+                bool isCustNote = tranType == "DC";
+                Guid? controlAccId = isCustNote ? debtorsAcc?.AccountId : creditorsAcc?.AccountId;
+                string code = accountCode.ToUpper(), codeMark = "(" + code + ")";
+                var existingEntry = await _context.JournalEntries.AnyAsync(j => j.Reference == tranNo && j.Lines.Any(l => l.AccountId == controlAccId && (isCustNote
+                    ? l.Credit > 0 && (l.Customer == null ? code == "" : l.Customer.CustomerName.ToUpper().Contains(codeMark) || l.Customer.CustomerName.Trim().ToUpper() == code || l.Customer.RegistrationNumber!.Trim().ToUpper() == code)
+                    : l.Debit > 0 && (l.Supplier == null ? code == "" : l.Supplier.SupplierName.ToUpper().Contains(codeMark) || l.Supplier.SupplierName.Trim().ToUpper() == code || l.Supplier.RegistrationNumber!.Trim().ToUpper() == code))), cancellationToken);
                 if (existingEntry)
                 {
                     _logger.LogWarning("Journal Entry for credit note {TranNo} already exists in Postgres. Marking {Count} rows as exported in MySQL.", tranNo, rows.Count);
