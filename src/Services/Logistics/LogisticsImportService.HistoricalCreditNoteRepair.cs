@@ -223,9 +223,11 @@ namespace Talnomex.Backend.Services.Logistics
                         groupSuppId = sa?.SupplierAccountId;
                     }
 
+                    // Only journals with a line for this group's own party are its entries, so a
+                    // note of another account under the same number is not taken for this one.
                     var existingJes = await _context.JournalEntries
                         .Include(j => j.Lines)
-                        .Where(j => j.Reference == tranNo)
+                        .Where(j => j.Reference == tranNo && j.Lines.Any(l => l.CustomerAccountId == groupCustId && l.SupplierAccountId == groupSuppId))
                         .ToListAsync(cancellationToken);
 
                     // Only entries whose reference or description matches the credit note
