@@ -649,6 +649,7 @@ public partial class LogisticsImportService
         while (true)
         {
             invoiceTotals = isCustomer ? targetLine.Debit : targetLine.Credit;
+            requiredTotal = targetLine.AllocatedAmount + requiredCreditNoteAmount;
             if (invoiceTotals >= requiredTotal) break;
 
             var subLines = await _context.SubLedgerAllocations
@@ -743,11 +744,12 @@ public partial class LogisticsImportService
                     }
 
                     // Every line of the payment's journal has its allocated amount reduced, never
-                    // below 0.
+                    // below 0, and so has the invoice line, which frees its room.
                     foreach (var line in sourceLine.Journal?.Lines ?? Enumerable.Empty<JournalLine>())
                     {
                         line.AllocatedAmount = Math.Max(0, line.AllocatedAmount - sub.Amount);
                     }
+                    targetLine.AllocatedAmount = Math.Max(0, targetLine.AllocatedAmount - sub.Amount);
 
                     _context.SubLedgerAllocations.Remove(sub);
                     displacedPayments[sourceLine.JournalLineId].allocations.RemoveAll(x => x.line.JournalLineId == targetLine.JournalLineId && x.amount >= sub.Amount);
