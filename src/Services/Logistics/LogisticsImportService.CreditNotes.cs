@@ -752,7 +752,6 @@ public partial class LogisticsImportService
                     targetLine.AllocatedAmount = Math.Max(0, targetLine.AllocatedAmount - sub.Amount);
 
                     _context.SubLedgerAllocations.Remove(sub);
-                    displacedPayments[sourceLine.JournalLineId].allocations.RemoveAll(x => x.line.JournalLineId == targetLine.JournalLineId && x.amount >= sub.Amount);
 
                     await _context.SaveChangesAsync(cancellationToken);
                     foundAny = true;
