@@ -660,7 +660,7 @@ public partial class LogisticsImportService
 
             foreach (var sub in subLines)
             {
-                var sourceLine = await _context.JournalLines.FirstOrDefaultAsync(l => l.JournalLineId == sub.SourceLineId, cancellationToken);
+                var sourceLine = await _context.JournalLines.Include(l => l.Journal).ThenInclude(j => j.Lines).FirstOrDefaultAsync(l => l.JournalLineId == sub.SourceLineId, cancellationToken);
                 if (sourceLine == null) continue;
 
                 bool isSourceCreditNote = await IsCreditNoteJournalLineAsync(sourceLine, isCustomer, cancellationToken);
