@@ -531,9 +531,19 @@ public partial class LogisticsImportService
                 await pgTx.RollbackAsync(cancellationToken);
                 _logger.LogError(ex, "Failed to import credit note group {TranNo}.", tranNo);
 
-                foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added).ToList())
+                // Entities this group added are dropped and all others are read back from the
+                // database, so what the group saved before the rollback is not saved again by a
+                // later group.
+                foreach (var entry in _context.ChangeTracker.Entries().ToList())
                 {
-                    entry.State = EntityState.Detached;
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                    }
+                    else
+                    {
+                        await entry.ReloadAsync(cancellationToken);
+                    }
                 }
 
                 customers.RemoveRange(customerCount, customers.Count - customerCount);
