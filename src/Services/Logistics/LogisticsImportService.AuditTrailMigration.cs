@@ -98,14 +98,17 @@ public partial class LogisticsImportService
             .ToList();
 
         int migrated = 0;
+        var groupRefs = new HashSet<string>();
 
         foreach (var grp in docGroups)
         {
             var tranNo   = grp.Key.TranNo!.Trim();
             var tranType = grp.Key.TranType;
-            // Any type other than DC is given the CC- prefix. Groups that differ only in session,
-            // account or FinCode therefore share one reference.
+            // Any type other than DC is given the CC- prefix. A later group of the same document,
+            // one that differs only in session, account or FinCode, gets its first AutoNo added,
+            // so it keeps an entry of its own instead of being taken for the first group's.
             var entryRef = tranType == "DC" ? $"DC-{tranNo}" : $"CC-{tranNo}";
+            if (!groupRefs.Add(entryRef)) entryRef += $"-{grp.Min(r => r.AutoNo)}";
 
             // A reference already in the database is skipped unless its description mentions
             // "Customer Payment". Those entries are rebuilt, and the delete before insert replaces
@@ -308,8 +311,7 @@ public partial class LogisticsImportService
 
             _db.JournalEntries.Add(entry);
             await _db.SaveChangesAsync(cancellationToken);
-            // The in-memory map is kept in step with the database, so a later group with the same
-            // reference in this run sees the new entry and is skipped by the check above.
+            // The in-memory map is kept in step with the database for the rest of this run.
             existingEntries[entryRef] = entry.Description;
             migrated++;
         }
