@@ -100,6 +100,33 @@ public class LogisticsImportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal("1210 1380.00/0.00; 1230 0.00/1380.00", await Ledger.LinesAsync(app, "REC300"));
         Assert.Equal("1210 100.00/0.00; 1230 0.00/100.00", await Ledger.LinesAsync(app, "AUTO"));
         Assert.Equal("1230 100.00/0.00; 4100 0.00/100.00", await Ledger.LinesAsync(app, "INV131"));
+
+        // One number used by two customers' receipts and a supplier payment, by two customers'
+        // credit notes, and by an invoice and its own credit note: each posts a journal of its own.
+        // CN650 needs room on INV100, which REC300 settles in full: the receipt moves over to keep
+        // the invoice settled.
+        await src.ExecuteAsync("""
+            INSERT INTO audittrans (SYSTEMTYPE,TRANTYPE,TRANNO,ACCOUNT,TRANDATE,TRANPERIOD,DEBITAMOUNT,CREDITAMOUNT,SUBTOTAL,VATAMOUNT,FINCODE,LINKEDINVNO) VALUES
+            (1,'DE','R1','C001','2026-03-19',202603,0,100,100,0,'BANK',NULL),
+            (1,'DE','R1','C002','2026-03-19',202603,0,300,300,0,'BANK',NULL),
+            (1,'CE','R1','S001','2026-03-19',202603,200,0,200,0,'BANK',NULL),
+            (1,'DC','CN1','C001','2026-03-19',202603,0,50,50,0,NULL,NULL),
+            (1,'DC','CN1','C002','2026-03-19',202603,0,40,40,0,NULL,NULL),
+            (1,'DC','INV131','C009','2026-03-19',202603,0,20,20,0,NULL,NULL),
+            (1,'DC','CN650','C001','2026-03-19',202603,0,100,100,0,NULL,'INV100');
+            """);
+        Assert.Contains("completed", await Ledger.PostMessageAsync(c, "/api/Logistics/import"));
+        Assert.EndsWith(string.Concat(Enumerable.Repeat("|Y Imported successfully", 7)), await src.StatusAsync());
+        Assert.Equal("1210 400.00/200.00; 1230 0.00/400.00; 2100 200.00/0.00", await app.ScalarAsync("SELECT string_agg(x, '; ') FROM (SELECT a.\"AccountNumber\" || ' ' || sum(l.\"Debit\") || '/' || sum(l.\"Credit\") x " +
+            "FROM \"JournalLines\" l JOIN \"JournalEntries\" j ON j.\"JournalId\" = l.\"JournalId\" JOIN \"ChartOfAccounts\" a ON a.\"AccountId\" = l.\"AccountId\" WHERE j.\"Reference\" = 'R1' GROUP BY a.\"AccountNumber\" ORDER BY 1) t"));
+        Assert.Equal(2L, await app.ScalarAsync("SELECT count(*) FROM \"JournalEntries\" WHERE \"Reference\" = 'CN1'"));
+        await Ledger.PostAsync(c, "/api/Logistics/repair-credit-notes?period=202603");
+        Assert.Equal("1230 0.00/40.00; 1230 0.00/50.00", await app.ScalarAsync("SELECT string_agg(a.\"AccountNumber\" || ' ' || round(l.\"Debit\", 2) || '/' || round(l.\"Credit\", 2), '; ' ORDER BY l.\"Credit\") " +
+            "FROM \"JournalLines\" l JOIN \"JournalEntries\" j ON j.\"JournalId\" = l.\"JournalId\" JOIN \"ChartOfAccounts\" a ON a.\"AccountId\" = l.\"AccountId\" WHERE j.\"Reference\" = 'CN1'"));
+        Assert.Equal(2L, await app.ScalarAsync("SELECT count(*) FROM \"JournalEntries\" WHERE \"Reference\" = 'INV131'"));
+        Assert.Equal("CN650 100.00; REC300 1050.00", await app.ScalarAsync("SELECT string_agg(sj.\"Reference\" || ' ' || round(a.\"Amount\", 2), '; ' ORDER BY sj.\"Reference\") FROM \"SubLedgerAllocations\" a " +
+            "JOIN \"JournalLines\" s ON s.\"JournalLineId\" = a.\"SourceLineId\" JOIN \"JournalEntries\" sj ON sj.\"JournalId\" = s.\"JournalId\" " +
+            "JOIN \"JournalLines\" l ON l.\"JournalLineId\" = a.\"TargetLineId\" JOIN \"JournalEntries\" j ON j.\"JournalId\" = l.\"JournalId\" WHERE j.\"Reference\" = 'INV100'"));
     }
 }
 
