@@ -223,9 +223,13 @@ public class ReportsController : ControllerBase
     [HttpGet("cash-balance")]
     public async Task<ActionResult<List<GlDetailLine>>> GetCashBalance([FromQuery] Guid[] periodIds)
     {
-        // Queries all accounts over the full DateTime range; the periodIds argument is not passed
-        // on and does not affect the result.
-        var cashAccounts = await _reportingService.GetGlDetailAsync(null, DateTime.MinValue, DateTime.MaxValue); 
+        // Each cash account's detail, with its own opening and running balance, from the first
+        // selected period's start to the last one's end; with no periods, over all dates.
+        var periods = await _context.FinancialPeriods.AsNoTracking().Where(p => periodIds.Contains(p.FinancialPeriodId)).ToListAsync();
+        var cashAccounts = new List<GlDetailLine>();
+        foreach (var account in (await _context.ChartOfAccounts.AsNoTracking().ToListAsync()).Where(CashMovementClassifier.IsLiquidAccount).OrderBy(a => a.AccountNumber))
+            cashAccounts.AddRange(await _reportingService.GetGlDetailAsync(account.AccountId,
+                periods.Any() ? periods.Min(p => p.StartDate) : DateTime.MinValue, periods.Any() ? periods.Max(p => p.EndDate) : DateTime.MaxValue));
         return Ok(cashAccounts);
     }
 

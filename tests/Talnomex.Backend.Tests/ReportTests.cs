@@ -178,8 +178,10 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         Assert.Equal((100000m, 3000m, 97000m), (D(ledger, "openingBalance"), D(ledger, "periodCredit"), D(ledger, "closingBalance")));
         Assert.Equal(97000m, D(Find(await Get(c, "/api/Reports/general-ledger?startDate=2025-05-01&endDate=2025-05-01"), "accountNumber", "1210"), "openingBalance"));
         await Ok(await c.DeleteAsync($"/api/Journals/{S(draft, "journalId")}"));
-        var cash = await Get(c, "/api/Reports/cash-balance");
-        Assert.Equal((100000m, 0m), (cash.EnumerateArray().Where(l => S(l, "reference") == "CAP1").Sum(l => D(l, "debit")), D(cash[cash.GetArrayLength() - 1], "balance")));
+        // March and April on the cash accounts only: the bank runs to 97000, and May and the sales ledger stay out.
+        var cash = await Get(c, $"/api/Reports/cash-balance?periodIds={b.P1}&periodIds={b.P2}");
+        Assert.Equal((100000m, 97000m), (D(Find(cash, "reference", "CAP1"), "debit"), D(Find(cash, "reference", "SAL1"), "balance")));
+        Assert.DoesNotContain(cash.EnumerateArray(), l => S(l, "reference") is "INV1" or "REC1");
 
         var totals = await Get(c, $"/api/Reports/transaction-totals?transactionType=ALL&periodId={b.P2}");
         Assert.Equal(11500m, D(Find(totals.GetProperty("groups"), "transactionType", "Customer Invoice"), "totalIncl"));
