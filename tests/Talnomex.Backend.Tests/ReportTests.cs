@@ -212,6 +212,16 @@ public class ReportTests(AppServer app) : IClassFixture<AppServer>
         dscr = await Get(c, $"/api/Reports/dscr/{periods[10]}?trendPeriods=1");
         Assert.Equal((1000m, 400m, 600m), (D(dscr, "revenue"), D(dscr, "costOfSales"), D(dscr, "grossProfit")));
         Assert.Equal(1000m, D((await Get(c, $"/api/Reports/dscr/{periods[11]}?trendPeriods=2")).GetProperty("periodTrends")[0], "revenue"));
+        // October: depreciation of 500 posted as the depreciation run posts it is added back, and moves no cash.
+        var dep = S(await Post(c, "/api/GLAccounts", new { accountNumber = "6500", accountName = "Depreciation", categoryId = 600 }), "accountId");
+        var accumulated = S(await Post(c, "/api/GLAccounts", new { accountNumber = "1510", accountName = "Accumulated Depreciation", categoryId = 100 }), "accountId");
+        await Post(c, "/api/Journals", new { journalDate = "2025-10-31", description = "Depreciation", isPosted = true, lines = new[] {
+            new { accountId = dep, debit = 500m, credit = 0m, narration = "Depreciation for October 2025" }, new { accountId = accumulated, debit = 0m, credit = 500m, narration = "Depreciation for October 2025" } } });
+        flow = await Get(c, $"/api/Reports/cash-flow/{periods[8]}");
+        Assert.Equal((500m, 0m, 0m), (D(Find(flow.GetProperty("sections")[0].GetProperty("lines"), "description", "Adjustments for: Depreciation"), "amount"), D(flow.GetProperty("sections")[1], "sectionTotal"), D(flow, "netIncreaseDecreaseInCash")));
+        dscr = await Get(c, $"/api/Reports/dscr/{periods[8]}?trendPeriods=1");
+        Assert.Equal((500m, 0m), (D(dscr, "depreciationAddBack"), D(dscr, "ebitda")));
+        Assert.Equal(0m, D((await Get(c, $"/api/Reports/dscr/{periods[9]}?trendPeriods=2")).GetProperty("periodTrends")[0], "ebitda"));
 
         var ops = await Get(c, $"/api/Reports/operational-cash-flow/{b.P2}");
         Assert.Equal((100000m, 97000m, 3000m), (D(ops, "openingCashBalance"), D(ops, "closingCashBalance"), D(ops, "totalDirectOperatingOutflows")));

@@ -88,6 +88,7 @@ namespace Talnomex.Backend.Services.Accounting
                 .Where(l => l.Journal.IsPosted &&
                             (l.Journal.FinancialPeriodId == periodId ||
                              (l.Journal.FinancialPeriodId == null && l.Journal.JournalDate >= period.StartDate && l.Journal.JournalDate <= period.EndDate)) &&
+                            !l.Account.Category.IsBalanceSheet &&
                             (l.Narration.Contains("Depreciation") || (l.Account != null && l.Account.AccountName.Contains("Depreciation"))))
                 .SumAsync(l => l.Debit - l.Credit);
 
@@ -102,6 +103,7 @@ namespace Talnomex.Backend.Services.Accounting
                 .Where(l => l.Journal.IsPosted &&
                             (l.Journal.FinancialPeriodId == periodId ||
                              (l.Journal.FinancialPeriodId == null && l.Journal.JournalDate >= period.StartDate && l.Journal.JournalDate <= period.EndDate)) &&
+                            !l.Account.Category.IsBalanceSheet &&
                             (l.Narration.Contains("Amortisation") || l.Narration.Contains("Amortization") ||
                              (l.Account != null && l.Account.AccountName.Contains("Amortiz"))))
                 .SumAsync(l => l.Debit - l.Credit);
@@ -454,19 +456,22 @@ namespace Talnomex.Backend.Services.Accounting
                 var pLines = await _context.JournalLines
                     .Include(l => l.Journal)
                     .Include(l => l.Account)
+                        .ThenInclude(a => a.Category)
                     .Where(l => l.Journal.IsPosted &&
                                 (l.Journal.FinancialPeriodId == p.FinancialPeriodId ||
                                  (l.Journal.FinancialPeriodId == null && l.Journal.JournalDate >= p.StartDate && l.Journal.JournalDate <= p.EndDate)))
                     .ToListAsync();
 
                 var pDep = pLines
-                    .Where(l => (l.Narration != null && l.Narration.Contains("Depreciation")) ||
-                                (l.Account != null && l.Account.AccountName.Contains("Depreciation")))
+                    .Where(l => l.Account?.Category?.IsBalanceSheet == false &&
+                                ((l.Narration != null && l.Narration.Contains("Depreciation")) ||
+                                 (l.Account != null && l.Account.AccountName.Contains("Depreciation"))))
                     .Sum(l => l.Debit - l.Credit);
 
                 var pAmort = pLines
-                    .Where(l => (l.Narration != null && (l.Narration.Contains("Amortisation") || l.Narration.Contains("Amortization"))) ||
-                                (l.Account != null && l.Account.AccountName.Contains("Amortiz")))
+                    .Where(l => l.Account?.Category?.IsBalanceSheet == false &&
+                                ((l.Narration != null && (l.Narration.Contains("Amortisation") || l.Narration.Contains("Amortization"))) ||
+                                 (l.Account != null && l.Account.AccountName.Contains("Amortiz"))))
                     .Sum(l => l.Debit - l.Credit);
 
                 var pInt = pLines

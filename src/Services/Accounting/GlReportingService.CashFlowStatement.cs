@@ -27,11 +27,13 @@ namespace Talnomex.Backend.Services.Accounting
             var operating = new CashFlowSection { SectionName = "Cash flows from operating activities" };
             operating.Lines.Add(new CashFlowLine { Description = "Net profit before taxation", Amount = profitBeforeTax, IsBold = true });
 
-            // Non-cash: depreciation (always add back)
+            // Non-cash: depreciation (always add back), read on the expense side only, since the
+            // accumulated depreciation credit of the same journal would cancel it
             decimal depreciation = await _context.JournalLines
                 .Include(l => l.Journal)
                 .Where(l => l.Journal.IsPosted &&
                             l.Journal.FinancialPeriodId == periodId &&
+                            !l.Account.Category.IsBalanceSheet &&
                             (l.Narration.Contains("Depreciation") ||
                              (l.Account != null && l.Account.AccountName.Contains("Depreciation"))))
                 .SumAsync(l => l.Debit - l.Credit);
@@ -59,7 +61,9 @@ namespace Talnomex.Backend.Services.Accounting
 
             // 2 — INVESTING ACTIVITIES
             var investing = new CashFlowSection { SectionName = "Cash flows from investing activities" };
-            decimal fixedAssetPurchase = await GetCategoryMovementAsync(100, periodId);
+            // The depreciation credited to accumulated depreciation, a non-current asset, moves no
+            // cash and is added back above, so it is taken out of the fixed-asset movement.
+            decimal fixedAssetPurchase = await GetCategoryMovementAsync(100, periodId) + depreciation;
             investing.Lines.Add(new CashFlowLine { Description = "(Purchase)/Sale of Fixed Assets", Amount = -fixedAssetPurchase });
             investing.SectionTotal = -fixedAssetPurchase;
             cashFlow.Sections.Add(investing);
