@@ -67,9 +67,10 @@ namespace Talnomex.Backend.Services.Accounting
                     // profit.
                     totalCostOfSales += Math.Abs(catAmt);
                 }
-                else
+                else if (!catName.Contains("tax"))
                 {
-                    // Operating expenses, finance costs, tax, amortization, depreciation
+                    // Operating expenses, finance costs, amortization, depreciation; tax
+                    // categories stay out, so the profit is before tax
                     totalOpExAndOtherExpenses += Math.Abs(catAmt);
                 }
             }
@@ -432,7 +433,7 @@ namespace Talnomex.Backend.Services.Accounting
                 var pPnl = await _glReportingService.GetProfitLossAsync(p.FinancialPeriodId);
                 var pRev = pPnl.Where(c => (c.CategoryName.ToLower().Contains("revenue") || c.CategoryName.ToLower().Contains("income") ||
                                            c.CategoryName.ToLower().Contains("sales") || c.CategoryName.ToLower().Contains("turnover")) &&
-                                           !c.CategoryName.ToLower().Contains("cost"))
+                                           !c.CategoryName.ToLower().Contains("cost") && !c.CategoryName.ToLower().Contains("tax"))
                               .Sum(c => c.CategoryTotalCurrent);
                 
                 // Prior periods match any category containing "cost", wider than the current
@@ -446,7 +447,8 @@ namespace Talnomex.Backend.Services.Accounting
                 // Revenue") is summed as cost only.
                 var pOpExOther = pPnl.Where(c => !c.CategoryName.ToLower().Contains("revenue") && !c.CategoryName.ToLower().Contains("income") &&
                                                  !c.CategoryName.ToLower().Contains("sales") && !c.CategoryName.ToLower().Contains("turnover") &&
-                                                 !c.CategoryName.ToLower().Contains("cost") && !c.CategoryName.ToLower().Contains("cos"))
+                                                 !c.CategoryName.ToLower().Contains("cost") && !c.CategoryName.ToLower().Contains("cos") &&
+                                                 !c.CategoryName.ToLower().Contains("tax"))
                                      .Sum(c => Math.Abs(c.CategoryTotalCurrent));
 
                 var pNpb = pRev - pCogs - pOpExOther;
