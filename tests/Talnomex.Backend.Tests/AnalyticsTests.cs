@@ -182,6 +182,17 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         Assert.Equal((1000m, 400m), (year.Money("ytdActualRevenue"), year.Money("ytdActualExpenses")));
         var cash = await ReportingApi.Get(Client, $"/api/Analytics/CashFlowForecast?financialYearId={books.YearId}");
         Assert.Equal((12, 690m), (cash.GetProperty("periods").GetArrayLength(), cash.GetProperty("cards").Money("endingCash")));
+
+        // A van financed over three months and paid off before the year began adds no debt service to the forecast.
+        var ids = new List<string>();
+        foreach (var (no, category) in new[] { ("1500", 100), ("1510", 100), ("6500", 600) })
+            ids.Add((await ReportingApi.Post(Client, "/api/GLAccounts", new { accountNumber = no, accountName = "Vehicles " + no, categoryId = category })).GetProperty("accountId").GetString()!);
+        var vehicles = (await ReportingApi.Post(Client, "/api/FixedAssets/categories", new { name = "Vehicles", depreciationMethod = "StraightLine", depreciationRate = 0m, taxDepreciationMethod = "StraightLine",
+            taxDepreciationRate = 0m, assetCostAccountId = ids[0], accumulatedDepreciationAccountId = ids[1], depreciationExpenseAccountId = ids[2] })).GetProperty("assetCategoryId").GetInt32();
+        var bought = cash.GetProperty("fyStart").GetDateTime().AddMonths(-6);
+        await ReportingApi.Post(Client, "/api/FixedAssets", new { assetName = "Van", assetCategoryId = vehicles, purchaseDate = bought, purchasePrice = 30000m, financePeriodMonths = 3, interestRate = 0m, firstPaymentDate = bought.AddMonths(1), status = "Active" });
+        cash = await ReportingApi.Get(Client, $"/api/Analytics/CashFlowForecast?financialYearId={books.YearId}");
+        Assert.Equal(0m, cash.GetProperty("cards").Money("debtAndCapexOutflows"));
     }
 
     [Fact]

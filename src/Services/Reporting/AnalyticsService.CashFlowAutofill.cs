@@ -234,7 +234,9 @@ public partial class AnalyticsService
             .AsNoTracking()
             .ToListAsync();
 
-        var totalMonthlyAssetDebt = Math.Round(fixedAssets.Sum(a => a.MonthlyRepaymentAmount), 2);
+        // An asset whose schedule has no instalment due from today on is paid off, so its
+        // repayment is left out.
+        var totalMonthlyAssetDebt = Math.Round(fixedAssets.Where(a => !a.FinancingSchedules.Any() || a.FinancingSchedules.Any(s => s.DueDate.Date >= DateTime.Today)).Sum(a => a.MonthlyRepaymentAmount), 2);
         // Scheduled repayments on active financed assets act as a floor for the debt average. The
         // larger of history and schedule is used.
         if (totalMonthlyAssetDebt > monthlyAvgOutflowByCat["Asset & Debt Service"])
