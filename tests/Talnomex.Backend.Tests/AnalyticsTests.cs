@@ -247,7 +247,10 @@ public class AnalyticsTests(ReportingBooks books) : IClassFixture<ReportingBooks
         var mail = await ReportMail.WaitForAsync(to, TimeSpan.FromSeconds(200));
         Assert.Contains("Due pack", mail);
         Assert.Contains("YTD Taxable Income,600.00", ReportMail.CsvAttachment(mail));
-        var log = (await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={due}"))[0];
+        // The worker saves its log just after the mail goes out.
+        var logs = await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={due}");
+        for (int i = 0; i < 50 && logs.GetArrayLength() == 0; i++) { await Task.Delay(200); logs = await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={due}"); }
+        var log = logs[0];
         Assert.False(log.GetProperty("isManualTrigger").GetBoolean());
         Assert.Equal(0, (await ReportingApi.Get(Client, $"/api/ScheduledReports/logs?subscriptionId={paused}")).GetArrayLength());
     }
