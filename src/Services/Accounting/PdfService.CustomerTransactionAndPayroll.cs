@@ -601,7 +601,7 @@ namespace Talnomex.Backend.Services.Accounting
                                         .Where(t => t.PayrollPeriodId == periodId)
                                         .ToListAsync();
             var payslipsByEmployee = await _context.Payslips
-                                        .Where(p => p.PayrollPeriodId == periodId)
+                                        .Where(p => p.PayrollPeriodId == periodId && employees.Select(e => e.EmployeeId).Contains(p.EmployeeId))
                                         .ToDictionaryAsync(p => p.EmployeeId);
 
             NumberFormatInfo zarNfi = new NumberFormatInfo { NumberGroupSeparator = " ", NumberDecimalSeparator = ",", NumberDecimalDigits = 2 };
