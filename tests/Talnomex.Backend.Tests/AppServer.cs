@@ -20,6 +20,8 @@ public sealed class AppServer : IAsyncLifetime
     private Process? _process;
     private readonly System.Text.StringBuilder _log = new();
 
+    private static readonly HashSet<int> PortsGiven = new();
+    private static bool TakePort(int port) { lock (PortsGiven) return PortsGiven.Add(port); }
     public string Database { get; } = "talnomex_test_" + Guid.NewGuid().ToString("N")[..12];
     public string BaseUrl { get; private set; } = "";
     public string RepoRoot { get; } = FindRepoRoot();
@@ -42,10 +44,15 @@ public sealed class AppServer : IAsyncLifetime
     {
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name; // Debug or Release
         AppDirectory = Path.Combine(RepoRoot, "src", "bin", config, "net10.0");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        // The system may hand a freed port out again; two servers on one port would share one database.
+        int port;
+        do
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+        } while (!TakePort(port));
         BaseUrl = $"http://127.0.0.1:{port}";
 
         var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppDirectory, "Talnomex.Backend.dll")}\" --urls {BaseUrl}")
